@@ -1,0 +1,26 @@
+#!/bin/bash
+# Builds the solution and runs every test under mono with the xunit console runner.
+# Ends with the line "N passed, N failed"; exits non-zero when a test or the build fails.
+set -euo pipefail
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+cd "$ROOT"
+# MqEventLog writes to the event log; under Mono entries land in this folder.
+export MONO_EVENTLOG_TYPE="local:$ROOT/.run/eventlog"
+export MONO_IOMAP=all
+mkdir -p "$ROOT/.run/eventlog"
+
+dotnet build Census.sln -c Release -nologo -v q
+
+PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
+RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+set +e
+mono "$RUNNER" tests/bin/Release/Census.Tests.dll -noappdomain -noshadow | tee .run/tests.log
+status=${PIPESTATUS[0]}
+set -e
+totals="$(grep -E 'Total: [0-9]+' .run/tests.log | tail -1)"
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$totals")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$totals")
+failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$totals")
+skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$totals")
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+exit "$status"

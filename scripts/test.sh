@@ -10,6 +10,8 @@ export MONO_IOMAP=all
 mkdir -p "$ROOT/.run/eventlog"
 
 dotnet build Census.sln -c Release -nologo -v q
+# The data layer's tests run against the sample installation on the local MariaDB.
+bash "$ROOT/scripts/db.sh" setup
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

@@ -773,7 +773,7 @@ namespace CyneZo
             /// Sorting is by nChoiceID when CustomOrder is set, otherwise by the name field. Rows
             /// with a repeated nID are dropped, keeping the first one in sort order.
             /// </summary>
-            public List<ChoiceValue> GetChoices(int maxResults)
+            public List<ChoiceValue> GetChoices(int maxResults = 0)
             {
                 List<ChoiceValue> list = new List<ChoiceValue>();
                 SQLStatementBuilder builder = new SQLStatementBuilder();
@@ -1148,7 +1148,7 @@ namespace CyneZo
                 DateTime latestTS = DateTime.MinValue;
                 SQLStatementBuilder builder = new SQLStatementBuilder();
                 builder.Select("Last_Imported_Date", SourceTableName, 1);
-                builder.OrderBy("Last_Imported_Date", OrderDirection.Descending);
+                builder.Sort("Last_Imported_Date", OrderDirection.Descending);
                 // Returns DateTime.MinValue when the table has no import dates.
                 latestTS = MqCenUtils.IfNullDate(ChoicesDataStore.ExecuteScalar(builder));
                 return latestTS;

@@ -440,7 +440,7 @@ namespace CyneZo
         /// <param name="fieldForMax"></param>
         /// <param name="where"></param>
         /// <returns></returns>
-        public int GetMax(string fieldForMax, string where)
+        public int GetMax(string fieldForMax, string where = "")
         {
             int maxValue = 0;
             try

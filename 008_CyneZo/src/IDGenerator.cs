@@ -138,7 +138,8 @@ namespace CyneZo
                 {
                     intNewID = 1;
 
-                    sql = new SQLStatementBuilder();
+                    // The builder keeps the counter's filter, so the new row is written with the
+                    // counter's name and the update and delete below touch only its rows.
                     sql.Start_Insert(strIDTable);
                     sql.AddInsertField(strIDField, intNewID + 1);
                     sql.FinishInsert();
@@ -156,7 +157,6 @@ namespace CyneZo
                     //the next id value
                     if (dsI.Tables[0].Rows.Count == 1)
                     {
-                        sql = new SQLStatementBuilder();
                         sql.Start_Update(strIDTable);
                         sql.AddUpdateSet(strIDField, intNewID + 1);
                         dsSource.ExecuteScalar(sql);
@@ -164,7 +164,6 @@ namespace CyneZo
                     else
                     {
                         //Multiple orphans~delete the bad orphan(s)
-                        sql = new SQLStatementBuilder();
                         sql.Start_Delete(strIDTable);
                         // Removes the rows holding the lowest value and returns that value. The
                         // rows left decide the next call.

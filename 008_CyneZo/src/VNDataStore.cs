@@ -82,7 +82,13 @@ namespace CyneZo
             cenLicensesDat = 16385,
             cenPurchasesDat = 8194,
             cenSecuredDB = 0x00010000,
-            cenAuth = 0x00020000
+            cenAuth = 0x00020000,
+            // Names the other parts use for the same stores.
+            UnKnown = NotDefined, Default = NotDefined, Custom = NotDefined,
+            Usr = cenUsr, Web = cenWeb, LIC = cenLicenses, dsCensus = cenUsers,
+            ProjectSystem = cenDef, FHF_CEN = cenDef,
+            Action = cenDat, Resource = cenDat, MqccDataStore = cenDat, Projects = cenDat, Local = cenDat, Background = cenDat,
+            StoreFileSystemSQLDB = cenDat, dsCensusSqlDat = cenDat, dsCensusSqlDb = cenDat
         };
 
         public enum ProviderTypeEnum

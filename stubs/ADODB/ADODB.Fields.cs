@@ -1,3 +1,7 @@
+// Part of the ADODB stand-in (COM ADO does not exist on Mono): the ADO interop interfaces as
+// the first commit had them in 006_RecordImporter/src/ADODB, implemented by the classes in
+// ADODB.cs. Unchanged: Mono loads these [ComImport] interfaces and calls them on managed objects
+// like any other interface; their COM marshalling attributes are never used.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,9 +1,43 @@
 -- Schema of the system tables of a Census installation, on the MariaDB that stands in for SQL
--- Server (sql_mode MSSQL). Applied by scripts/db.sh setup, which drops and recreates each database.
+-- Server (sql_mode MSSQL). Applied by scripts/db.sh setup, which drops and recreates each
+-- database; db/project.sql then makes the tables of each project's database.
 
--- Licences database: the installation's projects and their data stores.
+-- Licences database: the installation's users, settings, projects and their data stores.
 CREATE DATABASE CensusLic;
 USE CensusLic;
+CREATE TABLE tblUsers (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(64) NOT NULL,
+    tPassword VARCHAR(64) NOT NULL, -- SHA-256 (hex) of "lower-case name:password"
+    tFullName VARCHAR(128) NULL,
+    tEmail VARCHAR(128) NULL,
+    fAdmin BOOLEAN NOT NULL DEFAULT 0,
+    fEnabled BOOLEAN NOT NULL DEFAULT 1
+);
+CREATE TABLE tblProjects (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL,
+    nTemplate INT NOT NULL,
+    tDataFilesLocation VARCHAR(255) NULL
+);
+CREATE TABLE tblSettings (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NULL,
+    tValue VARCHAR(1024) NULL
+);
+CREATE TABLE tblUserOptions (
+    nSettingID INT NOT NULL,
+    nUserID INT NOT NULL,
+    tValue LONGTEXT NULL,
+    PRIMARY KEY (nSettingID, nUserID)
+);
+CREATE TABLE tblWebViews (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL,
+    nProjectID INT NOT NULL,
+    tURL VARCHAR(512) NOT NULL,
+    fAdminOnly BOOLEAN NOT NULL DEFAULT 0
+);
 CREATE TABLE tblProjectDS (
     nProjectId INT NOT NULL,
     tName VARCHAR(128) NOT NULL,
@@ -18,7 +52,7 @@ CREATE TABLE tblProjectDS (
     nOrder INT NULL
 );
 
--- Definitions database: choice lists and ID counters.
+-- Definitions database of the installation: choice lists and ID counters.
 CREATE DATABASE CensusDef;
 USE CensusDef;
 CREATE TABLE tblDtsFieldValueTables (
@@ -42,8 +76,3 @@ CREATE TABLE tblNextID (
 CREATE TABLE tblNextObjectID (
     nNewQueryID INT NOT NULL
 );
-
--- Users database: user accounts and their choice lists.
-CREATE DATABASE CensusUsers;
-USE CensusUsers;
-CREATE TABLE tblDtsFieldValueTables LIKE CensusDef.tblDtsFieldValueTables;

@@ -31,17 +31,39 @@ start() {
     fi
 }
 
+# The databases of the sample installation's projects, each made from db/project.sql.
+PROJECT_DBS="CensusUsers CensusAssets"
+
 setup() {
     start
-    for db in $(grep -oP '^CREATE DATABASE \K\w+' "$ROOT/db/schema.sql"); do
+    for db in $(grep -oP '^CREATE DATABASE \K\w+' "$ROOT/db/schema.sql") $PROJECT_DBS; do
         client -e "DROP DATABASE IF EXISTS $db"
     done
     client < "$ROOT/db/schema.sql"
+    for db in $PROJECT_DBS; do
+        client -e "CREATE DATABASE $db"
+        client "$db" < "$ROOT/db/project.sql"
+    done
+    sed "s/@SERVER@/127.0.0.1,$PORT/g" "$ROOT/db/seed.sql" | client
     # The installation's own logon, which the data stores use.
     # Anonymous users would take the place of census@% for connections from this machine.
     client -e "DELETE FROM mysql.global_priv WHERE User=''; FLUSH PRIVILEGES;
                CREATE OR REPLACE USER 'census'@'%' IDENTIFIED BY 'census';
                GRANT ALL PRIVILEGES ON *.* TO 'census'@'%' WITH GRANT OPTION;"
+    # The files the programs find the installation by (MqCenCore.VNLogonInfoFile): the service
+    # logon-info file names the service's user and the session-info file, which names the
+    # licence database. The trusted-session code is made anew on each setup.
+    local conf=/usr/share/PelsaVik/Census
+    mkdir -p "$conf"
+    cat > "$conf/CenSession.txt" <<EOT
+Server=127.0.0.1,$PORT
+Database=CensusLic
+User=census
+Password=ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=
+AuthenticationCode=$(od -An -N16 -tx1 /dev/urandom | tr -d ' \n')
+PublicURL=${CENSUS_PUBLIC_URL:-http://127.0.0.1:8080}
+EOT
+    printf 'User=admin\nCenSessionFile=%s\n' "$conf/CenSession.txt" > "$conf/ServiceLogonInfo.txt"
 }
 
 stop() {

@@ -1,0 +1,128 @@
+using CyneZo;
+using MqUtilsNET;
+using System;
+using System.Data;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// One record of a project, read when it is made. A choice field reads as the name of its
+    /// value, or as the value's ID with GetChoiceFieldValueAsID.
+    /// </summary>
+    public class DtsRecord
+    {
+        private DataRow _row;
+
+        public DtsRecord(MqCensusSessionCore session, VNProject project, int id)
+        {
+            Session = session;
+            Project = project;
+            ID = id;
+            Load();
+        }
+
+        public MqCensusSessionCore Session { get; private set; }
+        public VNProject Project { get; private set; }
+        public int ID { get; private set; }
+        public bool GetChoiceFieldValueAsID { get; set; }
+
+        internal bool Exists
+        {
+            get { return _row != null; }
+        }
+
+        private void Load()
+        {
+            var sql = new SQLStatementBuilder();
+            sql.SelectAll(VNProject.TBL_RECORDS);
+            sql.AddEqualCondition(DBTable.DEFAULT_FLD_ID, ID);
+            _row = Project.DataStore(VNDataStore.DataStoreType.cenDat).GetRow(sql)?.DataRow;
+        }
+
+        public object GetFieldValue(Field field)
+        {
+            return field == null || !VNDataRow.ColumnExists(_row, field.Name) ? null : _row[field.Name];
+        }
+
+        public object GetFieldValue(DeclaredDtsField field)
+        {
+            return GetFieldValue(Project.Fields.GetField(field));
+        }
+
+        public object GetFieldValue(int fieldID)
+        {
+            return GetFieldValue(Project.Fields.GetField(fieldID));
+        }
+
+        public string GetFieldValueS(int fieldID)
+        {
+            Field field = Project.Fields.GetField(fieldID);
+            object value = GetFieldValue(field);
+            if (field != null && field.DataType == DataType.SingleChoice && !GetChoiceFieldValueAsID && !MqCenUtils.IsNullOrEmpty(value))
+            {
+                return field.ChoiceValues.GetName(MqCenUtils.IfNullL(value));
+            }
+            return MqCenUtils.IfNull(value);
+        }
+
+        public string GetFieldValueS(DeclaredDtsField field)
+        {
+            return GetFieldValueS(field.ID);
+        }
+
+        public int GetFieldValueL(DeclaredDtsField field)
+        {
+            return MqCenUtils.IfNullL(GetFieldValue(field));
+        }
+
+        public DateTime GetFieldValueD(DeclaredDtsField field)
+        {
+            return MqCenUtils.IfNullDate(GetFieldValue(field));
+        }
+
+        public decimal GetFieldValueC(DeclaredDtsField field)
+        {
+            return MqCenUtils.IfNullCurrency(GetFieldValue(field));
+        }
+
+        public FieldValueCollection GetFieldValues(params DeclaredDtsField[] fields)
+        {
+            return GetFieldValues(fields.Select(f => f.ID).ToArray());
+        }
+
+        public FieldValueCollection GetFieldValues(int[] fieldIDs)
+        {
+            var values = new FieldValueCollection(Project);
+            foreach (int id in fieldIDs)
+            {
+                Field field = Project.Fields.GetField(id);
+                if (field != null)
+                {
+                    values.Add(field, GetFieldValue(field));
+                }
+            }
+            return values;
+        }
+
+        public FieldValueCollection FieldValuesToSave()
+        {
+            return new FieldValueCollection(Project);
+        }
+
+        /// <summary>Writes the values and reads the record again.</summary>
+        public bool Update(FieldValueCollection values)
+        {
+            Project.Records.Update(ID, values);
+            Load();
+            return Exists;
+        }
+
+        public void UpdateField(int fieldID, object value)
+        {
+            var values = new FieldValueCollection(Project);
+            values.Add(Project.Fields.GetField(fieldID), value);
+            Update(values);
+        }
+    }
+}

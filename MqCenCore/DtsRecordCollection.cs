@@ -1,0 +1,136 @@
+using CyneZo;
+using MqUtilsNET;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The records of a project: rows of its records table (tblDts) whose nID comes from the
+    /// project's ID counter (IDGenerator, tblNextID of its definitions store).
+    /// </summary>
+    public class DtsRecordCollection
+    {
+        private readonly VNProject _project;
+
+        internal DtsRecordCollection(VNProject project)
+        {
+            _project = project;
+        }
+
+        private VNDataStore Store
+        {
+            get { return _project.DataStore(VNDataStore.DataStoreType.cenDat); }
+        }
+
+        /// <summary>The record, or null when no record has that ID.</summary>
+        public DtsRecord GetRecord(int id, bool loadValues = true)
+        {
+            var record = new DtsRecord(_project.Session, _project, id);
+            return record.Exists ? record : null;
+        }
+
+        /// <summary>The first record (lowest ID) whose field holds the value, or null.</summary>
+        public DtsRecord GetRecord(DeclaredDtsField field, string value)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(field.Name, value);
+            int[] ids = GetIDs(sql);
+            return ids.Length == 0 ? null : GetRecord(ids[0]);
+        }
+
+        /// <summary>The IDs, in order, of the records the builder's conditions select.</summary>
+        public int[] GetIDs(SQLStatementBuilder where)
+        {
+            where.Select(DBTable.DEFAULT_FLD_ID, VNProject.TBL_RECORDS);
+            where.Sort(DBTable.DEFAULT_FLD_ID);
+            return Store.Execute_GetIDs(where) ?? new int[0];
+        }
+
+        public int GetCount(SQLStatementBuilder where)
+        {
+            where.SelectAll(VNProject.TBL_RECORDS);
+            return Store.GetCount(where.GetSQL());
+        }
+
+        /// <summary>The given columns (all when none) of the records matching a SQL condition.</summary>
+        public DataTable Get(string where, params string[] fields)
+        {
+            var sql = new SQLStatementBuilder();
+            if (fields == null || fields.Length == 0)
+            {
+                sql.SelectAll(VNProject.TBL_RECORDS);
+            }
+            else
+            {
+                sql.Select(fields, VNProject.TBL_RECORDS);
+            }
+            sql.AndToAllWhere(where);
+            sql.Sort(DBTable.DEFAULT_FLD_ID);
+            DataSet ds = Store.ExecuteQuery(sql);
+            return ds.Tables.Count > 0 ? ds.Tables[0] : null;
+        }
+
+        /// <summary>A new record with the values; returns its ID (0 when it could not be written).</summary>
+        public int Create(FieldValueCollection values)
+        {
+            int id = IDGenerator.GetNextID(VNProject.TBL_RECORDS, _project.DataStore(VNDataStore.DataStoreType.cenDef));
+            var sql = new SQLStatementBuilder();
+            sql.Start_Insert(VNProject.TBL_RECORDS);
+            sql.AddInsertField(DBTable.DEFAULT_FLD_ID, id);
+            foreach (FieldValue value in values)
+            {
+                sql.AddInsertField(value.Name, ToStoredValue(value));
+            }
+            sql.FinishInsert();
+            return Store.ExecuteNonQuery(sql) == 1 ? id : 0;
+        }
+
+        public void Update(int id, FieldValueCollection values)
+        {
+            Update(new[] { id }, values);
+        }
+
+        public void Update(int[] ids, FieldValueCollection values)
+        {
+            if (ids == null || ids.Length == 0 || values.Count == 0)
+            {
+                return;
+            }
+            var sql = new SQLStatementBuilder();
+            sql.Start_Update(VNProject.TBL_RECORDS);
+            foreach (FieldValue value in values)
+            {
+                sql.AddUpdateSet(value.Name, ToStoredValue(value));
+            }
+            sql.AddINCondition(DBTable.DEFAULT_FLD_ID, ids);
+            Store.ExecuteNonQuery(sql);
+        }
+
+        /// <summary>Deletes the records; messages gets a line for each ID that was not there.</summary>
+        public bool Delete(int[] ids, ref List<string> messages)
+        {
+            messages = messages ?? new List<string>();
+            var sql = new SQLStatementBuilder();
+            sql.AddINCondition(DBTable.DEFAULT_FLD_ID, ids);
+            int[] found = GetIDs(sql);
+            foreach (int missing in ids.Except(found))
+            {
+                messages.Add("Record " + missing + " does not exist in " + _project.Name);
+            }
+            sql.Start_Delete(VNProject.TBL_RECORDS);
+            return Store.ExecuteNonQuery(sql) == found.Length;
+        }
+
+        /// <summary>A choice field given a value's name stores the value's ID.</summary>
+        private static object ToStoredValue(FieldValue value)
+        {
+            if (value.Field.DataType == DataType.SingleChoice && value.Value is string name && !name.IsNumeric() && name.Length > 0)
+            {
+                return value.Field.ChoiceValues.GetID(name);
+            }
+            return value.Value;
+        }
+    }
+}

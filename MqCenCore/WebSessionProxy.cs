@@ -1,0 +1,73 @@
+using System;
+using System.Text;
+using System.Web;
+using System.Web.SessionState;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// Keeps a web user's product session in the ASP.NET session. A request without one signs
+    /// on with its HTTP Basic credentials on the installation the service logon-info file names;
+    /// without credentials there is no session (null).
+    /// </summary>
+    public static class WebSessionProxy
+    {
+        private const string SESSION_KEY = "MqCensusSessionCore";
+
+        public static MqCensusSessionCore Get(HttpRequest request)
+        {
+            return Get(new HttpRequestWrapper(request));
+        }
+
+        public static MqCensusSessionCore Get(HttpRequestBase request)
+        {
+            HttpSessionStateBase state = request.RequestContext.HttpContext.Session;
+            var session = state?[SESSION_KEY] as MqCensusSessionCore;
+            if (session != null)
+            {
+                return session;
+            }
+            string header = request.Headers["Authorization"] ?? "";
+            if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+            string[] credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(new[] { ':' }, 2);
+            session = new MqCensusSessionCore();
+            var logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            if (credentials.Length != 2 || !session.OpenSession(credentials[0], credentials[1], logonInfo.CenSessionFile))
+            {
+                return null;
+            }
+            if (state != null)
+            {
+                state[SESSION_KEY] = session;
+            }
+            return session;
+        }
+
+        /// <summary>Nothing is held open between requests but what the projects loaded.</summary>
+        public static void OnEndRequest(HttpRequest request)
+        {
+            OnEndRequest(new HttpRequestWrapper(request));
+        }
+
+        public static void OnEndRequest(HttpRequestBase request)
+        {
+            (request.RequestContext.HttpContext.Session?[SESSION_KEY] as MqCensusSessionCore)?.CloseAllConnections();
+        }
+
+        public static void Close(HttpRequestBase request)
+        {
+            HttpSessionStateBase state = request.RequestContext.HttpContext.Session;
+            (state?[SESSION_KEY] as MqCensusSessionCore)?.CloseSession();
+            state?.Remove(SESSION_KEY);
+        }
+
+        public static void CloseAll(HttpSessionState state)
+        {
+            (state?[SESSION_KEY] as MqCensusSessionCore)?.CloseSession();
+            state?.Remove(SESSION_KEY);
+        }
+    }
+}

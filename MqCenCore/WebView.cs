@@ -1,0 +1,108 @@
+using CyneZo;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>A web view of a project's records: a row of tblWebViews in the licence database.</summary>
+    public class WebView
+    {
+        internal WebView(MqCensusSessionCore session, DataRow row)
+        {
+            ID = VNDataRow.GetL(row, "nID");
+            Name = VNDataRow.Get(row, "tName");
+            URL = VNDataRow.Get(row, "tURL");
+            Project = session.Projects.Get(VNDataRow.GetL(row, "nProjectID"));
+        }
+
+        public int ID { get; private set; }
+        public string Name { get; private set; }
+        public string URL { get; private set; }
+        public VNProject Project { get; private set; }
+    }
+
+    /// <summary>
+    /// The web views the session's user may see: all for an administrator, those not marked
+    /// fAdminOnly for the others.
+    /// </summary>
+    public class WebViewsManager
+    {
+        private const string TBL_WEB_VIEWS = "tblWebViews";
+
+        private readonly MqCensusSessionCore _session;
+
+        public WebViewsManager(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        private IEnumerable<DataRow> AvailableViews()
+        {
+            var sql = new SQLStatementBuilder();
+            sql.SelectAll(TBL_WEB_VIEWS);
+            if (!_session.IsAdministrator)
+            {
+                sql.AddEqualCondition("fAdminOnly", false);
+            }
+            sql.Sort("nID");
+            return _session.LicenceStore.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>();
+        }
+
+        public List<int> GetAvailableViewIDs()
+        {
+            return AvailableViews().Select(r => VNDataRow.GetL(r, "nID")).ToList();
+        }
+
+        /// <summary>The view, or null when there is none the user may see with that ID.</summary>
+        public WebView GetView(int viewID)
+        {
+            DataRow row = AvailableViews().FirstOrDefault(r => VNDataRow.GetL(r, "nID") == viewID);
+            return row == null ? null : new WebView(_session, row);
+        }
+
+        /// <summary>The view's URL, opening the query when one is given ("" for no such view).</summary>
+        public string GetViewURL(int viewID, int queryID)
+        {
+            string url = GetView(viewID)?.URL ?? "";
+            if (url.Length > 0 && queryID > 0)
+            {
+                url += (url.Contains("?") ? "&" : "?") + "QueryID=" + queryID;
+            }
+            return url;
+        }
+    }
+
+    /// <summary>Which objects of a project the session's user may use.</summary>
+    public class MqSecurityManager
+    {
+        public enum SecurityFeature
+        {
+            MqDashBoard = 1
+        }
+
+        private readonly VNProject _project;
+
+        public MqSecurityManager(VNProject project)
+        {
+            _project = project;
+        }
+
+        /// <summary>
+        /// The SQL listing the objects of the feature (for the dashboard, the widgets of
+        /// tblDashBoardWidgets, ID first) that the user may use: all for an administrator, those
+        /// not marked fAdminOnly for the others.
+        /// </summary>
+        public string GetAvailableObjectsSQL(SecurityFeature feature)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.SelectAll("tblDashBoardWidgets");
+            if (!_project.Session.IsAdministrator)
+            {
+                sql.AddEqualCondition("fAdminOnly", false);
+            }
+            sql.Sort("nID");
+            return sql.ToString();
+        }
+    }
+}

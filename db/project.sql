@@ -1,0 +1,50 @@
+-- The tables every project's database has (the project's data and definitions stores may both
+-- point at it): the records (tblDts, whose further columns db/seed.sql adds per project), the
+-- field definitions, saved queries, choice-list register and ID counters.
+CREATE TABLE tblDts (
+    nID INT NOT NULL PRIMARY KEY
+);
+CREATE TABLE tblDtsFields (
+    nID INT NOT NULL PRIMARY KEY,
+    tTableName VARCHAR(128) NULL,
+    nTableDSType INT NULL,
+    tName VARCHAR(128) NOT NULL,
+    nDataViewID INT NULL,
+    nDataType INT NOT NULL,
+    nDataSize INT NULL,
+    tCaption VARCHAR(255) NULL,
+    fChoiceOrder BOOLEAN NOT NULL DEFAULT 0,
+    fRequired BOOLEAN NOT NULL DEFAULT 0,
+    tFieldValuesTable VARCHAR(128) NULL,
+    nValueTableDSType INT NULL,
+    fEnabled BOOLEAN NOT NULL DEFAULT 1,
+    fKeepHistory BOOLEAN NOT NULL DEFAULT 0,
+    fCanQueryBy BOOLEAN NOT NULL DEFAULT 1,
+    fEditable BOOLEAN NOT NULL DEFAULT 1,
+    fVisible BOOLEAN NOT NULL DEFAULT 1,
+    nRelatedField INT NULL,
+    tLabelCaption VARCHAR(255) NULL,
+    tAliasSourceTable VARCHAR(255) NULL,
+    tBoundControlName VARCHAR(128) NULL,
+    nDestinationTabID INT NULL,
+    tWhere VARCHAR(1024) NULL,
+    fIncludeInDefaultReports BOOLEAN NOT NULL DEFAULT 0,
+    nRelationshipType INT NULL,
+    nContainerType INT NULL,
+    nControlType INT NULL,
+    tValueTableIDFld VARCHAR(128) NULL,
+    tValueTableNameFld VARCHAR(128) NULL,
+    tOrigCaption VARCHAR(255) NULL
+);
+CREATE TABLE tblSystemCustomQueries (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL,
+    tCaption VARCHAR(255) NULL,
+    nOwnerID INT NULL,
+    tWhere VARCHAR(2048) NULL,
+    nDefaultSortID INT NULL,
+    nDefaultLayoutID INT NULL
+);
+CREATE TABLE tblDtsFieldValueTables LIKE CensusDef.tblDtsFieldValueTables;
+CREATE TABLE tblNextID LIKE CensusDef.tblNextID;
+CREATE TABLE tblNextObjectID LIKE CensusDef.tblNextObjectID;

@@ -1,0 +1,72 @@
+-- The sample installation: two users, the Users and IT Assets projects with their fields,
+-- choice lists, records and saved queries, settings and web views. @SERVER@ is the database
+-- server as the data stores name it (scripts/db.sh fills it in). Data store logons are
+-- "user:password", the password encrypted with the product's key (here "census").
+USE CensusLic;
+INSERT INTO tblUsers (nID, tName, tPassword, tFullName, tEmail, fAdmin, fEnabled) VALUES
+    (1, 'admin', '8da193366e1554c08b2870c50f737b9587c3372b656151c4a96028af26f51334', 'Administrator', 'admin@census.example', 1, 1),
+    (2, 'ann', 'b0917218f7c7b06d9e149df956cfb227fc5f6095401a9081c203d6de974bf024', 'Ann Smith', 'ann@census.example', 0, 1);
+INSERT INTO tblProjects (nID, tName, nTemplate) VALUES (8, 'Users', 8), (15, 'IT Assets', 15);
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (0, 'CensusUsers', '@SERVER@', 16, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (0, 'CensusUsers', '@SERVER@', 128, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (0, 'CensusDef', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 3),
+    (8, 'CensusUsers', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (8, 'CensusUsers', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (15, 'CensusAssets', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (15, 'CensusAssets', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2);
+INSERT INTO tblSettings (nID, tName, tValue) VALUES
+    (1, 'ActionExecuteMode', '3'), (5, 'UserLocalizedLanguage', 'en'), (9, 'Create_automatic_user_account_YN', 'Yes'),
+    (13, 'UserAccount_UsersNotSeentSinceAlertDays', '30');
+INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly) VALUES
+    (1, 'Assets', 15, '/connect/view/Assets', 0), (2, 'Users', 8, '/connect/view/Users', 1);
+
+USE CensusAssets;
+ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD tSerialNumber VARCHAR(50) NULL, ADD nStatus INT NULL,
+    ADD nAssetType INT NULL, ADD dPurchased DATETIME NULL, ADD cCost DECIMAL(19,4) NULL, ADD fLoaned BOOLEAN NULL;
+-- nDataType: 0 Text, 2 Currency, 3 Date, 6 Boolean, 8 SingleChoice (CyneZo.DataType)
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'),
+    (2, 'tblDts', 'tSerialNumber', 0, 50, 'Serial Number', NULL, NULL, 'SerialNumber'),
+    (3, 'tblDts', 'nStatus', 8, 3, 'Status', 'tblStatus', 64, 'Status'),
+    (4, 'tblDts', 'nAssetType', 8, 3, 'Asset Type', 'tblAssetType', 64, 'AssetType'),
+    (5, 'tblDts', 'dPurchased', 3, 0, 'Purchased', NULL, NULL, 'Purchased'),
+    (6, 'tblDts', 'cCost', 2, 0, 'Cost', NULL, NULL, 'Cost'),
+    (7, 'tblDts', 'fLoaned', 6, 0, 'On Loan', NULL, NULL, 'OnLoan');
+CREATE TABLE tblStatus (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblStatus VALUES (1, 1, 'In Use'), (2, 2, 'In Stock'), (3, 3, 'In Repair'), (4, 4, 'Retired');
+CREATE TABLE tblAssetType (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblAssetType VALUES (1, 1, 'Laptop'), (2, 2, 'Tablet'), (3, 3, 'Projector');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (1, 'tblStatus', 64, 'tblStatus', 'Status', 2), (2, 'tblAssetType', 64, 'tblAssetType', 'Asset Type', 2);
+INSERT INTO tblDts (nID, tName, tSerialNumber, nStatus, nAssetType, dPurchased, cCost, fLoaned) VALUES
+    (1, 'Laptop 01', 'SN-1001', 1, 1, '2023-08-21', 899.00, 0),
+    (2, 'Laptop 02', 'SN-1002', 1, 1, '2023-08-21', 899.00, 1),
+    (3, 'Laptop 03', 'SN-1003', 3, 1, '2022-01-10', 749.50, 0),
+    (4, 'Tablet 01', 'SN-2001', 2, 2, '2024-02-01', 329.00, 0),
+    (5, 'Tablet 02', 'SN-2002', 1, 2, '2024-02-01', 329.00, 1),
+    (6, 'Projector 01', 'SN-3001', 4, 3, '2019-05-15', 1200.00, 0);
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 7);
+INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
+    (1, 'Laptops', 'All laptops', 0, '[nAssetType]=1'),
+    (2, 'InRepair', 'Assets in repair', 0, '[nStatus]=3'),
+    (3, 'OnLoan', 'Assets on loan', 0, '[fLoaned]=1');
+INSERT INTO tblNextObjectID (nNewQueryID) VALUES (4);
+
+USE CensusUsers;
+ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD tEmail VARCHAR(128) NULL, ADD nLocation INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'),
+    (2, 'tblDts', 'tEmail', 0, 128, 'Email', NULL, NULL, 'Email'),
+    (3, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 64, 'Location');
+CREATE TABLE tblLocation (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblLocation VALUES (1, 1, 'North School'), (2, 2, 'South School');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (1, 'tblLocation', 64, 'tblLocation', 'Location', 2);
+INSERT INTO tblDts (nID, tName, tEmail, nLocation) VALUES
+    (1, 'Administrator', 'admin@census.example', 1), (2, 'Ann Smith', 'ann@census.example', 2),
+    (3, 'Bob Jones', 'bob@census.example', 2);
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);
+INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
+    (1, 'SouthSchool', 'Users at South School', 0, '[nLocation]=2');
+INSERT INTO tblNextObjectID (nNewQueryID) VALUES (2);

@@ -1,16 +1,18 @@
 -- The sample installation: two users, the Users and IT Assets projects with their fields,
--- choice lists, records and saved queries, settings and web views. @SERVER@ is the database
+-- choice lists, records and saved queries, the dashboard's widgets, settings and web views. @SERVER@ is the database
 -- server as the data stores name it (scripts/db.sh fills it in). Data store logons are
 -- "user:password", the password encrypted with the product's key (here "census").
 USE CensusLic;
 INSERT INTO tblUsers (nID, tName, tPassword, tFullName, tEmail, fAdmin, fEnabled) VALUES
     (1, 'admin', '8da193366e1554c08b2870c50f737b9587c3372b656151c4a96028af26f51334', 'Administrator', 'admin@census.example', 1, 1),
     (2, 'ann', 'b0917218f7c7b06d9e149df956cfb227fc5f6095401a9081c203d6de974bf024', 'Ann Smith', 'ann@census.example', 0, 1);
-INSERT INTO tblProjects (nID, tName, nTemplate) VALUES (8, 'Users', 8), (15, 'IT Assets', 15);
+INSERT INTO tblProjects (nID, tName, nTemplate) VALUES (4, 'Dashboard', 4), (8, 'Users', 8), (15, 'IT Assets', 15);
 INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
     (0, 'CensusUsers', '@SERVER@', 16, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (0, 'CensusUsers', '@SERVER@', 128, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (0, 'CensusDef', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 3),
+    (4, 'CensusDashboard', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (4, 'CensusDashboard', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (8, 'CensusUsers', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (8, 'CensusUsers', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (15, 'CensusAssets', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
@@ -70,3 +72,30 @@ INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
     (1, 'SouthSchool', 'Users at South School', 0, '[nLocation]=2');
 INSERT INTO tblNextObjectID (nNewQueryID) VALUES (2);
+
+-- The dashboard's widgets (the Dashboard project's data store). A user's layout is the user
+-- option 115; an empty one is replaced by the web app's default layout.
+USE CensusDashboard;
+CREATE TABLE tblDashBoardWidgets (
+    nID INT NOT NULL PRIMARY KEY,
+    tTitle VARCHAR(128) NOT NULL,
+    nHeight INT NOT NULL,
+    tPath VARCHAR(255) NOT NULL,
+    tLibraryImage VARCHAR(255) NULL,
+    tDescription VARCHAR(512) NULL,
+    bOptional BOOLEAN NOT NULL DEFAULT 1,
+    bTemplateWidget BOOLEAN NOT NULL DEFAULT 1,
+    tSubTitle VARCHAR(255) NULL,
+    nQueryID INT NULL,
+    nSecondaryQueryID INT NULL,
+    nFieldID INT NULL,
+    nViewID INT NOT NULL DEFAULT 0,
+    fAdminOnly BOOLEAN NOT NULL DEFAULT 0
+);
+INSERT INTO tblDashBoardWidgets (nID, tTitle, nHeight, tPath, tLibraryImage, tDescription, bOptional, tSubTitle, nQueryID, nSecondaryQueryID, nFieldID, nViewID, fAdminOnly) VALUES
+    (1, 'Assets by status', 300, '~/WidgetComponents/WidgetPie.ascx', 'images/widget.svg', 'Assets of each status', 0, 'All assets', 0, 0, 3, 1, 0),
+    (15, 'Laptops', 150, '~/WidgetComponents/WidgetTotal.ascx', 'images/widget.svg', 'Count of laptops', 1, 'All laptops', 1, NULL, 0, 1, 0),
+    (17, 'Assets on loan', 150, '~/WidgetComponents/WidgetGauge.ascx', 'images/widget.svg', 'Share of assets on loan', 1, 'Of all assets', 3, 0, 0, 1, 0),
+    (18, 'Assets by type', 300, '~/WidgetComponents/WidgetBar.ascx', 'images/widget.svg', 'Assets of each type', 1, 'All assets', 0, 0, 4, 1, 0),
+    (19, 'Assets in repair', 100, '~/WidgetComponents/WidgetQuickLinks.ascx', 'images/widget.svg', 'Link to the assets in repair', 1, 'Assets in repair', 2, 0, 0, 1, 0),
+    (20, 'Users by location', 300, '~/WidgetComponents/WidgetBar.ascx', 'images/widget.svg', 'Users of each school', 1, 'All users', 0, 0, 3, 2, 1);

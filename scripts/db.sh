@@ -32,7 +32,7 @@ start() {
 }
 
 # The databases of the sample installation's projects, each made from db/project.sql.
-PROJECT_DBS="CensusUsers CensusAssets"
+PROJECT_DBS="CensusDashboard CensusUsers CensusAssets"
 
 setup() {
     start

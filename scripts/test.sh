@@ -7,6 +7,8 @@ cd "$ROOT"
 # MqEventLog writes to the event log; under Mono entries land in this folder.
 export MONO_EVENTLOG_TYPE="local:$ROOT/.run/eventlog"
 export MONO_IOMAP=all
+# Each run starts with an empty log, so it holds this run's entries.
+rm -rf "$ROOT/.run/eventlog"
 mkdir -p "$ROOT/.run/eventlog"
 
 dotnet build Census.sln -c Release -nologo -v q

@@ -1,6 +1,5 @@
 using MqCenCore;
 using MqDashBoard;
-using MqDashBoard.Xml;
 using MqUtilsNET;
 using System;
 using System.ComponentModel;

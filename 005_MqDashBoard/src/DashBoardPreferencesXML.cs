@@ -53,11 +53,24 @@ namespace MqDashBoard
                                                     new XElement("LibraryImage", w[4]),
                                                     new XElement("Column", userWidget.Column),
                                                     new XElement("Position", userWidget.Position));
+                    XInstalledWidget.Add(TemplateWidgetElements(w));
 
                     XInstalledWidgets.Add(XInstalledWidget);
                 }
             }
             return XInstalledWidgets;
+        }
+
+        /// <summary>
+        /// TemplateWidget (false when the catalogue does not say) and the template widget's
+        /// settings the catalogue gives, which the page reads for a template widget.
+        /// </summary>
+        private static XElement[] TemplateWidgetElements(DataRow w)
+        {
+            var names = new[] { "SubTitle", "QueryID", "SecondaryQueryID", "FieldID", "ViewID" };
+            bool template = w.Table.Columns.Contains("TemplateWidget") && bool.Parse(w["TemplateWidget"].ToString());
+            return names.Where(n => w.Table.Columns.Contains(n)).Select(n => new XElement(n, w[n]))
+                .Concat(new[] { new XElement("TemplateWidget", template) }).ToArray();
         }
 
         public void SetSettingsString(string SettingsString)

@@ -12,8 +12,15 @@ rm -rf "$ROOT/.run/eventlog"
 mkdir -p "$ROOT/.run/eventlog"
 
 dotnet build Census.sln -c Release -nologo -v q
-# The data layer's tests run against the sample installation on the local MariaDB.
+# The tests run against the sample installation on the local MariaDB, and the web apps' tests
+# over HTTP against the apps served as the start scripts serve them: the dashboard with the
+# Census preferences on port 8081, and a copy set to the XML preferences on port 8082.
 bash "$ROOT/scripts/db.sh" setup
+CENSUS_DASHBOARD_PORT=8081 bash "$ROOT/scripts/start-dashboard.sh" >/dev/null
+rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/dashboard-xml"
+sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
+bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
+trap 'bash "$ROOT/scripts/web.sh" stop dashboard >/dev/null; bash "$ROOT/scripts/web.sh" stop dashboard-xml >/dev/null' EXIT
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

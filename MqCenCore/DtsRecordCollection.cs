@@ -24,7 +24,10 @@ namespace MqCenCore
             get { return _project.DataStore(VNDataStore.DataStoreType.cenDat); }
         }
 
-        /// <summary>The record, or null when no record has that ID.</summary>
+        /// <summary>
+        /// The record, or null when no record has that ID. A record is always read whole, so
+        /// loadValues (which some callers pass as false) changes nothing.
+        /// </summary>
         public DtsRecord GetRecord(int id, bool loadValues = true)
         {
             var record = new DtsRecord(_project.Session, _project, id);

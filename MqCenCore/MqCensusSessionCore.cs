@@ -68,7 +68,7 @@ namespace MqCenCore
         }
 
         /// <summary>The stored form of a password: SHA-256 (hex) of "lower-case user name:password".</summary>
-        public static string PasswordHash(string user, string password)
+        private static string PasswordHash(string user, string password)
         {
             using (var sha = SHA256.Create())
             {

@@ -1,5 +1,4 @@
 using CyneZo;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -18,7 +17,7 @@ namespace MqCenCore
     }
 
     /// <summary>Conditions that records must all meet.</summary>
-    public class ConditionExpressionCollection : IEnumerable<ConditionExpression>
+    public class ConditionExpressionCollection
     {
         private readonly List<ConditionExpression> _expressions = new List<ConditionExpression>();
 
@@ -44,16 +43,6 @@ namespace MqCenCore
         public override string ToString()
         {
             return string.Join(" AND ", _expressions.Select(e => "(" + e.SQL + ")"));
-        }
-
-        public IEnumerator<ConditionExpression> GetEnumerator()
-        {
-            return _expressions.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

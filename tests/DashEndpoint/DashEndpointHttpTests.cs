@@ -93,11 +93,10 @@ namespace Census.Tests.DashEndpointTests
         [Fact]
         public void WidgetDataComesFromTheCensusAndSqlProviders()
         {
+            // The Census provider's answers are checked through its class (DashBoardTests); here
+            // one call shows the web method reaches it with the request's session.
             HttpClient ann = Client();
-            Assert.Equal("=3", Items(Call(ann, "GetCount", "Provider", "Census", "ProjectName", "VIEWID1", "QueryID", "1")));
-            Assert.Equal("=33", Items(Call(ann, "GetPercentage", "Provider", "Census", "TotalProjectName", "VIEWID1", "TotalQueryID", "0", "SubsetProjectName", "VIEWID1", "SubsetQueryID", "3")));
             Assert.Equal("Laptop=3 Projector=1 Tablet=2", Items(Call(ann, "GetCountGroupBy", "Provider", "Census", "ProjectName", "IT Assets", "QueryID", "0", "GroupByFieldID", "4")));
-            Assert.Equal("=2 =5", Items(Call(ann, "GetData", "Provider", "Census", "ProjectName", "IT Assets", "QueryID", "3")));
 
             Assert.Equal("=3", Items(Call(ann, "GetCount", "Provider", "SQL", "ProjectName", "IT Assets", "QueryID", "2")));
             Assert.Equal("=50", Items(Call(ann, "GetPercentage", "Provider", "SQL", "TotalProjectName", "IT Assets", "TotalQueryID", "1", "SubsetProjectName", "IT Assets", "SubsetQueryID", "2")));

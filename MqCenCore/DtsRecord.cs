@@ -76,6 +76,11 @@ namespace MqCenCore
             return MqCenUtils.IfNullL(GetFieldValue(field));
         }
 
+        public MultiChoiceValues GetFieldValueMC(DeclaredDtsField field)
+        {
+            return new MultiChoiceValues(MqCenUtils.IfNull(GetFieldValue(field)));
+        }
+
         public DateTime GetFieldValueD(DeclaredDtsField field)
         {
             return MqCenUtils.IfNullDate(GetFieldValue(field));

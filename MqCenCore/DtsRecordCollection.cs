@@ -75,6 +75,28 @@ namespace MqCenCore
             return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
 
+        /// <summary>
+        /// The list's records, one column per layout column named by its field's caption; a
+        /// choice field shows its value's name.
+        /// </summary>
+        public DataTable Get(DataListInfo listInfo)
+        {
+            List<Field> fields = listInfo.Layout.Columns.Select(c => _project.Fields.GetField(c.FieldID)).Where(f => f != null).ToList();
+            string sortField = _project.Fields.GetField(listInfo.SortID)?.Name ?? DBTable.DEFAULT_FLD_ID;
+            string where = listInfo.Conditions.ToString();
+            DataTable rows = Store.ExecuteQuery("SELECT " + string.Join(",", fields.Select(f => SQLStatementBuilder.BracketColumn(f.Name)))
+                + " FROM [" + VNProject.TBL_RECORDS + "]" + (where.Length > 0 ? " WHERE " + where : "")
+                + " ORDER BY " + SQLStatementBuilder.BracketColumn(sortField)).Tables[0];
+            var list = new DataTable(_project.Name);
+            fields.ForEach(f => list.Columns.Add(f.Caption, f.DataType == DataType.SingleChoice ? typeof(string) : rows.Columns[f.Name].DataType));
+            foreach (DataRow row in rows.Rows)
+            {
+                list.Rows.Add(fields.Select(f => f.DataType == DataType.SingleChoice && row[f.Name] != System.DBNull.Value
+                    ? f.ChoiceValues.GetName(MqCenUtils.IfNullL(row[f.Name])) : row[f.Name]).ToArray());
+            }
+            return list;
+        }
+
         /// <summary>A new record with the values; returns its ID (0 when it could not be written).</summary>
         public int Create(FieldValueCollection values)
         {

@@ -88,6 +88,41 @@ namespace MqCenCore
             return MqCenUtils.IfNullL(Get(field)?.Value);
         }
 
+        /// <summary>
+        /// Adds the values of a text of "field=value" pairs, each field given by its ID or
+        /// column name; pairs of unknown fields are left out.
+        /// </summary>
+        public void Load(string values, char delimiter)
+        {
+            foreach (string pair in (values ?? "").Split(delimiter))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq <= 0)
+                {
+                    continue;
+                }
+                string name = pair.Substring(0, eq).Trim();
+                Field field = name.IsNumeric() ? Project.Fields.GetField(int.Parse(name)) : Project.Fields.GetField(name);
+                if (field != null)
+                {
+                    Add(field, pair.Substring(eq + 1));
+                }
+            }
+        }
+
+        /// <summary>The values as "fieldID=value" pairs joined with ';', those without a value only when includeEmpty.</summary>
+        public string ToStringIDs(bool includeEmpty = true)
+        {
+            return string.Join(";", List.Where(v => includeEmpty || !MqCenUtils.IsNullOrEmpty(v.Value)).Select(v => v.ID + "=" + MqCenUtils.IfNull(v.Value)));
+        }
+
+        /// <summary>Whether the collection has a value for the field; index is then its position.</summary>
+        public bool Exists(int fieldID, ref int index)
+        {
+            index = List.FindIndex(v => v.ID == fieldID);
+            return index >= 0;
+        }
+
         public void Remove(int fieldID)
         {
             List.RemoveAll(v => v.ID == fieldID);

@@ -197,6 +197,7 @@ namespace MqCenCore
             _currentProject = null;
             Projects = null;
             Settings = null;
+            _features = null;
             _dataStores = null;
             UserID = 0;
             UserName = "";

@@ -26,17 +26,13 @@ namespace MqCenCore
             Actions = 3, Action = 3, HRActions = 3,
             TmpMQDashBoard = 4,
             Preferences = 5,
-            ConfigurationItems = 6, ConfigurationItem = 6, Configuration = 6,
+            ConfigurationItems = 6, ConfigurationItem = 6, Configuration = 6, ADD_ASSET_CONFIG = 6, SysChanges = 6, ServiceCensus = 6,
             CenStar_DB = 7,
             Users = 8, User = 8, UserAccounts = 8,
             ChromeDevice = 9,
             DataTools = 10,
             Students = 11,
-            ADD_ASSET_CONFIG = 12,
-            GENERIC_ASSETS = 13,
-            ServiceCensus = 14,
-            Assets = 15, CenAsset = 15, IT_Assets = 15, AssetProj = 15, cenData_StdAssetsProject = 15,
-            SysChanges = 16,
+            Assets = 15, CenAsset = 15, IT_Assets = 15, AssetProj = 15, cenData_StdAssetsProject = 15, GENERIC_ASSETS = 15,
             Charges = 17,
             ResourceMonitor = 18,
             UserManager = 19,
@@ -111,6 +107,12 @@ namespace MqCenCore
                 }
                 return _queries;
             }
+        }
+
+        /// <summary>The field of the records' ID column (null when the project does not define it).</summary>
+        public Field GetIDField()
+        {
+            return Fields.GetField(DBTable.DEFAULT_FLD_ID);
         }
 
         /// <summary>Loads the stores and fields, so that a project that cannot work shows it at once.</summary>

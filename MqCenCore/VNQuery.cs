@@ -13,7 +13,7 @@ namespace MqCenCore
             SQL = sql;
         }
 
-        public string SQL { get; private set; }
+        public string SQL { get; internal set; }
     }
 
     /// <summary>Conditions that records must all meet.</summary>
@@ -24,6 +24,31 @@ namespace MqCenCore
         public int Count
         {
             get { return _expressions.Count; }
+        }
+
+        /// <summary>
+        /// Whether values of choice fields in the conditions are names; these conditions are SQL
+        /// over the stored values, the choices' IDs.
+        /// </summary>
+        public bool ValueOfChoiceFieldsByName { get; set; }
+
+        public ConditionExpressionCollection Clone()
+        {
+            var clone = new ConditionExpressionCollection { ValueOfChoiceFieldsByName = ValueOfChoiceFieldsByName };
+            _expressions.ForEach(e => clone.Append(new ConditionExpression(e.SQL)));
+            return clone;
+        }
+
+        /// <summary>Puts the values, as SQL literals, in place of %1, %2, ... in the conditions.</summary>
+        public void ReplaceParameters(VNProject project, string[] values)
+        {
+            foreach (ConditionExpression expression in _expressions)
+            {
+                for (int i = values.Length; i >= 1; i--)
+                {
+                    expression.SQL = expression.SQL.Replace("%" + i, MqUtilsNET.VNString.SurroundSingleQuote(values[i - 1]));
+                }
+            }
         }
 
         public void Append(ConditionExpression expression)

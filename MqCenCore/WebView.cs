@@ -14,12 +14,15 @@ namespace MqCenCore
             Name = VNDataRow.Get(row, "tName");
             URL = VNDataRow.Get(row, "tURL");
             Project = session.Projects.Get(VNDataRow.GetL(row, "nProjectID"));
+            Icon = VNDataRow.Get(row, "tIcon");
         }
 
         public int ID { get; private set; }
         public string Name { get; private set; }
         public string URL { get; private set; }
         public VNProject Project { get; private set; }
+        /// <summary>The URL of the view's own icon ("" when it has none).</summary>
+        public string Icon { get; private set; }
     }
 
     /// <summary>
@@ -47,6 +50,11 @@ namespace MqCenCore
             }
             sql.Sort("nID");
             return _session.LicenceStore.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>();
+        }
+
+        internal IEnumerable<WebView> GetViews()
+        {
+            return AvailableViews().Select(r => new WebView(_session, r));
         }
 
         public List<int> GetAvailableViewIDs()

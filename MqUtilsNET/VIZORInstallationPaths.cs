@@ -12,7 +12,7 @@ namespace MqUtilsNET
     {
         private const string INSTALL_FOLDER_VALUE = "InstallFolder";
 
-        private static string InstallationFolder()
+        public static string InstallationFolder()
         {
             try
             {

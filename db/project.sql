@@ -1,6 +1,7 @@
 -- The tables every project's database has (the project's data and definitions stores may both
 -- point at it): the records (tblDts, whose further columns db/seed.sql adds per project), the
--- field definitions, saved queries, choice-list register and ID counters.
+-- field definitions, saved queries, choice-list register and ID counters, the files attached to
+-- records, list layouts and the fields that list other records, business rules and their actions.
 CREATE TABLE tblDts (
     nID INT NOT NULL PRIMARY KEY
 );
@@ -48,3 +49,32 @@ CREATE TABLE tblSystemCustomQueries (
 CREATE TABLE tblDtsFieldValueTables LIKE CensusDef.tblDtsFieldValueTables;
 CREATE TABLE tblNextID LIKE CensusDef.tblNextID;
 CREATE TABLE tblNextObjectID LIKE CensusDef.tblNextObjectID;
+CREATE TABLE tblAttachments (
+    nID INT NOT NULL,
+    nCategory INT NOT NULL,
+    tPath VARCHAR(512) NOT NULL
+);
+CREATE TABLE tblListLayoutColumns (
+    nLayoutID INT NOT NULL,
+    nOrder INT NOT NULL,
+    nFieldID INT NOT NULL,
+    tTitle VARCHAR(128) NULL,
+    nWidth INT NULL,
+    nAlign INT NULL
+);
+CREATE TABLE tblDtsRecordLists (
+    nFieldID INT NOT NULL PRIMARY KEY,
+    nSourceProjectID INT NOT NULL,
+    nLayoutID INT NOT NULL,
+    tWhere VARCHAR(1024) NULL
+);
+CREATE TABLE tblRules (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL
+);
+CREATE TABLE tblRuleActions (
+    nRuleID INT NOT NULL,
+    nOrder INT NOT NULL,
+    nFieldID INT NOT NULL,
+    tValue VARCHAR(1024) NULL
+);

@@ -36,7 +36,40 @@ CREATE TABLE tblWebViews (
     tName VARCHAR(128) NOT NULL,
     nProjectID INT NOT NULL,
     tURL VARCHAR(512) NOT NULL,
-    fAdminOnly BOOLEAN NOT NULL DEFAULT 0
+    fAdminOnly BOOLEAN NOT NULL DEFAULT 0,
+    tIcon VARCHAR(255) NULL
+);
+-- The web views' logons and view sessions (a logon has no view), and the virtual directories
+-- that serve the views.
+CREATE TABLE tblViewSessions (
+    nID INT NOT NULL PRIMARY KEY,
+    tLogonName VARCHAR(64) NOT NULL,
+    tToken VARCHAR(128) NOT NULL,
+    dTimestamp DATETIME NOT NULL,
+    tProjectName VARCHAR(128) NULL,
+    nViewID INT NULL,
+    tVDName VARCHAR(64) NULL
+);
+CREATE TABLE tblVirtualDirs (
+    tName VARCHAR(64) NOT NULL,
+    nOrder INT NOT NULL
+);
+-- User groups and the features they are given.
+CREATE TABLE tblUserGroups (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL
+);
+CREATE TABLE tblUserGroupMembers (
+    nGroupID INT NOT NULL,
+    nUserID INT NOT NULL
+);
+CREATE TABLE tblFeatures (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL
+);
+CREATE TABLE tblGroupFeatures (
+    nGroupID INT NOT NULL,
+    nFeatureID INT NOT NULL
 );
 CREATE TABLE tblProjectDS (
     nProjectId INT NOT NULL,

@@ -1,18 +1,22 @@
 -- The sample installation: two users, the Users and IT Assets projects with their fields,
--- choice lists, records and saved queries, the dashboard's widgets, settings and web views. @SERVER@ is the database
--- server as the data stores name it (scripts/db.sh fills it in). Data store logons are
+-- choice lists, records and saved queries, the Configuration project, the dashboard's widgets,
+-- settings, web views and their logons, user groups and features. @SERVER@ is the database
+-- server as the data stores name it and @ROOT@ the checkout (scripts/db.sh fills them in). Data store logons are
 -- "user:password", the password encrypted with the product's key (here "census").
 USE CensusLic;
 INSERT INTO tblUsers (nID, tName, tPassword, tFullName, tEmail, fAdmin, fEnabled) VALUES
     (1, 'admin', '8da193366e1554c08b2870c50f737b9587c3372b656151c4a96028af26f51334', 'Administrator', 'admin@census.example', 1, 1),
     (2, 'ann', 'b0917218f7c7b06d9e149df956cfb227fc5f6095401a9081c203d6de974bf024', 'Ann Smith', 'ann@census.example', 0, 1);
-INSERT INTO tblProjects (nID, tName, nTemplate) VALUES (4, 'Dashboard', 4), (8, 'Users', 8), (15, 'IT Assets', 15);
+INSERT INTO tblProjects (nID, tName, nTemplate, tDataFilesLocation) VALUES (4, 'Dashboard', 4, NULL), (6, 'Configuration', 6, NULL),
+    (8, 'Users', 8, NULL), (15, 'IT Assets', 15, '@ROOT@/db/files/assets');
 INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
     (0, 'CensusUsers', '@SERVER@', 16, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (0, 'CensusUsers', '@SERVER@', 128, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (0, 'CensusDef', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 3),
     (4, 'CensusDashboard', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (4, 'CensusDashboard', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (6, 'CensusConfig', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (6, 'CensusConfig', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (8, 'CensusUsers', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (8, 'CensusUsers', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
     (15, 'CensusAssets', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
@@ -20,13 +24,22 @@ INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, 
 INSERT INTO tblSettings (nID, tName, tValue) VALUES
     (1, 'ActionExecuteMode', '3'), (5, 'UserLocalizedLanguage', 'en'), (9, 'Create_automatic_user_account_YN', 'Yes'),
     (13, 'UserAccount_UsersNotSeentSinceAlertDays', '30');
-INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly) VALUES
-    (1, 'Assets', 15, '/connect/view/Assets', 0), (2, 'Users', 8, '/connect/view/Users', 1);
+INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly, tIcon) VALUES
+    (1, 'Assets', 15, '/connect/view/Assets', 0, '/connect/theme/images/views/assets.svg'), (2, 'Users', 8, '/connect/view/Users', 1, NULL);
+-- Ann's logon of the web views (its token) and her session on the Assets view.
+INSERT INTO tblVirtualDirs (tName, nOrder) VALUES ('connect', 1), ('connect2', 2);
+INSERT INTO tblViewSessions (nID, tLogonName, tToken, dTimestamp, tProjectName, nViewID, tVDName) VALUES
+    (1, 'ann', 'sample-token', NOW(), '', 0, 'connect'), (2, 'ann', 'sample-token', NOW(), 'IT Assets', 1, 'connect');
+INSERT INTO tblUserGroups (nID, tName) VALUES (1, 'Administrators'), (2, 'Teachers');
+INSERT INTO tblUserGroupMembers (nGroupID, nUserID) VALUES (1, 1), (2, 2);
+INSERT INTO tblFeatures (nID, tName) VALUES (1, 'MODIFY'), (2, 'EXPORT');
+INSERT INTO tblGroupFeatures (nGroupID, nFeatureID) VALUES (1, 1), (1, 2), (2, 2);
 
 USE CensusAssets;
 ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD tSerialNumber VARCHAR(50) NULL, ADD nStatus INT NULL,
-    ADD nAssetType INT NULL, ADD dPurchased DATETIME NULL, ADD cCost DECIMAL(19,4) NULL, ADD fLoaned BOOLEAN NULL;
--- nDataType: 0 Text, 2 Currency, 3 Date, 6 Boolean, 8 SingleChoice (CyneZo.DataType)
+    ADD nAssetType INT NULL, ADD dPurchased DATETIME NULL, ADD cCost DECIMAL(19,4) NULL, ADD fLoaned BOOLEAN NULL,
+    ADD tAssetTag VARCHAR(50) NULL, ADD nAllocatedTo INT NULL;
+-- nDataType: 0 Text, 1 Number, 2 Currency, 3 Date, 6 Boolean, 8 SingleChoice, 9 MultiChoice, 13 Serial (CyneZo.DataType)
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
     (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'),
     (2, 'tblDts', 'tSerialNumber', 0, 50, 'Serial Number', NULL, NULL, 'SerialNumber'),
@@ -34,7 +47,10 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (4, 'tblDts', 'nAssetType', 8, 3, 'Asset Type', 'tblAssetType', 64, 'AssetType'),
     (5, 'tblDts', 'dPurchased', 3, 0, 'Purchased', NULL, NULL, 'Purchased'),
     (6, 'tblDts', 'cCost', 2, 0, 'Cost', NULL, NULL, 'Cost'),
-    (7, 'tblDts', 'fLoaned', 6, 0, 'On Loan', NULL, NULL, 'OnLoan');
+    (7, 'tblDts', 'fLoaned', 6, 0, 'On Loan', NULL, NULL, 'OnLoan'),
+    (8, 'tblDts', 'tAssetTag', 0, 50, 'Asset Tag', NULL, NULL, 'AssetTag'),
+    (9, 'tblDts', 'nID', 13, 0, 'ID', NULL, NULL, 'ID'),
+    (10, 'tblDts', 'nAllocatedTo', 1, 0, 'Allocated To', NULL, NULL, 'Allocated_To_Person');
 CREATE TABLE tblStatus (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblStatus VALUES (1, 1, 'In Use'), (2, 2, 'In Stock'), (3, 3, 'In Repair'), (4, 4, 'Retired');
 CREATE TABLE tblAssetType (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
@@ -48,6 +64,15 @@ INSERT INTO tblDts (nID, tName, tSerialNumber, nStatus, nAssetType, dPurchased, 
     (4, 'Tablet 01', 'SN-2001', 2, 2, '2024-02-01', 329.00, 0),
     (5, 'Tablet 02', 'SN-2002', 1, 2, '2024-02-01', 329.00, 1),
     (6, 'Projector 01', 'SN-3001', 4, 3, '2019-05-15', 1200.00, 0);
+UPDATE tblDtsFields SET tLabelCaption = tCaption;
+UPDATE tblDts SET tAssetTag = CONCAT('AT-', nID), nAllocatedTo = CASE nID WHEN 1 THEN 2 WHEN 5 THEN 2 WHEN 2 THEN 3 END;
+-- Uploaded icons (attachments of category 0) of records 1 and 4; the list layout of the assets
+-- that the Users project lists; a business rule.
+INSERT INTO tblAttachments (nID, nCategory, tPath) VALUES (1, 0, 'icons/laptop.svg'), (4, 0, 'icons/tablet.svg');
+INSERT INTO tblListLayoutColumns (nLayoutID, nOrder, nFieldID, tTitle, nWidth, nAlign) VALUES
+    (1, 1, 9, 'ID', 10, 0), (1, 2, 1, 'Name', 40, 0), (1, 3, 2, 'Serial Number', 30, 0), (1, 4, 3, 'Status', 20, 0);
+INSERT INTO tblRules (nID, tName) VALUES (1, 'Mark as audited');
+INSERT INTO tblRuleActions (nRuleID, nOrder, nFieldID, tValue) VALUES (1, 1, 8, 'AUDITED');
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 7);
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
     (1, 'Laptops', 'All laptops', 0, '[nAssetType]=1'),
@@ -60,7 +85,10 @@ ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD tEmail VARCHAR(128) NULL, AD
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
     (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'),
     (2, 'tblDts', 'tEmail', 0, 128, 'Email', NULL, NULL, 'Email'),
-    (3, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 64, 'Location');
+    (3, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 64, 'Location'),
+    (4, 'tblDts', 'lstAssets', 0, 0, 'Assets', NULL, NULL, 'Assets');
+-- The Assets field lists the assets allocated to the user.
+INSERT INTO tblDtsRecordLists (nFieldID, nSourceProjectID, nLayoutID, tWhere) VALUES (4, 15, 1, '[nAllocatedTo]=%1');
 CREATE TABLE tblLocation (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblLocation VALUES (1, 1, 'North School'), (2, 2, 'South School');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
@@ -72,6 +100,35 @@ INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
     (1, 'SouthSchool', 'Users at South School', 0, '[nLocation]=2');
 INSERT INTO tblNextObjectID (nNewQueryID) VALUES (2);
+
+-- The configuration items: the add-assets settings (record 32: the asset fields to ask for and
+-- those that identify an asset, by caption; the choices' IDs are the asset fields' IDs) and
+-- what the discovery connectors bring in.
+USE CensusConfig;
+ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD mAddAssetsFields VARCHAR(1024) NULL,
+    ADD mAddAssetsUniqueFields VARCHAR(1024) NULL, ADD mEntitiesToSynchronize VARCHAR(1024) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'),
+    (2, 'tblDts', 'mAddAssetsFields', 9, 1024, 'Add Assets Fields', 'tblAddAssetsFields', 64, 'AddAssetsFields'),
+    (3, 'tblDts', 'mAddAssetsUniqueFields', 9, 1024, 'Add Assets Unique Fields', 'tblAddAssetsUniqueFields', 64, 'AddAssetsUniqueFields'),
+    (4, 'tblDts', 'mEntitiesToSynchronize', 9, 1024, 'Entities To Synchronize', 'tblEntitiesToSynchronize', 64, 'EntitiesToSynchronize');
+CREATE TABLE tblAddAssetsFields (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblAddAssetsFields VALUES (1, 1, 'Name'), (2, 2, 'Serial Number'), (4, 3, 'Asset Type'), (8, 4, 'Asset Tag');
+CREATE TABLE tblAddAssetsUniqueFields (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblAddAssetsUniqueFields VALUES (2, 1, 'Serial Number'), (8, 2, 'Asset Tag'), (1, 3, 'Name');
+CREATE TABLE tblEntitiesToSynchronize (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblEntitiesToSynchronize VALUES (1, 1, 'SCCM Desktops'), (2, 2, 'SCCM Laptops'), (3, 3, 'SCCM Monitors'),
+    (4, 4, 'SCCM Printers'), (5, 5, 'SCCM Servers'), (6, 6, 'Applications'), (7, 7, 'Discovery Desktops'),
+    (8, 8, 'Discovery Servers'), (9, 9, 'Network Appliances');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (1, 'tblAddAssetsFields', 64, 'tblAddAssetsFields', 'Add Assets Fields', 2),
+    (2, 'tblAddAssetsUniqueFields', 64, 'tblAddAssetsUniqueFields', 'Add Assets Unique Fields', 2),
+    (3, 'tblEntitiesToSynchronize', 64, 'tblEntitiesToSynchronize', 'Entities To Synchronize', 2);
+INSERT INTO tblDts (nID, tName, mAddAssetsFields, mAddAssetsUniqueFields, mEntitiesToSynchronize) VALUES
+    (32, 'Add assets', 'Name;Serial Number;Asset Tag', 'Serial Number', NULL),
+    (40, 'Discovery agents', NULL, NULL, 'Discovery Desktops;Applications'),
+    (41, 'SCCM', NULL, NULL, 'SCCM Laptops;SCCM Desktops');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 42);
 
 -- The dashboard's widgets (the Dashboard project's data store). A user's layout is the user
 -- option 115; an empty one is replaced by the web app's default layout.

@@ -25,7 +25,7 @@ namespace ServiceCensusCore {
         private string GetSliderHTML(FieldSimple fld, string type, bool isOn) {
             // The template file is read once per instance and reused for every later slider.
             if (_sliderTemplate == "") {
-                string fName = Path.Combine(BRAVOVIOInstallationPaths.WebTemplatesFolder(), @"View\Misc\SliderFld.htmpl");
+                string fName = Path.Combine(VIZORInstallationPaths.WebTemplatesFolder(), @"View\Misc\SliderFld.htmpl");
                 _sliderTemplate = File.ReadAllText(fName);
             }
             string ret = _sliderTemplate;

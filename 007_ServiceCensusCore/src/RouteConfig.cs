@@ -151,7 +151,7 @@ namespace ServiceCensusCore
                 "brls/{action}/{project}/{id}",  // URL with parameters
                 new
                 {
-                    controller = "BusRules",
+                    controller = "RulesActions",
                     action = "action"
                 }
             );

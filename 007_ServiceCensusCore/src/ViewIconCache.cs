@@ -26,7 +26,7 @@ namespace ServiceCensusCore {
 
                 // The result of opening the session is not checked. If it fails, the loop below
                 // fails and the exception is only logged.
-                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER");
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
                 foreach (VNProject project in session.Projects) {
                     project.Open();
                     DBTable attachments = new DBTable(project.DataStore(VNDataStore.DataStoreType.StoreFileSystemSQLDB), "tblAttachments");
@@ -64,7 +64,7 @@ namespace ServiceCensusCore {
                     VNLogonInfoFile logonInfo = new VNLogonInfoFile(
                         VNLogonInfoFile.GetServiceLogonInfoFile());
 
-                    session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER");
+                    session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
                     VNProject proj = session.Projects.Get(project);
                     DisplayPic dp = new DisplayPic(proj, 0, 0, 0, _defaultViewIcons);
                     // The cached icon is removed before reloading, so an attachment that is gone

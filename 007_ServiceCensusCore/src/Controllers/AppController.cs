@@ -58,7 +58,7 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 logonPageResponse.GoogleClientID = MqUtilsNET.GlobalVariables.Get("GoogleClientID");
-                int gsuiteVal = MqUtilsNET.GlobalVariables.GetL(MqCenCore.ConfigurationItemManager.Setting.GoogleWorkspaceVZIntegrationRecid.ToString());
+                int gsuiteVal = MqUtilsNET.GlobalVariables.GetL(MqCenCore.ConfigurationItemManager.Setting.MsAuthEnabled.ToString());
                 logonPageResponse.MSAzureAuthEnabled = gsuiteVal.ToString();
 
             }
@@ -73,7 +73,7 @@ namespace ServiceCensusCore.Controllers
         [HttpGet]
         public ActionResult GetCulture()
         {
-            string localelanguage = MqUtilsNET.GlobalVariables.Get(MqCenCore.ConfigurationItemManager.Setting.UserLocalizedLanguage.ToString());
+            string localelanguage = MqUtilsNET.GlobalVariables.Get(MqCenCore.ConfigurationItemManager.Setting.DefaultCultureEditionCode.ToString());
             if(string.IsNullOrEmpty(localelanguage))
             {
                 // if its undefined then set it to default
@@ -170,7 +170,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (string.IsNullOrEmpty(HTTPID))
                 {
-                    uploadTargetPath = BRAVOVIOInstallationPaths.ExternalImportsFolder();
+                    uploadTargetPath = VIZORInstallationPaths.ExternalImportsFolder();
                     mainFolder = MqCenUtils.IfNull(Request.QueryString.Get("ImpID"));
 
                     if (!string.IsNullOrEmpty(mainFolder))

@@ -27,7 +27,7 @@ namespace ServiceCensusCore.Controllers
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
-                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "SESSION_CYPHER_PLACEHOLDER"))
+                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     VNProject proj = session.Projects.Get(project);
 

@@ -164,7 +164,7 @@ namespace ServiceCensusCore.Controllers
             try
             {
 
-                int authEnable = MqCenUtils.IfNullL(GlobalVariables.Variables[MqCenCore.ConfigurationItemManager.Setting.AzureAuthEnable.ToString()]);
+                int authEnable = MqCenUtils.IfNullL(GlobalVariables.Variables[MqCenCore.ConfigurationItemManager.Setting.MsAuthEnabled.ToString()]);
                 MqEventLog.LogInformation("MSAuthController.IsEnabled Getting Azure Auth enabled:" + authEnable, MqEventLog.EventLogLevel.Verbose);
 
                 retValue = (authEnable == 1);

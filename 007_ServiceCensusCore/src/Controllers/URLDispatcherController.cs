@@ -17,7 +17,7 @@ namespace ServiceCensusCore.Controllers
     public class URLDispatcherController : Controller
     {
         static string baseRedirURL = "/connect/logon.asp?UD=1";
-        private const string serviceToken = "<SERVICE_TOKEN>";
+        private static string serviceToken => MqCenCore.Database.AuthenticationCode;
 
         //=== Controller Methods ==================================
 
@@ -65,7 +65,7 @@ namespace ServiceCensusCore.Controllers
                                     vDestSess = vSess.Find(x => (x.ProjectName.ToLower() == redirViewItem.Project.Name.ToLower() && x.ViewID == redirViewItem.ID));
                                 }
 
-                                ViewSessionDispatcher viewSessInfo = new ViewSessionDispatcher(vecSess,HttpContext.Current.Request);
+                                ViewSessionDispatcher viewSessInfo = new ViewSessionDispatcher(vecSess,System.Web.HttpContext.Current.Request);
 
                                 if (vDestSess != null)
                                 {

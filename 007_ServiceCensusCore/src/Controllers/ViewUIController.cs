@@ -25,7 +25,7 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 MqEventLog.LogInformation("ViewUIController.GetResources, View:" + view);
-                string localization = GlobalVariables.Get(ConfigurationItemManager.Setting.ResourcesPath.ToString());
+                string localization = GlobalVariables.Get(ConfigurationItemManager.Setting.DefaultCultureEditionCode.ToString());
                 localization = Localization.ExtractCulture(localization);
                 return Redirect(URI.Combine("/connect", view, "localization", localization, "Resourcesv." + localization + ".js"));
             }

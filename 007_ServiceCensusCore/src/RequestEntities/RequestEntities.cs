@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using DataImportDict;
 using MqCenCore;
 using MqUtilsNET;
 using CyneZo;

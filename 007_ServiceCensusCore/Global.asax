@@ -1,0 +1,1 @@
+<%@ Application Inherits="ServiceCensusCore.Global" Language="C#" %>

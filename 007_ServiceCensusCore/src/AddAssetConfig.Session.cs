@@ -1,0 +1,7 @@
+namespace ServiceCensusCore
+{
+    public partial class AddAssetConfig
+    {
+        private MqCenCore.MqCensusSessionCore _session;
+    }
+}

@@ -1,0 +1,191 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Xml.Linq;
+using MqCenCore;
+using Xunit;
+
+namespace Census.Tests.ServiceCensusCoreTests
+{
+    /// <summary>
+    /// The ServiceCensusCore web app over HTTP at /connect, served by scripts/test.sh as
+    /// scripts/start-connect.sh serves it (port 8080). Pages act as the app's configured user, ann.
+    /// </summary>
+    public class ServiceCensusCoreHttpTests
+    {
+        private static readonly HttpClient App = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
+        {
+            BaseAddress = new Uri("http://127.0.0.1:8080/connect/")
+        };
+
+        private static string Get(string url)
+        {
+            HttpResponseMessage response = App.GetAsync(url).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.StatusCode == HttpStatusCode.OK, url + ": " + response.StatusCode + " " + body);
+            return body;
+        }
+
+        private static string RedirectOf(string url)
+        {
+            HttpResponseMessage response = App.GetAsync(url).Result;
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            return response.Headers.Location.OriginalString;
+        }
+
+        private static string Post(string url, HttpContent content)
+        {
+            return App.PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void DeepLinksGoToTheLogonsViewSessionOrToTheLogonPage()
+        {
+            // Ann's logon holds a session on the Assets view: the link opens it, with the query
+            // string's parameters that name no ID and the record's ID.
+            Assert.Equal("http://127.0.0.1:8080/connect/view/Assets?token=sample-token&x=1&ID=5",
+                RedirectOf("vz/IT%20Assets/Assets/5?token=sample-token&ViewID=3&x=1"));
+            // A view the logon has no session on gets a new session in the logon's virtual directory.
+            Assert.Equal("http://127.0.0.1:8080/connect/view/Users?token=sample-token&ID=2&QueryID=1",
+                RedirectOf("vz/Users/Users/2/1?token=sample-token"));
+            Assert.Equal("/connect/logon.asp?UD=1&token=sample-token&ID=5", RedirectOf("vz/IT%20Assets/NoSuchView/5?token=sample-token"));
+            Assert.Equal("/connect/logon.asp?UD=1&token=unknown&ID=5", RedirectOf("vz/IT%20Assets/Assets/5?token=unknown"));
+            Assert.Equal("/connect/logon.asp?UD=1&ID=5", RedirectOf("vz/IT%20Assets/Assets/5"));
+        }
+
+        [Fact]
+        public void TheNextVirtualDirectoryIsTheUsersOwnElseTheLeastUsed()
+        {
+            Assert.Equal("connect", Get("vzvd/ann/GetNextVD"));
+            Assert.Equal("connect2", Get("vzvd/bob/GetNextVD"));
+        }
+
+        [Fact]
+        public void TokensAreSignedAndAValidOneIsKept()
+        {
+            string token = Get("TokenCreator");
+            Assert.Matches("^[0-9a-f]{32}\\.[0-9a-f]{64}$", token);
+            Assert.NotEqual(token, Get("TokenCreator"));
+            Assert.Equal(token, Get("TokenCreator?token=" + token));
+            Assert.NotEqual("0" + token.Substring(1), Get("TokenCreator?token=0" + token.Substring(1)));
+        }
+
+        [Fact]
+        public void AnAgentUploadsAFileThenDownloadsAndDeletesIt()
+        {
+            string id = "PC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.Equal("True", Post("App/SyncAgentFile?HTTPID=" + id + "&FN=inventory.xml&ID=7", new StringContent("<inventory/>", Encoding.UTF8, "text/xml")));
+            string download = "App/SyncAgentFile?HTTPID=" + id + "&FN=inventory.xml&ID=7&Mode=2";
+            Assert.Equal("<inventory/>", Get(download + "&KF=1"));
+            Assert.Equal("<inventory/>", Get(download));
+            Assert.Equal("Invalid request", Get(download));
+            Assert.Equal("Invalid request", Get("App/SyncAgentFile?HTTPID=..&FN=Web.config&ID=.&Mode=2"));
+        }
+
+        [Fact]
+        public void ExternalImportFilesAreKeptOnlyForEntitiesTheConnectorSynchronizes()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(ServiceCensusCoreHttpTests).Assembly.Location), "../../../007_ServiceCensusCore/ExternalImports");
+            string name = Guid.NewGuid().ToString("N") + ".csv";
+            var upload = new MultipartFormDataContent { { new StringContent("serial\nSN-1"), "file", "laptops.csv" } };
+            Assert.Equal("True", Post("App/SyncAgentFile?ImpID=Assets%20-%20SCCM%20Laptops&FN=" + name, upload));
+            Assert.Equal("True", Post("App/SyncAgentFile?ImpID=Assets%20-%20SCCM%20Monitors&FN=" + name, new StringContent("x")));
+            Assert.Equal("serial\nSN-1", File.ReadAllText(Path.Combine(folder, "Assets - SCCM Laptops", name)));
+            Assert.False(File.Exists(Path.Combine(folder, "Assets - SCCM Monitors", name)));
+        }
+
+        [Fact]
+        public void IconsAreTheRecordsUploadedOneElseTheViewsOwnElseItsDefault()
+        {
+            Assert.Equal("True", Get("ViewIcon/Preload").Contains("\"Result\":true").ToString());
+            Assert.Equal("1;4", Get("15/GetIconRecs"));
+            Assert.Contains("<svg", Get("15/ViewIcon/1"));
+            Assert.Contains("fill=\"#684\"", Get("15/ViewIconNoCache/4"));
+            Assert.Equal("/connect/theme/images/views/assets.svg", RedirectOf("15/ViewIcon/3?View=1"));
+            Assert.Equal("/connect/theme/images/views/assets.svg", RedirectOf("15/ViewIcon?View=1"));
+            Assert.Equal("/connect/theme/images/projects/8.png", RedirectOf("8/ViewIconNoCache/2?View=2"));
+            Assert.Contains("\"Result\":true", Get("15/UpdateViewIcon/4"));
+            Assert.Equal("1;4", Get("15/GetIconRecs"));
+        }
+
+        [Fact]
+        public void ChoiceListsAnswerTheirSqlAndValues()
+        {
+            Assert.Equal("SELECT [nID],[tName] FROM [tblAssetType] ORDER BY [tName]", Get("VNChoices/GetSQL?Proj=15&FID=4"));
+            Assert.Equal("[{\"ID\":3,\"Name\":\"In Repair\"},{\"ID\":2,\"Name\":\"In Stock\"},{\"ID\":1,\"Name\":\"In Use\"}]",
+                Get("VNChoices/GetValues?Proj=15&FID=3&term=In%20"));
+            Assert.Equal("{\"Table\":[{\"nID\":1,\"tName\":\"Laptop\"},{\"nID\":3,\"tName\":\"Projector\"},{\"nID\":2,\"tName\":\"Tablet\"}]}",
+                Get("VNChoices/GetValues_Simple?Proj=15&TBL=tblAssetType&DS=64"));
+        }
+
+        [Fact]
+        public void FeaturesAreThoseOfTheUsersGroups()
+        {
+            Assert.Equal("False", Get("Features/IsEnabled/1"));
+            Assert.Equal("True", Get("Features/IsEnabled/2"));
+            Assert.Equal("[{\"ID\":2,\"Name\":\"EXPORT\"}]", Get("Features/GetAll"));
+        }
+
+        [Fact]
+        public void ATabletCompletesABookingAndItsStatusIsRead()
+        {
+            string id = Guid.NewGuid().ToString("N");
+            Assert.Equal("", Get("booking/CheckStatus/IT%20Assets/" + id));
+            Get("booking/Complete/IT%20Assets/" + id + "?start=2026-12-15T09:00");
+            Assert.Equal("2026-12-15T09:00", Get("booking/CheckStatus/IT%20Assets/" + id));
+        }
+
+        [Fact]
+        public void CurrencyValuesAreAddedAndMultipliedInTheirLocale()
+        {
+            Assert.Equal("3.75", Get("VNMathCalc/APlusB_Curr?V1=1.50&V2=$2.25&L=en-US"));
+            Assert.Equal("4,50", Get("VNMathCalc/ATimesB_Curr?Q=3&V=1,50&L=de-DE"));
+            Assert.Equal("0", Get("VNMathCalc/APlusB_Curr?V1=abc&V2=1&L=en-US"));
+        }
+
+        [Fact]
+        public void TheAddAssetsSettingsAreReadShownAndSaved()
+        {
+            Assert.Equal("{\"AllPossibleFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"},{\"ID\":4,\"Caption\":\"Asset Type\"},{\"ID\":1,\"Caption\":\"Name\"},{\"ID\":2,\"Caption\":\"Serial Number\"}],"
+                + "\"SelectedPossibleFields\":[{\"ID\":1,\"Caption\":\"Name\"},{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":8,\"Caption\":\"Asset Tag\"}],"
+                + "\"AllPossibleUniqueFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"},{\"ID\":1,\"Caption\":\"Name\"},{\"ID\":2,\"Caption\":\"Serial Number\"}],"
+                + "\"SelectedUniqueFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":8,\"Caption\":\"Asset Tag\"}]}", Get("vzconfig/Get/32"));
+            Assert.Equal(new[] { "8 checked", "4", "1 checked", "2 checked" }, Sliders(Get("vzconfig/GetSettingsUI/32?type=1")));
+            Assert.Equal(new[] { "8", "2 checked" }, Sliders(Get("vzconfig/GetSettingsUI/32?type=2&selPossFlds=2,8&selUniqFlds=2")));
+
+            string save = "{\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":4,\"Caption\":\"Asset Type\"}],\"AllPossibleUniqueFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"}]}";
+            Assert.Equal("{\"Data\":null,\"Result\":true,\"ErrorCodes\":[]}", Post("vzconfig/Save/32", new StringContent(save, Encoding.UTF8, "application/json")));
+            Assert.Contains("\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":4,\"Caption\":\"Asset Type\"}],", Get("vzconfig/Get/32"));
+            string restore = "{\"SelectedPossibleFields\":[{\"Caption\":\"Name\"},{\"Caption\":\"Serial Number\"},{\"Caption\":\"Asset Tag\"}],\"AllPossibleUniqueFields\":[{\"Caption\":\"Serial Number\"}]}";
+            Post("vzconfig/Save/32", new StringContent(restore, Encoding.UTF8, "application/json"));
+        }
+
+        private static string[] Sliders(string html)
+        {
+            return html.Split('\n').Where(l => l.Length > 0).Select(l => (l.Split(new[] { "value=\"" }, StringSplitOptions.None)[1].Split('"')[0] + (l.Contains(" checked") ? " checked" : ""))).ToArray();
+        }
+
+        [Fact]
+        public void AListFieldGivesTheXmlGridOfItsSubRecords()
+        {
+            XElement rows = XElement.Parse(Get("vzuilist/Users/GetListXML?FieldID=4&DtsRecordID=2"));
+            Assert.Equal(new[] { "RECID", "9", "1", "2", "3", "LINK" }, rows.Element("head").Elements("column").Select(c => (string)c.Attribute("id")));
+            Assert.Equal(new[] { "1|1|Laptop 01|SN-1001|In Use|/connect/vz/IT%20Assets/Assets/1", "5|5|Tablet 02|SN-2002|In Use|/connect/vz/IT%20Assets/Assets/5" },
+                rows.Elements("row").Select(r => string.Join("|", r.Elements("cell").Select(c => c.Value))));
+            Assert.Contains("<div id=\"uilist\">", Get("vzuilist/Users/Index"));
+        }
+
+        [Fact]
+        public void TheBusinessRuleTestTakesTheRulesActionsOnTheRecord()
+        {
+            Assert.Equal("1", Get("brls/TestActionsOnRecord/15/6?DtsRecordID=6&BusinessRule.ProjectID=15&BusinessRule.RuleID=1"));
+            MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn();
+            Assert.Equal("AUDITED", session.Projects.Get(15).Records.GetRecord(6).GetFieldValueS(Asset.DtsFields.AssetTag));
+            session.CloseSession();
+            Assert.Contains("<div id=\"rulesactions\">", Get("RulesActions/Index"));
+        }
+    }
+}

@@ -25,9 +25,67 @@ namespace MqCenCore
 
         public static class DtsFields
         {
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(1, "tName");
             public static readonly DeclaredDtsField AddAssetsFields = new DeclaredDtsField(2, "mAddAssetsFields");
             public static readonly DeclaredDtsField AddAssetsUniqueFields = new DeclaredDtsField(3, "mAddAssetsUniqueFields");
             public static readonly DeclaredDtsField EntitiesToSynchronize = new DeclaredDtsField(4, "mEntitiesToSynchronize");
+            public static readonly DeclaredDtsField Type = new DeclaredDtsField(5, "nType");
+            public static readonly DeclaredDtsField SourceType = new DeclaredDtsField(6, "nSourceType");
+            public static readonly DeclaredDtsField Enabled = new DeclaredDtsField(7, "fEnabled");
+            public static readonly DeclaredDtsField Log = new DeclaredDtsField(8, "mLog", "Log");
+            public static readonly DeclaredDtsField Log2 = new DeclaredDtsField(9, "mLog2", "Log2");
+            public static readonly DeclaredDtsField Total_Processed = new DeclaredDtsField(10, "nTotalProcessed");
+            public static readonly DeclaredDtsField Total_Added = new DeclaredDtsField(11, "nTotalAdded");
+            public static readonly DeclaredDtsField Total_Synchronized = new DeclaredDtsField(12, "nTotalSynchronized");
+            public static readonly DeclaredDtsField Total_Processed2 = new DeclaredDtsField(13, "nTotalProcessed2");
+            public static readonly DeclaredDtsField Total_Added2 = new DeclaredDtsField(14, "nTotalAdded2");
+            public static readonly DeclaredDtsField Total_Synchronized2 = new DeclaredDtsField(15, "nTotalSynchronized2");
+            public static readonly DeclaredDtsField LastImportedItem = new DeclaredDtsField(16, "tLastImportedItem");
+            public static readonly DeclaredDtsField LastRun = new DeclaredDtsField(17, "dLastRun");
+            public static readonly DeclaredDtsField MaximumItems = new DeclaredDtsField(18, "nMaximumItems");
+            public static readonly DeclaredDtsField ImportFiles = new DeclaredDtsField(19, "tImportFiles", "ImportFiles");
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(20, "nOrganization");
+            public static readonly DeclaredDtsField TenantID = new DeclaredDtsField(21, "tTenantID");
+            public static readonly DeclaredDtsField ClientID = new DeclaredDtsField(22, "tClientID");
+            public static readonly DeclaredDtsField SecretKey = new DeclaredDtsField(23, "tSecretKey");
+            public static readonly DeclaredDtsField ServiceURL = new DeclaredDtsField(24, "tServiceURL");
+            public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(25, "tUniqueFields");
+            public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(26, "nImportNewItemsAndSync");
+            public static readonly DeclaredDtsField AllowUpdateFromImportSource = new DeclaredDtsField(27, "fAllowUpdateFromImportSource");
+        }
+
+        private int _id;
+        private DtsRecord _record;
+
+        public ConfigurationItem(MqCensusSessionCore session)
+        {
+            Session = session;
+        }
+
+        public MqCensusSessionCore Session { get; private set; }
+
+        public int ID
+        {
+            get { return _id; }
+            set { _id = value; _record = null; }
+        }
+
+        /// <summary>The item's record in the Configuration project (null when there is none).</summary>
+        public DtsRecord DtsRecord
+        {
+            get
+            {
+                if (_record == null)
+                {
+                    _record = Session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems)?.Records.GetRecord(ID);
+                }
+                return _record;
+            }
+        }
+
+        public MultiChoiceValues GetFieldValueMC(DeclaredDtsField field)
+        {
+            return DtsRecord.GetFieldValueMC(field);
         }
     }
 

@@ -6,6 +6,13 @@ using System.Linq;
 
 namespace MqCenCore
 {
+    /// <summary>Where an attachment's file comes from.</summary>
+    public enum AttachmentSource
+    {
+        DATA_FILES = 0,
+        FILE_SYSTEM = 1
+    }
+
     /// <summary>
     /// A file attached to a record (ID is the record's): a row of tblAttachments in the
     /// project's data store, whose tPath is relative to the project's DataFilesLocation.
@@ -23,7 +30,15 @@ namespace MqCenCore
 
         public int ID { get; set; }
         public int Category { get; set; }
+        /// <summary>The file: relative to the project's DataFilesLocation, or a full path.</summary>
         public string Name { get; set; } = "";
+        public AttachmentSource Source { get; set; }
+
+        /// <summary>The folder of the record's files of a field (by the field's GID).</summary>
+        public string BasePath(string fieldGID)
+        {
+            return Path.Combine(_project.DataFilesLocation ?? "", fieldGID, ID.ToString());
+        }
 
         /// <summary>Where the file is.</summary>
         public string FullPath
@@ -65,6 +80,11 @@ namespace MqCenCore
         }
 
         public List<VNAttachment> Items { get; } = new List<VNAttachment>();
+
+        public void Add(VNAttachment attachment)
+        {
+            Items.Add(attachment);
+        }
 
         /// <summary>Adds the attachments of the rows of tblAttachments in the result.</summary>
         public void Load(DataSet attachments)

@@ -118,9 +118,24 @@ namespace MqCenCore
         /// <summary>Writes the values and reads the record again.</summary>
         public bool Update(FieldValueCollection values)
         {
-            Project.Records.Update(ID, values);
+            return Update(values, true);
+        }
+
+        /// <summary>
+        /// Writes the values (with trackChanges, the changes of fields that keep history go to
+        /// the record's history) and reads the record again; false when it could not be written.
+        /// </summary>
+        public bool Update(FieldValueCollection values, bool trackChanges)
+        {
+            bool written = Project.Records.Update(ID, values, trackChanges);
             Load();
-            return Exists;
+            return written && Exists;
+        }
+
+        /// <summary>The changes of the record's fields that keep history.</summary>
+        public DtsRecHistory History
+        {
+            get { return new DtsRecHistory(this); }
         }
 
         public void UpdateField(int fieldID, object value)

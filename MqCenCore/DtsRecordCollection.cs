@@ -104,7 +104,7 @@ namespace MqCenCore
             var sql = new SQLStatementBuilder();
             sql.Start_Insert(VNProject.TBL_RECORDS);
             sql.AddInsertField(DBTable.DEFAULT_FLD_ID, id);
-            foreach (FieldValue value in values)
+            foreach (FieldValue value in Defined(values))
             {
                 sql.AddInsertField(value.Name, ToStoredValue(value));
             }
@@ -117,20 +117,104 @@ namespace MqCenCore
             Update(new[] { id }, values);
         }
 
-        public void Update(int[] ids, FieldValueCollection values)
+        /// <summary>
+        /// Writes the values of one record; with trackChanges the new values of fields that keep
+        /// history, when they differ, go to tblDtsHistory. False when nothing could be written.
+        /// </summary>
+        internal bool Update(int id, FieldValueCollection values, bool trackChanges)
         {
-            if (ids == null || ids.Length == 0 || values.Count == 0)
+            List<FieldValue> defined = Defined(values).ToList();
+            DataRow before = trackChanges && defined.Any(v => v.Field.KeepHistory) ? Store.GetRow(WhereID(id))?.DataRow : null;
+            if (!Update(new[] { id }, values))
             {
-                return;
+                return false;
+            }
+            foreach (FieldValue value in defined.Where(v => before != null && v.Field.KeepHistory))
+            {
+                string stored = MqCenUtils.IfNull(ToStoredValue(value));
+                if (stored != VNDataRow.Get(before, value.Name))
+                {
+                    var history = new SQLStatementBuilder();
+                    history.Start_Insert(DtsRecHistory.TBL_HISTORY);
+                    history.AddInsertField("nRecordID", id);
+                    history.AddInsertField("nFieldID", value.ID);
+                    history.AddInsertField("dTimestamp", System.DateTime.Now);
+                    history.AddInsertField("tValue", stored);
+                    Store.ExecuteNonQuery(history);
+                }
+            }
+            return true;
+        }
+
+        public bool Update(int[] ids, FieldValueCollection values)
+        {
+            List<FieldValue> defined = Defined(values).ToList();
+            if (ids == null || ids.Length == 0 || defined.Count == 0)
+            {
+                return true;
             }
             var sql = new SQLStatementBuilder();
             sql.Start_Update(VNProject.TBL_RECORDS);
-            foreach (FieldValue value in values)
+            foreach (FieldValue value in defined)
             {
                 sql.AddUpdateSet(value.Name, ToStoredValue(value));
             }
             sql.AddINCondition(DBTable.DEFAULT_FLD_ID, ids);
-            Store.ExecuteNonQuery(sql);
+            return Store.ExecuteNonQuery(sql) > 0;
+        }
+
+        private static SQLStatementBuilder WhereID(int id)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.SelectAll(VNProject.TBL_RECORDS);
+            sql.AddEqualCondition(DBTable.DEFAULT_FLD_ID, id);
+            return sql;
+        }
+
+        /// <summary>The values of fields the project defines; the others are left out, with a note in the log.</summary>
+        private IEnumerable<FieldValue> Defined(FieldValueCollection values)
+        {
+            foreach (FieldValue value in values)
+            {
+                if (_project.Fields.Exists(value.ID))
+                {
+                    yield return value;
+                }
+                else
+                {
+                    MqEventLog.LogInformation("The project " + _project.Name + " has no field " + value.ID + " (" + value.Name + "); its value is not saved.", MqEventLog.EventLogLevel.Debug);
+                }
+            }
+        }
+
+        /// <summary>The first record (lowest ID) that holds the key in any of the fields (null for none).</summary>
+        public DtsRecord GetRecordWithAnyKey(string key, int[] fieldIDs)
+        {
+            return GetRecordWithAnyKey(key, fieldIDs, "");
+        }
+
+        /// <summary>
+        /// The first record that holds the key in any of the fields of its main table and meets
+        /// the builder's condition (null for none).
+        /// </summary>
+        public DtsRecord GetRecordWithAnyKey_MainTableFields(string key, SQLStatementBuilder additionalWhere, int[] fieldIDs)
+        {
+            int[] mainTable = fieldIDs.Where(id => string.Equals(_project.Fields.GetField(id)?.Table, VNProject.TBL_RECORDS, System.StringComparison.OrdinalIgnoreCase)).ToArray();
+            return GetRecordWithAnyKey(key, mainTable, additionalWhere?.WhereCondition ?? "");
+        }
+
+        private DtsRecord GetRecordWithAnyKey(string key, int[] fieldIDs, string where)
+        {
+            List<Field> fields = fieldIDs.Select(id => _project.Fields.GetField(id)).Where(f => f != null).ToList();
+            if (string.IsNullOrWhiteSpace(key) || fields.Count == 0)
+            {
+                return null;
+            }
+            var sql = new SQLStatementBuilder();
+            sql.AndToAllWhere("(" + string.Join(" OR ", fields.Select(f => SQLStatementBuilder.BracketColumn(f.Name) + "=" + VNString.SurroundSingleQuote(key))) + ")");
+            sql.AndToAllWhere(where);
+            int[] ids = GetIDs(sql);
+            return ids.Length == 0 ? null : GetRecord(ids[0]);
         }
 
         /// <summary>Deletes the records; messages gets a line for each ID that was not there.</summary>
@@ -148,12 +232,13 @@ namespace MqCenCore
             return Store.ExecuteNonQuery(sql) == found.Length;
         }
 
-        /// <summary>A choice field given a value's name stores the value's ID.</summary>
+        /// <summary>A choice field given a value's name stores the value's ID (none for a name the list lacks).</summary>
         private static object ToStoredValue(FieldValue value)
         {
             if (value.Field.DataType == DataType.SingleChoice && value.Value is string name && !name.IsNumeric() && name.Length > 0)
             {
-                return value.Field.ChoiceValues.GetID(name);
+                int id = value.Field.ChoiceValues.GetID(name);
+                return id == ChoiceTable.ID_NotFound ? (object)null : id;
             }
             return value.Value;
         }

@@ -45,6 +45,19 @@ namespace MqCenCore
             return _fields.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The field of that column name, or with matchCaption also of that caption (null for none).</summary>
+        public Field GetField(string name, bool matchCaption)
+        {
+            return GetField(name) ?? (matchCaption ? _fields.FirstOrDefault(f => string.Equals(f.Caption, name, System.StringComparison.OrdinalIgnoreCase)) : null);
+        }
+
+        /// <summary>The first field of that column in that table of a store of that type (null for none).</summary>
+        public Field GetFirstField(string name, string tableName, int tableDSType)
+        {
+            return _fields.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase)
+                && string.Equals(f.Table, tableName, System.StringComparison.OrdinalIgnoreCase) && (int)f.TableDSType == tableDSType);
+        }
+
         public bool Exists(int fieldID)
         {
             return GetField(fieldID) != null;

@@ -110,6 +110,20 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>The values of a source row's mapped columns (enabled mappings, non-empty values, fields the project has).</summary>
+        public void Load(VNDataRow row, List<MappedField> mappedFields)
+        {
+            foreach (MappedField mapped in mappedFields.Where(m => !m.Disabled && VNDataRow.ColumnExists(row.DataRow, m.ExternalFieldName)))
+            {
+                Field field = Project.Fields.GetField(mapped.FieldID);
+                string value = row.Get(mapped.ExternalFieldName);
+                if (field != null && value != "")
+                {
+                    Add(field, value);
+                }
+            }
+        }
+
         /// <summary>The values as "fieldID=value" pairs joined with ';', those without a value only when includeEmpty.</summary>
         public string ToStringIDs(bool includeEmpty = true)
         {

@@ -27,7 +27,7 @@ namespace MqUtilsNET
             return value == null || value is DBNull || value.ToString().Length == 0;
         }
 
-        public static string IfNull(this object value)
+        public static string IfNull(object value)
         {
             if (value == null || value is DBNull)
             {

@@ -1,7 +1,8 @@
 -- The tables every project's database has (the project's data and definitions stores may both
 -- point at it): the records (tblDts, whose further columns db/seed.sql adds per project), the
 -- field definitions, saved queries, choice-list register and ID counters, the files attached to
--- records, list layouts and the fields that list other records, business rules and their actions.
+-- records, list layouts and the fields that list other records, business rules and their actions,
+-- and the history of the fields that keep it.
 CREATE TABLE tblDts (
     nID INT NOT NULL PRIMARY KEY
 );
@@ -77,4 +78,10 @@ CREATE TABLE tblRuleActions (
     nOrder INT NOT NULL,
     nFieldID INT NOT NULL,
     tValue VARCHAR(1024) NULL
+);
+CREATE TABLE tblDtsHistory (
+    nRecordID INT NOT NULL,
+    nFieldID INT NOT NULL,
+    dTimestamp DATETIME NOT NULL,
+    tValue LONGTEXT NULL
 );

@@ -109,3 +109,20 @@ CREATE TABLE tblNextID (
 CREATE TABLE tblNextObjectID (
     nNewQueryID INT NOT NULL
 );
+-- Import rules: how source columns map to fields (nID = the rule), and the values every record
+-- a rule imports gets.
+CREATE TABLE tblFieldMap_ImpRule (
+    nID INT NOT NULL,
+    nFieldID INT NULL,
+    tExternalFieldName VARCHAR(255) NOT NULL,
+    tInternalFieldName VARCHAR(128) NULL,
+    tInternalTableName VARCHAR(128) NULL,
+    nInternalDSID INT NULL,
+    fDisabled BOOLEAN NOT NULL DEFAULT 0,
+    fCreateChoiceValIfMissing BOOLEAN NOT NULL DEFAULT 0
+);
+CREATE TABLE tblImpRuleDefaults (
+    nID INT NOT NULL,
+    nFieldID INT NOT NULL,
+    tValue VARCHAR(1024) NULL
+);

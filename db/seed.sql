@@ -156,3 +156,115 @@ INSERT INTO tblDashBoardWidgets (nID, tTitle, nHeight, tPath, tLibraryImage, tDe
     (18, 'Assets by type', 300, '~/WidgetComponents/WidgetBar.ascx', 'images/widget.svg', 'Assets of each type', 1, 'All assets', 0, 0, 4, 1, 0),
     (19, 'Assets in repair', 100, '~/WidgetComponents/WidgetQuickLinks.ascx', 'images/widget.svg', 'Link to the assets in repair', 1, 'Assets in repair', 2, 0, 0, 1, 0),
     (20, 'Users by location', 300, '~/WidgetComponents/WidgetBar.ascx', 'images/widget.svg', 'Users of each school', 1, 'All users', 0, 0, 3, 2, 1);
+
+-- Imports. The Configuration project's files are in .run/files/Configuration (a rule's import
+-- files in ImportFiles/<rule ID>/). Rule 50 imports people from Excel files, rule 51 assets; the
+-- mappings (tblFieldMap_ImpRule) are by column name, and nID 46 maps the columns of the asset
+-- files the external imports folder receives (ChromeOsDevices/*.xml). Asset tags identify
+-- assets as well as serial numbers (setting 3).
+USE CensusLic;
+UPDATE tblProjects SET tDataFilesLocation = '@ROOT@/.run/files/Configuration' WHERE nID = 6;
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (15, 'CensusUsers', '@SERVER@', 16, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 3);
+INSERT INTO tblSettings (nID, tName, tValue) VALUES (3, 'AppConfigSetting_AssetSerialNumberUniqueFields', '8');
+
+USE CensusConfig;
+ALTER TABLE tblDts ADD nType INT NULL, ADD nSourceType INT NULL, ADD fEnabled BOOLEAN NULL, ADD mLog LONGTEXT NULL,
+    ADD mLog2 LONGTEXT NULL, ADD nTotalProcessed INT NULL, ADD nTotalAdded INT NULL, ADD nTotalSynchronized INT NULL,
+    ADD nTotalProcessed2 INT NULL, ADD nTotalAdded2 INT NULL, ADD nTotalSynchronized2 INT NULL,
+    ADD tLastImportedItem VARCHAR(255) NULL, ADD dLastRun DATETIME NULL, ADD nMaximumItems INT NULL,
+    ADD tImportFiles VARCHAR(255) NULL, ADD nOrganization INT NULL, ADD tTenantID VARCHAR(255) NULL,
+    ADD tClientID VARCHAR(255) NULL, ADD tSecretKey VARCHAR(255) NULL, ADD tServiceURL VARCHAR(512) NULL,
+    ADD tUniqueFields VARCHAR(255) NULL, ADD nImportNewItemsAndSync INT NULL, ADD fAllowUpdateFromImportSource BOOLEAN NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, fKeepHistory, tOrigCaption) VALUES
+    (5, 'tblDts', 'nType', 1, 0, 'Type', 0, 'Type'), (6, 'tblDts', 'nSourceType', 1, 0, 'Source Type', 0, 'SourceType'),
+    (7, 'tblDts', 'fEnabled', 6, 0, 'Enabled', 0, 'Enabled'), (8, 'tblDts', 'mLog', 7, 0, 'Log', 0, 'Log'),
+    (9, 'tblDts', 'mLog2', 7, 0, 'Log 2', 0, 'Log2'), (10, 'tblDts', 'nTotalProcessed', 1, 0, 'Total Processed', 1, 'Total_Processed'),
+    (11, 'tblDts', 'nTotalAdded', 1, 0, 'Total Added', 0, 'Total_Added'),
+    (12, 'tblDts', 'nTotalSynchronized', 1, 0, 'Total Synchronized', 0, 'Total_Synchronized'),
+    (13, 'tblDts', 'nTotalProcessed2', 1, 0, 'Total Processed 2', 1, 'Total_Processed2'),
+    (14, 'tblDts', 'nTotalAdded2', 1, 0, 'Total Added 2', 0, 'Total_Added2'),
+    (15, 'tblDts', 'nTotalSynchronized2', 1, 0, 'Total Synchronized 2', 0, 'Total_Synchronized2'),
+    (16, 'tblDts', 'tLastImportedItem', 0, 255, 'Last Imported Item', 1, 'LastImportedItem'),
+    (17, 'tblDts', 'dLastRun', 5, 0, 'Last Run', 0, 'LastRun'), (18, 'tblDts', 'nMaximumItems', 1, 0, 'Maximum Items', 0, 'MaximumItems'),
+    (19, 'tblDts', 'tImportFiles', 0, 255, 'Import Files', 0, 'ImportFiles'),
+    (20, 'tblDts', 'nOrganization', 1, 0, 'Organization', 0, 'Organization'),
+    (21, 'tblDts', 'tTenantID', 0, 255, 'Tenant ID', 0, 'TenantID'), (22, 'tblDts', 'tClientID', 0, 255, 'Client ID', 0, 'ClientID'),
+    (23, 'tblDts', 'tSecretKey', 11, 255, 'Secret Key', 0, 'SecretKey'), (24, 'tblDts', 'tServiceURL', 0, 512, 'Service URL', 0, 'ServiceURL'),
+    (25, 'tblDts', 'tUniqueFields', 0, 255, 'Unique Fields', 0, 'UniqueFields'),
+    (26, 'tblDts', 'nImportNewItemsAndSync', 1, 0, 'Import New Items And Sync', 0, 'ImportNewItemsAndSync'),
+    (27, 'tblDts', 'fAllowUpdateFromImportSource', 6, 0, 'Allow Update From Import Source', 0, 'AllowUpdateFromImportSource');
+INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tUniqueFields, nImportNewItemsAndSync, nMaximumItems) VALUES
+    (50, 'Excel users', 2, 6, 1, 'Login', 1, 0), (51, 'Excel assets', 1, 6, 1, 'Serial Number', 1, 0);
+UPDATE tblNextID SET nID = 52 WHERE tName = 'tblDts';
+
+USE CensusDef;
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName, tInternalTableName, nInternalDSID, fCreateChoiceValIfMissing) VALUES
+    (50, 5, 'Login', 'tUserName', 'tblDts', 32, 0), (50, 1, 'Name', 'tName', 'tblDts', 32, 0),
+    (50, 2, 'Email', 'tEmail', 'tblDts', 32, 0), (50, 3, 'School', 'nLocation', 'tblDts', 32, 0),
+    (50, 11, 'Organization', 'nOrganization', 'tblDts', 32, 1), (50, 9, 'Department', 'nDepartment', 'tblDts', 32, 1),
+    (50, 10, 'Job', 'nJobTitle', 'tblDts', 32, 1), (50, 12, 'Category', 'nCategory', 'tblDts', 32, 0),
+    (51, 2, 'Serial Number', 'tSerialNumber', 'tblDts', 32, 0), (51, 1, 'Asset Name', 'tName', 'tblDts', 32, 0),
+    (51, 4, 'Type', 'nAssetType', 'tblDts', 32, 0), (51, 8, 'Tag', 'tAssetTag', 'tblDts', 32, 0),
+    (51, 24, 'Location', 'nLocation', 'tblDts', 32, 0), (51, 10, 'Assigned', 'nAllocatedTo', 'tblDts', 32, 0),
+    (46, NULL, 'os', 'tOSName', 'tblDts', 32, 0), (46, NULL, 'model', 'tModel', 'tblDts', 32, 0);
+INSERT INTO tblImpRuleDefaults (nID, nFieldID, tValue) VALUES (51, 23, 'Unknown');
+
+-- The people: user names, external IDs, departments, job titles, organizations (accounts of
+-- category 4, listed by the view tblOrganizations), categories (with an alias) and groups.
+USE CensusUsers;
+ALTER TABLE tblDts ADD tUserName VARCHAR(64) NULL, ADD tExternalID VARCHAR(128) NULL, ADD nDepartment INT NULL,
+    ADD nJobTitle INT NULL, ADD nOrganization INT NULL, ADD nCategory INT NULL, ADD mGroups VARCHAR(1024) NULL,
+    ADD tEmployeeID VARCHAR(64) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (5, 'tblDts', 'tUserName', 0, 64, 'User Name', NULL, NULL, 'UserName'),
+    (6, 'tblDts', 'tExternalID', 0, 128, 'External ID', NULL, NULL, 'ExternalID'),
+    (9, 'tblDts', 'nDepartment', 8, 3, 'Department', 'tblDepartments', 64, 'Department'),
+    (10, 'tblDts', 'nJobTitle', 8, 3, 'Job Title', 'tblJobTitles', 64, 'JobTitle'),
+    (11, 'tblDts', 'nOrganization', 8, 3, 'Organization', 'tblOrganizations', 64, 'Organization'),
+    (12, 'tblDts', 'nCategory', 8, 3, 'Category', 'tblUserCategories', 64, 'Category'),
+    (13, 'tblDts', 'mGroups', 9, 1024, 'Groups', NULL, NULL, 'Groups'),
+    (14, 'tblDts', 'tEmployeeID', 0, 64, 'Employee ID', NULL, NULL, 'EmployeeID');
+UPDATE tblDtsFields SET tLabelCaption = tCaption;
+ALTER TABLE tblLocation ADD Alias_0 VARCHAR(255) NULL;
+UPDATE tblLocation SET Alias_0 = 'N. School' WHERE nID = 1;
+CREATE TABLE tblDepartments (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblDepartments VALUES (1, 1, 'Mathematics'), (2, 2, 'IT');
+CREATE TABLE tblJobTitles (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblJobTitles VALUES (1, 1, 'Teacher'), (2, 2, 'Technician');
+CREATE TABLE tblUserCategories (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL, Alias_0 VARCHAR(255) NULL);
+INSERT INTO tblUserCategories VALUES (1, 1, 'Teacher', 'Faculty'), (2, 2, 'Student', 'Pupil'), (3, 3, 'Staff Member', 'Staff'), (4, 4, 'Organization', NULL);
+CREATE VIEW tblOrganizations AS SELECT nID, nID AS nChoiceID, tName FROM tblDts WHERE nCategory = 4;
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (2, 'tblDepartments', 64, 'tblDepartments', 'Department', 2), (3, 'tblJobTitles', 64, 'tblJobTitles', 'Job Title', 2),
+    (4, 'tblOrganizations', 64, 'tblOrganizations', 'Organization', 2), (5, 'tblUserCategories', 64, 'tblUserCategories', 'Category', 2),
+    (6, 'tblLocation', 16, 'tblLocation', 'Location', 2);
+UPDATE tblDts SET tUserName = CASE nID WHEN 1 THEN 'admin' WHEN 2 THEN 'ann' WHEN 3 THEN 'bob' END, nCategory = 1;
+INSERT INTO tblDts (nID, tName, tEmail, nCategory) VALUES (10, 'North District', 'office@north.example', 4);
+UPDATE tblNextID SET nID = 11 WHERE tName = 'tblDts';
+
+-- The assets' imported details; asset 1 is known to the external imports as DEV-0001.
+USE CensusAssets;
+ALTER TABLE tblDts ADD tExternalID VARCHAR(128) NULL, ADD tExternalIDExcel VARCHAR(128) NULL, ADD tCPUSpeed VARCHAR(64) NULL,
+    ADD tMemory VARCHAR(64) NULL, ADD tCPU VARCHAR(128) NULL, ADD tMACAddress VARCHAR(64) NULL, ADD tOSName VARCHAR(128) NULL,
+    ADD tOSVersion VARCHAR(64) NULL, ADD tModel VARCHAR(128) NULL, ADD tManufacturer VARCHAR(128) NULL, ADD nLocation INT NULL,
+    ADD nIntegrationSource INT NULL, ADD nSourceType INT NULL, ADD dLastImportedDate DATETIME NULL,
+    ADD dLastImportedTime DATETIME NULL, ADD tSourceName VARCHAR(255) NULL, ADD nOrganization INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (13, 'tblDts', 'tExternalID', 0, 128, 'External ID', NULL, NULL, 'ExternalID'),
+    (14, 'tblDts', 'tExternalIDExcel', 0, 128, 'External ID (Excel)', NULL, NULL, 'ExternalID_Excel'),
+    (16, 'tblDts', 'tCPUSpeed', 0, 64, 'CPU Speed', NULL, NULL, 'CPU_Speed'), (17, 'tblDts', 'tMemory', 0, 64, 'Memory', NULL, NULL, 'Memory'),
+    (18, 'tblDts', 'tCPU', 0, 128, 'CPU', NULL, NULL, 'CPU'), (19, 'tblDts', 'tMACAddress', 0, 64, 'MAC Address', NULL, NULL, 'MAC_Address'),
+    (20, 'tblDts', 'tOSName', 0, 128, 'OS Name', NULL, NULL, 'OSName'), (21, 'tblDts', 'tOSVersion', 0, 64, 'OS Version', NULL, NULL, 'OSVersion'),
+    (22, 'tblDts', 'tModel', 0, 128, 'Model', NULL, NULL, 'Model'), (23, 'tblDts', 'tManufacturer', 0, 128, 'Manufacturer', NULL, NULL, 'Manufacturer'),
+    (24, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 16, 'Location'),
+    (26, 'tblDts', 'nIntegrationSource', 1, 0, 'Integration Source', NULL, NULL, 'IntegrationSource'),
+    (27, 'tblDts', 'nSourceType', 1, 0, 'Source Type', NULL, NULL, 'Source_Type'),
+    (28, 'tblDts', 'dLastImportedDate', 3, 0, 'Last Imported Date', NULL, NULL, 'Last_Imported_Date'),
+    (29, 'tblDts', 'dLastImportedTime', 4, 0, 'Last Imported Time', NULL, NULL, 'Last_Imported_Time'),
+    (30, 'tblDts', 'tSourceName', 0, 255, 'Source Name', NULL, NULL, 'Source_Name'),
+    (31, 'tblDts', 'nOrganization', 1, 0, 'Organization', NULL, NULL, 'Organization');
+UPDATE tblDtsFields SET tLabelCaption = tCaption, nTableDSType = 32;
+ALTER TABLE tblAssetType ADD Alias_0 VARCHAR(255) NULL;
+UPDATE tblAssetType SET Alias_0 = 'Notebook' WHERE nID = 1;
+UPDATE tblDts SET tExternalID = 'DEV-0001' WHERE nID = 1;

@@ -27,7 +27,9 @@ trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh"
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-mono "$RUNNER" tests/bin/Release/Census.Tests.dll -noappdomain -noshadow | tee .run/tests.log
+# The tests' own registry (Mono keeps it in files), where they set the installation folder.
+rm -rf "$ROOT/.run/registry"
+MONO_REGISTRY_PATH="$ROOT/.run/registry" mono "$RUNNER" tests/bin/Release/Census.Tests.dll -noappdomain -noshadow | tee .run/tests.log
 status=${PIPESTATUS[0]}
 set -e
 totals="$(grep -E 'Total: [0-9]+' .run/tests.log | tail -1)"

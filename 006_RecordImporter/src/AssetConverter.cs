@@ -10,6 +10,7 @@ using MqUtilsNET;
 using RecordImporter.Enums;
 using CyneZo;
 using static MqCenCore.ImportRule;
+using Field = CyneZo.Field;
 
 namespace RecordImporter
 {
@@ -33,9 +34,9 @@ namespace RecordImporter
         {
             List<int> uniqueFields = new List<int>();
             uniqueFields.Add(Asset.DtsFields.SerialNumber.ID);
-            // The setting is read but its value is not used, so the list always holds only the
-            // serial number field.
-            string uniqueFieldsLabel = _session.Settings.GetSettingValueL(ConfigurationItemManager.Setting.AppConfigSetting_AssetSerialNumberUniqueFields);
+            // The setting lists the IDs of further fields that identify an asset, comma-separated.
+            string uniqueFieldsLabel = _session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AppConfigSetting_AssetSerialNumberUniqueFields);
+            uniqueFields.AddRange(uniqueFieldsLabel.Split(',').Select(f => f.IfNullL()).Where(id => id > 0 && !uniqueFields.Contains(id)));
             return uniqueFields;
         }
 

@@ -160,7 +160,7 @@ namespace RecordImporter
 
         private Recordset CreateRSToSave(PropertyInfo[] objProps, IList<string> additionalFields)
         {
-            Recordset recordset = (Recordset)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00000535-0000-0010-8000-00AA006D2EA4")));
+            Recordset recordset = new Recordset();
             // With no connection and a client cursor, the recordset lives only in memory. All
             // fields must be appended before Open, because a recordset cannot gain fields after
             // that.

@@ -24,7 +24,7 @@ namespace RecordImporter
     /// asset's name, location, school, asset type, allocated user and hardware details, in that
     /// order.
     /// </summary>
-    public class ExcelAssetsDataConverter : AssetConverter<DataRow, List<DataRow>>
+    public partial class ExcelAssetsDataConverter : AssetConverter<DataRow, List<DataRow>>
     {
         private DataConverter _dataConverter;
         public ExcelAssetsDataConverter(MqCensusSessionCore session, ImportRule importRule) : base(session, importRule)

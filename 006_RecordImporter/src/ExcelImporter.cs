@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.Globalization;
@@ -38,7 +39,127 @@ namespace RecordImporter
         /// <param name="filePath">The full path of the file being imported</param>
         public async void ImportUsers(string filePath = "")
         {
+            // Each enabled Excel users rule imports the file given, or else every file in its
+            // folders: the rows are converted (locations, organizations, roles, choice aliases),
+            // then written as people. The rule's counters and log are saved at the end.
+            foreach (ImportRule rule in ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel, _session))
+            {
+                try
+                {
+                    rule.InitializeImport();
+                    foreach (string file in GetRuleFiles(rule, filePath))
+                    {
+                        DataTable src = GetRuleSrcData(rule, file);
+                        if (src != null)
+                        {
+                            new ExcelUsersDataConverter().ConvertAll(src, _session, rule);
+                            new UserImportRule(_session, rule).Import(src, new string[0]);
+                        }
+                    }
+                    rule.FinalizeImport(1);
+                }
+                catch (Exception e)
+                {
+                    MqEventLog.LogError(e);
+                }
+            }
+        }
 
+        /// <summary>
+        /// Each enabled Excel assets rule imports the file given, or else every file in its
+        /// folders, through the import process: at most the rule's maximum per run. A run that
+        /// stops there saves the last asset it imported, and the next run resumes after it
+        /// (with restart, from the start of the files).
+        /// </summary>
+        public void ImportAssets(bool restart, string filePath)
+        {
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.cenData_StdAssetsProject);
+            foreach (ImportRule rule in ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel, _session))
+            {
+                try
+                {
+                    rule.InitializeImport();
+                    var continuation = new ImportContinuation(rule, assets);
+                    string resumeAfter = restart ? "" : continuation.LastImportedItemInDB;
+                    bool firstFile = true;
+                    foreach (string file in GetRuleFiles(rule, filePath))
+                    {
+                        DataTable src = GetRuleSrcData(rule, file);
+                        if (src == null)
+                        {
+                            continue;
+                        }
+                        var converter = new ExcelAssetsDataConverter(_session, rule);
+                        converter.LoadAdditionalMappings(src, assets, rule);
+                        List<DataRow> rows = src.Rows.Cast<DataRow>().ToList();
+                        int resumeRow = resumeAfter == "" ? -1 : rows.FindIndex(r => converter.GetCommonID(r) == resumeAfter);
+                        if (resumeRow >= 0)
+                        {
+                            rule.Logger.LogInformation("Resuming " + file + " after " + resumeAfter, MqEventLog.EventLogLevel.ErrorsOnly);
+                            rows = rows.Skip(resumeRow + 1).ToList();
+                            resumeAfter = "";
+                        }
+                        int processedBefore = rule.TotalProcessed;
+                        var process = new ImportProcess<DataRow, AssetBase, List<DataRow>>(assets, rule, new ImportProcessParameters
+                        {
+                            FirstLogHeader = "Excel file " + Path.GetFileName(file),
+                            ResetCountersOnStart = firstFile
+                        });
+                        process.Import(file, ref rows, converter, null);
+                        firstFile = false;
+                        FieldValueCollection resume = rule.DtsRecord.FieldValuesToSave();
+                        bool stopped = rule.TotalProcessed - processedBefore < rows.Count;
+                        if (stopped)
+                        {
+                            continuation.SetResumePoint(process.Progress.LastItemProcessed, resume);
+                        }
+                        else
+                        {
+                            continuation.ClearResumePoint(resume);
+                        }
+                        rule.DtsRecord.Update(resume);
+                        if (stopped)
+                        {
+                            break;
+                        }
+                    }
+                    rule.FinalizeImport(1);
+                }
+                catch (Exception e)
+                {
+                    MqEventLog.LogError(e);
+                }
+            }
+        }
+
+        /// <summary>The file given, or else the files in the rule's attachments folder and in its external imports folder.</summary>
+        private List<string> GetRuleFiles(ImportRule rule, string filePath)
+        {
+            if (!string.IsNullOrEmpty(filePath))
+            {
+                return new List<string> { filePath };
+            }
+            VNProject configProject = rule.DtsRecord.Project;
+            return new[] { GetFolderFiles(configProject, rule), GetExternalImportFolderFiles(configProject, rule) }
+                .Where(files => files != null).SelectMany(files => files.Items).Select(f => f.Name).Distinct().OrderBy(f => f).ToList();
+        }
+
+        /// <summary>
+        /// The rows of a rule's file; null, with a note in the rule's log, for a file that cannot
+        /// be read, has no rows, or lacks the rule's unique column.
+        /// </summary>
+        private DataTable GetRuleSrcData(ImportRule rule, string filePath)
+        {
+            DataTable src = GetSrcData(filePath, true);
+            string problem = src == null ? "cannot be read" : src.Rows.Count == 0 ? "has no rows"
+                : rule.UniqueFields != "" && !src.Columns.Contains(rule.UniqueFields) ? "has no column " + rule.UniqueFields : "";
+            if (problem != "")
+            {
+                rule.TotalErrors++;
+                rule.Logger.LogInformation("Skipped the file " + filePath + ": it " + problem + ".", MqEventLog.EventLogLevel.ErrorsOnly);
+                return null;
+            }
+            return src;
         }
 
         /// <summary>
@@ -271,7 +392,7 @@ namespace RecordImporter
             try
             {
                 // External imports live in a per-rule subfolder named after the rule ID.
-                string importFolder = Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
+                string importFolder = Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
                 importFolderFiles = GetFolderFiles(project, rule, importFolder);
             }
             catch (Exception e)

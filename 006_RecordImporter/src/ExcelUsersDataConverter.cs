@@ -51,7 +51,7 @@ namespace RecordImporter
                                 // dataConverter caches the results of earlier lookups, so each
                                 // distinct location text is resolved only once per ConvertAll
                                 // call.
-                                if (!dataConverter.LookupMatch(locMapFld.ExternalFieldName, origExtLoc, out extLoc))
+                                if (!dataConverter.LookupMatch(locMapFld.ExternalFieldName, origExtLoc, ref extLoc))
                                 {
                                     VNLocationCollection locs = session.Locations;
                                     MqEventLog.LogInformation("Looking by name for " + extLoc, MqEventLog.EventLogLevel.AdminSuccessesInformation);

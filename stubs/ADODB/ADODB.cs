@@ -1,7 +1,8 @@
 // Stand-in for the ADO COM library (ADODB), because COM does not exist on Mono. Connection and
 // Recordset are plain classes; a Recordset holds its rows in a DataTable, read through the OleDb
 // stand-in (compiled in from stubs/OleDb), so it reaches MariaDB like the rest of the data layer.
-// ADODB.Fields.cs holds the interfaces copied from the ADO interop assembly.
+// ADODB.Fields.cs holds the interfaces copied from the ADO interop assembly; ADODB.Persist.cs
+// the XML file format of Save and Open.
 using System;
 using System.Collections;
 using System.Data;
@@ -201,10 +202,13 @@ namespace ADODB
     /// The rows of a SELECT on a Connection, or, with no connection, rows kept in memory in the
     /// fields appended before Open. A recordset opened on a single-table SELECT writes the records
     /// added or changed to that table when Update is called (AddNew with fields and values updates
-    /// at once), as ADO does with adLockOptimistic.
+    /// at once), as ADO does with adLockOptimistic. Save writes the records to a file in ADO's XML
+    /// format, which Open reads back into memory.
     /// </summary>
     public class Recordset : _Recordset
     {
+        // CommandTypeEnum.adCmdFile: Open's source is the name of a saved file.
+        private const int AdCmdFile = 256;
         private static readonly Regex SingleTable = new Regex(@"^\s*SELECT\s.+?\sFROM\s+(\[(?:[^\]]|\]\])*\]|[\w.]+)\s*((WHERE|ORDER\s+BY)\b.*)?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private int _position;
         private string _table;
@@ -250,8 +254,9 @@ namespace ADODB
         }
 
         /// <summary>
-        /// Runs the SQL source on the connection (given here or set before); with no source the
-        /// recordset holds the appended fields and no rows.
+        /// Runs the SQL source on the connection (given here or set before). A source that is a
+        /// file saved by Save (options with adCmdFile, or no connection) is read into memory. With
+        /// no source the recordset holds the appended fields and no rows.
         /// </summary>
         public void Open(object source = null, object activeConnection = null, CursorTypeEnum cursorType = CursorTypeEnum.adOpenUnspecified, LockTypeEnum lockType = LockTypeEnum.adLockUnspecified, int options = -1)
         {
@@ -259,13 +264,23 @@ namespace ADODB
             {
                 ActiveConnection = activeConnection;
             }
-            if (source is string sql)
+            if (source is string file && (options != -1 && (options & AdCmdFile) != 0 || !(ActiveConnection is Connection)))
+            {
+                Table = XmlPersistence.Read(file);
+                _table = null;
+            }
+            else if (source is string sql)
             {
                 Table = new DataTable();
                 new OleDbDataAdapter(sql, ((Connection)ActiveConnection).Inner).Fill(Table);
                 Match single = SingleTable.Match(sql);
                 _table = single.Success ? single.Groups[1].Value : null;
             }
+            _position = 0;
+        }
+
+        public void MoveFirst()
+        {
             _position = 0;
         }
 
@@ -320,6 +335,20 @@ namespace ADODB
                 }
             }
             row.AcceptChanges();
+        }
+
+        /// <summary>
+        /// Writes the records to a new file (adPersistXML only; a file already there is an
+        /// error, as in ADO) and makes the first record the current one.
+        /// </summary>
+        public void Save(object Destination, PersistFormatEnum PersistFormat)
+        {
+            if (PersistFormat != PersistFormatEnum.adPersistXML || !(Destination is string path))
+            {
+                throw new NotSupportedException("The ADODB stand-in saves to a file name in the XML format only.");
+            }
+            XmlPersistence.Write(Table, path);
+            _position = 0;
         }
 
         public void Close()

@@ -3,7 +3,9 @@
 // does not exist here. Provider=SQLOLEDB (or SQLNCLI*, MSOLEDBSQL) goes to MariaDB, the
 // stand-in for SQL Server, through MySqlConnector; every statement passes through
 // TSqlTranslator. Compiled into each assembly that uses OleDb, where these internal types hide
-// the framework's (CS0436).
+// the framework's (CS0436). Provider=Microsoft.Jet.OLEDB.4.0 / Microsoft.ACE.OLEDB.* on an Excel
+// file is served by Excel/ExcelOleDb.cs through the partial methods below, only in the assemblies
+// that also compile that file (it needs ExcelDataReader); elsewhere such a connection is refused.
 using System.Data.Common;
 using System.Linq;
 using MySqlConnector;
@@ -28,12 +30,23 @@ namespace System.Data.OleDb
         }
     }
 
+    /// <summary>The schema rowsets asked of GetOleDbSchemaTable.</summary>
+    internal sealed class OleDbSchemaGuid
+    {
+        /// <summary>DBSCHEMA_TABLES: the tables (of an Excel workbook: its sheets).</summary>
+        public static readonly Guid Tables = new Guid("c8b52229-5cf3-11ce-ade5-00aa0044773d");
+    }
+
     /// <summary>
-    /// A connection to the MariaDB server named by an SQL Server OLE DB connection string.
+    /// A connection to the MariaDB server named by an SQL Server OLE DB connection string (or,
+    /// where Excel/ExcelOleDb.cs is compiled in, to an Excel workbook).
     /// </summary>
-    internal sealed class OleDbConnection : IDisposable
+    internal sealed partial class OleDbConnection : IDisposable
     {
         internal MySqlConnection Inner;
+
+        /// <summary>The sheets of the open Excel workbook, set by OpenExcel; null otherwise.</summary>
+        internal DataSet Workbook;
 
         public OleDbConnection(string connectionString)
         {
@@ -44,25 +57,46 @@ namespace System.Data.OleDb
 
         public ConnectionState State
         {
-            get { return Inner == null ? ConnectionState.Closed : Inner.State; }
+            get { return Workbook != null ? ConnectionState.Open : Inner == null ? ConnectionState.Closed : Inner.State; }
         }
 
         public void Open()
         {
+            OpenExcel();
+            if (Workbook != null)
+            {
+                return;
+            }
             Inner = new MySqlConnection(ToMySql(ConnectionString));
             Inner.Open();
         }
 
         public void Close()
         {
+            Workbook = null;
             Inner?.Close();
         }
 
         public void Dispose()
         {
+            Workbook = null;
             Inner?.Dispose();
             Inner = null;
         }
+
+        /// <summary>Served only for the sheets of an open Excel workbook (OleDbSchemaGuid.Tables); restrictions are ignored.</summary>
+        public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
+        {
+            DataTable table = null;
+            ExcelSchemaTable(schema, ref table);
+            return table ?? throw new NotSupportedException("GetOleDbSchemaTable is served by the OleDb stand-in only for the sheets (OleDbSchemaGuid.Tables) of an open Excel workbook.");
+        }
+
+        /// <summary>Sets Workbook when the connection string names an Excel file through Jet or ACE.</summary>
+        partial void OpenExcel();
+
+        /// <summary>Sets table to the sheet list when Workbook is open and schema is Tables.</summary>
+        partial void ExcelSchemaTable(Guid schema, ref DataTable table);
 
         /// <summary>
         /// Data Source "host[,port]" gives the server and port (default 3306), Initial Catalog the
@@ -76,7 +110,7 @@ namespace System.Data.OleDb
             if (!provider.StartsWith("SQLOLEDB", StringComparison.OrdinalIgnoreCase) && !provider.StartsWith("SQLNCLI", StringComparison.OrdinalIgnoreCase)
                 && !provider.StartsWith("MSOLEDBSQL", StringComparison.OrdinalIgnoreCase))
             {
-                throw new NotSupportedException("OLE DB provider '" + provider + "' is not supported by the OleDb stand-in; only SQLOLEDB, SQLNCLI* and MSOLEDBSQL (to MariaDB) are.");
+                throw new NotSupportedException("OLE DB provider '" + provider + "' is not supported by the OleDb stand-in; only SQLOLEDB, SQLNCLI* and MSOLEDBSQL (to MariaDB) are, and Microsoft.Jet/ACE on an Excel file where stubs/OleDb/Excel is compiled in.");
             }
             string[] server = ole.DataSource.Split(',');
             var my = new MySqlConnectionStringBuilder { Server = server[0].Trim(), Port = server.Length > 1 ? uint.Parse(server[1].Trim()) : 3306 };
@@ -145,7 +179,7 @@ namespace System.Data.OleDb
     /// Fills tables from a SELECT; opens and closes the connection itself when it is closed.
     /// BIGINT (or unsigned BIGINT) columns whose values all fit in an int become int columns.
     /// </summary>
-    internal sealed class OleDbDataAdapter
+    internal sealed partial class OleDbDataAdapter
     {
         public OleDbDataAdapter(string selectCommandText, OleDbConnection selectConnection)
             : this(new OleDbCommand(selectCommandText, selectConnection))
@@ -171,10 +205,19 @@ namespace System.Data.OleDb
 
         public int Fill(DataTable dataTable)
         {
-            int rows = Fill(adapter => adapter.Fill(dataTable));
+            int rows = -1;
+            FillExcel(dataTable, ref rows);
+            if (rows >= 0)
+            {
+                return rows;
+            }
+            rows = Fill(adapter => adapter.Fill(dataTable));
             Narrow(dataTable);
             return rows;
         }
+
+        /// <summary>Fills dataTable from a sheet and sets rows when the connection is to an Excel workbook.</summary>
+        partial void FillExcel(DataTable dataTable, ref int rows);
 
         private int Fill(Func<MySqlDataAdapter, int> fill)
         {

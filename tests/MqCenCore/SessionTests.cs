@@ -63,7 +63,7 @@ namespace Census.Tests.MqCenCoreTests
             Assert.True(session.Projects.Exists(15));
             Assert.Null(session.OpenProject("Helpdesk", false));
             Assert.Null(session.OpenProject(VNProject.ProjTemplate.HelpDesk));
-            Assert.Equal(10, assets.Fields.Count());
+            Assert.Equal(27, assets.Fields.Count());
             Assert.Equal("CensusAssets", assets.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).DatabaseName);
             session.CloseProject();
             session.CloseSession();

@@ -1,0 +1,7 @@
+namespace RecordImporter
+{
+	public partial class ImportContinuation
+	{
+		MqCenCore.VNProject _projectImportedTo;
+	}
+}

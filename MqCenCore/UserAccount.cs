@@ -1,0 +1,206 @@
+using CyneZo;
+using MqUtilsNET;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>A person (or an organization) of the installation: a record of the Users project.</summary>
+    public class UserAccount
+    {
+        /// <summary>Kinds of account (the Category field's values).</summary>
+        public enum CategoryEnum
+        {
+            Teacher = 1,
+            Student = 2,
+            StaffMember = 3, Staff = 3,
+            Organization = 4
+        }
+
+        /// <summary>The fields every users project has.</summary>
+        public static class DtsFields
+        {
+            public static readonly DeclaredDtsField Full_Name = new DeclaredDtsField(1, "tName");
+            public static readonly DeclaredDtsField Email_1 = new DeclaredDtsField(2, "tEmail");
+            public static readonly DeclaredDtsField Location = new DeclaredDtsField(3, "nLocation");
+            public static readonly DeclaredDtsField UserName = new DeclaredDtsField(5, "tUserName");
+            public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(6, "tExternalID");
+            public static readonly DeclaredDtsField Department = new DeclaredDtsField(9, "nDepartment");
+            public static readonly DeclaredDtsField JobTitle = new DeclaredDtsField(10, "nJobTitle");
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(11, "nOrganization");
+            public static readonly DeclaredDtsField Category = new DeclaredDtsField(12, "nCategory");
+            public static readonly DeclaredDtsField Groups = new DeclaredDtsField(13, "mGroups");
+            public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(14, "tEmployeeID");
+        }
+
+        public UserAccount(MqCensusSessionCore session, int userID)
+        {
+            ID = userID;
+            DtsRecUser = session.Projects.GetUsersProject().Records.GetRecord(userID);
+        }
+
+        public int ID { get; private set; }
+        public DtsRecord DtsRecUser { get; private set; }
+    }
+
+    /// <summary>An account's main data as an importer gathers it.</summary>
+    public class UserAccountBase
+    {
+        public string Name { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string ExternalID { get; set; } = "";
+    }
+
+    /// <summary>The people of the Users project (organizations left out).</summary>
+    public class UserAccountCollection
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public UserAccountCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        /// <summary>
+        /// The first person (lowest ID) whose ID, user name, email, external ID or employee ID is
+        /// the key (null for none).
+        /// </summary>
+        public UserAccount FirstWithAnyKey(string key)
+        {
+            if (string.IsNullOrWhiteSpace(key))
+            {
+                return null;
+            }
+            VNProject users = _session.Projects.GetUsersProject();
+            var sql = new SQLStatementBuilder();
+            var keys = new[] { UserAccount.DtsFields.UserName, UserAccount.DtsFields.Email_1, UserAccount.DtsFields.ExternalID, UserAccount.DtsFields.EmployeeID }
+                .Where(f => users.Fields.Exists(f.ID)).Select(f => SQLStatementBuilder.BracketColumn(f.Name) + "=" + VNString.SurroundSingleQuote(key)).ToList();
+            if (key.IsNumeric())
+            {
+                keys.Add(SQLStatementBuilder.BracketColumn(DBTable.DEFAULT_FLD_ID) + "=" + MqCenUtils.IfNullL(key));
+            }
+            sql.AndToAllWhere("(" + string.Join(" OR ", keys) + ")");
+            sql.AndToAllWhere("(" + SQLStatementBuilder.BracketColumn(UserAccount.DtsFields.Category.Name) + " IS NULL OR "
+                + SQLStatementBuilder.BracketColumn(UserAccount.DtsFields.Category.Name) + "<>" + (int)UserAccount.CategoryEnum.Organization + ")");
+            int[] ids = users.Records.GetIDs(sql);
+            return ids.Length == 0 ? null : new UserAccount(_session, ids[0]);
+        }
+    }
+
+    /// <summary>An organization: an account of category Organization in the Users project.</summary>
+    public class OrganizationAccount
+    {
+        public OrganizationAccount(MqCensusSessionCore session, int id)
+        {
+            ID = id;
+            DtsRec = session.Projects.GetUsersProject().Records.GetRecord(id);
+        }
+
+        public int ID { get; private set; }
+        public DtsRecord DtsRec { get; private set; }
+
+        public string Name
+        {
+            get { return DtsRec?.GetFieldValueS(UserAccount.DtsFields.Full_Name) ?? ""; }
+        }
+    }
+
+    /// <summary>The organizations of the installation.</summary>
+    public class OrganizationCollection
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public OrganizationCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        private VNProject Users
+        {
+            get { return _session.Projects.GetUsersProject(); }
+        }
+
+        public bool Exists(string name)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(UserAccount.DtsFields.Full_Name.Name, name);
+            sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
+            return Users.Records.GetIDs(sql).Length > 0;
+        }
+
+        /// <summary>A new organization; its ID (0 when it could not be saved).</summary>
+        public int Create(UserAccountBase organization)
+        {
+            FieldValueCollection values = Users.FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.Full_Name, organization.Name);
+            values.Add(UserAccount.DtsFields.Email_1, organization.Email);
+            values.Add(UserAccount.DtsFields.ExternalID, organization.ExternalID);
+            values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
+            return Users.Records.Create(values);
+        }
+    }
+
+    public static class Role
+    {
+        /// <summary>The kinds of role a person holds: each the choice list of a field of the users.</summary>
+        public enum Type
+        {
+            Department = 1,
+            Job = 2
+        }
+    }
+
+    /// <summary>
+    /// The roles of the installation: the values of the users' Department and JobTitle choice
+    /// lists.
+    /// </summary>
+    public class RolesMgr
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public RolesMgr(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        private ChoiceTable Roles(Role.Type type)
+        {
+            DeclaredDtsField field = type == Role.Type.Department ? UserAccount.DtsFields.Department : UserAccount.DtsFields.JobTitle;
+            return _session.Projects.GetUsersProject().Fields.GetField(field).ChoiceValues;
+        }
+
+        public bool Exists(Role.Type type, string name)
+        {
+            return Roles(type).ValueExists(name);
+        }
+
+        /// <summary>Adds the role; its ID.</summary>
+        public int Add(Role.Type type, string name)
+        {
+            return Roles(type).AddChoiceToDB(name);
+        }
+    }
+
+    public static class UserMacros
+    {
+        /// <summary>The "(none)" value that a person field may hold.</summary>
+        public static readonly ChoiceValue None = new ChoiceValue { ID = -1, Name = "(None)" };
+    }
+
+    public partial class MqCensusSessionCore
+    {
+        public UserAccountCollection UserAccounts
+        {
+            get { return new UserAccountCollection(this); }
+        }
+
+        public OrganizationCollection Organizations
+        {
+            get { return new OrganizationCollection(this); }
+        }
+
+        public VNLocationCollection Locations
+        {
+            get { return new VNLocationCollection(this); }
+        }
+    }
+}

@@ -5,9 +5,54 @@ using System.Linq;
 
 namespace MqCenCore
 {
-    /// <summary>An asset: a record of an assets project.</summary>
+    /// <summary>
+    /// An asset: a record of an assets project. Its kind is its Asset_Class_ID (none: an asset;
+    /// else an asset type, a bulk asset, an asset request or a purchase line). Resources (assets
+    /// that people are given) have a provisioning status and the actions linked to them in
+    /// tblActRes (the action, the resource, the status it serves; 0: any).
+    /// </summary>
     public class Asset
     {
+        private readonly DtsRecord _record;
+
+        public Asset(VNProject project, int assetID) : this(new DtsRecord(project.Session, project, assetID))
+        {
+        }
+
+        public Asset(DtsRecord record)
+        {
+            _record = record;
+        }
+
+        internal DtsRecord Record
+        {
+            get { return _record.Exists ? _record : null; }
+        }
+
+        /// <summary>Statuses that take an asset out of use.</summary>
+        public enum AssetStatusType
+        {
+            Deleted_or_Returned = 5
+        }
+
+        public void SetProvisioningStatus(int status)
+        {
+            _record.UpdateField(DtsFields.Provisioning_Status.ID, status);
+        }
+
+        /// <summary>The actions linked to the resource for the status (0: for any status).</summary>
+        public int[] GetDefinedActionIDs(int status)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Select("nActID", "tblActRes");
+            sql.AddEqualCondition("nResID", _record.ID);
+            if (status != 0)
+            {
+                sql.AddEqualCondition("nStatus", status);
+            }
+            return _record.Project.DataStore(VNDataStore.DataStoreType.cenDat).Execute_GetIDs(sql) ?? new int[0];
+        }
+
         /// <summary>Where an asset is in its life.</summary>
         public enum StatusLifeCycle
         {
@@ -46,6 +91,31 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Last_Imported_Time = new DeclaredDtsField(29, "dLastImportedTime");
             public static readonly DeclaredDtsField Source_Name = new DeclaredDtsField(30, "tSourceName");
             public static readonly DeclaredDtsField Organization = new DeclaredDtsField(31, "nOrganization");
+            public static readonly DeclaredDtsField Expiration_Date = new DeclaredDtsField(32, "dExpirationDate");
+            public static readonly DeclaredDtsField Provisioning_Status = new DeclaredDtsField(33, "Status");
+            public static readonly DeclaredDtsField Current_Quantity = new DeclaredDtsField(36, "nCurrentQuantity");
+            public static readonly DeclaredDtsField Total_Allocated = new DeclaredDtsField(37, "nTotalAllocated");
+            public static readonly DeclaredDtsField Total_Purchased = new DeclaredDtsField(38, "nTotalPurchased");
+            public static readonly DeclaredDtsField Total_Costs_Over_Time = new DeclaredDtsField(39, "cTotalCostsOverTime");
+            public static readonly DeclaredDtsField Average_Total_Cost_Per_Unit = new DeclaredDtsField(40, "cAverageTotalCostPerUnit");
+            public static readonly DeclaredDtsField Amount_to_Order = new DeclaredDtsField(41, "nAmountToOrder");
+            public static readonly DeclaredDtsField Maximum_Quantity = new DeclaredDtsField(42, "nMaximumQuantity");
+            public static readonly DeclaredDtsField Quantity = new DeclaredDtsField(43, "Quantity");
+            public static readonly DeclaredDtsField Related_Bulk_Asset = new DeclaredDtsField(44, "nRelatedBulkAsset");
+            public static readonly DeclaredDtsField Number_Requested = new DeclaredDtsField(45, "nNumberRequested");
+            public static readonly DeclaredDtsField Asset_Request_Owner = new DeclaredDtsField(46, "nAssetRequestOwner");
+            public static readonly DeclaredDtsField Asset_Request_Level_1_Approvers = new DeclaredDtsField(47, "mLevel1Approvers");
+            public static readonly DeclaredDtsField No_Approval_Needed_Level_1 = new DeclaredDtsField(48, "mNoApprovalLevel1");
+            public static readonly DeclaredDtsField Asset_Request_Level_2_Approvers = new DeclaredDtsField(49, "mLevel2Approvers");
+            public static readonly DeclaredDtsField No_Approval_Needed_Level_2 = new DeclaredDtsField(50, "mNoApprovalLevel2");
+            public static readonly DeclaredDtsField Asset_Request_Level_3_Approvers = new DeclaredDtsField(51, "mLevel3Approvers");
+            public static readonly DeclaredDtsField No_Approval_Needed_Level_3 = new DeclaredDtsField(52, "mNoApprovalLevel3");
+            public static readonly DeclaredDtsField Asset_Request_Priority = new DeclaredDtsField(53, "nAssetRequestPriority");
+            public static readonly DeclaredDtsField Asset_Request_WorkTeam = new DeclaredDtsField(54, "nAssetRequestWorkTeam");
+            public static readonly DeclaredDtsField Approval_Needed_For = new DeclaredDtsField(55, "nApprovalNeededFor");
+            public static readonly DeclaredDtsField Minimum_Approvers_Required = new DeclaredDtsField(56, "nMinimumApproversRequired");
+            public static readonly DeclaredDtsField Allocation_Rule = new DeclaredDtsField(57, "nAllocationRule");
+            public static readonly DeclaredDtsField Submitter = new DeclaredDtsField(58, "nSubmitter");
         }
     }
 

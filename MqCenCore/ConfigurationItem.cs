@@ -127,6 +127,15 @@ namespace MqCenCore
             return string.Join(DELIMITER.ToString(), Values);
         }
 
+        /// <summary>Puts the record's values in place of the macros (%field%) of the values.</summary>
+        public void ResolveMacros(DtsRecord record, bool htmlEncode)
+        {
+            for (int i = 0; i < Values.Count; i++)
+            {
+                Values[i] = MqMacroHelper.Resolve(Values[i], record, htmlEncode);
+            }
+        }
+
         /// <summary>The IDs of the values in the field's choice list (names it lacks are left out).</summary>
         public List<int> ValueIDs(Field field)
         {

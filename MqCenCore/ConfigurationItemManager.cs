@@ -22,7 +22,10 @@ namespace MqCenCore
             ENABLE_GSUITE = 10,
             MsAuthEnabled = 11,
             DefaultCultureEditionCode = 12,
-            UserAccount_UsersNotSeentSinceAlertDays = 13
+            UserAccount_UsersNotSeentSinceAlertDays = 13,
+            ADDomain = 14,
+            ADAdmin = 15,
+            ADAdminPassword = 16
         }
 
         private readonly MqCensusSessionCore _session;

@@ -16,6 +16,13 @@ namespace MqCenCore
             Organization = 4
         }
 
+        /// <summary>Whether a person is employed (the Status field; the job tables' Employment_Status).</summary>
+        public enum EmploymentStatus
+        {
+            Active = 1,
+            Terminated = 2
+        }
+
         /// <summary>The fields every users project has.</summary>
         public static class DtsFields
         {
@@ -24,12 +31,15 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Location = new DeclaredDtsField(3, "nLocation");
             public static readonly DeclaredDtsField UserName = new DeclaredDtsField(5, "tUserName");
             public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(6, "tExternalID");
+            public static readonly DeclaredDtsField First_Name = new DeclaredDtsField(7, "tFirstName");
+            public static readonly DeclaredDtsField Last_Name = new DeclaredDtsField(8, "tLastName");
             public static readonly DeclaredDtsField Department = new DeclaredDtsField(9, "nDepartment");
             public static readonly DeclaredDtsField JobTitle = new DeclaredDtsField(10, "nJobTitle");
             public static readonly DeclaredDtsField Organization = new DeclaredDtsField(11, "nOrganization");
             public static readonly DeclaredDtsField Category = new DeclaredDtsField(12, "nCategory");
             public static readonly DeclaredDtsField Groups = new DeclaredDtsField(13, "mGroups");
             public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(14, "tEmployeeID");
+            public static readonly DeclaredDtsField Status = new DeclaredDtsField(15, "Employment_Status");
         }
 
         public UserAccount(MqCensusSessionCore session, int userID)
@@ -40,6 +50,13 @@ namespace MqCenCore
 
         public int ID { get; private set; }
         public DtsRecord DtsRecUser { get; private set; }
+
+        /// <summary>Marks the person as no longer employed.</summary>
+        public void Terminate()
+        {
+            DtsRecUser?.UpdateField(DtsFields.Status.ID, (int)EmploymentStatus.Terminated);
+            MqEventLog.LogInformation("Person " + ID + " is terminated");
+        }
     }
 
     /// <summary>An account's main data as an importer gathers it.</summary>

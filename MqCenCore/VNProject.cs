@@ -109,6 +109,12 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>The project as the application's components take it.</summary>
+        public MqCenX20.CMqProject MqProject
+        {
+            get { return new MqCenX20.CMqProject(ID, new ProjectRecordsMgr(this)); }
+        }
+
         /// <summary>The field of the records' ID column (null when the project does not define it).</summary>
         public Field GetIDField()
         {

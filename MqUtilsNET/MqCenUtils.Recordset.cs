@@ -11,5 +11,15 @@ namespace MqUtilsNET
         {
             return rs != null && rs.Fields.Cast<Field>().Any(f => string.Equals(f.Name, field, StringComparison.OrdinalIgnoreCase));
         }
+
+        /// <summary>The ID a new row of the table takes: one more than the field's highest value (1 for an empty table).</summary>
+        public static int GetNewID(Connection connection, string table, string idField)
+        {
+            var rs = new Recordset();
+            rs.Open("SELECT MAX(" + BracketString(idField) + ") AS [MaxID] FROM " + BracketString(table), connection);
+            int max = rs.EOF ? 0 : IfNullL(rs.Fields["MaxID"].Value);
+            rs.Close();
+            return max + 1;
+        }
     }
 }

@@ -22,7 +22,8 @@ INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, 
     (15, 'CensusAssets', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
     (15, 'CensusAssets', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2);
 INSERT INTO tblSettings (nID, tName, tValue) VALUES
-    (1, 'ActionExecuteMode', '3'), (5, 'UserLocalizedLanguage', 'en'), (9, 'Create_automatic_user_account_YN', 'Yes'),
+    (1, 'ActionExecuteMode', '3'), (2, 'UseMultipleJobs', '1'), (14, 'ADDomain', '127.0.0.1:@LDAP_PORT@'),
+    (15, 'ADAdmin', 'Administrator'), (16, 'ADAdminPassword', 'Census.Admin1'), (5, 'UserLocalizedLanguage', 'en'), (9, 'Create_automatic_user_account_YN', 'Yes'),
     (13, 'UserAccount_UsersNotSeentSinceAlertDays', '30');
 INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly, tIcon) VALUES
     (1, 'Assets', 15, '/connect/view/Assets', 0, '/connect/theme/images/views/assets.svg'), (2, 'Users', 8, '/connect/view/Users', 1, NULL);
@@ -54,16 +55,16 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
 CREATE TABLE tblStatus (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblStatus VALUES (1, 1, 'In Use'), (2, 2, 'In Stock'), (3, 3, 'In Repair'), (4, 4, 'Retired');
 CREATE TABLE tblAssetType (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
-INSERT INTO tblAssetType VALUES (1, 1, 'Laptop'), (2, 2, 'Tablet'), (3, 3, 'Projector');
+INSERT INTO tblAssetType VALUES (101, 1, 'Laptop'), (102, 2, 'Tablet'), (103, 3, 'Projector');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
     (1, 'tblStatus', 64, 'tblStatus', 'Status', 2), (2, 'tblAssetType', 64, 'tblAssetType', 'Asset Type', 2);
 INSERT INTO tblDts (nID, tName, tSerialNumber, nStatus, nAssetType, dPurchased, cCost, fLoaned) VALUES
-    (1, 'Laptop 01', 'SN-1001', 1, 1, '2023-08-21', 899.00, 0),
-    (2, 'Laptop 02', 'SN-1002', 1, 1, '2023-08-21', 899.00, 1),
-    (3, 'Laptop 03', 'SN-1003', 3, 1, '2022-01-10', 749.50, 0),
-    (4, 'Tablet 01', 'SN-2001', 2, 2, '2024-02-01', 329.00, 0),
-    (5, 'Tablet 02', 'SN-2002', 1, 2, '2024-02-01', 329.00, 1),
-    (6, 'Projector 01', 'SN-3001', 4, 3, '2019-05-15', 1200.00, 0);
+    (1, 'Laptop 01', 'SN-1001', 1, 101, '2023-08-21', 899.00, 0),
+    (2, 'Laptop 02', 'SN-1002', 1, 101, '2023-08-21', 899.00, 1),
+    (3, 'Laptop 03', 'SN-1003', 3, 101, '2022-01-10', 749.50, 0),
+    (4, 'Tablet 01', 'SN-2001', 2, 102, '2024-02-01', 329.00, 0),
+    (5, 'Tablet 02', 'SN-2002', 1, 102, '2024-02-01', 329.00, 1),
+    (6, 'Projector 01', 'SN-3001', 4, 103, '2019-05-15', 1200.00, 0);
 UPDATE tblDtsFields SET tLabelCaption = tCaption;
 UPDATE tblDts SET tAssetTag = CONCAT('AT-', nID), nAllocatedTo = CASE nID WHEN 1 THEN 2 WHEN 5 THEN 2 WHEN 2 THEN 3 END;
 -- Uploaded icons (attachments of category 0) of records 1 and 4; the list layout of the assets
@@ -75,7 +76,7 @@ INSERT INTO tblRules (nID, tName) VALUES (1, 'Mark as audited');
 INSERT INTO tblRuleActions (nRuleID, nOrder, nFieldID, tValue) VALUES (1, 1, 8, 'AUDITED');
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 7);
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES
-    (1, 'Laptops', 'All laptops', 0, '[nAssetType]=1'),
+    (1, 'Laptops', 'All laptops', 0, '[nAssetType]=101'),
     (2, 'InRepair', 'Assets in repair', 0, '[nStatus]=3'),
     (3, 'OnLoan', 'Assets on loan', 0, '[fLoaned]=1');
 INSERT INTO tblNextObjectID (nNewQueryID) VALUES (4);
@@ -88,7 +89,7 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (3, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 64, 'Location'),
     (4, 'tblDts', 'lstAssets', 0, 0, 'Assets', NULL, NULL, 'Assets');
 -- The Assets field lists the assets allocated to the user.
-INSERT INTO tblDtsRecordLists (nFieldID, nSourceProjectID, nLayoutID, tWhere) VALUES (4, 15, 1, '[nAllocatedTo]=%1');
+INSERT INTO tblDtsRecordLists (nFieldID, nSourceProjectID, nLayoutID, tWhere) VALUES (4, 15, 1, '[nAllocatedTo]=%1 AND [nAssetClassID] IS NULL');
 CREATE TABLE tblLocation (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblLocation VALUES (1, 1, 'North School'), (2, 2, 'South School');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
@@ -266,5 +267,190 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (31, 'tblDts', 'nOrganization', 1, 0, 'Organization', NULL, NULL, 'Organization');
 UPDATE tblDtsFields SET tLabelCaption = tCaption, nTableDSType = 32;
 ALTER TABLE tblAssetType ADD Alias_0 VARCHAR(255) NULL;
-UPDATE tblAssetType SET Alias_0 = 'Notebook' WHERE nID = 1;
+UPDATE tblAssetType SET Alias_0 = 'Notebook' WHERE nID = 101;
 UPDATE tblDts SET tExternalID = 'DEV-0001' WHERE nID = 1;
+
+-- HR/IT actions. The Actions project (3) holds the actions, queued in tblActionExec with their
+-- run state, and the mail queue; its resources store is the assets'. Help desk (2) and change
+-- management (1) tickets; frank's job has ended; the assets project holds the asset types
+-- (records 101-103 with their request rules), an asset request (7), a bulk asset (8) with its
+-- purchase line (9) and two assets drawn from it, an expired asset (6) and two resources (4, 5).
+USE CensusLic;
+INSERT INTO tblProjects (nID, tName, nTemplate, tDataFilesLocation) VALUES (1, 'Change Management', 1, NULL), (2, 'Help Desk', 2, NULL),
+    (3, 'Actions', 3, NULL);
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (1, 'CensusChanges', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (1, 'CensusChanges', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (2, 'CensusHelpDesk', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (2, 'CensusHelpDesk', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (3, 'CensusActions', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (3, 'CensusActions', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (3, 'CensusUsers', '@SERVER@', 128, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 3),
+    (3, 'CensusAssets', '@SERVER@', 2048, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 4);
+
+USE CensusActions;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD nActionType INT NULL, ADD Event_Type INT NULL, ADD Employee_ID INT NULL,
+    ADD nPrevAction INT NULL, ADD dEarliestStart DATETIME NULL, ADD tCommand VARCHAR(1024) NULL, ADD tEmailTo VARCHAR(255) NULL,
+    ADD tEmailFrom VARCHAR(255) NULL, ADD tEmailCc VARCHAR(255) NULL, ADD tEmailSubject VARCHAR(255) NULL, ADD mEmailBody LONGTEXT NULL,
+    ADD fEmailBodyIsHTML BOOLEAN NULL, ADD nTemplateTicketID INT NULL, ADD tTicketDefaultValues VARCHAR(1024) NULL, ADD nADTask INT NULL,
+    ADD tADUserName VARCHAR(64) NULL, ADD tADOU VARCHAR(255) NULL, ADD tADGroup VARCHAR(255) NULL, ADD tADPassword VARCHAR(255) NULL,
+    ADD tADHomeDirectory VARCHAR(255) NULL, ADD tApprovalQuestion VARCHAR(1024) NULL, ADD tSummary VARCHAR(1024) NULL,
+    ADD nAssetRequestID INT NULL, ADD nRequestedAssetType INT NULL, ADD nUsageType INT NULL, ADD nActionStarted INT NULL,
+    ADD nOwner INT NULL, ADD nPriority INT NULL, ADD nAssignedWorkTeam INT NULL, ADD nStatus INT NULL, ADD nMinimumVoters INT NULL,
+    ADD mVotersID1 VARCHAR(1024) NULL, ADD mVotersID2 VARCHAR(1024) NULL, ADD mVotersID3 VARCHAR(1024) NULL, ADD nSubmitter INT NULL,
+    ADD nRequestedAssetOwner INT NULL, ADD nNumberFulfilled INT NULL, ADD tAllocatedAssets VARCHAR(1024) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Name', 'Name'), (2, 'tblDts', 'nActionType', 1, 0, 'Action Type', 'ActionType'),
+    (3, 'tblDts', 'Event_Type', 1, 0, 'Event Type', 'EventType'), (4, 'tblDts', 'Employee_ID', 1, 0, 'Employee', 'EmployeeID'),
+    (5, 'tblDts', 'nPrevAction', 1, 0, 'Previous Action', 'PrevAction'), (6, 'tblDts', 'dEarliestStart', 5, 0, 'Earliest Start', 'EarliestStartDate'),
+    (7, 'tblDts', 'tCommand', 0, 1024, 'Command', 'Command'), (8, 'tblDts', 'tEmailTo', 0, 255, 'Email To', 'EmailTo'),
+    (9, 'tblDts', 'tEmailFrom', 0, 255, 'Email From', 'EmailFrom'), (10, 'tblDts', 'tEmailCc', 0, 255, 'Email Cc', 'EmailCc'),
+    (11, 'tblDts', 'tEmailSubject', 0, 255, 'Email Subject', 'EmailSubject'), (12, 'tblDts', 'mEmailBody', 7, 0, 'Email Body', 'EmailBody'),
+    (13, 'tblDts', 'fEmailBodyIsHTML', 6, 0, 'HTML Body', 'EmailBodyIsHTML'), (14, 'tblDts', 'nTemplateTicketID', 1, 0, 'Template Ticket', 'TemplateTicketID'),
+    (15, 'tblDts', 'tTicketDefaultValues', 0, 1024, 'Ticket Default Values', 'TicketDefaultValues'),
+    (16, 'tblDts', 'nADTask', 1, 0, 'Directory Task', 'ADTask'), (17, 'tblDts', 'tADUserName', 0, 64, 'Directory User', 'ADUserName'),
+    (18, 'tblDts', 'tADOU', 0, 255, 'Directory OU', 'ADOU'), (19, 'tblDts', 'tADGroup', 0, 255, 'Directory Group', 'ADGroup'),
+    (20, 'tblDts', 'tADPassword', 11, 255, 'Directory Password', 'ADPassword'),
+    (21, 'tblDts', 'tADHomeDirectory', 0, 255, 'Home Directory', 'ADHomeDirectory'),
+    (22, 'tblDts', 'tApprovalQuestion', 0, 1024, 'Approval Question', 'ApprovalQuestion'), (23, 'tblDts', 'tSummary', 0, 1024, 'Summary', 'Summary'),
+    (24, 'tblDts', 'nAssetRequestID', 1, 0, 'Asset Request', 'Asset_Request_ID'),
+    (25, 'tblDts', 'nRequestedAssetType', 1, 0, 'Requested Asset Type', 'RequestedAssetType'),
+    (26, 'tblDts', 'nUsageType', 1, 0, 'Usage Type', 'UsageType'), (27, 'tblDts', 'nActionStarted', 1, 0, 'Action Started', 'ActionStarted'),
+    (28, 'tblDts', 'nOwner', 1, 0, 'Owner', 'Owner'), (29, 'tblDts', 'nPriority', 1, 0, 'Priority', 'Priority'),
+    (30, 'tblDts', 'nAssignedWorkTeam', 1, 0, 'Work Team', 'Assigned_Work_Team'), (31, 'tblDts', 'nStatus', 1, 0, 'Status', 'Status'),
+    (32, 'tblDts', 'nMinimumVoters', 1, 0, 'Minimum Voters', 'Minimum_Voters'), (33, 'tblDts', 'mVotersID1', 9, 1024, 'Voters 1', 'Voters_ID1'),
+    (34, 'tblDts', 'mVotersID2', 9, 1024, 'Voters 2', 'Voters_ID2'), (35, 'tblDts', 'mVotersID3', 9, 1024, 'Voters 3', 'Voters_ID3'),
+    (36, 'tblDts', 'nSubmitter', 1, 0, 'Submitter', 'Submitter'), (37, 'tblDts', 'nRequestedAssetOwner', 1, 0, 'Requested For', 'RequestedAssetOwner'),
+    (38, 'tblDts', 'nNumberFulfilled', 1, 0, 'Number Fulfilled', 'Number_Fulfilled'),
+    (39, 'tblDts', 'tAllocatedAssets', 0, 1024, 'Allocated Assets', 'Allocated_Assets');
+UPDATE tblDtsFields SET tLabelCaption = tCaption;
+CREATE TABLE tblActionExec (
+    nActionID INT NOT NULL PRIMARY KEY,
+    nStatus INT NOT NULL,
+    dQueued DATETIME NOT NULL,
+    dExecStart DATETIME NULL,
+    dExecEnd DATETIME NULL,
+    nTicketID INT NULL,
+    tTicketState VARCHAR(128) NULL,
+    tTicketOwner VARCHAR(128) NULL
+);
+CREATE TABLE tblMailQueue (
+    nID INT NOT NULL PRIMARY KEY, tFrom VARCHAR(255) NULL, tRecipients VARCHAR(1024) NULL, tCC VARCHAR(1024) NULL,
+    tSubject VARCHAR(255) NULL, mBodyText LONGTEXT NULL, mAttachments LONGTEXT NULL, fHTMLBody BOOLEAN NULL,
+    tReplyTo VARCHAR(255) NULL, nMessageID INT NULL, fRequireReceipt BOOLEAN NULL
+);
+-- Ann's provisioning (queued, waiting): one action of each type; 8 follows 7, 9 may not start yet.
+-- Frank's deprovisioning (10, 11) and the expired projector's wipe (12) are not queued.
+INSERT INTO tblDts (nID, tName, nActionType, Event_Type, Employee_ID, nPrevAction, dEarliestStart, tCommand, tEmailTo, tEmailFrom,
+    tEmailSubject, mEmailBody, nTemplateTicketID, tTicketDefaultValues, nADTask, tADUserName, tADOU, tADPassword) VALUES
+    (1, 'New starter ticket', 3, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, NULL, NULL, NULL, NULL, NULL),
+    (2, 'Laptop change', 4, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'tName=Laptop for employee %Employee_ID%;nContact=%Employee_ID%', NULL, NULL, NULL, NULL),
+    (3, 'Prepare the desk', 1, 1, 2, NULL, NULL, 'touch /tmp/census-action-3.flag', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+    (4, 'Welcome mail', 2, 1, 2, NULL, NULL, NULL, 'ann@census.example', 'hr@census.example', 'Welcome: %Name%', 'See you on Monday.', NULL, NULL, NULL, NULL, NULL, NULL),
+    (5, 'Hand over the badge', 5, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+    (6, 'Approve the new starter', 6, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+    (7, 'Create the directory account', 7, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 'newstarter', 'ou=Staff', 'Start-1234'),
+    (8, 'Disable the new account until day one', 7, 1, 2, 7, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 7, 'newstarter', NULL, NULL),
+    (9, 'Review after a month', 5, 1, 2, NULL, '2099-01-01', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+    (10, 'Disable the leaver account', 7, 2, 4, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 7, NULL, NULL, NULL),
+    (11, 'Leaver mail', 2, 2, 4, NULL, NULL, NULL, 'it@census.example', 'hr@census.example', 'Leaver: %Name%', 'Collect the kit.', NULL, NULL, NULL, NULL, NULL, NULL),
+    (12, 'Wipe the projector', 1, 2, NULL, NULL, NULL, 'touch /tmp/census-action-12.flag', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
+INSERT INTO tblActionExec (nActionID, nStatus, dQueued) VALUES (1, 1, NOW()), (2, 1, NOW()), (3, 1, NOW()), (4, 1, NOW()),
+    (5, 1, NOW()), (6, 1, NOW()), (7, 1, NOW()), (8, 1, NOW()), (9, 1, NOW());
+-- Asset requests: 20 is approved for creation with its requester as owner, 21 awaits approval; 366 is
+-- the template of the request actions.
+INSERT INTO tblDts (nID, tName, Employee_ID, nAssetRequestID, nRequestedAssetType, nUsageType, nStatus, nNumberFulfilled, tApprovalQuestion, tSummary) VALUES
+    (20, 'Tablet for Ann', 2, 7, 102, 1, 22, 0, NULL, NULL), (21, 'Second tablet for Ann', 2, 7, 102, 1, 14, 0, NULL, NULL),
+    (366, 'Asset request', NULL, NULL, NULL, NULL, NULL, NULL, 'Do you approve this request?', 'Request for a {0}');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 367);
+
+USE CensusHelpDesk;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD nContact INT NULL, ADD nState INT NULL, ADD tOwner VARCHAR(128) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Summary', NULL, NULL, 'Name'), (2, 'tblDts', 'nContact', 1, 0, 'Contact', NULL, NULL, 'Contact'),
+    (3, 'tblDts', 'nState', 8, 3, 'State', 'tblTicketState', 64, 'State'), (4, 'tblDts', 'tOwner', 0, 128, 'Owner', NULL, NULL, 'Owner');
+CREATE TABLE tblTicketState (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblTicketState VALUES (1, 1, 'Open'), (2, 2, 'In Progress'), (3, 3, 'Closed');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES (1, 'tblTicketState', 64, 'tblTicketState', 'State', 2);
+INSERT INTO tblDts (nID, tName, nState, tOwner) VALUES (1, 'Set up a new starter', 1, 'it-team');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 2);
+
+USE CensusChanges;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD nContact INT NULL, ADD nState INT NULL, ADD tOwner VARCHAR(128) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Summary', NULL, NULL, 'Name'), (2, 'tblDts', 'nContact', 1, 0, 'Contact', NULL, NULL, 'Contact'),
+    (3, 'tblDts', 'nState', 8, 3, 'State', 'tblTicketState', 64, 'State'), (4, 'tblDts', 'tOwner', 0, 128, 'Owner', NULL, NULL, 'Owner');
+CREATE TABLE tblTicketState (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblTicketState VALUES (1, 1, 'Open'), (2, 2, 'In Progress'), (3, 3, 'Closed');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES (1, 'tblTicketState', 64, 'tblTicketState', 'State', 2);
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 1);
+
+-- People's jobs: the users' records are the job table (tblUser, setting 2 is 1).
+USE CensusUsers;
+ALTER TABLE tblDts ADD tFirstName VARCHAR(64) NULL, ADD tLastName VARCHAR(64) NULL, ADD Employment_Status INT NULL,
+    ADD Job_Position INT NULL, ADD Unit INT NULL, ADD End_Date DATE NULL, ADD End_Time DATETIME NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
+    (7, 'tblDts', 'tFirstName', 0, 64, 'First Name', 'First_Name'), (8, 'tblDts', 'tLastName', 0, 64, 'Last Name', 'Last_Name'),
+    (15, 'tblDts', 'Employment_Status', 1, 0, 'Employment Status', 'Status');
+UPDATE tblDtsFields SET tLabelCaption = tCaption;
+CREATE VIEW tblUser AS SELECT nID, Job_Position, nJobTitle AS Job_Title, nDepartment AS Department, Unit, End_Date, End_Time, Employment_Status FROM tblDts;
+UPDATE tblDts SET tFirstName = SUBSTRING_INDEX(tName, ' ', 1), tLastName = SUBSTRING_INDEX(tName, ' ', -1), Employment_Status = 1 WHERE nCategory = 1;
+UPDATE tblDts SET mGroups = 'Teachers' WHERE nID = 2;
+UPDATE tblDts SET mGroups = 'IT' WHERE nID = 3;
+INSERT INTO tblDts (nID, tName, tEmail, nLocation, tUserName, nCategory, tFirstName, tLastName, Employment_Status, nJobTitle, nDepartment,
+    End_Date, End_Time) VALUES (4, 'Frank Hill', 'frank@census.example', 1, 'frank', 1, 'Frank', 'Hill', 1, 2, 2, '2024-06-30', '2024-06-30 17:00:00');
+
+USE CensusAssets;
+ALTER TABLE tblDts ADD nAssetClassID INT NULL, ADD dExpirationDate DATETIME NULL, ADD Status INT NULL, ADD nUsageType INT NULL,
+    ADD tShowInSummary VARCHAR(8) NULL, ADD nCurrentQuantity INT NULL, ADD nTotalAllocated INT NULL, ADD nTotalPurchased INT NULL,
+    ADD cTotalCostsOverTime DECIMAL(19,4) NULL, ADD cAverageTotalCostPerUnit DECIMAL(19,4) NULL, ADD nAmountToOrder INT NULL,
+    ADD nMaximumQuantity INT NULL, ADD Quantity INT NULL, ADD nRelatedBulkAsset INT NULL, ADD nNumberRequested INT NULL,
+    ADD nAssetRequestOwner INT NULL, ADD mLevel1Approvers VARCHAR(1024) NULL, ADD mNoApprovalLevel1 VARCHAR(1024) NULL,
+    ADD mLevel2Approvers VARCHAR(1024) NULL, ADD mNoApprovalLevel2 VARCHAR(1024) NULL, ADD mLevel3Approvers VARCHAR(1024) NULL,
+    ADD mNoApprovalLevel3 VARCHAR(1024) NULL, ADD nAssetRequestPriority INT NULL, ADD nAssetRequestWorkTeam INT NULL,
+    ADD nApprovalNeededFor INT NULL, ADD nMinimumApproversRequired INT NULL, ADD nAllocationRule INT NULL, ADD nSubmitter INT NULL,
+    ADD Total DECIMAL(19,4) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
+    (12, 'tblDts', 'nAssetClassID', 1, 0, 'Asset Class', 'Asset_Class_ID'), (32, 'tblDts', 'dExpirationDate', 3, 0, 'Expiration Date', 'Expiration_Date'),
+    (33, 'tblDts', 'Status', 1, 0, 'Provisioning Status', 'Provisioning_Status'), (36, 'tblDts', 'nCurrentQuantity', 1, 0, 'Current Quantity', 'Current_Quantity'),
+    (37, 'tblDts', 'nTotalAllocated', 1, 0, 'Total Allocated', 'Total_Allocated'), (38, 'tblDts', 'nTotalPurchased', 1, 0, 'Total Purchased', 'Total_Purchased'),
+    (39, 'tblDts', 'cTotalCostsOverTime', 2, 0, 'Total Costs', 'Total_Costs_Over_Time'),
+    (40, 'tblDts', 'cAverageTotalCostPerUnit', 2, 0, 'Average Cost', 'Average_Total_Cost_Per_Unit'),
+    (41, 'tblDts', 'nAmountToOrder', 1, 0, 'Amount To Order', 'Amount_to_Order'), (42, 'tblDts', 'nMaximumQuantity', 1, 0, 'Maximum Quantity', 'Maximum_Quantity'),
+    (43, 'tblDts', 'Quantity', 1, 0, 'Quantity', 'Quantity'), (44, 'tblDts', 'nRelatedBulkAsset', 1, 0, 'Bulk Asset', 'Related_Bulk_Asset'),
+    (45, 'tblDts', 'nNumberRequested', 1, 0, 'Number Requested', 'Number_Requested'),
+    (46, 'tblDts', 'nAssetRequestOwner', 1, 0, 'Request Owner', 'Asset_Request_Owner'),
+    (47, 'tblDts', 'mLevel1Approvers', 9, 1024, 'Level 1 Approvers', 'Asset_Request_Level_1_Approvers'),
+    (48, 'tblDts', 'mNoApprovalLevel1', 9, 1024, 'No Approval Level 1', 'No_Approval_Needed_Level_1'),
+    (49, 'tblDts', 'mLevel2Approvers', 9, 1024, 'Level 2 Approvers', 'Asset_Request_Level_2_Approvers'),
+    (50, 'tblDts', 'mNoApprovalLevel2', 9, 1024, 'No Approval Level 2', 'No_Approval_Needed_Level_2'),
+    (51, 'tblDts', 'mLevel3Approvers', 9, 1024, 'Level 3 Approvers', 'Asset_Request_Level_3_Approvers'),
+    (52, 'tblDts', 'mNoApprovalLevel3', 9, 1024, 'No Approval Level 3', 'No_Approval_Needed_Level_3'),
+    (53, 'tblDts', 'nAssetRequestPriority', 1, 0, 'Request Priority', 'Asset_Request_Priority'),
+    (54, 'tblDts', 'nAssetRequestWorkTeam', 1, 0, 'Request Work Team', 'Asset_Request_WorkTeam'),
+    (55, 'tblDts', 'nApprovalNeededFor', 1, 0, 'Approval Needed For', 'Approval_Needed_For'),
+    (56, 'tblDts', 'nMinimumApproversRequired', 1, 0, 'Minimum Approvers', 'Minimum_Approvers_Required'),
+    (57, 'tblDts', 'nAllocationRule', 1, 0, 'Allocation Rule', 'Allocation_Rule'), (58, 'tblDts', 'nSubmitter', 1, 0, 'Submitter', 'Submitter'),
+    (59, 'tblDts', 'Total', 2, 0, 'Total', 'Total');
+UPDATE tblDtsFields SET tLabelCaption = tCaption, nTableDSType = 32;
+INSERT INTO tblStatus VALUES (5, 5, 'Deleted or Returned');
+INSERT INTO tblDts (nID, tName, nAssetClassID, nAssetType, nAssetRequestOwner, mLevel1Approvers, mNoApprovalLevel1, mLevel2Approvers,
+    nAssetRequestPriority, nAssetRequestWorkTeam, nApprovalNeededFor, nMinimumApproversRequired, nAllocationRule) VALUES
+    (101, 'Laptop', 2, NULL, 1, 'IT Managers', NULL, NULL, 1, NULL, 1, 1, 1),
+    (102, 'Tablet', 2, NULL, 1, 'IT Managers', 'IT', 'Principals;%Request Owner%', 2, 3, 1, 1, 3),
+    (103, 'Projector', 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 0);
+INSERT INTO tblDts (nID, tName, nAssetClassID, nAssetType, nNumberRequested, nAllocatedTo, nSubmitter, nMaximumQuantity, Quantity, Total) VALUES
+    (7, 'Tablet request for Ann', 4, 102, 2, 2, 1, NULL, NULL, NULL), (8, 'Cable pack', 3, NULL, NULL, NULL, NULL, 8, NULL, NULL),
+    (9, 'PO-1001 line 1: cable packs', 5, NULL, NULL, NULL, NULL, NULL, 10, 1234.50);
+UPDATE tblNextID SET nID = 10 WHERE tName = 'tblDts';
+UPDATE tblDts SET nRelatedBulkAsset = 8, Quantity = 2 WHERE nID IN (3, 6);
+UPDATE tblDts SET nAssetRequestOwner = 3 WHERE nID = 7;
+UPDATE tblDts SET dExpirationDate = '2024-01-01', nUsageType = 1, tShowInSummary = '-1', Status = 2 WHERE nID = 6;
+UPDATE tblDts SET nUsageType = 1, tShowInSummary = '-1' WHERE nID IN (4, 5);
+UPDATE tblDts SET Status = 3 WHERE nID = 5;
+CREATE TABLE tblAssetPurch (nID INT NOT NULL, nRelID INT NOT NULL);
+INSERT INTO tblAssetPurch VALUES (8, 9);
+CREATE TABLE tblActRes (nActID INT NOT NULL, nResID INT NOT NULL, nStatus INT NOT NULL);
+INSERT INTO tblActRes VALUES (12, 6, 4), (3, 5, 4);
+CREATE TABLE tblEmpRes (nResID INT NOT NULL, nEmpID INT NOT NULL, nRoleID INT NULL);
+INSERT INTO tblEmpRes VALUES (5, 4, 0);

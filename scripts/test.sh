@@ -17,12 +17,13 @@ dotnet build Census.sln -c Release -nologo -v q
 # Census preferences on port 8081, a copy set to the XML preferences on port 8082, and
 # ServiceCensusCore at /connect on port 8080.
 bash "$ROOT/scripts/db.sh" setup
+bash "$ROOT/scripts/ldap.sh" setup
 CENSUS_DASHBOARD_PORT=8081 bash "$ROOT/scripts/start-dashboard.sh" >/dev/null
 rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/dashboard-xml"
 sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
 bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
 CENSUS_CONNECT_PORT=8080 bash "$ROOT/scripts/start-connect.sh" >/dev/null
-trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done' EXIT
+trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop' EXIT
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

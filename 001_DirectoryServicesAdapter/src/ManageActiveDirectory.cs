@@ -290,7 +290,7 @@ namespace DirectoryServicesAdapter
                 var user = GetUser(domain, userName, admin, adminPass);
                 // The group is looked up in the user's context, so it must be resolvable under the
                 // same domain or machine and credentials.
-                var group = GroupPrincipal.FindByIdentity(user.Context, groupName);
+                var group = user != null ? GroupPrincipal.FindByIdentity(user.Context, groupName) : null;
 
                 if (user != null && group != null)
                 {
@@ -314,7 +314,7 @@ namespace DirectoryServicesAdapter
             try
             {
                 var user = GetUser(domain, userName, admin, adminPass);
-                var group = GroupPrincipal.FindByIdentity(user.Context, groupName);
+                var group = user != null ? GroupPrincipal.FindByIdentity(user.Context, groupName) : null;
 
                 // IsMemberOf guards Remove so that removing a non-member saves nothing.
                 if (user != null && group != null && user.IsMemberOf(group))

@@ -107,8 +107,7 @@ namespace MqHRITActionExec
           if (resourcesDat != null && actionsDat != null)
           {
             int[] actionIDs = GetActionIDs(employeeID, type, actionsDat);
-            // Concatenating an array logs only its type name, not the IDs.
-            MqUtilsNET.MqEventLog.LogInformation("actionIDs=" + actionIDs);
+            MqUtilsNET.MqEventLog.LogInformation("actionIDs=" + string.Join(",", actionIDs ?? new int[0]));
 
             if (actionIDs != null)
             {

@@ -31,7 +31,7 @@ namespace MqHRITActionExec
                 MqEventLog.LogInformation("SetAllocatedTotals - Start");
                 MqCensusSessionCore cenSess = new MqCensusSessionCore();
                 var logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (cenSess.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "SERVICE_PASSWORD_HASH_PLACEHOLDER"))
+                if (cenSess.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     var assetProject = cenSess.OpenProject(VNProject.ProjTemplate.CenAsset);
                     // The project is closed before the session; both are skipped if the update

@@ -42,7 +42,7 @@ namespace MqHRITActionExec
             {
                 _session = new MqCensusSessionCore();
                 var logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                _session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "SERVICE_PASSWORD_HASH_PLACEHOLDER");
+                _session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
             }
         }
 

@@ -87,7 +87,8 @@ namespace CyneZo
             UnKnown = NotDefined, Default = NotDefined, Custom = NotDefined,
             Usr = cenUsr, Web = cenWeb, LIC = cenLicenses, dsCensus = cenUsers,
             ProjectSystem = cenDef, FHF_CEN = cenDef,
-            Action = cenDat, Resource = cenDat, MqccDataStore = cenDat, Projects = cenDat, Local = cenDat, Background = cenDat,
+            Resource = cenAssetsDat,
+            Action = cenDat, MqccDataStore = cenDat, Projects = cenDat, Local = cenDat, Background = cenDat,
             StoreFileSystemSQLDB = cenDat, dsCensusSqlDat = cenDat, dsCensusSqlDb = cenDat
         };
 

@@ -181,7 +181,7 @@ namespace Census.Tests.RecordImporterTests
             Assert.Equal(2, assets.Records.GetCount(Where(Asset.DtsFields.SerialNumber, "SN-1002")));
             Assert.Null(AssetWithSerial(session, "SN-9999"));
             assets.Records.GetRecord(4).UpdateField(Asset.DtsFields.Name.ID, "Tablet 01");
-            DeleteAssets(session, "[tSerialNumber]='SN-1002' AND [nAssetType]=2");
+            DeleteAssets(session, "[tSerialNumber]='SN-1002' AND [nAssetType]=102");
             session.CloseSession();
         }
 

@@ -62,7 +62,7 @@ namespace MqCenCore
         }
 
         /// <summary>The fields every assets project has.</summary>
-        public static class DtsFields
+        public class DtsFields
         {
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(1, "tName");
             public static readonly DeclaredDtsField SerialNumber = new DeclaredDtsField(2, "tSerialNumber");
@@ -116,6 +116,39 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Minimum_Approvers_Required = new DeclaredDtsField(56, "nMinimumApproversRequired");
             public static readonly DeclaredDtsField Allocation_Rule = new DeclaredDtsField(57, "nAllocationRule");
             public static readonly DeclaredDtsField Submitter = new DeclaredDtsField(58, "nSubmitter");
+            public static readonly DeclaredDtsField IP_Address = new DeclaredDtsField(60, "tIPAddress");
+            public static readonly DeclaredDtsField WAN_Address = new DeclaredDtsField(61, "tWANAddress");
+            public static readonly DeclaredDtsField Manufacturer_Discovery = new DeclaredDtsField(62, "tManufacturerDiscovery");
+            public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(63, "nOrgUnit");
+            public static readonly DeclaredDtsField ComputerName = new DeclaredDtsField(64, "tComputerName");
+            public static readonly DeclaredDtsField SerialNumber_Discovery = new DeclaredDtsField(65, "tSerialNumberDiscovery");
+            public static readonly DeclaredDtsField Bios_Firmware_Version = new DeclaredDtsField(66, "tBiosFirmwareVersion");
+            public static readonly DeclaredDtsField System_Version = new DeclaredDtsField(67, "tSystemVersion");
+            public static readonly DeclaredDtsField IMEI_MEID = new DeclaredDtsField(68, "tIMEI");
+            public static readonly DeclaredDtsField OrderNumber = new DeclaredDtsField(69, "tOrderNumber");
+            public static readonly DeclaredDtsField Source_Enrollment_Time = new DeclaredDtsField(70, "dSourceEnrollmentTime");
+            public static readonly DeclaredDtsField Google_Status = new DeclaredDtsField(71, "tGoogleStatus");
+            public static readonly DeclaredDtsField RecentUsers = new DeclaredDtsField(72, "mRecentUsers");
+            public static readonly DeclaredDtsField AutoUpdatesExpirationDate = new DeclaredDtsField(73, "dAutoUpdateExpiration");
+            public static readonly DeclaredDtsField ActiveTimes = new DeclaredDtsField(74, "mActiveTimes");
+            public static readonly DeclaredDtsField Source_Timestamp = new DeclaredDtsField(75, "dSourceTimestamp");
+            public static readonly DeclaredDtsField Notes = new DeclaredDtsField(76, "mNotes");
+            /// <summary>The asset's state: its Status.</summary>
+            public static readonly DeclaredDtsField State = Status;
+        }
+    }
+
+    /// <summary>Asset states (the values of Status) that the importers check.</summary>
+    public enum VZStatus
+    {
+        Active = 1
+    }
+
+    /// <summary>The core's declared fields: those of the assets (Asset.DtsFields).</summary>
+    public static class CoreGlobals
+    {
+        public class DtsFields : Asset.DtsFields
+        {
         }
     }
 

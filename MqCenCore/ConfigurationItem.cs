@@ -52,6 +52,13 @@ namespace MqCenCore
             public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(25, "tUniqueFields");
             public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(26, "nImportNewItemsAndSync");
             public static readonly DeclaredDtsField AllowUpdateFromImportSource = new DeclaredDtsField(27, "fAllowUpdateFromImportSource");
+            public static readonly DeclaredDtsField Source_Filter_1 = new DeclaredDtsField(28, "mSourceFilter1");
+            public static readonly DeclaredDtsField Source_Filter_2 = new DeclaredDtsField(29, "tSourceFilter2");
+            public static readonly DeclaredDtsField SyncUsers = new DeclaredDtsField(30, "fSyncUsers");
+            public static readonly DeclaredDtsField SyncCustomFields = new DeclaredDtsField(31, "nSyncCustomFields");
+            public static readonly DeclaredDtsField Filter = new DeclaredDtsField(32, "tFilter");
+            public static readonly DeclaredDtsField AddNewUserDepts = new DeclaredDtsField(33, "nAddNewUserDepts");
+            public static readonly DeclaredDtsField Planned_End_Date = new DeclaredDtsField(34, "dPlannedEndDate");
         }
 
         private int _id;
@@ -86,6 +93,33 @@ namespace MqCenCore
         public MultiChoiceValues GetFieldValueMC(DeclaredDtsField field)
         {
             return DtsRecord.GetFieldValueMC(field);
+        }
+    }
+
+    /// <summary>The installation's configuration items.</summary>
+    public class ConfigurationItemCollection
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public ConfigurationItemCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        /// <summary>The IDs of the rules that import from Google.</summary>
+        public IEnumerable<int> GetGoogleIntegrationIDs()
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.SourceType, (int)ImportRule.SourceSystemType.GOOGLE);
+            return _session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetIDs(sql);
+        }
+    }
+
+    public partial class MqCensusSessionCore
+    {
+        public ConfigurationItemCollection ConfigurationItems
+        {
+            get { return new ConfigurationItemCollection(this); }
         }
     }
 

@@ -25,7 +25,8 @@ namespace MqCenCore
             UserAccount_UsersNotSeentSinceAlertDays = 13,
             ADDomain = 14,
             ADAdmin = 15,
-            ADAdminPassword = 16
+            ADAdminPassword = 16,
+            SystemNotificationsEmail = 17
         }
 
         private readonly MqCensusSessionCore _session;

@@ -43,6 +43,42 @@ namespace MqCenCore
             return ids.Length == 0 ? null : GetRecord(ids[0]);
         }
 
+        public DtsRecord GetRecord(Field field, string value)
+        {
+            return GetRecord(new DeclaredDtsField(field.ID, field.Name), value);
+        }
+
+        /// <summary>The record imported with that ID from an outside system (its ExternalID), or null.</summary>
+        public DtsRecord GetRecordWithExternalID(string externalID)
+        {
+            return GetRecord(Asset.DtsFields.ExternalID, externalID);
+        }
+
+        /// <summary>The first record (lowest ID) meeting the conditions (ChoiceTable.ID_NotFound for none).</summary>
+        public int GetID(ConditionExpressionCollection conditions)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AndToAllWhere(conditions.ToString());
+            int[] ids = GetIDs(sql);
+            return ids.Length == 0 ? ChoiceTable.ID_NotFound : ids[0];
+        }
+
+        public int GetCount(ConditionExpressionCollection conditions)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AndToAllWhere(conditions.ToString());
+            return GetCount(sql);
+        }
+
+        /// <summary>How many records meet the conditions and hold the value in the field.</summary>
+        public int GetCountInQueryAndID(ConditionExpressionCollection conditions, DeclaredDtsField field, string value)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AndToAllWhere(conditions.ToString());
+            sql.AddEqualCondition(field, value);
+            return GetCount(sql);
+        }
+
         /// <summary>The IDs, in order, of the records the builder's conditions select.</summary>
         public int[] GetIDs(SQLStatementBuilder where)
         {

@@ -42,15 +42,17 @@ namespace MqCenCore
             get { return List.Count; }
         }
 
-        public void Add(Field field, object value, string notes = null)
+        /// <summary>The value for the field, in place of any it had; the value added.</summary>
+        public FieldValue Add(Field field, object value, string notes = null)
         {
             Remove(field.ID);
             List.Add(new FieldValue(field, value, notes));
+            return List.Last();
         }
 
-        public void Add(DeclaredDtsField field, object value, string notes = null)
+        public FieldValue Add(DeclaredDtsField field, object value, string notes = null)
         {
-            Add(Project.Fields.GetField(field) ?? new Field { ID = field.ID, Name = field.Name, DataType = field.DataType }, value, notes);
+            return Add(Project.Fields.GetField(field) ?? new Field { ID = field.ID, Name = field.Name, DataType = field.DataType }, value, notes);
         }
 
         /// <summary>A value for the field of that column name; an unknown name adds nothing.</summary>

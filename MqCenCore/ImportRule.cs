@@ -20,6 +20,7 @@ namespace MqCenCore
     {
         internal const string TBL_FIELD_MAP = "tblFieldMap_ImpRule";
         internal const string TBL_DEFAULTS = "tblImpRuleDefaults";
+        internal const string TBL_GROUP_MAP = "tblGroupMap_ImpRule";
 
         /// <summary>The kinds of record a rule imports (a rule's Type).</summary>
         public enum ImportEntityType
@@ -50,6 +51,7 @@ namespace MqCenCore
         }
 
         private List<MappedField> _mappedFields;
+        private readonly List<KeyValuePair<DeclaredDtsField, string>> _addedDefaults = new List<KeyValuePair<DeclaredDtsField, string>>();
 
         public ImportRule(MqCensusSessionCore session) : base(session)
         {
@@ -105,6 +107,41 @@ namespace MqCenCore
         public string ServiceURL
         {
             get { return DtsRecord.GetFieldValueS(DtsFields.ServiceURL); }
+        }
+
+        /// <summary>What the source is asked for (for Google: its OUs, as a multi-choice value).</summary>
+        public string Source_Filter_1
+        {
+            get { return DtsRecord.GetFieldValueS(DtsFields.Source_Filter_1); }
+        }
+
+        /// <summary>A query the source applies on its side.</summary>
+        public string Source_Filter_2
+        {
+            get { return DtsRecord.GetFieldValueS(DtsFields.Source_Filter_2); }
+        }
+
+        public bool SyncUsers
+        {
+            get { return DtsRecord.GetFieldValueL(DtsFields.SyncUsers) != 0; }
+        }
+
+        /// <summary>Whether the fields people edit at the source (user, tag, location, notes) are imported.</summary>
+        public YesNo.Values SyncCustomFields
+        {
+            get { return (YesNo.Values)DtsRecord.GetFieldValueL(DtsFields.SyncCustomFields); }
+        }
+
+        /// <summary>When the rule runs: its schedule is its own record.</summary>
+        public ScheduledTask ScheduledTask
+        {
+            get { return new ScheduledTask(Session) { ID = ID }; }
+        }
+
+        /// <summary>The source's groups and OUs whose members join groups of the installation.</summary>
+        public MappedGroupCollection MappedGroups
+        {
+            get { return new MappedGroupCollection(Session, ID); }
         }
 
         /// <summary>The most records a run processes (0: no limit).</summary>
@@ -177,7 +214,18 @@ namespace MqCenCore
                     values.Add(field, VNDataRow.Get(row, "tValue"));
                 }
             }
+            foreach (var added in _addedDefaults.Where(a => project.Fields.Exists(a.Key.ID)))
+            {
+                values.Add(added.Key, added.Value);
+            }
             return values;
+        }
+
+        /// <summary>A value the rule gives every record it imports from now on, for this run only.</summary>
+        public void AddDefaultValue(DeclaredDtsField field, string value)
+        {
+            _addedDefaults.RemoveAll(a => a.Key.ID == field.ID);
+            _addedDefaults.Add(new KeyValuePair<DeclaredDtsField, string>(field, value));
         }
 
         /// <summary>Starts a run: the counters are reset and, with markRunStart, the run's start is saved as its last run.</summary>
@@ -257,6 +305,21 @@ namespace MqCenCore
             return new[] { processed?.TimeStamp ?? DateTime.MinValue, processed2?.TimeStamp ?? DateTime.MinValue }.Max();
         }
 
+        /// <summary>Where a run starts when its caller does not say: the last asset the rule imported (MinValue: everything).</summary>
+        public DateTime GetTimestampToImportFrom(VNProject project, ImportProcessParameters parameters)
+        {
+            return LastTSRecordImported_Assets(project);
+        }
+
+        /// <summary>How many assets of the project the rule imported since then.</summary>
+        public int CountImportedSince_Assets(VNProject project, DateTime since)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(Asset.DtsFields.IntegrationSource, ID);
+            sql.AddGTCondition(Asset.DtsFields.Last_Imported_Date.Name, since.AddTicks(-1));
+            return project.Records.GetCount(sql);
+        }
+
         /// <summary>When the rule last imported an asset into the project (MinValue for never).</summary>
         public DateTime LastTSRecordImported_Assets(VNProject project)
         {
@@ -271,6 +334,21 @@ namespace MqCenCore
             sql.AddEqualCondition(source.Name, ID);
             sql.Sort(imported.Name, OrderDirection.Descending);
             return MqCenUtils.IfNullDate(project.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteScalar(sql));
+        }
+    }
+
+    /// <summary>
+    /// A configuration item that runs on a schedule: its last run is the record's LastRun.
+    /// </summary>
+    public class ScheduledTask : ConfigurationItem
+    {
+        public ScheduledTask(MqCensusSessionCore session) : base(session)
+        {
+        }
+
+        public DateTime LastRun
+        {
+            get { return DtsRecord.GetFieldValueD(DtsFields.LastRun); }
         }
     }
 
@@ -318,6 +396,13 @@ namespace MqCenCore
             return ids.Select(id => new ImportRule(session) { ID = id }).ToList();
         }
 
+        /// <summary>The rule of that ID (null when there is none).</summary>
+        public static ImportRule Get(int id, MqCensusSessionCore session)
+        {
+            var rule = new ImportRule(session) { ID = id };
+            return rule.DtsRecord == null ? null : rule;
+        }
+
         public static List<ImportRule> LoadEnabled(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType sourceSystem, MqCensusSessionCore session)
         {
             return Load(entityType, sourceSystem, session).Where(r => r.Enabled).ToList();
@@ -336,6 +421,15 @@ namespace MqCenCore
         public bool UseImportContinuation { get; set; }
         /// <summary>How many items the run expects (0: estimated from the rule's last run).</summary>
         public int EstimatedTotalToProcess { get; set; }
+        /// <summary>The fields an update may write (null: all).</summary>
+        public List<int> OnlyImportTheseFields { get; set; }
+        /// <summary>The window of changes the run asks the source for (MaxValue: not set).</summary>
+        public DateTime ImportFromTS { get; set; } = DateTime.MaxValue;
+        public DateTime ImportUntilTS { get; set; } = DateTime.MaxValue;
+        /// <summary>Whether only items new at the source since ImportFromTS are asked for.</summary>
+        public bool QueryNewEntitiesOnly { get; set; }
+        /// <summary>The one item the run asks for ("" for all).</summary>
+        public string ImportItemOnly { get; set; } = "";
     }
 
     /// <summary>
@@ -390,6 +484,76 @@ namespace MqCenCore
         public string Get(string column)
         {
             return VNDataRow.Get(column);
+        }
+
+        /// <summary>Puts the value in the column mapped to the field (none: nothing).</summary>
+        public void Set(DeclaredDtsField field, string value)
+        {
+            MappedField mapped = _mappedFields.FirstOrDefault(m => m.FieldID == field.ID);
+            if (mapped != null && VNDataRow.ColumnExists(VNDataRow.DataRow, mapped.ExternalFieldName))
+            {
+                VNDataRow.DataRow[mapped.ExternalFieldName] = value;
+            }
+        }
+    }
+
+    /// <summary>A group of the source (or an OU, its path starting with '/') mapped to a group of the installation.</summary>
+    public class MappedEntity
+    {
+        public string ExternalName { get; set; } = "";
+        public string InternalName { get; set; } = "";
+
+        public bool IsOU
+        {
+            get { return ExternalName.StartsWith("/"); }
+        }
+    }
+
+    /// <summary>A rule's mapped groups and OUs: the rows of tblGroupMap_ImpRule (nID = the rule).</summary>
+    public class MappedGroupCollection
+    {
+        public MappedGroupCollection(MqCensusSessionCore session, int ruleID)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.SelectAll(ImportRule.TBL_GROUP_MAP);
+            sql.AddEqualCondition("nID", ruleID);
+            List = session.DataStore(VNDataStore.DataStoreType.FHF_CEN).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
+                .Select(row => new MappedEntity { ExternalName = VNDataRow.Get(row, "tExternalName"), InternalName = VNDataRow.Get(row, "tInternalName") }).ToList();
+        }
+
+        public List<MappedEntity> List { get; private set; }
+
+        public bool AllExternalGroupsAreOUs()
+        {
+            return List.All(m => m.IsOU);
+        }
+
+        public IEnumerable<string> GetExternalOUs()
+        {
+            return List.Where(m => m.IsOU).Select(m => m.ExternalName);
+        }
+
+        public IEnumerable<string> GetExternalGroups()
+        {
+            return List.Where(m => !m.IsOU).Select(m => m.ExternalName);
+        }
+
+        /// <summary>The groups mapped to the source groups named (joined with ';').</summary>
+        public string GetGroupsListFromExtGroups(List<string> externalGroups)
+        {
+            return Join(List.Where(m => !m.IsOU && externalGroups != null && externalGroups.Contains(m.ExternalName, StringComparer.OrdinalIgnoreCase)));
+        }
+
+        /// <summary>The groups mapped to the OU or to an OU above it (joined with ';').</summary>
+        public string GetGroupsListFromOU(string ou)
+        {
+            string path = "/" + (ou ?? "").Trim('/') + "/";
+            return Join(List.Where(m => m.IsOU && path.StartsWith(m.ExternalName.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)));
+        }
+
+        private static string Join(IEnumerable<MappedEntity> mapped)
+        {
+            return string.Join(MultiChoiceValues.DELIMITER.ToString(), mapped.Select(m => m.InternalName).Distinct());
         }
     }
 

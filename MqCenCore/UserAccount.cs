@@ -1,5 +1,6 @@
 using CyneZo;
 using MqUtilsNET;
+using System;
 using System.Linq;
 
 namespace MqCenCore
@@ -40,6 +41,18 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Groups = new DeclaredDtsField(13, "mGroups");
             public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(14, "tEmployeeID");
             public static readonly DeclaredDtsField Status = new DeclaredDtsField(15, "Employment_Status");
+            public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(16, "tOrgUnit");
+            public static readonly DeclaredDtsField Phone_1 = new DeclaredDtsField(17, "tPhone1");
+            public static readonly DeclaredDtsField Phone_2 = new DeclaredDtsField(18, "tPhone2");
+            public static readonly DeclaredDtsField Phone_3 = new DeclaredDtsField(19, "tPhone3");
+            public static readonly DeclaredDtsField Country = new DeclaredDtsField(20, "tCountry");
+            public static readonly DeclaredDtsField StateProv = new DeclaredDtsField(21, "tStateProv");
+            public static readonly DeclaredDtsField PostalCode = new DeclaredDtsField(22, "tPostalCode");
+            public static readonly DeclaredDtsField City = new DeclaredDtsField(23, "tCity");
+            public static readonly DeclaredDtsField StreetAddress_1 = new DeclaredDtsField(24, "tStreetAddress1");
+            public static readonly DeclaredDtsField LastLogonTime = new DeclaredDtsField(25, "dLastLogon");
+            public static readonly DeclaredDtsField Comments = new DeclaredDtsField(26, "mComments");
+            public static readonly DeclaredDtsField DisplayPic = new DeclaredDtsField(27, "tDisplayPic");
         }
 
         public UserAccount(MqCensusSessionCore session, int userID)
@@ -50,6 +63,12 @@ namespace MqCenCore
 
         public int ID { get; private set; }
         public DtsRecord DtsRecUser { get; private set; }
+
+        /// <summary>The account's ID in the system it was imported from.</summary>
+        public string ExternalID
+        {
+            get { return DtsRecUser?.GetFieldValueS(DtsFields.ExternalID) ?? ""; }
+        }
 
         /// <summary>Marks the person as no longer employed.</summary>
         public void Terminate()
@@ -65,6 +84,7 @@ namespace MqCenCore
         public string Name { get; set; } = "";
         public string Email { get; set; } = "";
         public string ExternalID { get; set; } = "";
+        public int LocationID { get; set; }
     }
 
     /// <summary>The people of the Users project (organizations left out).</summary>
@@ -78,10 +98,10 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The first person (lowest ID) whose ID, user name, email, external ID or employee ID is
-        /// the key (null for none).
+        /// The first person (lowest ID) whose ID (unless left out), user name, email, external ID
+        /// or employee ID is the key (null for none).
         /// </summary>
-        public UserAccount FirstWithAnyKey(string key)
+        public UserAccount FirstWithAnyKey(string key, bool matchRecordID = true)
         {
             if (string.IsNullOrWhiteSpace(key))
             {
@@ -91,7 +111,7 @@ namespace MqCenCore
             var sql = new SQLStatementBuilder();
             var keys = new[] { UserAccount.DtsFields.UserName, UserAccount.DtsFields.Email_1, UserAccount.DtsFields.ExternalID, UserAccount.DtsFields.EmployeeID }
                 .Where(f => users.Fields.Exists(f.ID)).Select(f => SQLStatementBuilder.BracketColumn(f.Name) + "=" + VNString.SurroundSingleQuote(key)).ToList();
-            if (key.IsNumeric())
+            if (matchRecordID && key.IsNumeric())
             {
                 keys.Add(SQLStatementBuilder.BracketColumn(DBTable.DEFAULT_FLD_ID) + "=" + MqCenUtils.IfNullL(key));
             }
@@ -119,6 +139,12 @@ namespace MqCenCore
         {
             get { return DtsRec?.GetFieldValueS(UserAccount.DtsFields.Full_Name) ?? ""; }
         }
+
+        /// <summary>The country of the organization's location ("" when it has none).</summary>
+        public string ResolveCountry()
+        {
+            return VNLocation.ParseShortName(DtsRec?.GetFieldValueS(UserAccount.DtsFields.Location) ?? "", VNLocation.LevelEnum.Country);
+        }
     }
 
     /// <summary>The organizations of the installation.</summary>
@@ -144,6 +170,26 @@ namespace MqCenCore
             return Users.Records.GetIDs(sql).Length > 0;
         }
 
+        /// <summary>The organization whose external ID that is (null for none).</summary>
+        public OrganizationAccount FindWithExternalID(string externalID)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(UserAccount.DtsFields.ExternalID.Name, externalID);
+            sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
+            int[] ids = Users.Records.GetIDs(sql);
+            return ids.Length == 0 ? null : new OrganizationAccount(_session, ids[0]);
+        }
+
+        /// <summary>The first organization whose email is of the same domain as the email (null for none).</summary>
+        public OrganizationAccount FindFromMemberEmail(string email)
+        {
+            string domain = "@" + (email ?? "").Split('@').Last();
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
+            return Users.Records.GetIDs(sql).Select(id => new OrganizationAccount(_session, id))
+                .FirstOrDefault(o => o.DtsRec.GetFieldValueS(UserAccount.DtsFields.Email_1).EndsWith(domain, StringComparison.OrdinalIgnoreCase));
+        }
+
         /// <summary>A new organization; its ID (0 when it could not be saved).</summary>
         public int Create(UserAccountBase organization)
         {
@@ -152,6 +198,10 @@ namespace MqCenCore
             values.Add(UserAccount.DtsFields.Email_1, organization.Email);
             values.Add(UserAccount.DtsFields.ExternalID, organization.ExternalID);
             values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
+            if (organization.LocationID > 0)
+            {
+                values.Add(UserAccount.DtsFields.Location, organization.LocationID);
+            }
             return Users.Records.Create(values);
         }
     }

@@ -1,17 +1,47 @@
 using CyneZo;
 using MqUtilsNET;
+using System;
+using System.Globalization;
+using System.Linq;
 
 namespace MqCenCore
 {
-    /// <summary>A location of the installation: a value of the users' Location choice list.</summary>
+    /// <summary>
+    /// A location of the installation: a value of the users' Location choice list. A location's
+    /// name is its full name, its levels (country, city, school, ...) joined with '\'.
+    /// </summary>
     public class VNLocation
     {
+        private readonly MqCensusSessionCore _session;
+
+        /// <summary>The levels of a full name (Child: the last one).</summary>
+        public enum LevelEnum
+        {
+            Country = 1,
+            City = 2,
+            School = 3,
+            Child = 99
+        }
+
         public VNLocation(MqCensusSessionCore session, int id)
         {
+            _session = session;
             ID = id;
         }
 
         public int ID { get; private set; }
+
+        public string ResolveFullName()
+        {
+            return _session.Locations.Choices.GetName(ID);
+        }
+
+        /// <summary>The name of the level in a full name ("" when it has none).</summary>
+        public static string ParseShortName(string fullName, LevelEnum level)
+        {
+            string[] levels = (fullName ?? "").Split('\\').Select(l => l.Trim()).ToArray();
+            return level == LevelEnum.Child ? levels.Last() : levels.ElementAtOrDefault((int)level - 1) ?? "";
+        }
     }
 
     /// <summary>
@@ -27,7 +57,7 @@ namespace MqCenCore
             _session = session;
         }
 
-        private ChoiceTable Locations
+        internal ChoiceTable Choices
         {
             get { return _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues; }
         }
@@ -35,13 +65,43 @@ namespace MqCenCore
         /// <summary>The location with that ID, name or alias (null for none).</summary>
         public VNLocation FirstWithAnyKey(string key)
         {
-            ChoiceTable locations = Locations;
+            ChoiceTable locations = Choices;
             if (key.IsNumeric() && locations.ValueExists(MqCenUtils.IfNullL(key)))
             {
                 return new VNLocation(_session, MqCenUtils.IfNullL(key));
             }
             locations.FirstNameFromAlias(key, out int id);
             return id > 0 ? new VNLocation(_session, id) : null;
+        }
+
+        /// <summary>The English name of the country of an ISO code ("" when it is unknown).</summary>
+        public static string GetCountryName(string countryCode)
+        {
+            try
+            {
+                return new RegionInfo(countryCode).EnglishName;
+            }
+            catch (ArgumentException)
+            {
+                return "";
+            }
+        }
+
+        /// <summary>The first location whose last level is that name (null for none).</summary>
+        public VNLocation GetByShortName(string shortName)
+        {
+            ChoiceValue found = Choices.GetChoices().FirstOrDefault(c => string.Equals(VNLocation.ParseShortName(c.Name, VNLocation.LevelEnum.Child), shortName, StringComparison.OrdinalIgnoreCase));
+            return found == null ? null : new VNLocation(_session, found.ID);
+        }
+
+        /// <summary>
+        /// The location of the most precise level an outside system gives (building or school,
+        /// else city, else country), found or, with create, added.
+        /// </summary>
+        public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool create)
+        {
+            string name = new[] { location.Building_School, location.City, location.Country }.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n));
+            return name == null ? null : FindMatchOrCreateInLevel(name, null, field, create);
         }
 
         /// <summary>

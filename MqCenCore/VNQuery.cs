@@ -64,6 +64,12 @@ namespace MqCenCore
             Append(new ConditionExpression(sql.WhereCondition));
         }
 
+        /// <summary>The conditions, for a log.</summary>
+        public string Print()
+        {
+            return ToString();
+        }
+
         /// <summary>The SQL condition of all the expressions ("" when there is none).</summary>
         public override string ToString()
         {

@@ -4,10 +4,10 @@ namespace MqUtilsNET
 {
     public static class VNDate
     {
-        /// <summary>Local time of a Unix time given in milliseconds.</summary>
-        public static DateTime UnixTimestampToDate(long ms)
+        /// <summary>Local time of a Unix time given in seconds.</summary>
+        public static DateTime UnixTimestampToDate(long seconds)
         {
-            return DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime;
+            return DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime;
         }
     }
 }

@@ -126,3 +126,9 @@ CREATE TABLE tblImpRuleDefaults (
     nFieldID INT NOT NULL,
     tValue VARCHAR(1024) NULL
 );
+-- The source's groups, or OUs (a path starting with '/'), whose members join a group (by name).
+CREATE TABLE tblGroupMap_ImpRule (
+    nID INT NOT NULL,
+    tExternalName VARCHAR(255) NOT NULL,
+    tInternalName VARCHAR(255) NOT NULL
+);

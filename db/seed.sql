@@ -442,7 +442,7 @@ INSERT INTO tblDts (nID, tName, nAssetClassID, nAssetType, nAssetRequestOwner, m
 INSERT INTO tblDts (nID, tName, nAssetClassID, nAssetType, nNumberRequested, nAllocatedTo, nSubmitter, nMaximumQuantity, Quantity, Total) VALUES
     (7, 'Tablet request for Ann', 4, 102, 2, 2, 1, NULL, NULL, NULL), (8, 'Cable pack', 3, NULL, NULL, NULL, NULL, 8, NULL, NULL),
     (9, 'PO-1001 line 1: cable packs', 5, NULL, NULL, NULL, NULL, NULL, 10, 1234.50);
-UPDATE tblNextID SET nID = 10 WHERE tName = 'tblDts';
+UPDATE tblNextID SET nID = 104 WHERE tName = 'tblDts';
 UPDATE tblDts SET nRelatedBulkAsset = 8, Quantity = 2 WHERE nID IN (3, 6);
 UPDATE tblDts SET nAssetRequestOwner = 3 WHERE nID = 7;
 UPDATE tblDts SET dExpirationDate = '2024-01-01', nUsageType = 1, tShowInSummary = '-1', Status = 2 WHERE nID = 6;
@@ -454,3 +454,54 @@ CREATE TABLE tblActRes (nActID INT NOT NULL, nResID INT NOT NULL, nStatus INT NO
 INSERT INTO tblActRes VALUES (12, 6, 4), (3, 5, 4);
 CREATE TABLE tblEmpRes (nResID INT NOT NULL, nEmpID INT NOT NULL, nRoleID INT NULL);
 INSERT INTO tblEmpRes VALUES (5, 4, 0);
+
+-- Google Workspace (the stand-in of scripts/google.sh; its data in db/google.json). Rule 52 syncs
+-- the Chromebooks of the OU /Schools (and those under it) and the users of the mapped OUs and
+-- groups; rule 53 is the South Academy tenant, not enabled. Imported devices are In Use; the
+-- health check's notices go to the administrator (setting 17).
+USE CensusLic;
+INSERT INTO tblSettings (nID, tName, tValue) VALUES (17, 'SystemNotificationsEmail', 'admin@census.example');
+USE CensusConfig;
+ALTER TABLE tblDts ADD mSourceFilter1 VARCHAR(1024) NULL, ADD tSourceFilter2 VARCHAR(255) NULL, ADD fSyncUsers BOOLEAN NULL,
+    ADD nSyncCustomFields INT NULL, ADD tFilter VARCHAR(255) NULL, ADD nAddNewUserDepts INT NULL, ADD dPlannedEndDate DATETIME NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
+    (28, 'tblDts', 'mSourceFilter1', 0, 1024, 'Source Filter 1', 'Source_Filter_1'),
+    (29, 'tblDts', 'tSourceFilter2', 0, 255, 'Source Filter 2', 'Source_Filter_2'), (30, 'tblDts', 'fSyncUsers', 6, 0, 'Sync Users', 'SyncUsers'),
+    (31, 'tblDts', 'nSyncCustomFields', 1, 0, 'Sync Custom Fields', 'SyncCustomFields'), (32, 'tblDts', 'tFilter', 0, 255, 'Filter', 'Filter'),
+    (33, 'tblDts', 'nAddNewUserDepts', 1, 0, 'Add New User Departments', 'AddNewUserDepts'),
+    (34, 'tblDts', 'dPlannedEndDate', 5, 0, 'Planned End Date', 'Planned_End_Date');
+UPDATE tblDtsFields SET tLabelCaption = tCaption;
+INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tTenantID, tClientID, tSecretKey, mSourceFilter1, fSyncUsers,
+    nSyncCustomFields, nAddNewUserDepts, nImportNewItemsAndSync, nMaximumItems, tUniqueFields) VALUES
+    (52, 'Google Workspace', 2, 5, 1, 'C01north', 'census-sample.apps.googleusercontent.com', 'sample-google-secret', '/Schools', 1, 1, 1, 1, 0, ''),
+    (53, 'Google (South Academy)', 2, 5, 0, 'C02south', 'census-sample.apps.googleusercontent.com', 'sample-google-secret', NULL, 1, 0, 0, 1, 0, '');
+UPDATE tblNextID SET nID = 54 WHERE tName = 'tblDts';
+USE CensusDef;
+INSERT INTO tblGroupMap_ImpRule (nID, tExternalName, tInternalName) VALUES
+    (52, '/Students', 'Students'), (52, 'Teachers', 'Teachers'), (52, 'Volunteers', 'Volunteers');
+INSERT INTO tblImpRuleDefaults (nID, nFieldID, tValue) VALUES (52, 3, 'In Use');
+USE CensusAssets;
+ALTER TABLE tblDts ADD tIPAddress VARCHAR(64) NULL, ADD tWANAddress VARCHAR(64) NULL, ADD tManufacturerDiscovery VARCHAR(128) NULL,
+    ADD nOrgUnit INT NULL, ADD tComputerName VARCHAR(128) NULL, ADD tSerialNumberDiscovery VARCHAR(64) NULL,
+    ADD tGoogleStatus VARCHAR(32) NULL, ADD mRecentUsers LONGTEXT NULL, ADD dAutoUpdateExpiration DATETIME NULL,
+    ADD mActiveTimes LONGTEXT NULL, ADD dSourceTimestamp DATETIME NULL, ADD mNotes LONGTEXT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (60, 'tblDts', 'tIPAddress', 0, 64, 'IP Address', NULL, NULL, 'IP_Address'), (61, 'tblDts', 'tWANAddress', 0, 64, 'WAN Address', NULL, NULL, 'WAN_Address'),
+    (62, 'tblDts', 'tManufacturerDiscovery', 0, 128, 'Manufacturer (Discovery)', NULL, NULL, 'Manufacturer_Discovery'),
+    (63, 'tblDts', 'nOrgUnit', 8, 3, 'Organizational Unit', 'tblOrgUnits', 64, 'Organizational_Unit'),
+    (64, 'tblDts', 'tComputerName', 0, 128, 'Computer Name', NULL, NULL, 'ComputerName'),
+    (65, 'tblDts', 'tSerialNumberDiscovery', 0, 64, 'Serial Number (Discovery)', NULL, NULL, 'SerialNumber_Discovery'),
+    (71, 'tblDts', 'tGoogleStatus', 0, 32, 'Google Status', NULL, NULL, 'Google_Status'),
+    (72, 'tblDts', 'mRecentUsers', 7, 0, 'Recent Users', NULL, NULL, 'RecentUsers'),
+    (73, 'tblDts', 'dAutoUpdateExpiration', 3, 0, 'Auto Update Expiration', NULL, NULL, 'AutoUpdatesExpirationDate'),
+    (74, 'tblDts', 'mActiveTimes', 7, 0, 'Active Times', NULL, NULL, 'ActiveTimes'),
+    (75, 'tblDts', 'dSourceTimestamp', 5, 0, 'Last Sync', NULL, NULL, 'Source_Timestamp'), (76, 'tblDts', 'mNotes', 7, 0, 'Notes', NULL, NULL, 'Notes');
+UPDATE tblDtsFields SET tLabelCaption = tCaption, nTableDSType = 32;
+CREATE TABLE tblOrgUnits (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (3, 'tblOrgUnits', 64, 'tblOrgUnits', 'Organizational Unit', 2);
+USE CensusUsers;
+ALTER TABLE tblDts ADD tOrgUnit VARCHAR(255) NULL, ADD tPhone1 VARCHAR(64) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
+    (16, 'tblDts', 'tOrgUnit', 0, 255, 'Organizational Unit', 'Organizational_Unit'), (17, 'tblDts', 'tPhone1', 0, 64, 'Phone', 'Phone_1');
+UPDATE tblDtsFields SET tLabelCaption = tCaption;

@@ -15,22 +15,24 @@ dotnet build Census.sln -c Release -nologo -v q
 # The tests run against the sample installation on the local MariaDB, and the web apps' tests
 # over HTTP against the apps served as the start scripts serve them: the dashboard with the
 # Census preferences on port 8081, a copy set to the XML preferences on port 8082, and
-# ServiceCensusCore at /connect on port 8080.
+# ServiceCensusCore at /connect on port 8080; the Google imports against the Google stand-in,
+# which CENSUS_GOOGLE_URL points the Directory library at.
 bash "$ROOT/scripts/db.sh" setup
 bash "$ROOT/scripts/ldap.sh" setup
+bash "$ROOT/scripts/google.sh" setup
 CENSUS_DASHBOARD_PORT=8081 bash "$ROOT/scripts/start-dashboard.sh" >/dev/null
 rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/dashboard-xml"
 sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
 bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
 CENSUS_CONNECT_PORT=8080 bash "$ROOT/scripts/start-connect.sh" >/dev/null
-trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop' EXIT
+trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop; bash "$ROOT/scripts/google.sh" stop' EXIT
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 # The tests' own registry (Mono keeps it in files), where they set the installation folder.
 rm -rf "$ROOT/.run/registry"
-MONO_REGISTRY_PATH="$ROOT/.run/registry" mono "$RUNNER" tests/bin/Release/Census.Tests.dll -noappdomain -noshadow | tee .run/tests.log
+CENSUS_GOOGLE_URL="http://127.0.0.1:${CENSUS_GOOGLE_PORT:-8092}/" MONO_REGISTRY_PATH="$ROOT/.run/registry" mono "$RUNNER" tests/bin/Release/Census.Tests.dll -noappdomain -noshadow | tee .run/tests.log
 status=${PIPESTATUS[0]}
 set -e
 totals="$(grep -E 'Total: [0-9]+' .run/tests.log | tail -1)"

@@ -19,7 +19,7 @@ namespace RecordImporter
         //-----------------------------------------------------------
         #region private properties & functions
 
-        private readonly MqCensusSessionCore _session;
+        protected MqCensusSessionCore _session;
         private readonly StringBuilder _logAssetsImported;
         private readonly StringBuilder _logAssetsSynced;
         private List<int> _uniqueFieldIDs;

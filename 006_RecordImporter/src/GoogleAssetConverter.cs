@@ -17,7 +17,7 @@ namespace RecordImporter
     /// <summary>
     /// Google asset converter.
     /// </summary>
-    public class GoogleAssetConverter : AssetConverter<ChromeOsDevice, ChromeOsDevices>
+    public partial class GoogleAssetConverter : AssetConverter<ChromeOsDevice, ChromeOsDevices>
     {
         private string GetAnnotatedLocation(ChromeOsDevice device, object sourceValue)
         {

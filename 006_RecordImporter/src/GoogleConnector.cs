@@ -267,6 +267,9 @@ namespace RecordImporter
             bool isRetriable = false;
 
             string errorMsg = e.Message.ToLower();
+            // Google gives the reason of an error in its Errors, not in the message.
+            var googleError = (e as Google.GoogleApiException)?.Error;
+            if (googleError?.Errors != null) errorMsg += " " + string.Join(" ", googleError.Errors.Select(x => x.Reason)).ToLower();
             if (errorMsg.Contains("internalservererror") || errorMsg.Contains("ratelimitexceeded"))
             {
                 isRetriable = true;
@@ -645,7 +648,7 @@ namespace RecordImporter
                 var response = _directoryService.Orgunits.Get(_importRule.TenantID, ouName).Execute();
                 _importRule.Logger.LogInformation("OrgUnit details:" + VNString.JSON_Serialize(response));
 
-                string id = response.OrgUnitId;
+                return response.OrgUnitId;
             }
             catch (Exception ex)
             {

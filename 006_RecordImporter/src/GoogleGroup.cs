@@ -20,12 +20,18 @@ namespace RecordImporter
         DirectoryService _gdirectorySvc = null;
         ImportRule _importRule = null;
         string _groupName = null;
+        // The IDs of the groups expanded so far, shared with the nested groups so that a cycle
+        // ends; a nested group is given by its ID.
+        readonly HashSet<string> _groupsExpanded;
+        readonly bool _isNested;
 
-        public GoogleGroup(string groupName, DirectoryService gdirectorySvc, ImportRule importRule)
+        public GoogleGroup(string groupName, DirectoryService gdirectorySvc, ImportRule importRule, HashSet<string> groupsExpanded = null)
         {
             _gdirectorySvc = gdirectorySvc;
             _importRule = importRule;
             _groupName = groupName;
+            _isNested = groupsExpanded != null;
+            _groupsExpanded = groupsExpanded ?? new HashSet<string>();
         }
 
         /// <summary>
@@ -59,16 +65,17 @@ namespace RecordImporter
                     {
                         foreach (var user in users)
                         {
-                            // Nested groups are expanded in full. The same user reached through
+                            // Each nested group is expanded once. The same user reached through
                             // several groups is added once for each path, because emails are not
                             // de-duplicated.
                             if (user.Type == MEMBER_TYPE_GROUP)
                             {
+                                if (!_groupsExpanded.Add(user.Id)) continue;
                                 //The member is a group that itself contains users.
                                 _importRule.Logger.LogInformation("\nOne member is a group: " + user.Id + ", so we'll get the members inside...");
 
                                 //Get the members of that member group (recursive):
-                                GoogleGroup memberGroup = new GoogleGroup(user.Id, _gdirectorySvc, _importRule);
+                                GoogleGroup memberGroup = new GoogleGroup(user.Id, _gdirectorySvc, _importRule, _groupsExpanded);
                                 memberUserEmails.AddRange(memberGroup.GetAllMemberUsers());
                             }
                             else
@@ -100,7 +107,7 @@ namespace RecordImporter
             try
             {
                 //Get the group id
-                if (!string.IsNullOrEmpty(_groupName))
+                if (!string.IsNullOrEmpty(_groupName) && !_isNested)
                 {
                     var request = _gdirectorySvc.Groups.List();
                     request.Customer = _importRule.TenantID;
@@ -140,6 +147,7 @@ namespace RecordImporter
                 {
                     id = _groupName; //Sometimes the group name is just going to be an id, so let's pass through it.
                 }
+                _groupsExpanded.Add(id);
 
                 var request = _gdirectorySvc.Members.List(id);
                 request.MaxResults = 100;

@@ -478,7 +478,7 @@ namespace RecordImporter
             return shouldContinueImport;
         }
 
-        public void Import(object param1,ref U param2, IExternalEntityConverter<S, T, U> converter, FieldValueCollection fieldsToSaveInConfigItem)
+        public void Import(object param1,ref U param2, IExternalEntityConverter<S, T, U> converter, FieldValueCollection fieldsToSaveInConfigItem = null)
         {
             try
             {

@@ -2,6 +2,7 @@ using CyneZo;
 using MqCenCore;
 using MqUtilsNET;
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
@@ -26,6 +27,15 @@ namespace RecordImporter
 
         public ImportRule ImpRuleDefinition { get; private set; }
 
+        /// <summary>How an outside system's objects become rows (which are admitted, how values convert).</summary>
+        public IImportRecordConverter CustomConverter { get; set; }
+
+        /// <summary>Imports one page of an outside system's objects, made into rows by the custom converter.</summary>
+        public void SyncPage<T>(IList<T> page, string[] addToGroups)
+        {
+            Import(new ImportToDataTableConverter(CustomConverter).Convert(page, ImpRuleDefinition), addToGroups);
+        }
+
         public void Import(DataTable records, string[] addToGroups)
         {
             VNProject users = _session.Projects.GetUsersProject();
@@ -42,7 +52,7 @@ namespace RecordImporter
                     string[] keys = ImpRuleDefinition.UniqueFields != ""
                         ? new[] { mapped.Get(ImpRuleDefinition.UniqueFields) }
                         : new[] { mapped.Get(UserAccount.DtsFields.ExternalID), mapped.Get(UserAccount.DtsFields.UserName), mapped.Get(UserAccount.DtsFields.Email_1) };
-                    UserAccount user = keys.Select(k => _session.UserAccounts.FirstWithAnyKey(k)).FirstOrDefault(u => u != null);
+                    UserAccount user = keys.Select(k => _session.UserAccounts.FirstWithAnyKey(k, false)).FirstOrDefault(u => u != null);
                     if (addToGroups != null && addToGroups.Length > 0)
                     {
                         var groups = new MultiChoiceValues(user?.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Groups));

@@ -66,10 +66,17 @@ namespace Census.Tests.DirectoryServicesAdapterTests
             return name;
         }
 
-        /// <summary>The errors the method has logged (in the folder MONO_EVENTLOG_TYPE names).</summary>
-        private static int Logged(string method)
+        /// <summary>How many entries the event log has (in the folder MONO_EVENTLOG_TYPE names).</summary>
+        private static int LogSize()
         {
-            return !EventLog.Exists(MqEventLog.EVENT_LOG) ? 0 : new EventLog(MqEventLog.EVENT_LOG).Entries.Cast<EventLogEntry>()
+            return !EventLog.Exists(MqEventLog.EVENT_LOG) ? 0 : new EventLog(MqEventLog.EVENT_LOG).Entries.Count;
+        }
+
+        /// <summary>The errors the method has logged since the log had that many entries.</summary>
+        private static int Logged(string method, int since)
+        {
+            EventLogEntryCollection entries = new EventLog(MqEventLog.EVENT_LOG).Entries;
+            return Enumerable.Range(since, entries.Count - since).Select(i => entries[i])
                 .Count(e => e.Source == MqEventLog.EVENT_SOURCE && e.Message.Contains("ManageActiveDirectory." + method + ":"));
         }
 
@@ -211,9 +218,9 @@ namespace Census.Tests.DirectoryServicesAdapterTests
             };
             foreach (var call in logging.Concat(quiet))
             {
-                int before = Logged(call.Key);
+                int size = LogSize();
                 call.Value();
-                Assert.Equal((call.Key, logging.ContainsKey(call.Key) ? before + 1 : before), (call.Key, Logged(call.Key)));
+                Assert.Equal((call.Key, logging.ContainsKey(call.Key) ? 1 : 0), (call.Key, Logged(call.Key, size)));
             }
             Assert.False(_directory.IsUserExisting(Domain, nobody, Admin, AdminPass));
             Assert.False(_directory.IsUserGroupMember(Domain, nobody, "IT", Admin, AdminPass));

@@ -8,10 +8,13 @@ namespace Census.Tests.MqUtilsNETTests
 {
     public class MqEventLogTests
     {
-        // The entries land in the folder MONO_EVENTLOG_TYPE names (set by scripts/test.sh).
+        // The entries land in the folder MONO_EVENTLOG_TYPE names (set by scripts/test.sh); the
+        // newest few are read, as the whole log is slow to read there.
         private static bool Logged(string marker)
         {
-            return new EventLog(MqEventLog.EVENT_LOG).Entries.Cast<EventLogEntry>()
+            EventLogEntryCollection entries = new EventLog(MqEventLog.EVENT_LOG).Entries;
+            int count = entries.Count;
+            return Enumerable.Range(Math.Max(0, count - 10), Math.Min(10, count)).Select(i => entries[i])
                 .Any(e => e.Source == MqEventLog.EVENT_SOURCE && e.Message.Contains(marker));
         }
 

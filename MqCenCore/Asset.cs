@@ -35,6 +35,15 @@ namespace MqCenCore
             Deleted_or_Returned = 5
         }
 
+        /// <summary>A key (external ID, email, logon) of the person the asset is for, as an import found it.</summary>
+        public string PrimaryUser { get; set; }
+
+        /// <summary>Allocates the asset to the person.</summary>
+        public void Assign(UserAccount user)
+        {
+            _record.UpdateField(DtsFields.Allocated_To_Person.ID, user.ID);
+        }
+
         public void SetProvisioningStatus(int status)
         {
             _record.UpdateField(DtsFields.Provisioning_Status.ID, status);
@@ -133,6 +142,12 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ActiveTimes = new DeclaredDtsField(74, "mActiveTimes");
             public static readonly DeclaredDtsField Source_Timestamp = new DeclaredDtsField(75, "dSourceTimestamp");
             public static readonly DeclaredDtsField Notes = new DeclaredDtsField(76, "mNotes");
+            public static readonly DeclaredDtsField Is_Virtual = new DeclaredDtsField(77, "fIsVirtual");
+            public static readonly DeclaredDtsField Assignee_Category = new DeclaredDtsField(78, "tAssigneeCategory");
+            public static readonly DeclaredDtsField Domain_Name = new DeclaredDtsField(79, "tDomainName");
+            public static readonly DeclaredDtsField Managed = new DeclaredDtsField(80, "tManaged");
+            public static readonly DeclaredDtsField LastActiveTime = new DeclaredDtsField(81, "dLastActiveTime");
+            public static readonly DeclaredDtsField Network_Card = new DeclaredDtsField(82, "tNetworkCard");
             /// <summary>The asset's state: its Status.</summary>
             public static readonly DeclaredDtsField State = Status;
         }
@@ -201,6 +216,18 @@ namespace MqCenCore
             get { return AdditionalData.GetValueL(Asset.DtsFields.Allocated_To_Person); }
             set { AdditionalData.Add(Asset.DtsFields.Allocated_To_Person, value); }
         }
+
+        public string Notes
+        {
+            get { return AdditionalData.GetValueS(Asset.DtsFields.Notes); }
+            set { AdditionalData.Add(Asset.DtsFields.Notes, value); }
+        }
+
+        /// <summary>A key of the person the asset is for, as the source gives it.</summary>
+        public string PrimaryUser { get; set; }
+
+        /// <summary>The people the source saw using the asset.</summary>
+        public List<string> RecentUsers { get; } = new List<string>();
     }
 
     /// <summary>Adds assets to an assets project.</summary>
@@ -258,6 +285,37 @@ namespace MqCenCore
             }
             types.FirstNameFromAlias(name, out int id);
             return id > 0 ? types.GetChoice(id) : null;
+        }
+    }
+
+    /// <summary>Upkeep of the assets project: the asset types that imported device names stand for.</summary>
+    public class AssetMaintenance
+    {
+        private readonly VNProject _assets;
+
+        public AssetMaintenance(MqCensusSessionCore session)
+        {
+            _assets = session.Projects.Get(VNProject.ProjTemplate.Assets);
+        }
+
+        /// <summary>Gives the asset the type of that name or alias; whether there is one.</summary>
+        public bool GetAssetypeFromDt(string name, AssetBase asset)
+        {
+            ChoiceValue type = new AssetTypeCollection(_assets).Get(name);
+            if (type != null)
+            {
+                asset.AssetType = type.ID;
+            }
+            return type != null;
+        }
+
+        /// <summary>The first asset type whose name is a word of the text (0 for none).</summary>
+        public int GetAssetType(string text)
+        {
+            string[] words = (text ?? "").Split(new[] { ' ', '-', '_', '(', ')' }, System.StringSplitOptions.RemoveEmptyEntries);
+            ChoiceValue type = _assets.Fields.GetField(Asset.DtsFields.AssetType).ChoiceValues.GetChoices()
+                .FirstOrDefault(c => words.Contains(c.Name, System.StringComparer.OrdinalIgnoreCase));
+            return type?.ID ?? 0;
         }
     }
 }

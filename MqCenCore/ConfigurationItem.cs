@@ -17,6 +17,12 @@ namespace MqCenCore
             SCCMSettings = 41
         }
 
+        /// <summary>The logs of an import rule's record (their number: Log, Log2).</summary>
+        public enum EImportLogType
+        {
+            Import = 1
+        }
+
         /// <summary>Configuration records that the settings pages edit.</summary>
         public enum ConfigurationData
         {
@@ -59,6 +65,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Filter = new DeclaredDtsField(32, "tFilter");
             public static readonly DeclaredDtsField AddNewUserDepts = new DeclaredDtsField(33, "nAddNewUserDepts");
             public static readonly DeclaredDtsField Planned_End_Date = new DeclaredDtsField(34, "dPlannedEndDate");
+            public static readonly DeclaredDtsField IntervalInMinutes = new DeclaredDtsField(35, "nIntervalInMinutes");
         }
 
         private int _id;
@@ -123,18 +130,22 @@ namespace MqCenCore
         }
     }
 
-    /// <summary>What a discovery connector (SCCM, the product's discovery agents) may bring in.</summary>
+    /// <summary>
+    /// What a discovery connector (SCCM, the product's discovery agents) may bring in: values of
+    /// the Entities To Synchronize list, whose 1 (Intune devices), 8 (users) and 99 (Entra ID
+    /// devices) the Azure imports take.
+    /// </summary>
     public enum DtsEntitiesToSynchronize
     {
-        SCCM_Desktop = 1,
-        SCCM_Laptop = 2,
-        SCCM_Monitor = 3,
-        SCCM_Printer = 4,
-        SCCM_Server = 5,
-        AppGal = 6,
-        VectorDiscovery_Desktop = 7,
-        VectorDiscovery_Server = 8,
-        VectorDiscovery_NetworkAppliance = 9
+        SCCM_Desktop = 2,
+        SCCM_Laptop = 3,
+        SCCM_Monitor = 4,
+        SCCM_Printer = 5,
+        SCCM_Server = 6,
+        AppGal = 7,
+        VectorDiscovery_Desktop = 9,
+        VectorDiscovery_Server = 10,
+        VectorDiscovery_NetworkAppliance = 11
     }
 
     /// <summary>

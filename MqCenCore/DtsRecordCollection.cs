@@ -1,4 +1,5 @@
 using CyneZo;
+using System;
 using MqUtilsNET;
 using System.Collections.Generic;
 using System.Data;
@@ -276,7 +277,8 @@ namespace MqCenCore
                 int id = value.Field.ChoiceValues.GetID(name);
                 return id == ChoiceTable.ID_NotFound ? (object)null : id;
             }
-            return value.Value;
+            // Outside systems give times with their offset; the stores keep local times.
+            return value.Value is DateTimeOffset time ? time.LocalDateTime : value.Value;
         }
     }
 }

@@ -138,6 +138,23 @@ namespace MqCenCore
             get { return new ScheduledTask(Session) { ID = ID }; }
         }
 
+        public ScheduledTask GetScheduledTask()
+        {
+            return ScheduledTask;
+        }
+
+        /// <summary>Whether the rule's schedule is due.</summary>
+        public bool IsTimeToRun()
+        {
+            return ScheduledTask.IsTimeToRun();
+        }
+
+        /// <summary>The source columns the rule maps.</summary>
+        public List<string> GetExternalFieldNamesList()
+        {
+            return MappedFields.Select(m => m.ExternalFieldName).ToList();
+        }
+
         /// <summary>The source's groups and OUs whose members join groups of the installation.</summary>
         public MappedGroupCollection MappedGroups
         {
@@ -279,6 +296,11 @@ namespace MqCenCore
             }
         }
 
+        public void FinalizeImport(EImportLogType logType)
+        {
+            FinalizeImport((int)logType);
+        }
+
         /// <summary>Ends a run: the counters and the time of the run are saved with the log.</summary>
         public void FinalizeImport(int logNumber)
         {
@@ -349,6 +371,23 @@ namespace MqCenCore
         public DateTime LastRun
         {
             get { return DtsRecord.GetFieldValueD(DtsFields.LastRun); }
+        }
+
+        public int IntervalInMinutes
+        {
+            get { return DtsRecord.GetFieldValueL(DtsFields.IntervalInMinutes); }
+        }
+
+        /// <summary>Whether a run is due: never run, or its interval has passed since the last run.</summary>
+        public bool IsTimeToRun()
+        {
+            return LastRun.AddMinutes(IntervalInMinutes) <= DateTime.Now;
+        }
+
+        /// <summary>Marks a run done now.</summary>
+        public void FinishRun()
+        {
+            DtsRecord.UpdateField(DtsFields.LastRun.ID, DateTime.Now);
         }
     }
 

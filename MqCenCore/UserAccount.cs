@@ -34,25 +34,27 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(6, "tExternalID");
             public static readonly DeclaredDtsField First_Name = new DeclaredDtsField(7, "tFirstName");
             public static readonly DeclaredDtsField Last_Name = new DeclaredDtsField(8, "tLastName");
-            public static readonly DeclaredDtsField Department = new DeclaredDtsField(9, "nDepartment");
-            public static readonly DeclaredDtsField JobTitle = new DeclaredDtsField(10, "nJobTitle");
+            public static readonly DeclaredDtsField Department = new DeclaredDtsField(9, "Department");
+            public static readonly DeclaredDtsField JobTitle = new DeclaredDtsField(10, "JobTitle");
             public static readonly DeclaredDtsField Organization = new DeclaredDtsField(11, "nOrganization");
             public static readonly DeclaredDtsField Category = new DeclaredDtsField(12, "nCategory");
             public static readonly DeclaredDtsField Groups = new DeclaredDtsField(13, "mGroups");
-            public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(14, "tEmployeeID");
+            public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(14, "EmployeeID");
             public static readonly DeclaredDtsField Status = new DeclaredDtsField(15, "Employment_Status");
             public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(16, "tOrgUnit");
             public static readonly DeclaredDtsField Phone_1 = new DeclaredDtsField(17, "tPhone1");
             public static readonly DeclaredDtsField Phone_2 = new DeclaredDtsField(18, "tPhone2");
             public static readonly DeclaredDtsField Phone_3 = new DeclaredDtsField(19, "tPhone3");
-            public static readonly DeclaredDtsField Country = new DeclaredDtsField(20, "tCountry");
+            public static readonly DeclaredDtsField Country = new DeclaredDtsField(20, "Country");
             public static readonly DeclaredDtsField StateProv = new DeclaredDtsField(21, "tStateProv");
-            public static readonly DeclaredDtsField PostalCode = new DeclaredDtsField(22, "tPostalCode");
-            public static readonly DeclaredDtsField City = new DeclaredDtsField(23, "tCity");
-            public static readonly DeclaredDtsField StreetAddress_1 = new DeclaredDtsField(24, "tStreetAddress1");
+            public static readonly DeclaredDtsField PostalCode = new DeclaredDtsField(22, "PostalCode");
+            public static readonly DeclaredDtsField City = new DeclaredDtsField(23, "City");
+            public static readonly DeclaredDtsField StreetAddress_1 = new DeclaredDtsField(24, "StreetAddress");
             public static readonly DeclaredDtsField LastLogonTime = new DeclaredDtsField(25, "dLastLogon");
             public static readonly DeclaredDtsField Comments = new DeclaredDtsField(26, "mComments");
             public static readonly DeclaredDtsField DisplayPic = new DeclaredDtsField(27, "tDisplayPic");
+            public static readonly DeclaredDtsField External_Location = new DeclaredDtsField(28, "tExternalLocation");
+            public static readonly DeclaredDtsField Supervisor = new DeclaredDtsField(29, "nSupervisor");
         }
 
         public UserAccount(MqCensusSessionCore session, int userID)
@@ -95,6 +97,28 @@ namespace MqCenCore
         public UserAccountCollection(MqCensusSessionCore session)
         {
             _session = session;
+        }
+
+        public UserAccount FirstWithExternalID(string externalID)
+        {
+            return FirstWith(UserAccount.DtsFields.ExternalID, externalID);
+        }
+
+        public UserAccount FirstWithEmail(string email)
+        {
+            return FirstWith(UserAccount.DtsFields.Email_1, email);
+        }
+
+        public UserAccount FirstWithLogonName(string logonName)
+        {
+            return FirstWith(UserAccount.DtsFields.UserName, logonName);
+        }
+
+        /// <summary>The first person (lowest ID) whose field holds the value (null for none).</summary>
+        private UserAccount FirstWith(DeclaredDtsField field, string value)
+        {
+            DtsRecord record = string.IsNullOrWhiteSpace(value) ? null : _session.Projects.GetUsersProject().Records.GetRecord(field, value);
+            return record == null ? null : new UserAccount(_session, record.ID);
         }
 
         /// <summary>
@@ -168,6 +192,11 @@ namespace MqCenCore
             sql.AddEqualCondition(UserAccount.DtsFields.Full_Name.Name, name);
             sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
             return Users.Records.GetIDs(sql).Length > 0;
+        }
+
+        public OrganizationAccount Get(int id)
+        {
+            return new OrganizationAccount(_session, id);
         }
 
         /// <summary>The organization whose external ID that is (null for none).</summary>

@@ -55,7 +55,9 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
 CREATE TABLE tblStatus (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblStatus VALUES (1, 1, 'In Use'), (2, 2, 'In Stock'), (3, 3, 'In Repair'), (4, 4, 'Retired');
 CREATE TABLE tblAssetType (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
-INSERT INTO tblAssetType VALUES (101, 1, 'Laptop'), (102, 2, 'Tablet'), (103, 3, 'Projector');
+-- Asset types: the sample's own, and those the importers give by number (1 Desktop, 19 iPad, ...).
+INSERT INTO tblAssetType VALUES (101, 1, 'Laptop'), (102, 2, 'Tablet'), (103, 3, 'Projector'), (1, 4, 'Desktop'), (19, 5, 'iPad'),
+    (68, 6, 'Android'), (1047, 7, 'Camera'), (7180, 8, 'Chromebook');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
     (1, 'tblStatus', 64, 'tblStatus', 'Status', 2), (2, 'tblAssetType', 64, 'tblAssetType', 'Asset Type', 2);
 INSERT INTO tblDts (nID, tName, tSerialNumber, nStatus, nAssetType, dPurchased, cCost, fLoaned) VALUES
@@ -118,9 +120,9 @@ INSERT INTO tblAddAssetsFields VALUES (1, 1, 'Name'), (2, 2, 'Serial Number'), (
 CREATE TABLE tblAddAssetsUniqueFields (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblAddAssetsUniqueFields VALUES (2, 1, 'Serial Number'), (8, 2, 'Asset Tag'), (1, 3, 'Name');
 CREATE TABLE tblEntitiesToSynchronize (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
-INSERT INTO tblEntitiesToSynchronize VALUES (1, 1, 'SCCM Desktops'), (2, 2, 'SCCM Laptops'), (3, 3, 'SCCM Monitors'),
-    (4, 4, 'SCCM Printers'), (5, 5, 'SCCM Servers'), (6, 6, 'Applications'), (7, 7, 'Discovery Desktops'),
-    (8, 8, 'Discovery Servers'), (9, 9, 'Network Appliances');
+INSERT INTO tblEntitiesToSynchronize VALUES (1, 1, 'Intune Devices'), (2, 2, 'SCCM Desktops'), (3, 3, 'SCCM Laptops'),
+    (4, 4, 'SCCM Monitors'), (5, 5, 'SCCM Printers'), (6, 6, 'SCCM Servers'), (7, 7, 'Applications'), (8, 8, 'Users'),
+    (9, 9, 'Discovery Desktops'), (10, 10, 'Discovery Servers'), (11, 11, 'Network Appliances'), (99, 99, 'Entra ID Devices');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
     (1, 'tblAddAssetsFields', 64, 'tblAddAssetsFields', 'Add Assets Fields', 2),
     (2, 'tblAddAssetsUniqueFields', 64, 'tblAddAssetsUniqueFields', 'Add Assets Unique Fields', 2),
@@ -203,8 +205,8 @@ USE CensusDef;
 INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName, tInternalTableName, nInternalDSID, fCreateChoiceValIfMissing) VALUES
     (50, 5, 'Login', 'tUserName', 'tblDts', 32, 0), (50, 1, 'Name', 'tName', 'tblDts', 32, 0),
     (50, 2, 'Email', 'tEmail', 'tblDts', 32, 0), (50, 3, 'School', 'nLocation', 'tblDts', 32, 0),
-    (50, 11, 'Organization', 'nOrganization', 'tblDts', 32, 1), (50, 9, 'Department', 'nDepartment', 'tblDts', 32, 1),
-    (50, 10, 'Job', 'nJobTitle', 'tblDts', 32, 1), (50, 12, 'Category', 'nCategory', 'tblDts', 32, 0),
+    (50, 11, 'Organization', 'nOrganization', 'tblDts', 32, 1), (50, 9, 'Department', 'Department', 'tblDts', 32, 1),
+    (50, 10, 'Job', 'JobTitle', 'tblDts', 32, 1), (50, 12, 'Category', 'nCategory', 'tblDts', 32, 0),
     (51, 2, 'Serial Number', 'tSerialNumber', 'tblDts', 32, 0), (51, 1, 'Asset Name', 'tName', 'tblDts', 32, 0),
     (51, 4, 'Type', 'nAssetType', 'tblDts', 32, 0), (51, 8, 'Tag', 'tAssetTag', 'tblDts', 32, 0),
     (51, 24, 'Location', 'nLocation', 'tblDts', 32, 0), (51, 10, 'Assigned', 'nAllocatedTo', 'tblDts', 32, 0),
@@ -214,18 +216,18 @@ INSERT INTO tblImpRuleDefaults (nID, nFieldID, tValue) VALUES (51, 23, 'Unknown'
 -- The people: user names, external IDs, departments, job titles, organizations (accounts of
 -- category 4, listed by the view tblOrganizations), categories (with an alias) and groups.
 USE CensusUsers;
-ALTER TABLE tblDts ADD tUserName VARCHAR(64) NULL, ADD tExternalID VARCHAR(128) NULL, ADD nDepartment INT NULL,
-    ADD nJobTitle INT NULL, ADD nOrganization INT NULL, ADD nCategory INT NULL, ADD mGroups VARCHAR(1024) NULL,
-    ADD tEmployeeID VARCHAR(64) NULL;
+ALTER TABLE tblDts ADD tUserName VARCHAR(64) NULL, ADD tExternalID VARCHAR(128) NULL, ADD Department INT NULL,
+    ADD JobTitle INT NULL, ADD nOrganization INT NULL, ADD nCategory INT NULL, ADD mGroups VARCHAR(1024) NULL,
+    ADD EmployeeID VARCHAR(64) NULL;
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
     (5, 'tblDts', 'tUserName', 0, 64, 'User Name', NULL, NULL, 'UserName'),
     (6, 'tblDts', 'tExternalID', 0, 128, 'External ID', NULL, NULL, 'ExternalID'),
-    (9, 'tblDts', 'nDepartment', 8, 3, 'Department', 'tblDepartments', 64, 'Department'),
-    (10, 'tblDts', 'nJobTitle', 8, 3, 'Job Title', 'tblJobTitles', 64, 'JobTitle'),
+    (9, 'tblDts', 'Department', 8, 3, 'Department', 'tblDepartments', 64, 'Department'),
+    (10, 'tblDts', 'JobTitle', 8, 3, 'Job Title', 'tblJobTitles', 64, 'JobTitle'),
     (11, 'tblDts', 'nOrganization', 8, 3, 'Organization', 'tblOrganizations', 64, 'Organization'),
     (12, 'tblDts', 'nCategory', 8, 3, 'Category', 'tblUserCategories', 64, 'Category'),
     (13, 'tblDts', 'mGroups', 9, 1024, 'Groups', NULL, NULL, 'Groups'),
-    (14, 'tblDts', 'tEmployeeID', 0, 64, 'Employee ID', NULL, NULL, 'EmployeeID');
+    (14, 'tblDts', 'EmployeeID', 0, 64, 'Employee ID', NULL, NULL, 'EmployeeID');
 UPDATE tblDtsFields SET tLabelCaption = tCaption;
 ALTER TABLE tblLocation ADD Alias_0 VARCHAR(255) NULL;
 UPDATE tblLocation SET Alias_0 = 'N. School' WHERE nID = 1;
@@ -393,11 +395,11 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (7, 'tblDts', 'tFirstName', 0, 64, 'First Name', 'First_Name'), (8, 'tblDts', 'tLastName', 0, 64, 'Last Name', 'Last_Name'),
     (15, 'tblDts', 'Employment_Status', 1, 0, 'Employment Status', 'Status');
 UPDATE tblDtsFields SET tLabelCaption = tCaption;
-CREATE VIEW tblUser AS SELECT nID, Job_Position, nJobTitle AS Job_Title, nDepartment AS Department, Unit, End_Date, End_Time, Employment_Status FROM tblDts;
+CREATE VIEW tblUser AS SELECT nID, Job_Position, JobTitle AS Job_Title, Department AS Department, Unit, End_Date, End_Time, Employment_Status FROM tblDts;
 UPDATE tblDts SET tFirstName = SUBSTRING_INDEX(tName, ' ', 1), tLastName = SUBSTRING_INDEX(tName, ' ', -1), Employment_Status = 1 WHERE nCategory = 1;
 UPDATE tblDts SET mGroups = 'Teachers' WHERE nID = 2;
 UPDATE tblDts SET mGroups = 'IT' WHERE nID = 3;
-INSERT INTO tblDts (nID, tName, tEmail, nLocation, tUserName, nCategory, tFirstName, tLastName, Employment_Status, nJobTitle, nDepartment,
+INSERT INTO tblDts (nID, tName, tEmail, nLocation, tUserName, nCategory, tFirstName, tLastName, Employment_Status, JobTitle, Department,
     End_Date, End_Time) VALUES (4, 'Frank Hill', 'frank@census.example', 1, 'frank', 1, 'Frank', 'Hill', 1, 2, 2, '2024-06-30', '2024-06-30 17:00:00');
 
 USE CensusAssets;
@@ -505,3 +507,31 @@ ALTER TABLE tblDts ADD tOrgUnit VARCHAR(255) NULL, ADD tPhone1 VARCHAR(64) NULL;
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption) VALUES
     (16, 'tblDts', 'tOrgUnit', 0, 255, 'Organizational Unit', 'Organizational_Unit'), (17, 'tblDts', 'tPhone1', 0, 64, 'Phone', 'Phone_1');
 UPDATE tblDtsFields SET tLabelCaption = tCaption;
+
+-- Entra ID / Intune (the stand-in of scripts/microsoft.sh; its data in db/microsoft.json). Rules 54
+-- (North District) and 55 (South Academy, whose app may not read Intune) import the users of the
+-- mapped groups and the Intune and Entra ID devices, every hour.
+USE CensusConfig;
+ALTER TABLE tblDts ADD nIntervalInMinutes INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (35, 'tblDts', 'nIntervalInMinutes', 1, 0, 'Interval In Minutes', 'IntervalInMinutes', 'Interval In Minutes');
+INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tTenantID, tClientID, tSecretKey, mEntitiesToSynchronize,
+    nIntervalInMinutes, nAddNewUserDepts, nImportNewItemsAndSync, nMaximumItems, tUniqueFields) VALUES
+    (54, 'Entra ID (North District)', 1, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', 'census-graph', 'sample-graph-secret',
+        'Users;Intune Devices;Entra ID Devices', 60, 1, 1, 0, ''),
+    (55, 'Entra ID (South Academy)', 1, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000002', 'census-graph', 'sample-graph-secret',
+        'Users;Intune Devices;Entra ID Devices', 60, 1, 1, 0, '');
+UPDATE tblNextID SET nID = 56 WHERE tName = 'tblDts';
+USE CensusDef;
+INSERT INTO tblGroupMap_ImpRule (nID, tExternalName, tInternalName) VALUES
+    (54, 'Staff', 'Staff'), (54, 'Students', 'Students'), (55, 'Staff', 'Staff');
+USE CensusAssets;
+ALTER TABLE tblDts ADD fIsVirtual BOOLEAN NULL, ADD tAssigneeCategory VARCHAR(64) NULL, ADD tDomainName VARCHAR(128) NULL,
+    ADD tManaged VARCHAR(32) NULL, ADD dLastActiveTime DATETIME NULL, ADD tNetworkCard VARCHAR(64) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption, nTableDSType) VALUES
+    (77, 'tblDts', 'fIsVirtual', 6, 0, 'Virtual', 'Is_Virtual', 'Virtual', 32),
+    (78, 'tblDts', 'tAssigneeCategory', 0, 64, 'Assignee Category', 'Assignee_Category', 'Assignee Category', 32),
+    (79, 'tblDts', 'tDomainName', 0, 128, 'Domain', 'Domain_Name', 'Domain', 32),
+    (80, 'tblDts', 'tManaged', 0, 32, 'Managed', 'Managed', 'Managed', 32),
+    (81, 'tblDts', 'dLastActiveTime', 5, 0, 'Last Active', 'LastActiveTime', 'Last Active', 32),
+    (82, 'tblDts', 'tNetworkCard', 0, 64, 'Network Card', 'Network_Card', 'Network Card', 32);

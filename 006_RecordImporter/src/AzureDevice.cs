@@ -13,7 +13,7 @@ namespace RecordImporter
     /// <summary>
     /// Maps a Microsoft Graph device into an asset; paging uses the Graph devices collection page.
     /// </summary>
-    public class AzureDevice : AssetConverter<Device, IGraphServiceDevicesCollectionPage>
+    public partial class AzureDevice : AssetConverter<Device, IGraphServiceDevicesCollectionPage>
     {
         /// <summary>
         /// Looks the user up by external ID first and falls back to email; returns null if neither
@@ -327,18 +327,21 @@ namespace RecordImporter
                 // A null cursor means paging never started, so false is returned.
                 if (param2 != null)
                 {
+                    // This page is imported now; the cursor moves on to the next page, or to null
+                    // after the last one, which ends the paging.
+                    nextPageToImport = param2.CurrentPage;
+                    IGraphServiceDevicesCollectionPage nextPage = null;
                     if (param2.NextPageRequest != null)
                     {
                         var nextPageTask = param2.NextPageRequest.GetAsync();
                         _connector.WaitForTask(nextPageTask);
                         if (nextPageTask.Status == TaskStatus.RanToCompletion)
                         {
-                            nextPageToImport = nextPageTask.Result;
+                            nextPage = nextPageTask.Result;
                         }
                     }
+                    param2 = nextPage;
 
-                    // If there is no next-page request, nextPageToImport keeps what the caller
-                    // passed in and can still return true.
                     if (nextPageToImport != null)
                     {
                         _importRule.Logger.LogInformation("GetPageToImport, SN of next page: PENDING");

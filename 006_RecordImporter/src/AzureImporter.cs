@@ -214,21 +214,21 @@ namespace RecordImporter
                 var sTask = rule.GetScheduledTask();
                 if (sTask == null) continue;
                 if (!sTask.IsTimeToRun()) continue;
-                var vApiClient = new BRAVOVIOWebAPIClient(_session, "");
+                var vApiClient = new VIZORWebAPIClient(_session, "");
                 var ret = vApiClient.syncMS(false);
                 sTask.FinishRun();
             }
         }
 
         /// <summary>
-        /// Always returns false; success is never set.
+        /// Whether every due rule ran without a failure of its Graph requests.
         /// </summary>
         public bool SyncAll()
         {
             bool success = false;
             try
             {
-                this._assetProject = _session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems);
+                this._assetProject = _session.Projects.Get(VNProject.ProjTemplate.Assets);
 
                 List<ImportRule> azureRules;
 
@@ -238,6 +238,7 @@ namespace RecordImporter
                 {
                     // Only rules whose schedule is due run on this pass.
                     azureRules = azureRules.Where(r => r.IsTimeToRun()).ToList();
+                    success = true;
 
                     MqEventLog.LogInformation("MSGraphImporter.SyncAll." + azureRules.Count);
                     if (azureRules.Count > 0)
@@ -259,6 +260,7 @@ namespace RecordImporter
                             this.assetImporter = new AzureAssetImporter(this._assetProject, rule);
 
                             RunSelected(entities);
+                            success &= this.connector.Exception == null;
 
                             rule.Logger.LogInformation("Ran:" + entities, MqEventLog.EventLogLevel.Highest);
                         }

@@ -19,7 +19,7 @@ namespace RecordImporter
     /// This class handles the conversion of one Intune Managed Device retrieved from Microsoft Graph API
     /// into one MQ AssetBase object that will be either added to the DB or used to updated existing asset.
     /// </summary>
-    public class AzureIntuneDevice : AssetConverter<ManagedDevice, IDeviceManagementManagedDevicesCollectionPage>
+    public partial class AzureIntuneDevice : AssetConverter<ManagedDevice, IDeviceManagementManagedDevicesCollectionPage>
     {
         /// <summary>
         /// This method fill in the target asset with the property of the source object.

@@ -87,7 +87,7 @@ namespace RecordImporter
             MappedField mappedField9 = new MappedField(_session, _importRule.ID) { ExternalFieldName = UserAccount.DtsFields.EmployeeID.Name, FieldID = UserAccount.DtsFields.EmployeeID.ID };
             mappedFields.Add(mappedField9);
 
-            MappedField mappedField10 = new MappedField(_session, _importRule.ID) { ExternalFieldName = "buninessPhones", FieldID = UserAccount.DtsFields.Phone_1.ID };
+            MappedField mappedField10 = new MappedField(_session, _importRule.ID) { ExternalFieldName = "businessPhones", FieldID = UserAccount.DtsFields.Phone_1.ID };
             mappedFields.Add(mappedField10);
 
             MappedField mappedField11 = new MappedField(_session, _importRule.ID) { ExternalFieldName = "mobilePhone", FieldID = UserAccount.DtsFields.Phone_2.ID };
@@ -307,7 +307,7 @@ namespace RecordImporter
                     int cID = VNDataRow.GetL(row, "nOrganization");
                     if (cID > 0)
                     {
-                        strTarget = _session.OrganizationList.Get(cID).Name;
+                        strTarget = _session.Organizations.Get(cID).Name;
                     }
                 }
             }

@@ -63,7 +63,7 @@ namespace Census.Tests.MqCenCoreTests
             Assert.True(session.Projects.Exists(15));
             Assert.Null(session.OpenProject("Charges", false));
             Assert.Null(session.OpenProject(VNProject.ProjTemplate.Charges));
-            Assert.Equal(66, assets.Fields.Count());
+            Assert.Equal(72, assets.Fields.Count());
             Assert.Equal("CensusAssets", assets.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).DatabaseName);
             session.CloseProject();
             session.CloseSession();

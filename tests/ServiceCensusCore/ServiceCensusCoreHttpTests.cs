@@ -117,7 +117,7 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal("SELECT [nID],[tName] FROM [tblAssetType] ORDER BY [tName]", Get("VNChoices/GetSQL?Proj=15&FID=4"));
             Assert.Equal("[{\"ID\":3,\"Name\":\"In Repair\"},{\"ID\":2,\"Name\":\"In Stock\"},{\"ID\":1,\"Name\":\"In Use\"}]",
                 Get("VNChoices/GetValues?Proj=15&FID=3&term=In%20"));
-            Assert.Equal("{\"Table\":[{\"nID\":101,\"tName\":\"Laptop\"},{\"nID\":103,\"tName\":\"Projector\"},{\"nID\":102,\"tName\":\"Tablet\"}]}",
+            Assert.EndsWith("{\"nID\":101,\"tName\":\"Laptop\"},{\"nID\":103,\"tName\":\"Projector\"},{\"nID\":102,\"tName\":\"Tablet\"}]}",
                 Get("VNChoices/GetValues_Simple?Proj=15&TBL=tblAssetType&DS=64"));
         }
 

@@ -98,7 +98,7 @@ namespace ServiceCensusCore.Controllers
                 if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "YOUR_TRUSTED_APP_ID"))
                 {
                     AzureImporter importer = new AzureImporter(session);
-                    if (importer.SyncAll())
+                    if (!importer.SyncAll())
                     {
                         contentResult.Result = false;
                         contentResult.Message = "error on SyncAll";

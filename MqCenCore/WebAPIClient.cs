@@ -1,0 +1,41 @@
+using MqUtilsNET;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Net;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The client of the web app's API (ServiceCensusCore, at /connect of the installation's
+    /// PublicURL unless another address is given) that the service and the importers call.
+    /// </summary>
+    public class VIZORWebAPIClient
+    {
+        private readonly string _baseURL;
+
+        public VIZORWebAPIClient(MqCensusSessionCore session, string baseURL)
+        {
+            _baseURL = string.IsNullOrEmpty(baseURL) ? URI.Combine(session.PublicURL(), "connect") : baseURL;
+        }
+
+        /// <summary>
+        /// Has the web app run the Microsoft (Entra ID / Intune) imports (MSAuth/SyncAll, which
+        /// takes no options: the flag is not sent); whether it answers that they are done.
+        /// </summary>
+        public bool syncMS(bool wait)
+        {
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    return (bool)JObject.Parse(client.DownloadString(URI.Combine(_baseURL, "MSAuth/SyncAll")))["Result"];
+                }
+            }
+            catch (Exception e)
+            {
+                MqEventLog.LogError(e);
+                return false;
+            }
+        }
+    }
+}

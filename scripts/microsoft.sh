@@ -17,13 +17,22 @@ CERTS="$XDG_CONFIG_HOME/.mono/httplistener"
 
 up() { curl -s -o /dev/null --cacert "$RUN/cert.pem" "$URL"; }
 
+# Whether mono can serve with the key: its private numbers must be as long as the key's size (no
+# leading zero byte; 256 bytes for the exponent, 128 for the others), or the TLS handshake fails.
+key_ok() {
+    openssl rsa -in "$RUN/key.pem" -outform DER -traditional 2>/dev/null | openssl asn1parse -inform DER |
+        awk '/INTEGER/ { match($0, / l= *[0-9]+/); l = substr($0, RSTART + 4) + 0; n++
+                         if ((n == 4 && l < 256) || (n > 4 && l < 128)) bad = 1 } END { exit bad }'
+}
+
 # The certificate for localhost, made once: PEM for curl and cert-sync, DER and PVK for mono's HttpListener.
 cert() {
     mkdir -p "$RUN" "$CERTS"
-    if [ ! -f "$RUN/cert.pem" ]; then
+    while [ ! -f "$RUN/cert.pem" ] || ! key_ok; do
         openssl req -x509 -newkey rsa:2048 -nodes -keyout "$RUN/key.pem" -out "$RUN/cert.pem" -days 3650 \
             -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost" 2>/dev/null
-    fi
+        rm -rf "$XDG_CONFIG_HOME/.mono/certs" "$XDG_CONFIG_HOME/.mono/new-certs" "$CERTS/$PORT.cer" "$CERTS/$PORT.pvk"
+    done
     [ -d "$XDG_CONFIG_HOME/.mono/certs/Trust" ] || cert-sync --user "$RUN/cert.pem" >/dev/null
     [ -f "$CERTS/$PORT.cer" ] || openssl x509 -in "$RUN/cert.pem" -outform DER -out "$CERTS/$PORT.cer"
     [ -f "$CERTS/$PORT.pvk" ] || openssl rsa -in "$RUN/key.pem" -outform PVK -pvk-none -out "$CERTS/$PORT.pvk" 2>/dev/null

@@ -10,6 +10,13 @@ namespace MqCenCore
     /// </summary>
     public class ConfigurationItem
     {
+        /// <summary>The records of the integrations' settings.</summary>
+        public enum RecordIDs
+        {
+            Axiom_Settings = 60,
+            PowerSchoolSettings = 61
+        }
+
         /// <summary>Configuration records read by the web apps.</summary>
         public enum DtsRecords
         {
@@ -66,6 +73,9 @@ namespace MqCenCore
             public static readonly DeclaredDtsField AddNewUserDepts = new DeclaredDtsField(33, "nAddNewUserDepts");
             public static readonly DeclaredDtsField Planned_End_Date = new DeclaredDtsField(34, "dPlannedEndDate");
             public static readonly DeclaredDtsField IntervalInMinutes = new DeclaredDtsField(35, "nIntervalInMinutes");
+            public static readonly DeclaredDtsField ExpirationDate = new DeclaredDtsField(36, "dExpirationDate");
+            public static readonly DeclaredDtsField TypesToImport_OneRoster = new DeclaredDtsField(37, "mTypesToImportOneRoster");
+            public static readonly DeclaredDtsField TypesToImport_PowerSchool = new DeclaredDtsField(38, "mTypesToImportPowerSchool");
         }
 
         private int _id;
@@ -132,8 +142,8 @@ namespace MqCenCore
 
     /// <summary>
     /// What a discovery connector (SCCM, the product's discovery agents) may bring in: values of
-    /// the Entities To Synchronize list, whose 1 (Intune devices), 8 (users) and 99 (Entra ID
-    /// devices) the Azure imports take.
+    /// the Entities To Synchronize list, whose 1 (devices: Intune's, JAMF's computers), 8 (users),
+    /// 10 (mobile devices) and 99 (Entra ID devices) the Azure and JAMF imports take.
     /// </summary>
     public enum DtsEntitiesToSynchronize
     {
@@ -144,7 +154,7 @@ namespace MqCenCore
         SCCM_Server = 6,
         AppGal = 7,
         VectorDiscovery_Desktop = 9,
-        VectorDiscovery_Server = 10,
+        VectorDiscovery_Server = 12,
         VectorDiscovery_NetworkAppliance = 11
     }
 

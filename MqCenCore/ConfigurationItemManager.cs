@@ -36,6 +36,12 @@ namespace MqCenCore
             _session = session;
         }
 
+        /// <summary>A settings record of the Configuration project.</summary>
+        public ConfigurationItem GetRecord(ConfigurationItem.RecordIDs record)
+        {
+            return new ConfigurationItem(_session) { ID = (int)record };
+        }
+
         /// <summary>The setting's value ("" when it is not set).</summary>
         public string GetSettingValue(Setting setting)
         {

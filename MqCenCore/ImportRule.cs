@@ -51,13 +51,14 @@ namespace MqCenCore
         }
 
         private List<MappedField> _mappedFields;
-        private readonly List<KeyValuePair<DeclaredDtsField, string>> _addedDefaults = new List<KeyValuePair<DeclaredDtsField, string>>();
 
         public ImportRule(MqCensusSessionCore session) : base(session)
         {
         }
 
         public ImportLog Logger { get; } = new ImportLog();
+        /// <summary>The values given to every record imported from now on, for this run (beside the stored ones).</summary>
+        public List<ImportRuleDefault> DefaultValues { get; } = new List<ImportRuleDefault>();
         public int TotalProcessed { get; set; }
         public int TotalAdded { get; set; }
         public int TotalSynchronized { get; set; }
@@ -231,9 +232,9 @@ namespace MqCenCore
                     values.Add(field, VNDataRow.Get(row, "tValue"));
                 }
             }
-            foreach (var added in _addedDefaults.Where(a => project.Fields.Exists(a.Key.ID)))
+            foreach (ImportRuleDefault added in DefaultValues.Where(a => project.Fields.Exists(a.FieldID)))
             {
-                values.Add(added.Key, added.Value);
+                values.Add(project.Fields.GetField(added.FieldID), added.DefaultValue);
             }
             return values;
         }
@@ -241,8 +242,8 @@ namespace MqCenCore
         /// <summary>A value the rule gives every record it imports from now on, for this run only.</summary>
         public void AddDefaultValue(DeclaredDtsField field, string value)
         {
-            _addedDefaults.RemoveAll(a => a.Key.ID == field.ID);
-            _addedDefaults.Add(new KeyValuePair<DeclaredDtsField, string>(field, value));
+            DefaultValues.RemoveAll(a => a.FieldID == field.ID);
+            DefaultValues.Add(new ImportRuleDefault { FieldID = field.ID, DefaultValue = value });
         }
 
         /// <summary>Starts a run: the counters are reset and, with markRunStart, the run's start is saved as its last run.</summary>
@@ -299,6 +300,15 @@ namespace MqCenCore
         public void FinalizeImport(EImportLogType logType)
         {
             FinalizeImport((int)logType);
+        }
+
+        /// <summary>Saves the time of the run and the counters of the log (1 or 2).</summary>
+        public void SetLastRunData(int logNumber)
+        {
+            FieldValueCollection values = DtsRecord.FieldValuesToSave();
+            SetImportProgressFields(values, logNumber);
+            values.Add(DtsFields.LastRun, DateTime.Now);
+            DtsRecord.Update(values);
         }
 
         /// <summary>Ends a run: the counters and the time of the run are saved with the log.</summary>
@@ -442,10 +452,23 @@ namespace MqCenCore
             return rule.DtsRecord == null ? null : rule;
         }
 
+        /// <summary>The first rule (lowest ID) importing the entity from the system (null for none).</summary>
+        public static ImportRule GetFirst(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType sourceSystem, MqCensusSessionCore session)
+        {
+            return Load(entityType, sourceSystem, session).FirstOrDefault();
+        }
+
         public static List<ImportRule> LoadEnabled(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType sourceSystem, MqCensusSessionCore session)
         {
             return Load(entityType, sourceSystem, session).Where(r => r.Enabled).ToList();
         }
+    }
+
+    /// <summary>A value a rule gives the records it imports.</summary>
+    public class ImportRuleDefault
+    {
+        public int FieldID { get; set; }
+        public string DefaultValue { get; set; }
     }
 
     /// <summary>What an import run is to do, as the importer that starts it says.</summary>

@@ -55,6 +55,8 @@ namespace MqCenCore
             public static readonly DeclaredDtsField DisplayPic = new DeclaredDtsField(27, "tDisplayPic");
             public static readonly DeclaredDtsField External_Location = new DeclaredDtsField(28, "tExternalLocation");
             public static readonly DeclaredDtsField Supervisor = new DeclaredDtsField(29, "nSupervisor");
+            public static readonly DeclaredDtsField Homeroom_Teacher = new DeclaredDtsField(30, "tHomeroomTeacher");
+            public static readonly DeclaredDtsField ExternalID_PowerSchool = new DeclaredDtsField(31, "tExternalIDPowerSchool");
         }
 
         public UserAccount(MqCensusSessionCore session, int userID)
@@ -65,6 +67,11 @@ namespace MqCenCore
 
         public int ID { get; private set; }
         public DtsRecord DtsRecUser { get; private set; }
+
+        public string Name
+        {
+            get { return DtsRecUser?.GetFieldValueS(DtsFields.Full_Name) ?? ""; }
+        }
 
         /// <summary>The account's ID in the system it was imported from.</summary>
         public string ExternalID
@@ -87,6 +94,7 @@ namespace MqCenCore
         public string Email { get; set; } = "";
         public string ExternalID { get; set; } = "";
         public int LocationID { get; set; }
+        public string ExternalID_PowerSchool { get; set; } = "";
     }
 
     /// <summary>The people of the Users project (organizations left out).</summary>
@@ -97,6 +105,17 @@ namespace MqCenCore
         public UserAccountCollection(MqCensusSessionCore session)
         {
             _session = session;
+        }
+
+        /// <summary>The first person (lowest ID) whose three fields (by name) hold the values (null for none).</summary>
+        public UserAccount FindFirst(string field1, object value1, string field2, object value2, string field3, object value3)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(field1, value1);
+            sql.AddEqualCondition(field2, value2);
+            sql.AddEqualCondition(field3, value3);
+            int[] ids = _session.Projects.GetUsersProject().Records.GetIDs(sql);
+            return ids.Length == 0 ? null : new UserAccount(_session, ids[0]);
         }
 
         public UserAccount FirstWithExternalID(string externalID)
@@ -199,14 +218,31 @@ namespace MqCenCore
             return new OrganizationAccount(_session, id);
         }
 
-        /// <summary>The organization whose external ID that is (null for none).</summary>
-        public OrganizationAccount FindWithExternalID(string externalID)
+        /// <summary>The organization of that name (null for none).</summary>
+        public OrganizationAccount Get(string name)
+        {
+            return Find(UserAccount.DtsFields.Full_Name, name);
+        }
+
+        /// <summary>The organization whose PowerSchool ID that is (null for none).</summary>
+        public OrganizationAccount FindWithExternalID_Powerschool(string externalID)
+        {
+            return Find(UserAccount.DtsFields.ExternalID_PowerSchool, externalID);
+        }
+
+        private OrganizationAccount Find(DeclaredDtsField field, string value)
         {
             var sql = new SQLStatementBuilder();
-            sql.AddEqualCondition(UserAccount.DtsFields.ExternalID.Name, externalID);
+            sql.AddEqualCondition(field.Name, value);
             sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
             int[] ids = Users.Records.GetIDs(sql);
             return ids.Length == 0 ? null : new OrganizationAccount(_session, ids[0]);
+        }
+
+        /// <summary>The organization whose external ID that is (null for none).</summary>
+        public OrganizationAccount FindWithExternalID(string externalID)
+        {
+            return Find(UserAccount.DtsFields.ExternalID, externalID);
         }
 
         /// <summary>The first organization whose email is of the same domain as the email (null for none).</summary>
@@ -226,6 +262,7 @@ namespace MqCenCore
             values.Add(UserAccount.DtsFields.Full_Name, organization.Name);
             values.Add(UserAccount.DtsFields.Email_1, organization.Email);
             values.Add(UserAccount.DtsFields.ExternalID, organization.ExternalID);
+            values.Add(UserAccount.DtsFields.ExternalID_PowerSchool, organization.ExternalID_PowerSchool);
             values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
             if (organization.LocationID > 0)
             {
@@ -237,6 +274,12 @@ namespace MqCenCore
 
     public static class Role
     {
+        /// <summary>Whether a role or location is in use.</summary>
+        public enum Status
+        {
+            Enabled = 1, Active = 1
+        }
+
         /// <summary>The kinds of role a person holds: each the choice list of a field of the users.</summary>
         public enum Type
         {
@@ -273,6 +316,16 @@ namespace MqCenCore
         public int Add(Role.Type type, string name)
         {
             return Roles(type).AddChoiceToDB(name);
+        }
+    }
+
+    /// <summary>The groups people belong to (by name, in their Groups field).</summary>
+    public static class UserGroup
+    {
+        public static class BuiltinGroups
+        {
+            public static readonly ChoiceValue Students = new ChoiceValue { Name = "Students" };
+            public static readonly ChoiceValue Teachers = new ChoiceValue { Name = "Teachers" };
         }
     }
 

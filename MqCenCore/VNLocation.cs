@@ -30,10 +30,36 @@ namespace MqCenCore
         }
 
         public int ID { get; private set; }
+        /// <summary>A new location's own name, level, the names of the levels above it, and state.</summary>
+        public string ShortName { get; set; }
+        public LevelEnum Level { get; set; }
+        public string Country { get; set; }
+        public string City { get; set; }
+        public Role.Status Status { get; set; }
+        public int ParentID { get; private set; }
+
+        public void SetParentID(int parentID)
+        {
+            ParentID = parentID;
+        }
+
+        /// <summary>Adds the location under its full name (the country and city above its level, then its own); its ID.</summary>
+        public int Add()
+        {
+            string[] above = Level == LevelEnum.Country ? new string[0] : Level == LevelEnum.City ? new[] { Country } : new[] { Country, City };
+            ID = _session.Locations.Choices.AddChoiceToDB(string.Join(" \\ ", above.Concat(new[] { ShortName }).Where(n => !string.IsNullOrEmpty(n))));
+            return ID;
+        }
 
         public string ResolveFullName()
         {
             return _session.Locations.Choices.GetName(ID);
+        }
+
+        /// <summary>The full name down to that level (e.g. 3: country, city, school).</summary>
+        public string ResolveFullName(int levels)
+        {
+            return string.Join(" \\ ", ResolveFullName().Split('\\').Select(l => l.Trim()).Take(levels));
         }
 
         /// <summary>The name of the level in a full name ("" when it has none).</summary>
@@ -60,6 +86,11 @@ namespace MqCenCore
         internal ChoiceTable Choices
         {
             get { return _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues; }
+        }
+
+        public VNLocation Get(int id)
+        {
+            return new VNLocation(_session, id);
         }
 
         /// <summary>The location with that ID, name or alias (null for none).</summary>

@@ -120,9 +120,10 @@ INSERT INTO tblAddAssetsFields VALUES (1, 1, 'Name'), (2, 2, 'Serial Number'), (
 CREATE TABLE tblAddAssetsUniqueFields (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
 INSERT INTO tblAddAssetsUniqueFields VALUES (2, 1, 'Serial Number'), (8, 2, 'Asset Tag'), (1, 3, 'Name');
 CREATE TABLE tblEntitiesToSynchronize (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
-INSERT INTO tblEntitiesToSynchronize VALUES (1, 1, 'Intune Devices'), (2, 2, 'SCCM Desktops'), (3, 3, 'SCCM Laptops'),
+INSERT INTO tblEntitiesToSynchronize VALUES (1, 1, 'Devices'), (2, 2, 'SCCM Desktops'), (3, 3, 'SCCM Laptops'),
     (4, 4, 'SCCM Monitors'), (5, 5, 'SCCM Printers'), (6, 6, 'SCCM Servers'), (7, 7, 'Applications'), (8, 8, 'Users'),
-    (9, 9, 'Discovery Desktops'), (10, 10, 'Discovery Servers'), (11, 11, 'Network Appliances'), (99, 99, 'Entra ID Devices');
+    (9, 9, 'Discovery Desktops'), (10, 10, 'Mobile Devices'), (11, 11, 'Network Appliances'), (12, 12, 'Discovery Servers'),
+    (99, 99, 'Entra ID Devices');
 INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
     (1, 'tblAddAssetsFields', 64, 'tblAddAssetsFields', 'Add Assets Fields', 2),
     (2, 'tblAddAssetsUniqueFields', 64, 'tblAddAssetsUniqueFields', 'Add Assets Unique Fields', 2),
@@ -518,9 +519,9 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
 INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tTenantID, tClientID, tSecretKey, mEntitiesToSynchronize,
     nIntervalInMinutes, nAddNewUserDepts, nImportNewItemsAndSync, nMaximumItems, tUniqueFields) VALUES
     (54, 'Entra ID (North District)', 1, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', 'census-graph', 'sample-graph-secret',
-        'Users;Intune Devices;Entra ID Devices', 60, 1, 1, 0, ''),
+        'Users;Devices;Entra ID Devices', 60, 1, 1, 0, ''),
     (55, 'Entra ID (South Academy)', 1, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000002', 'census-graph', 'sample-graph-secret',
-        'Users;Intune Devices;Entra ID Devices', 60, 1, 1, 0, '');
+        'Users;Devices;Entra ID Devices', 60, 1, 1, 0, '');
 UPDATE tblNextID SET nID = 56 WHERE tName = 'tblDts';
 USE CensusDef;
 INSERT INTO tblGroupMap_ImpRule (nID, tExternalName, tInternalName) VALUES
@@ -535,3 +536,46 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (80, 'tblDts', 'tManaged', 0, 32, 'Managed', 'Managed', 'Managed', 32),
     (81, 'tblDts', 'dLastActiveTime', 5, 0, 'Last Active', 'LastActiveTime', 'Last Active', 32),
     (82, 'tblDts', 'tNetworkCard', 0, 64, 'Network Card', 'Network_Card', 'Network Card', 32);
+
+-- JAMF Pro, OneRoster and PowerSchool (the stand-in of scripts/sources.sh; its data in db/sources.json).
+-- Rule 56 imports the JAMF computers and mobile devices (its API credentials expire in 2099); rules 57
+-- (OneRoster) and 58 (PowerSchool) import the schools' staff and students, by the columns of their
+-- flattened records, as the settings records 60 and 61 say. The ServiceURLs end with '/': the
+-- importers resolve relative paths against them.
+USE CensusConfig;
+ALTER TABLE tblDts ADD dExpirationDate DATETIME NULL, ADD mTypesToImportOneRoster VARCHAR(255) NULL,
+    ADD mTypesToImportPowerSchool VARCHAR(255) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (36, 'tblDts', 'dExpirationDate', 5, 0, 'Expiration Date', 'ExpirationDate', 'Expiration Date'),
+    (37, 'tblDts', 'mTypesToImportOneRoster', 0, 255, 'OneRoster Types To Import', 'TypesToImport_OneRoster', 'OneRoster Types To Import'),
+    (38, 'tblDts', 'mTypesToImportPowerSchool', 0, 255, 'PowerSchool Types To Import', 'TypesToImport_PowerSchool', 'PowerSchool Types To Import');
+INSERT INTO tblDts (nID, tName, mTypesToImportOneRoster, mTypesToImportPowerSchool) VALUES
+    (60, 'OneRoster settings', 'Students;Staff', NULL), (61, 'PowerSchool settings', NULL, 'Students;Staff');
+INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tClientID, tSecretKey, tServiceURL, mEntitiesToSynchronize,
+    nIntervalInMinutes, nImportNewItemsAndSync, nMaximumItems, tUniqueFields) VALUES
+    (56, 'JAMF Pro', 1, 2, 1, 'census-jamf', 'sample-jamf-secret', 'http://127.0.0.1:@SOURCES_PORT@/jamf/',
+        'Devices;Mobile Devices', 60, 1, 0, ''),
+    (57, 'OneRoster', 2, 3, 1, 'census-oneroster', 'sample-oneroster-secret', 'http://127.0.0.1:@SOURCES_PORT@/oneroster/',
+        NULL, 60, 1, 0, ''),
+    (58, 'PowerSchool', 2, 4, 1, 'census-powerschool', 'sample-powerschool-secret', 'http://127.0.0.1:@SOURCES_PORT@/powerschool/',
+        NULL, 60, 1, 0, '');
+UPDATE tblDts SET dExpirationDate = '2099-12-31' WHERE nID = 56;
+UPDATE tblNextID SET nID = 62 WHERE tName = 'tblDts';
+USE CensusDef;
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName, tInternalTableName, nInternalDSID, fCreateChoiceValIfMissing) VALUES
+    (57, 6, 'sourcedId', 'tExternalID', 'tblDts', 32, 0), (57, 5, 'username', 'tUserName', 'tblDts', 32, 0),
+    (57, 7, 'givenName', 'tFirstName', 'tblDts', 32, 0), (57, 8, 'familyName', 'tLastName', 'tblDts', 32, 0),
+    (57, 2, 'email', 'tEmail', 'tblDts', 32, 0),
+    (58, 6, 'local_id', 'tExternalID', 'tblDts', 32, 0), (58, 31, 'id', 'tExternalIDPowerSchool', 'tblDts', 32, 0),
+    (58, 5, 'student_username', 'tUserName', 'tblDts', 32, 0), (58, 5, 'teacher_username', 'tUserName', 'tblDts', 32, 0),
+    (58, 7, 'name.first_name', 'tFirstName', 'tblDts', 32, 0), (58, 8, 'name.last_name', 'tLastName', 'tblDts', 32, 0),
+    (58, 2, 'contact_info.email', 'tEmail', 'tblDts', 32, 0), (58, 2, 'emails.work_email', 'tEmail', 'tblDts', 32, 0),
+    (58, 3, 'school_enrollment.school_id', 'nLocation', 'tblDts', 32, 0),
+    (58, 12, 'school_affiliations.school_affiliation.type', 'nCategory', 'tblDts', 32, 0),
+    (58, 17, 'EXT.u_students_extension.cell_phone', 'tPhone1', 'tblDts', 32, 0);
+INSERT INTO tblImpRuleDefaults (nID, nFieldID, tValue) VALUES (56, 3, 'In Use');
+
+USE CensusUsers;
+ALTER TABLE tblDts ADD tExternalIDPowerSchool VARCHAR(64) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (31, 'tblDts', 'tExternalIDPowerSchool', 0, 64, 'PowerSchool ID', 'ExternalID_PowerSchool', 'PowerSchool ID');

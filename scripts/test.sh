@@ -15,19 +15,21 @@ dotnet build Census.sln -c Release -nologo -v q
 # The tests run against the sample installation on the local MariaDB, and the web apps' tests
 # over HTTP against the apps served as the start scripts serve them: the dashboard with the
 # Census preferences on port 8081, a copy set to the XML preferences on port 8082, and
-# ServiceCensusCore at /connect on port 8080; the Google and Microsoft imports against their
-# stand-ins, which CENSUS_GOOGLE_URL, AZURE_AUTHORITY_HOST and CENSUS_GRAPH_URL point the
-# libraries at (the Mono configuration in .run/mono-config trusts the Microsoft one's certificate).
+# ServiceCensusCore at /connect on port 8080; the imports against their stand-ins: JAMF, OneRoster
+# and PowerSchool at the rules' service URLs, Google and Microsoft where CENSUS_GOOGLE_URL,
+# AZURE_AUTHORITY_HOST and CENSUS_GRAPH_URL point the libraries (the Mono configuration in
+# .run/mono-config trusts the Microsoft one's certificate).
 bash "$ROOT/scripts/db.sh" setup
 bash "$ROOT/scripts/ldap.sh" setup
 bash "$ROOT/scripts/google.sh" setup
 bash "$ROOT/scripts/microsoft.sh" setup
+bash "$ROOT/scripts/sources.sh" setup
 CENSUS_DASHBOARD_PORT=8081 bash "$ROOT/scripts/start-dashboard.sh" >/dev/null
 rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/dashboard-xml"
 sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
 bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
 CENSUS_CONNECT_PORT=8080 bash "$ROOT/scripts/start-connect.sh" >/dev/null
-trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop; bash "$ROOT/scripts/google.sh" stop; bash "$ROOT/scripts/microsoft.sh" stop' EXIT
+trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop; bash "$ROOT/scripts/google.sh" stop; bash "$ROOT/scripts/microsoft.sh" stop; bash "$ROOT/scripts/sources.sh" stop' EXIT
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

@@ -6,5 +6,10 @@ namespace RecordImporter
     {
         //The assets project the converter imports to
         private VNProject _projectAssets;
+
+        //For source records that are read into converter objects (JAMF's)
+        protected AssetConverter()
+        {
+        }
     }
 }

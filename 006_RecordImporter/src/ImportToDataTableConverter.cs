@@ -25,7 +25,7 @@ namespace RecordImporter
         /// A null converter is allowed: rows are then taken as they are and nested properties stay
         /// flat, because ConvertPropertiesInLowerLevels remains false.
         /// </summary>
-        public ImportToDataTableConverter(IImportRecordConverter converter)
+        public ImportToDataTableConverter(IImportRecordConverter converter = null)
         {
             _dataTable = new DataTable();
 

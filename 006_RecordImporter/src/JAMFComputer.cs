@@ -7,7 +7,7 @@ namespace RecordImporter
     /// Serves as both the source record type and the converter for computers from the Mac
     /// management service.
     /// </summary>
-    public class JAMFComputer : AssetConverter<JAMFComputer, JAMFComputers>
+    public partial class JAMFComputer : AssetConverter<JAMFComputer, JAMFComputers>
     {
         public JAMFComputer(VNProject assetProject, ImportRule importRule) : base(assetProject.Session, importRule)
         {

@@ -7,7 +7,7 @@ namespace RecordImporter
     /// <summary>
     /// Asset converter for JAMF devices.
     /// </summary>
-    public class JAMFDevice : AssetConverter<JAMFDevice, JAMFDevices>
+    public partial class JAMFDevice : AssetConverter<JAMFDevice, JAMFDevices>
     {
         /// <summary>
         /// The base constructor receives the same session and rule, and they are also stored here

@@ -68,6 +68,7 @@ namespace RecordImporter
             // Loads the first JAMF asset rule. Its scheduled task decides whether SyncAll runs at
             // all.
             _mIntegr = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.JAMF, session);
+            IsEnabled = _mIntegr != null && _mIntegr.Enabled;
         }
         public bool IsEnabled { get; set; }
 
@@ -285,10 +286,8 @@ namespace RecordImporter
             Departmants = 5,
         }
 
-        internal JAMFComputers GetComputers(ImportRule importRule)
+        internal JAMFComputers GetComputers(ImportRule importRule, int pageNumber = 0)
         {
-
-            Int32 pageNumber = 0;
 
 
             JAMFComputers licenses = null;
@@ -298,12 +297,12 @@ namespace RecordImporter
                 StringBuilder sb = new StringBuilder();
                 sb.Append(importRule.ServiceURL);
                 sb.Append(JAMFProvider.Computers);
-                // pageNumber stays 0, so only the first page is fetched, at most
-                // MAX_RESULTS_PER_QUERY_PAGE records. For example "?page=0&page-size=100".
+                // One page of at most MAX_RESULTS_PER_QUERY_PAGE records, for example
+                // "?page=0&page-size=100".
                 sb.Append("?page=" + pageNumber);
                 sb.Append("&page-size=" + MAX_RESULTS_PER_QUERY_PAGE);
                 var client = new RestClient(sb.ToString());
-                var request = new RestRequest(importRule.ServiceURL + JAMFProvider.Computers);
+                var request = new RestRequest(sb.ToString());
 
                 // StartAuth runs only while the rule's ExpirationDate is still later than now.
                 // Otherwise the request goes out with whatever Token this provider already holds.
@@ -338,10 +337,8 @@ namespace RecordImporter
         }
 
 
-        internal JAMFDevices GetDevices(ImportRule importRule)
+        internal JAMFDevices GetDevices(ImportRule importRule, int pageNumber = 0)
         {
-
-            Int32 pageNumber = 0;
 
 
             JAMFDevices licenses = null;
@@ -351,12 +348,11 @@ namespace RecordImporter
                 StringBuilder sb = new StringBuilder();
                 sb.Append(importRule.ServiceURL);
                 sb.Append(JAMFProvider.MobileDevices);
-                // Same paging as GetComputers: only page 0 with up to 100 mobile devices is
-                // requested.
+                // Same paging as GetComputers: one page of up to 100 mobile devices.
                 sb.Append("?page=" + pageNumber);
                 sb.Append("&page-size=" + MAX_RESULTS_PER_QUERY_PAGE);
                 var client = new RestClient(sb.ToString());
-                var request = new RestRequest(importRule.ServiceURL + JAMFProvider.MobileDevices);
+                var request = new RestRequest(sb.ToString());
 
                 // StartAuth runs only while the rule's ExpirationDate is still later than now.
                 // Otherwise the request goes out with whatever Token this provider already holds.

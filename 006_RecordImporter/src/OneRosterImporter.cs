@@ -58,9 +58,7 @@ namespace RecordImporter
                 int intCurrentOffset = 0;
                 bool boolMoreRecords = true;
 
-                // Paging stops only when a page deserializes with a null school list; a page whose
-                // JSON is null just advances the offset, and an empty non-null list loops until a
-                // later page is null.
+                // Paging stops at the first page that is null or has no schools.
                 while (boolMoreRecords)
                 {
                     strQuery = "ims/oneroster/v1p1/schools?limit=100&offset=" + intCurrentOffset;
@@ -75,11 +73,15 @@ namespace RecordImporter
                         MqEventLog.LogInformation("schoolsString=" + schoolsString);
                         OneRosterSchoolContainer schoolContainer = JsonConvert.DeserializeObject<OneRosterSchoolContainer>(schoolsString);
 
-                        if (schoolContainer != null)
+                        if (schoolContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             // A container whose orgs member is null throws here, and the catch
                             // ends the whole import without FinalizeImport.
-                            if (schoolContainer.orgs.school == null)
+                            if (schoolContainer.orgs.school == null || schoolContainer.orgs.school.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }
@@ -286,10 +288,14 @@ namespace RecordImporter
                         MqEventLog.LogInformation("studentString=" + studentString);
                         OneRosterStudentContainer studentContainer = JsonConvert.DeserializeObject<OneRosterStudentContainer>(studentString);
 
-                        if (studentContainer != null)
+                        if (studentContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             List<OneRosterStudentDetail> students = studentContainer.users.student;
-                            if (students == null)
+                            if (students == null || students.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }
@@ -381,10 +387,14 @@ namespace RecordImporter
                         MqEventLog.LogInformation("staffString=" + staffString);
                         OneRosterStaffContainer staffContainer = JsonConvert.DeserializeObject<OneRosterStaffContainer>(staffString);
 
-                        if (staffContainer != null)
+                        if (staffContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             List<OneRosterStaffDetail> staffs = staffContainer.users.staff;
-                            if (staffs == null)
+                            if (staffs == null || staffs.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }

@@ -118,10 +118,10 @@ namespace RecordImporter
                             var staffType = CyneZo.VNDataRow.Get(row, staffTypeField.ExternalFieldName);
                             if (staffType != "")
                             {
-                                // Any non-empty staff type other than "1" becomes Student. For
-                                // example "1" gives the Teacher value and "3" gives the Student
+                                // Any non-empty staff type other than "1" (teacher) is a staff
+                                // member. For example "3" (lunch staff) gives the Staff Member
                                 // value.
-                                var entLevel = (int)UserAccount.CategoryEnum.Student;
+                                var entLevel = (int)UserAccount.CategoryEnum.StaffMember;
                                 var staffTypeCategory = entLevel.ToString();
                                 MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, staff type value = " + staffType);
                                 switch (staffType)

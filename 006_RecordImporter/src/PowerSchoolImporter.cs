@@ -205,11 +205,9 @@ namespace RecordImporter
 									bool boolMoreRecords = true;
 									schoolCount = schoolCount + 1;
 									MqEventLog.LogInformation("Getting Students for " + school.name);
-									// Paging stops only when a page comes back with a null student
-									// list. So a school with exactly 100 students takes 2
-									// requests: page 1 returns 100 and page 2 returns null. If the
-									// container itself deserializes to null, the flag is never
-									// cleared and the loop keeps asking for further pages.
+									// Paging stops at the first page that is null or has no
+									// students. So a school with exactly 100 students takes 2
+									// requests: page 1 returns 100 and page 2 returns none.
 									while (boolMoreRecords)
 									{
 										intCurrentPage = intCurrentPage + 1;
@@ -229,10 +227,14 @@ namespace RecordImporter
 											MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString, MqEventLog.EventLogLevel.EnableAll, "GetStudentCount");
 
 											PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
-											if (studentContainer != null)
+											if (studentContainer == null)
+											{
+											    boolMoreRecords = false;
+											}
+											else
 											{
 												List<PowerSchoolStudentDetail> students = studentContainer.students.student;
-												if (students == null)
+												if (students == null || students.Count == 0)
 												{
 													boolMoreRecords = false;
 												}
@@ -354,9 +356,13 @@ namespace RecordImporter
 						MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + schoolsString, MqEventLog.EventLogLevel.EnableAll, "Import");
 
 						PowerSchoolSchoolContainer schoolContainer = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
-						if (schoolContainer != null)
+						if (schoolContainer == null)
 						{
-							if (schoolContainer.schools.school == null)
+						    boolMoreRecords = false;
+						}
+						else
+						{
+							if (schoolContainer.schools.school == null || schoolContainer.schools.school.Count == 0)
 							{
 								boolMoreRecords = false;
 							}
@@ -577,10 +583,14 @@ namespace RecordImporter
 						MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString, MqEventLog.EventLogLevel.EnableAll, "ImportStudents");
 
 						PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
-						if (studentContainer != null)
+						if (studentContainer == null)
+						{
+						    boolMoreRecords = false;
+						}
+						else
 						{
 							List<PowerSchoolStudentDetail> students = studentContainer.students.student;
-							if (students == null)
+							if (students == null || students.Count == 0)
 							{
 								boolMoreRecords = false;
 							}
@@ -665,10 +675,14 @@ namespace RecordImporter
 						MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString=" + staffString, MqEventLog.EventLogLevel.EnableAll, "ImportStaff");
 
 						PowerSchoolStaffContainer staffContainer = JsonConvert.DeserializeObject<PowerSchoolStaffContainer>(staffString);
-						if (staffContainer != null)
+						if (staffContainer == null)
+						{
+						    boolMoreRecords = false;
+						}
+						else
 						{
 							List<PowerSchoolStaffDetail> staffs = staffContainer.staffs.staff;
-							if (staffs == null)
+							if (staffs == null || staffs.Count == 0)
 							{
 								boolMoreRecords = false;
 							}

@@ -12,7 +12,7 @@ namespace RecordImporter
     /// Writes the rows of a source table into the Users project as a rule maps them. A row's
     /// key is its value in the rule's unique column (else its mapped external ID, user name or
     /// email); a person with that key is updated, otherwise a new one is created, as the rule
-    /// allows. The rule's default values are given to every row, and the groups to add the
+    /// allows. The rule's default values fill what a row leaves empty, and the groups to add the
     /// people to join their Groups.
     /// </summary>
     public class UserImportRule : IRecordImporter
@@ -26,6 +26,15 @@ namespace RecordImporter
         }
 
         public ImportRule ImpRuleDefinition { get; private set; }
+
+        /// <summary>Whether rows without an e-mail are left out.</summary>
+        public bool SkipIfNoEmail { get; set; }
+
+        /// <summary>Drops the values given to this run's records so far (the rule's stored defaults stay).</summary>
+        public void Reset()
+        {
+            ImpRuleDefinition.DefaultValues.Clear();
+        }
 
         /// <summary>How an outside system's objects become rows (which are admitted, how values convert).</summary>
         public IImportRecordConverter CustomConverter { get; set; }
@@ -48,7 +57,8 @@ namespace RecordImporter
                     var mapped = new MappedDataRow(ImpRuleDefinition.MappedFields, row);
                     FieldValueCollection values = users.FieldValuesToSave();
                     values.Load(mapped.VNDataRow, ImpRuleDefinition.MappedFields);
-                    values.Add(ImpRuleDefinition.GetDefaultValues(users).List);
+                    // The rule's defaults fill what the row leaves empty.
+                    values.Add(ImpRuleDefinition.GetDefaultValues(users).List.Where(d => values.List.All(v => v.ID != d.ID)).ToList());
                     string[] keys = ImpRuleDefinition.UniqueFields != ""
                         ? new[] { mapped.Get(ImpRuleDefinition.UniqueFields) }
                         : new[] { mapped.Get(UserAccount.DtsFields.ExternalID), mapped.Get(UserAccount.DtsFields.UserName), mapped.Get(UserAccount.DtsFields.Email_1) };
@@ -60,6 +70,11 @@ namespace RecordImporter
                         values.Add(UserAccount.DtsFields.Groups, groups.GetValue());
                     }
                     string name = values.GetValueS(UserAccount.DtsFields.Full_Name) + " (" + keys.FirstOrDefault(k => k != "") + ")";
+                    if (SkipIfNoEmail && values.GetValueS(UserAccount.DtsFields.Email_1) == "")
+                    {
+                        ImpRuleDefinition.Logger.LogInformation("Skipped " + name + ": no e-mail.", MqEventLog.EventLogLevel.Debug);
+                        continue;
+                    }
                     if (user != null)
                     {
                         if (allowed == ImportRule.ImportNewItemsAndSyncEnum.CreateOnly)

@@ -62,6 +62,12 @@ namespace MqCenCore
             return _record.Project.DataStore(VNDataStore.DataStoreType.cenDat).Execute_GetIDs(sql) ?? new int[0];
         }
 
+        /// <summary>The kinds of record of an assets project besides assets (Asset_Class_ID).</summary>
+        public enum AssetClass
+        {
+            AssetType = 2
+        }
+
         /// <summary>Where an asset is in its life.</summary>
         public enum StatusLifeCycle
         {
@@ -148,6 +154,12 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Managed = new DeclaredDtsField(80, "tManaged");
             public static readonly DeclaredDtsField LastActiveTime = new DeclaredDtsField(81, "dLastActiveTime");
             public static readonly DeclaredDtsField Network_Card = new DeclaredDtsField(82, "tNetworkCard");
+            public static readonly DeclaredDtsField Purchased = new DeclaredDtsField(5, "dPurchased");
+            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(6, "cCost");
+            public static readonly DeclaredDtsField Warranty_Months = new DeclaredDtsField(83, "nWarrantyMonths");
+            public static readonly DeclaredDtsField Warranty_Expiration_Date = new DeclaredDtsField(84, "dWarrantyExpiration");
+            public static readonly DeclaredDtsField Useful_Life_Months = new DeclaredDtsField(85, "nUsefulLifeMonths");
+            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(86, "cCurrentValue");
             /// <summary>The asset's state: its Status.</summary>
             public static readonly DeclaredDtsField State = Status;
         }
@@ -307,6 +319,26 @@ namespace MqCenCore
                 asset.AssetType = type.ID;
             }
             return type != null;
+        }
+
+        /// <summary>Assets (not of a class) without a cost get the cost of their asset type's record (of the same ID as the type).</summary>
+        public void SetAssetTypeCost()
+        {
+            var types = new SQLStatementBuilder();
+            types.AddEqualCondition(Asset.DtsFields.Asset_Class_ID, (int)Asset.AssetClass.AssetType);
+            types.AddCondition_IsNotNull(Asset.DtsFields.Cost);
+            foreach (int typeID in _assets.Records.GetIDs(types))
+            {
+                var assets = new SQLStatementBuilder();
+                assets.AddEqualCondition(Asset.DtsFields.AssetType, typeID);
+                assets.AddCondition_IsNull(Asset.DtsFields.Cost);
+                assets.AddCondition_IsNull(Asset.DtsFields.Asset_Class_ID);
+                int[] ids = _assets.Records.GetIDs(assets);
+                FieldValueCollection values = _assets.FieldValuesToSave();
+                values.Add(Asset.DtsFields.Cost, _assets.Records.GetRecord(typeID).GetFieldValueC(Asset.DtsFields.Cost));
+                _assets.Records.Update(ids, values);
+                MqEventLog.LogInformation("SetAssetTypeCost: " + ids.Length + " assets of type " + typeID + " got its cost");
+            }
         }
 
         /// <summary>The first asset type whose name is a word of the text (0 for none).</summary>

@@ -1,4 +1,5 @@
 using CyneZo;
+using MqUtilsNET;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,7 +15,17 @@ namespace MqCenCore
         public enum RecordIDs
         {
             Axiom_Settings = 60,
-            PowerSchoolSettings = 61
+            PowerSchoolSettings = 61,
+            // The service's scheduled tasks.
+            SCCM_Connector = 70,
+            VectorDiscovery_Connector = 71,
+            SolarWinds_Connector = 72,
+            Vector_Network_Discovery = 73,
+            Execute_Actions = 74,
+            Depreciation_Calculator = 75,
+            Assets_Inventory = 76,
+            Change_the_Status_of_the_User_Not_Seen_Since = 77,
+            Remove_sample_data_on_start_up = 78
         }
 
         /// <summary>Configuration records read by the web apps.</summary>
@@ -76,6 +87,12 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ExpirationDate = new DeclaredDtsField(36, "dExpirationDate");
             public static readonly DeclaredDtsField TypesToImport_OneRoster = new DeclaredDtsField(37, "mTypesToImportOneRoster");
             public static readonly DeclaredDtsField TypesToImport_PowerSchool = new DeclaredDtsField(38, "mTypesToImportPowerSchool");
+            public static readonly DeclaredDtsField UseLocalConnector = new DeclaredDtsField(39, "nUseLocalConnector");
+            public static readonly DeclaredDtsField RunNow = new DeclaredDtsField(40, "nRunNow");
+            public static readonly DeclaredDtsField AccessToken = new DeclaredDtsField(41, "tAccessToken");
+            public static readonly DeclaredDtsField RefreshToken = new DeclaredDtsField(42, "tRefreshToken");
+            public static readonly DeclaredDtsField TokenEnd = new DeclaredDtsField(43, "tTokenEnd");
+            public static readonly DeclaredDtsField Change_the_Status_of_the_User_to = new DeclaredDtsField(44, "nChangeUserStatusTo");
         }
 
         private int _id;
@@ -87,6 +104,9 @@ namespace MqCenCore
         }
 
         public MqCensusSessionCore Session { get; private set; }
+
+        /// <summary>Whether the item is in use (a scheduled task: SetEnabledFromInterval).</summary>
+        public YesNo.Values Enabled { get; set; }
 
         public int ID
         {

@@ -42,6 +42,12 @@ namespace MqCenCore
             return new ConfigurationItem(_session) { ID = (int)record };
         }
 
+        /// <summary>A scheduled task of the Configuration project.</summary>
+        public ScheduledTask GetScheduledTask(ConfigurationItem.RecordIDs record)
+        {
+            return new ScheduledTask(_session) { ID = (int)record };
+        }
+
         /// <summary>The setting's value ("" when it is not set).</summary>
         public string GetSettingValue(Setting setting)
         {

@@ -69,7 +69,7 @@ namespace MqCenCore
             get { return DtsRecord.GetFieldValueS(DtsFields.Name); }
         }
 
-        public bool Enabled
+        public new bool Enabled
         {
             get { return DtsRecord.GetFieldValueL(DtsFields.Enabled) != 0; }
         }
@@ -374,8 +374,38 @@ namespace MqCenCore
     /// </summary>
     public class ScheduledTask : ConfigurationItem
     {
+        /// <summary>A task the service runs: true when it ran, so that the run is recorded.</summary>
+        public delegate bool ExecuteTask(MqCensusSessionCore session);
+
         public ScheduledTask(MqCensusSessionCore session) : base(session)
         {
+        }
+
+        /// <summary>The task of that record of the Configuration project.</summary>
+        public ScheduledTask(VNProject configItemsProject, RecordIDs recordID) : base(configItemsProject.Session)
+        {
+            ID = (int)recordID;
+        }
+
+        /// <summary>Whether a run has been asked for now, whatever the interval says.</summary>
+        public bool RunNow
+        {
+            get { return DtsRecord.GetFieldValueL(DtsFields.RunNow) == (int)YesNo.Values.Yes; }
+        }
+
+        /// <summary>A task with an interval is enabled; one without is not.</summary>
+        public void SetEnabledFromInterval()
+        {
+            Enabled = IntervalInMinutes > 0 ? YesNo.Values.Yes : YesNo.Values.No;
+        }
+
+        /// <summary>Runs the task when it is enabled and due; a run that says it ran is recorded.</summary>
+        public void ExecuteIfTimeToRun(ExecuteTask task)
+        {
+            if (Enabled == YesNo.Values.Yes && IsTimeToRun() && task(Session))
+            {
+                FinishRun();
+            }
         }
 
         public DateTime LastRun
@@ -388,16 +418,22 @@ namespace MqCenCore
             get { return DtsRecord.GetFieldValueL(DtsFields.IntervalInMinutes); }
         }
 
-        /// <summary>Whether a run is due: never run, or its interval has passed since the last run.</summary>
+        /// <summary>Whether a run is due: asked for now, never run, or its interval has passed since the last run.</summary>
         public bool IsTimeToRun()
         {
-            return LastRun.AddMinutes(IntervalInMinutes) <= DateTime.Now;
+            return RunNow || LastRun.AddMinutes(IntervalInMinutes) <= DateTime.Now;
         }
 
-        /// <summary>Marks a run done now.</summary>
+        /// <summary>Marks a run done now; a run asked for is no longer asked for.</summary>
         public void FinishRun()
         {
-            DtsRecord.UpdateField(DtsFields.LastRun.ID, DateTime.Now);
+            FieldValueCollection values = DtsRecord.FieldValuesToSave();
+            values.Add(DtsFields.LastRun, DateTime.Now);
+            if (RunNow)
+            {
+                values.Add(DtsFields.RunNow, (int)YesNo.Values.No);
+            }
+            DtsRecord.Update(values);
         }
     }
 

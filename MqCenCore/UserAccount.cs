@@ -24,6 +24,13 @@ namespace MqCenCore
             Terminated = 2
         }
 
+        /// <summary>Whether an account may be used (the State field).</summary>
+        public enum State
+        {
+            Active = 1,
+            Inactive = 2
+        }
+
         /// <summary>The fields every users project has.</summary>
         public static class DtsFields
         {
@@ -57,6 +64,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Supervisor = new DeclaredDtsField(29, "nSupervisor");
             public static readonly DeclaredDtsField Homeroom_Teacher = new DeclaredDtsField(30, "tHomeroomTeacher");
             public static readonly DeclaredDtsField ExternalID_PowerSchool = new DeclaredDtsField(31, "tExternalIDPowerSchool");
+            public static readonly DeclaredDtsField Last_Imported_Date = new DeclaredDtsField(32, "dLastImportedDate");
+            public static readonly DeclaredDtsField Needs_Attention_Not_Seen_Recently = new DeclaredDtsField(33, "nNeedsAttentionNotSeen");
+            public static readonly DeclaredDtsField State = new DeclaredDtsField(34, "nState");
+            public static readonly DeclaredDtsField KPI_Members = new DeclaredDtsField(35, "nKPIMembers");
+            public static readonly DeclaredDtsField ID = new DeclaredDtsField(0, DBTable.DEFAULT_FLD_ID);
         }
 
         public UserAccount(MqCensusSessionCore session, int userID)
@@ -253,6 +265,21 @@ namespace MqCenCore
             sql.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
             return Users.Records.GetIDs(sql).Select(id => new OrganizationAccount(_session, id))
                 .FirstOrDefault(o => o.DtsRec.GetFieldValueS(UserAccount.DtsFields.Email_1).EndsWith(domain, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Each organization's KPI: how many people it has.</summary>
+        public void UpdateKPIs()
+        {
+            var organizations = new SQLStatementBuilder();
+            organizations.AddEqualCondition(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization);
+            foreach (int id in Users.Records.GetIDs(organizations))
+            {
+                var members = new SQLStatementBuilder();
+                members.AddEqualCondition(UserAccount.DtsFields.Organization, id);
+                FieldValueCollection values = Users.FieldValuesToSave();
+                values.Add(UserAccount.DtsFields.KPI_Members, Users.Records.GetCount(members));
+                Users.Records.Update(id, values);
+            }
         }
 
         /// <summary>A new organization; its ID (0 when it could not be saved).</summary>

@@ -105,6 +105,29 @@ namespace MqCenCore
             return id > 0 ? new VNLocation(_session, id) : null;
         }
 
+        /// <summary>
+        /// Brings in the locations that imports named but could not match (a person's
+        /// External_Location): a person who has one and no location gets the location of that
+        /// name or alias, added when it is new.
+        /// </summary>
+        public void Import()
+        {
+            VNProject users = _session.Projects.GetUsersProject();
+            Field field = users.Fields.GetField(UserAccount.DtsFields.Location);
+            var sql = new SQLStatementBuilder();
+            sql.AddCondition_IsNotNull(UserAccount.DtsFields.External_Location);
+            sql.AddCondition_IsNull(UserAccount.DtsFields.Location);
+            foreach (int id in users.Records.GetIDs(sql))
+            {
+                DtsRecord person = users.Records.GetRecord(id);
+                VNLocation location = FindMatchOrCreateInLevel(person.GetFieldValueS(UserAccount.DtsFields.External_Location), null, field);
+                if (location != null)
+                {
+                    person.UpdateField(field.ID, location.ID);
+                }
+            }
+        }
+
         /// <summary>The English name of the country of an ISO code ("" when it is unknown).</summary>
         public static string GetCountryName(string countryCode)
         {

@@ -16,6 +16,17 @@ namespace MqCenCore
         public int ID { get; set; }
         public string LogonName { get; set; } = "";
         public string Token { get; set; } = "";
+        internal MqCensusSessionCore Session { get; set; }
+
+        /// <summary>Ends the logon: its token and the view sessions that hold it are removed.</summary>
+        public void Remove()
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Start_Delete(ViewSessionMgr.TBL_VIEW_SESSIONS);
+            sql.AddEqualCondition("tToken", Token);
+            Session.LicenceStore.ExecuteNonQuery(sql);
+            MqEventLog.LogInformation("Removed the logon token of " + LogonName);
+        }
     }
 
     /// <summary>A logon that an outside identity provider vouches for.</summary>
@@ -159,7 +170,7 @@ namespace MqCenCore
                 ProjectName = VNDataRow.Get(row, "tProjectName"),
                 ViewID = VNDataRow.GetL(row, "nViewID"),
                 VDName = VNDataRow.Get(row, "tVDName"),
-                Logon = new LogonInfo { ID = VNDataRow.GetL(row, "nID"), LogonName = VNDataRow.Get(row, "tLogonName"), Token = VNDataRow.Get(row, "tToken") }
+                Logon = new LogonInfo { ID = VNDataRow.GetL(row, "nID"), LogonName = VNDataRow.Get(row, "tLogonName"), Token = VNDataRow.Get(row, "tToken"), Session = _session }
             });
         }
 

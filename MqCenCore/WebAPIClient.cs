@@ -13,6 +13,12 @@ namespace MqCenCore
     {
         private readonly string _baseURL;
 
+        /// <summary>The services whose pending actions the web app carries out.</summary>
+        public enum Service
+        {
+            GoogleWorkpace = 1
+        }
+
         public VIZORWebAPIClient(MqCensusSessionCore session, string baseURL)
         {
             _baseURL = string.IsNullOrEmpty(baseURL) ? URI.Combine(session.PublicURL(), "connect") : baseURL;
@@ -35,6 +41,22 @@ namespace MqCenCore
             {
                 MqEventLog.LogError(e);
                 return false;
+            }
+        }
+
+        /// <summary>Has the web app carry out the service's pending actions (for Google: GSuite/ExecutePendingActions).</summary>
+        public void ExecutePendingActions(Service service)
+        {
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    client.DownloadString(URI.Combine(_baseURL, "GSuite/ExecutePendingActions"));
+                }
+            }
+            catch (Exception e)
+            {
+                MqEventLog.LogError(e);
             }
         }
     }

@@ -37,7 +37,8 @@ CREATE TABLE tblWebViews (
     nProjectID INT NOT NULL,
     tURL VARCHAR(512) NOT NULL,
     fAdminOnly BOOLEAN NOT NULL DEFAULT 0,
-    tIcon VARCHAR(255) NULL
+    tIcon VARCHAR(255) NULL,
+    fPending BOOLEAN NOT NULL DEFAULT 0 -- asked for: the service generates it
 );
 -- The web views' logons and view sessions (a logon has no view), and the virtual directories
 -- that serve the views.
@@ -48,7 +49,8 @@ CREATE TABLE tblViewSessions (
     dTimestamp DATETIME NOT NULL,
     tProjectName VARCHAR(128) NULL,
     nViewID INT NULL,
-    tVDName VARCHAR(64) NULL
+    tVDName VARCHAR(64) NULL,
+    dExpiration DATETIME NULL -- when the logon's token expires (none: never)
 );
 CREATE TABLE tblVirtualDirs (
     tName VARCHAR(64) NOT NULL,
@@ -120,6 +122,17 @@ CREATE TABLE tblFieldMap_ImpRule (
     nInternalDSID INT NULL,
     fDisabled BOOLEAN NOT NULL DEFAULT 0,
     fCreateChoiceValIfMissing BOOLEAN NOT NULL DEFAULT 0
+);
+-- Import definitions the service's connectors run: the files (mask) of a folder under the data
+-- export folder go into a project; tblFieldMap_ImpRule maps their columns (by nID), the key
+-- column finds the record a row updates.
+CREATE TABLE tblImportDefinitions (
+    nID INT NOT NULL PRIMARY KEY,
+    tName VARCHAR(128) NOT NULL,
+    tSourceFolder VARCHAR(255) NOT NULL,
+    tFileMask VARCHAR(64) NOT NULL,
+    nProjectID INT NOT NULL,
+    tKeyColumn VARCHAR(128) NULL
 );
 CREATE TABLE tblImpRuleDefaults (
     nID INT NOT NULL,

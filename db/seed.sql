@@ -579,3 +579,109 @@ USE CensusUsers;
 ALTER TABLE tblDts ADD tExternalIDPowerSchool VARCHAR(64) NULL;
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
     (31, 'tblDts', 'tExternalIDPowerSchool', 0, 64, 'PowerSchool ID', 'ExternalID_PowerSchool', 'PowerSchool ID');
+
+-- The service's cycle (009). Its scheduled tasks (records 70-78 of the Configuration project), each
+-- due once: the SCCM connector has no interval (off); the Vector discovery connector exports with the
+-- local connector, SolarWinds' does not; network discovery, actions, depreciation, the installations'
+-- reconciliation and the users not seen (turned Inactive) run on their intervals; the sample data is
+-- removed now (nRunNow). Record 79 is a Google OAuth 2 integration whose access token the cycle
+-- refreshes at the Google stand-in. Import definition 211 reads the Vector inventory CSV files
+-- (DataExport/VAM) into the assets by serial number.
+USE CensusLic;
+INSERT INTO tblProjects (nID, tName, nTemplate, tDataFilesLocation) VALUES (17, 'Charges', 17, NULL), (24, 'Installations', 24, NULL);
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (17, 'CensusCharges', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (17, 'CensusCharges', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2),
+    (24, 'CensusInstallations', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (24, 'CensusInstallations', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2);
+-- Bob's logon token has expired; the Charges view is asked for.
+INSERT INTO tblViewSessions (nID, tLogonName, tToken, dTimestamp, tProjectName, nViewID, tVDName, dExpiration) VALUES
+    (3, 'bob', 'expired-token', '2024-01-01', '', 0, 'connect', '2024-01-02');
+INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly, fPending) VALUES (3, 'Charges', 17, '', 1, 1);
+
+USE CensusConfig;
+ALTER TABLE tblDts ADD nUseLocalConnector INT NULL, ADD nRunNow INT NULL, ADD tAccessToken VARCHAR(2048) NULL,
+    ADD tRefreshToken VARCHAR(1024) NULL, ADD tTokenEnd VARCHAR(512) NULL, ADD nChangeUserStatusTo INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (39, 'tblDts', 'nUseLocalConnector', 1, 0, 'Use Local Connector', 'UseLocalConnector', 'Use Local Connector'),
+    (40, 'tblDts', 'nRunNow', 1, 0, 'Run Now', 'RunNow', 'Run Now'),
+    (41, 'tblDts', 'tAccessToken', 0, 2048, 'Access Token', 'AccessToken', 'Access Token'),
+    (42, 'tblDts', 'tRefreshToken', 0, 1024, 'Refresh Token', 'RefreshToken', 'Refresh Token'),
+    (43, 'tblDts', 'tTokenEnd', 0, 512, 'Token Endpoint', 'TokenEnd', 'Token Endpoint'),
+    (44, 'tblDts', 'nChangeUserStatusTo', 1, 0, 'Change the Status of the User to', 'Change_the_Status_of_the_User_to', 'Change the Status of the User to');
+INSERT INTO tblDts (nID, tName, nIntervalInMinutes, nUseLocalConnector, nRunNow, nChangeUserStatusTo) VALUES
+    (70, 'SCCM connector', NULL, 1, NULL, NULL), (71, 'Vector discovery connector', 60, 1, NULL, NULL),
+    (72, 'SolarWinds connector', 60, 0, NULL, NULL), (73, 'Network discovery', 1440, NULL, NULL, NULL),
+    (74, 'Execute actions', 5, NULL, NULL, NULL), (75, 'Depreciation calculator', 1440, NULL, NULL, NULL),
+    (76, 'Assets inventory', 1440, NULL, NULL, NULL), (77, 'Users not seen', 1440, NULL, NULL, 2),
+    (78, 'Remove sample data on start up', NULL, NULL, 1, NULL);
+INSERT INTO tblDts (nID, tName, tClientID, tSecretKey, tRefreshToken, tTokenEnd) VALUES
+    (79, 'Google mail (OAuth 2)', 'census-sample.apps.googleusercontent.com', 'sample-google-secret', 'sample-google-refresh-token',
+        'http://127.0.0.1:@GOOGLE_PORT@/token');
+UPDATE tblNextID SET nID = 80 WHERE tName = 'tblDts';
+
+USE CensusDef;
+INSERT INTO tblImportDefinitions (nID, tName, tSourceFolder, tFileMask, nProjectID, tKeyColumn) VALUES
+    (211, 'Vector inventory CSV', 'VAM', '*.csv', 15, 'Serial');
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName, tInternalTableName, nInternalDSID) VALUES
+    (211, 2, 'Serial', 'tSerialNumber', 'tblDts', 32), (211, 1, 'Name', 'tName', 'tblDts', 32),
+    (211, 22, 'Model', 'tModel', 'tblDts', 32), (211, 20, 'OS', 'tOSName', 'tblDts', 32);
+
+-- Assets: warranty months and useful lives of the laptops; Tablet 02 has no cost of its own (its
+-- type's, 102, is 329.00); the Library unit's assets belong at North School; the Office suite (104)
+-- is the software the installations are of.
+USE CensusAssets;
+ALTER TABLE tblDts ADD nWarrantyMonths INT NULL, ADD dWarrantyExpiration DATETIME NULL, ADD nUsefulLifeMonths INT NULL,
+    ADD cCurrentValue DECIMAL(19,4) NULL;
+ALTER TABLE tblOrgUnits ADD nLocation INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption, nTableDSType) VALUES
+    (83, 'tblDts', 'nWarrantyMonths', 1, 0, 'Warranty Months', 'Warranty_Months', 'Warranty Months', 32),
+    (84, 'tblDts', 'dWarrantyExpiration', 3, 0, 'Warranty Expiration', 'Warranty_Expiration_Date', 'Warranty Expiration', 32),
+    (85, 'tblDts', 'nUsefulLifeMonths', 1, 0, 'Useful Life Months', 'Useful_Life_Months', 'Useful Life Months', 32),
+    (86, 'tblDts', 'cCurrentValue', 2, 0, 'Current Value', 'Current_Value', 'Current Value', 32);
+UPDATE tblDts SET nWarrantyMonths = 36, nUsefulLifeMonths = 48 WHERE nID IN (1, 2);
+UPDATE tblDts SET cCost = NULL WHERE nID = 5;
+UPDATE tblDts SET cCost = 329.00 WHERE nID = 102;
+INSERT INTO tblOrgUnits (nID, nChoiceID, tName, nLocation) VALUES (1, 1, '/Library', 1);
+UPDATE tblDts SET nOrgUnit = 1 WHERE nID = 3;
+INSERT INTO tblDts (nID, tName, nAssetClassID) VALUES (104, 'Office suite', 2);
+UPDATE tblNextID SET nID = 105 WHERE tName = 'tblDts';
+
+-- People imported from Entra ID: bob was last imported 60 days ago (the alert setting is 30), frank
+-- two days ago; Ivy's location (Harbour Campus) is not one of the installation's yet.
+USE CensusUsers;
+ALTER TABLE tblDts ADD dLastImportedDate DATETIME NULL, ADD nNeedsAttentionNotSeen INT NULL, ADD nState INT NULL,
+    ADD nKPIMembers INT NULL, ADD tExternalLocation VARCHAR(255) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (28, 'tblDts', 'tExternalLocation', 0, 255, 'External Location', 'External_Location', 'External Location'),
+    (32, 'tblDts', 'dLastImportedDate', 3, 0, 'Last Imported', 'Last_Imported_Date', 'Last Imported'),
+    (33, 'tblDts', 'nNeedsAttentionNotSeen', 1, 0, 'Not Seen Recently', 'Needs_Attention_Not_Seen_Recently', 'Not Seen Recently'),
+    (34, 'tblDts', 'nState', 1, 0, 'State', 'State', 'State'), (35, 'tblDts', 'nKPIMembers', 1, 0, 'Members', 'KPI_Members', 'Members');
+UPDATE tblDts SET tExternalID = 'entra-bob', dLastImportedDate = NOW() - INTERVAL 60 DAY, nState = 1 WHERE nID = 3;
+UPDATE tblDts SET tExternalID = 'entra-frank', dLastImportedDate = NOW() - INTERVAL 2 DAY, nState = 1 WHERE nID = 4;
+INSERT INTO tblDts (nID, tName, tEmail, tUserName, nCategory, tExternalID, dLastImportedDate, nState, tExternalLocation) VALUES
+    (11, 'Ivy Harbour', 'ivy@census.example', 'ivy', 2, 'entra-ivy', NOW(), 1, 'Harbour Campus');
+UPDATE tblNextID SET nID = 12 WHERE tName = 'tblDts';
+
+-- Charges: ann's printing, read on the invoice of September 2024, becomes a money transaction.
+USE CensusCharges;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD nRecordType INT NULL, ADD nPerson INT NULL, ADD cAmount DECIMAL(19,4) NULL,
+    ADD dDate DATETIME NULL, ADD nStatus INT NULL, ADD nMoneyTransaction INT NULL, ADD nApprovalAction INT NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Name', 'Name', 'Name'), (2, 'tblDts', 'nRecordType', 1, 0, 'Record Type', 'Record_Type', 'Record Type'),
+    (3, 'tblDts', 'nPerson', 1, 0, 'Person', 'Person', 'Person'), (4, 'tblDts', 'cAmount', 2, 0, 'Amount', 'Amount', 'Amount'),
+    (5, 'tblDts', 'dDate', 3, 0, 'Date', 'Date', 'Date'), (6, 'tblDts', 'nStatus', 1, 0, 'Status', 'Status', 'Status'),
+    (7, 'tblDts', 'nMoneyTransaction', 1, 0, 'Money Transaction', 'Money_Transaction', 'Money Transaction'),
+    (8, 'tblDts', 'nApprovalAction', 1, 0, 'Approval Action', 'Approval_Action', 'Approval Action');
+INSERT INTO tblDts (nID, tName, nRecordType, nPerson, cAmount, dDate) VALUES (1, 'Printing, September 2024', 2, 2, 25.00, '2024-09-30');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 2);
+
+-- Installations that discovery found: the Office suite on two laptops, and a sample one.
+USE CensusInstallations;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD tComputerName VARCHAR(128) NULL, ADD nAssetType INT NULL, ADD fSampleData BOOLEAN NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Name', 'Name', 'Name'), (2, 'tblDts', 'tComputerName', 0, 128, 'Computer', 'ComputerName', 'Computer'),
+    (3, 'tblDts', 'nAssetType', 1, 0, 'Asset Type', 'Asset_Type', 'Asset Type'), (4, 'tblDts', 'fSampleData', 6, 0, 'Sample Data', 'SampleData', 'Sample Data');
+INSERT INTO tblDts (nID, tName, tComputerName, nAssetType, fSampleData) VALUES
+    (1, 'Office suite', 'LAPTOP01', 104, NULL), (2, 'Office suite', 'LAPTOP02', 104, NULL), (3, 'Sample editor', 'SAMPLE01', NULL, 1);
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);

@@ -32,7 +32,7 @@ start() {
 }
 
 # The databases of the sample installation's projects, each made from db/project.sql.
-PROJECT_DBS="CensusChanges CensusHelpDesk CensusActions CensusDashboard CensusConfig CensusUsers CensusAssets"
+PROJECT_DBS="CensusChanges CensusHelpDesk CensusActions CensusDashboard CensusConfig CensusUsers CensusAssets CensusCharges CensusInstallations"
 
 setup() {
     start
@@ -44,7 +44,7 @@ setup() {
         client -e "CREATE DATABASE $db"
         client "$db" < "$ROOT/db/project.sql"
     done
-    sed -e "s/@SERVER@/127.0.0.1,$PORT/g" -e "s|@ROOT@|$ROOT|g" -e "s/@LDAP_PORT@/${CENSUS_LDAP_PORT:-3890}/g" -e "s/@SOURCES_PORT@/${CENSUS_SOURCES_PORT:-8094}/g" "$ROOT/db/seed.sql" | client
+    sed -e "s/@SERVER@/127.0.0.1,$PORT/g" -e "s|@ROOT@|$ROOT|g" -e "s/@LDAP_PORT@/${CENSUS_LDAP_PORT:-3890}/g" -e "s/@SOURCES_PORT@/${CENSUS_SOURCES_PORT:-8094}/g" -e "s/@GOOGLE_PORT@/${CENSUS_GOOGLE_PORT:-8092}/g" "$ROOT/db/seed.sql" | client
     # The installation's own logon, which the data stores use.
     # Anonymous users would take the place of census@% for connections from this machine.
     client -e "DELETE FROM mysql.global_priv WHERE User=''; FLUSH PRIVILEGES;

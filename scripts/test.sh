@@ -29,7 +29,7 @@ rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/
 sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
 bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
 CENSUS_CONNECT_PORT=8080 bash "$ROOT/scripts/start-connect.sh" >/dev/null
-trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/ldap.sh" stop; bash "$ROOT/scripts/google.sh" stop; bash "$ROOT/scripts/microsoft.sh" stop; bash "$ROOT/scripts/sources.sh" stop' EXIT
+trap 'for app in dashboard dashboard-xml connect; do bash "$ROOT/scripts/web.sh" stop $app >/dev/null; done; bash "$ROOT/scripts/service.sh" stop; bash "$ROOT/scripts/ldap.sh" stop; bash "$ROOT/scripts/google.sh" stop; bash "$ROOT/scripts/microsoft.sh" stop; bash "$ROOT/scripts/sources.sh" stop' EXIT
 
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

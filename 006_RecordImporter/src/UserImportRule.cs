@@ -59,6 +59,7 @@ namespace RecordImporter
                     values.Load(mapped.VNDataRow, ImpRuleDefinition.MappedFields);
                     // The rule's defaults fill what the row leaves empty.
                     values.Add(ImpRuleDefinition.GetDefaultValues(users).List.Where(d => values.List.All(v => v.ID != d.ID)).ToList());
+                    values.Add(UserAccount.DtsFields.Last_Imported_Date, DateTime.Now);
                     string[] keys = ImpRuleDefinition.UniqueFields != ""
                         ? new[] { mapped.Get(ImpRuleDefinition.UniqueFields) }
                         : new[] { mapped.Get(UserAccount.DtsFields.ExternalID), mapped.Get(UserAccount.DtsFields.UserName), mapped.Get(UserAccount.DtsFields.Email_1) };

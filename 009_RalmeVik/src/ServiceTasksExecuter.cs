@@ -15,7 +15,7 @@ namespace RalmeVik
     class ServiceTasksExecuter
     {
         #region Private members
-        private const string TRUSTED_SESSION_KEY = "<trusted-session-key>";
+        private static string TRUSTED_SESSION_KEY => MqCenCore.Database.AuthenticationCode;
         /// <summary>
         /// Static so that overlapping timer callbacks on any instance see the same flag; it is not
         /// a lock, so two threads checking at the same moment can both start.
@@ -34,6 +34,7 @@ namespace RalmeVik
         /// </summary>
         public void ExecuteAll()
         {
+            MqCensusSessionCore session = null;
             try
             {
                 // Skips the cycle while a previous one is still working instead of queuing it.
@@ -47,7 +48,7 @@ namespace RalmeVik
                     // cycle still continues.
                     RunApplicationSetupTasks();
 
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
 
                     VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
@@ -138,8 +139,6 @@ namespace RalmeVik
                         MqEventLog.LogInformation("Running the User Maintenance Tasks");
                         UserMaintenanceTasks(session);
                     }
-                    // An exception thrown above skips CloseSession; the catch only logs and clears
-                    // the flag.
                     session.CloseSession();
 
                     _isRunning = false;
@@ -153,6 +152,7 @@ namespace RalmeVik
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                session?.CloseSession();
                 // Clearing the flag here prevents one failure from blocking every later cycle.
                 _isRunning = false;
             }
@@ -422,7 +422,7 @@ namespace RalmeVik
                         tm_sqlBuilder.AddCondition_IsNotNull(UserAccount.DtsFields.ExternalID);
                         tm_sqlBuilder.AddCondition_IsNull(UserAccount.DtsFields.ExternalID_PowerSchool);
                         DataTable dtbl = session.Projects.Get(VNProject.ProjTemplate.UserAccounts).Records
-                            .Get(tm_sqlBuilder.Where, UserAccount.DtsFields.ID.Name, UserAccount.DtsFields.Last_Imported_Date.Name,
+                            .Get(tm_sqlBuilder.WhereCondition, UserAccount.DtsFields.ID.Name, UserAccount.DtsFields.Last_Imported_Date.Name,
                                                       UserAccount.DtsFields.Needs_Attention_Not_Seen_Recently.Name, UserAccount.DtsFields.State.Name);
                         if (dtbl != null)
                         {

@@ -99,7 +99,7 @@ namespace Census.Tests.DashEndpointTests
             Assert.Equal("Laptop=3 Projector=1 Tablet=3", Items(Call(ann, "GetCountGroupBy", "Provider", "Census", "ProjectName", "IT Assets", "QueryID", "0", "GroupByFieldID", "4")));
 
             Assert.Equal("=3", Items(Call(ann, "GetCount", "Provider", "SQL", "ProjectName", "IT Assets", "QueryID", "2")));
-            Assert.Equal("=25", Items(Call(ann, "GetPercentage", "Provider", "SQL", "TotalProjectName", "IT Assets", "TotalQueryID", "1", "SubsetProjectName", "IT Assets", "SubsetQueryID", "2")));
+            Assert.Equal("=23", Items(Call(ann, "GetPercentage", "Provider", "SQL", "TotalProjectName", "IT Assets", "TotalQueryID", "1", "SubsetProjectName", "IT Assets", "SubsetQueryID", "2")));
             Assert.Equal("In Repair=1 In Stock=1 In Use=3 Retired=1", Items(Call(ann, "GetCountGroupBy", "Provider", "SQL", "ProjectName", "IT Assets", "QueryID", "3", "GroupByFieldID", "0")));
             Assert.Equal("In Use=3 In Repair=1", Items(Call(ann, "GetCountGroupByTop", "Provider", "SQL", "ProjectName", "IT Assets", "QueryID", "3", "GroupByFieldID", "0", "TopRecordsLimit", "2", "ShowOtherColumn", "false")));
             Assert.Equal("In Use=3 In Repair=1 Other=2", Items(Call(ann, "GetCountGroupByTop", "Provider", "SQL", "ProjectName", "IT Assets", "QueryID", "3", "GroupByFieldID", "0", "TopRecordsLimit", "2", "ShowOtherColumn", "true")));

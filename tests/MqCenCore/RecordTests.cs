@@ -67,14 +67,14 @@ namespace Census.Tests.MqCenCoreTests
             VNProject assets = session.OpenProject("IT Assets", false);
             var engine = new MqQueryEngine(assets);
             Assert.Equal(3, (int)engine.GetQueryDataSet(1, new[] { 0 }, QueryStyle.Count).Tables[0].Rows[0][0]);
-            Assert.Equal(12, (int)engine.GetQueryDataSet(0, new[] { 0 }, QueryStyle.Count).Tables[0].Rows[0][0]);
+            Assert.Equal(13, (int)engine.GetQueryDataSet(0, new[] { 0 }, QueryStyle.Count).Tables[0].Rows[0][0]);
 
             DataTable byStatus = engine.GetQueryDataSet(1, new[] { 3 }, QueryStyle.DataEntry).Tables[0];
             Assert.Equal(new[] { "In Repair:1", "In Use:2" }, byStatus.Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1]));
             DataTable onLoan = engine.GetQueryDataSet(3, new[] { 1, 4 }, QueryStyle.DataText).Tables[0];
             Assert.Equal(new[] { "Laptop 02/Laptop", "Tablet 02/Tablet" }, onLoan.Rows.Cast<DataRow>().Select(r => r[0] + "/" + r[1]));
             Assert.Throws<System.ArgumentException>(() => engine.GetQueryDataSet(99, new[] { 0 }, QueryStyle.Count));
-            Assert.Equal(25m, new Metrics(session).GetPercentage("IT Assets", 1, "IT Assets", 0));
+            Assert.Equal(300m / 13, new Metrics(session).GetPercentage("IT Assets", 1, "IT Assets", 0));
 
             // A query saved with conditions built on fields runs the same way.
             var query = new VNQuery { Name = "Tablets" + System.Guid.NewGuid().ToString("N").Substring(0, 6), Caption = "Tablets in use" };

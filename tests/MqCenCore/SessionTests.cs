@@ -61,9 +61,9 @@ namespace Census.Tests.MqCenCoreTests
             Assert.Same(assets, session.OpenProject("it assets", false));
             Assert.Same(session.Projects.GetUsersProject(), session.OpenProject(8, false));
             Assert.True(session.Projects.Exists(15));
-            Assert.Null(session.OpenProject("Charges", false));
-            Assert.Null(session.OpenProject(VNProject.ProjTemplate.Charges));
-            Assert.Equal(72, assets.Fields.Count());
+            Assert.Null(session.OpenProject("Resource Monitor", false));
+            Assert.Null(session.OpenProject(VNProject.ProjTemplate.ResourceMonitor));
+            Assert.Equal(76, assets.Fields.Count());
             Assert.Equal("CensusAssets", assets.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).DatabaseName);
             session.CloseProject();
             session.CloseSession();

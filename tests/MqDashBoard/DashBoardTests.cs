@@ -21,7 +21,7 @@ namespace Census.Tests.MqDashBoardTests
         {
             var provider = DashBoardFactory.CreateDashBoardDataProvider(DashBoardProvider.Census, SessionTests.LogOn());
             Assert.Equal("=3", Items(provider.GetCount("VIEWID1", 1)));
-            Assert.Equal("=17", Items(provider.GetPercentage("IT Assets", 0, "VIEWID1", 3)));
+            Assert.Equal("=15", Items(provider.GetPercentage("IT Assets", 0, "VIEWID1", 3)));
             Assert.Equal("In Repair=1 In Stock=1 In Use=3 Retired=1", Items(provider.GetCountGroupBy("IT Assets", 0, 3)));
             Assert.Equal("In Use=3 In Repair=1", Items(provider.GetCountGroupByTop("IT Assets", 0, 3, 2, false)));
             Assert.Equal("In Use=3 In Repair=1 Other=2", Items(provider.GetCountGroupByTop("IT Assets", 0, 3, 2, true)));

@@ -87,6 +87,11 @@ namespace Census.Tests.RalmeVikTests
             return project.Records.GetIDs(sql).Length;
         }
 
+        private static string Sessions(VNDataStore licences, string where)
+        {
+            return string.Join(",", licences.ExecuteQuery("SELECT [tLogonName] FROM [tblViewSessions] " + where + "ORDER BY [nID]").Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+        }
+
         private static string Launches(string folder)
         {
             string log = Path.Combine(folder, "launches.log");
@@ -96,6 +101,8 @@ namespace Census.Tests.RalmeVikTests
         [Fact]
         public void OneCycleRunsEveryDueStepOfTheInstallationAndASecondOneIsSkippedMeanwhile()
         {
+            VNDataStore licences = CyneZoTests.TestDb.Open("CensusLic", VNDataStore.DataStoreType.cenLicenses);
+            string unexpired = Sessions(licences, "WHERE [dExpiration] IS NULL OR [dExpiration]>=NOW() ");
             var first = new Thread(Cycle);
             first.Start();
             Thread.Sleep(3000);
@@ -108,9 +115,8 @@ namespace Census.Tests.RalmeVikTests
             VNProject assets = session.Projects.Get(VNProject.ProjTemplate.Assets);
             VNProject users = session.Projects.GetUsersProject();
             VNProject config = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems);
-            VNDataStore licences = CyneZoTests.TestDb.Open("CensusLic", VNDataStore.DataStoreType.cenLicenses);
-            // Bob's expired logon token is gone, ann's stays.
-            Assert.Equal("ann,ann", string.Join(",", licences.ExecuteQuery("SELECT [tLogonName] FROM [tblViewSessions] ORDER BY [nID]").Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
+            // Bob's expired logon token is gone, the others stay.
+            Assert.Equal(unexpired, Sessions(licences, ""));
             // The due imports ran against their stand-ins.
             Assert.Equal(5, Count(assets, "[nIntegrationSource]=56"));
             Assert.True(Count(users, "[tExternalIDPowerSchool] IS NOT NULL") > 0 && Count(users, "[tExternalID] LIKE 'or-%'") > 0);
@@ -195,7 +201,7 @@ namespace Census.Tests.RalmeVikTests
                 Assert.True(start > 0 && end > start);
                 Assert.DoesNotContain(log.Skip(start + 1).Take(end - start), m => m.StartsWith("Start ExecuteAll"));
                 int powerSchool = Array.FindIndex(log, m => m.StartsWith("Importing from PowerSchool"));
-                Assert.Contains(log.Skip(powerSchool).Take(end - powerSchool), m => m.Contains("ConnectFailure"));
+                Assert.Contains(log.Skip(powerSchool).Take(end - powerSchool), m => m.Contains("Connection refused"));
                 Assert.False(File.Exists(Path.Combine(Root, ".run/service/service.lock")));
             }
             finally

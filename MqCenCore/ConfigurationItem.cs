@@ -93,6 +93,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField RefreshToken = new DeclaredDtsField(42, "tRefreshToken");
             public static readonly DeclaredDtsField TokenEnd = new DeclaredDtsField(43, "tTokenEnd");
             public static readonly DeclaredDtsField Change_the_Status_of_the_User_to = new DeclaredDtsField(44, "nChangeUserStatusTo");
+            // A mail integration's (MqMailIntegration).
+            public static readonly DeclaredDtsField EMailAddress = new DeclaredDtsField(45, "tEMailAddress");
+            public static readonly DeclaredDtsField Mailbox = new DeclaredDtsField(46, "tMailbox");
+            public static readonly DeclaredDtsField LastProcessedEmailUID = new DeclaredDtsField(47, "tLastProcessedEmailUID");
+            public static readonly DeclaredDtsField TimeStamp = new DeclaredDtsField(48, "dTimeStamp");
         }
 
         private int _id;

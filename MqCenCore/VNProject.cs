@@ -71,6 +71,20 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>The project's stores as the product's COM components take them.</summary>
+        public MqDBTools404.CMqDataStoreCollection DataStores
+        {
+            get
+            {
+                var stores = new MqDBTools404.CMqDataStoreCollection();
+                foreach (VNDataStore store in VNDataStores)
+                {
+                    stores.Add(store.MQDataStore);
+                }
+                return stores;
+            }
+        }
+
         public VNDataStore DataStore(VNDataStore.DataStoreType type)
         {
             return VNDataStores.Get(type);

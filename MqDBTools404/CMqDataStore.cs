@@ -7,7 +7,8 @@ namespace MqDBTools404
     /// <summary>The kind of a store; the values are those of CyneZo.VNDataStore.DataStoreType.</summary>
     public enum cenDataStoreType
     {
-        cenNotDefined = 0
+        cenNotDefined = 0,
+        cenDat = 32
     }
 
     /// <summary>The values are those of CyneZo.VNDataStore.ProviderTypeEnum.</summary>
@@ -111,6 +112,12 @@ namespace MqDBTools404
         public Array Keys()
         {
             return _stores.Keys.ToArray();
+        }
+
+        /// <summary>The store of that kind; none held throws.</summary>
+        public CMqDataStore Item(cenDataStoreType dsType)
+        {
+            return _stores[(int)dsType];
         }
     }
 

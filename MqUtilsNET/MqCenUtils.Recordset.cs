@@ -1,4 +1,5 @@
 using ADODB;
+using MqDBTools404;
 using System;
 using System.Linq;
 
@@ -20,6 +21,13 @@ namespace MqUtilsNET
             int max = rs.EOF ? 0 : IfNullL(rs.Fields["MaxID"].Value);
             rs.Close();
             return max + 1;
+        }
+
+        /// <summary>An open connection to the data store (cenDat) of a project's stores; the caller closes it.</summary>
+        public static Connection GetDatConnection(CMqDataStoreCollection dataStores)
+        {
+            var status = cenDSConnectionReturnEnum.cenDSEnsureOpenConnection;
+            return dataStores.Item(cenDataStoreType.cenDat).GetConnection(ref status);
         }
     }
 }

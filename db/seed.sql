@@ -685,3 +685,23 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
 INSERT INTO tblDts (nID, tName, tComputerName, nAssetType, fSampleData) VALUES
     (1, 'Office suite', 'LAPTOP01', 104, NULL), (2, 'Office suite', 'LAPTOP02', 104, NULL), (3, 'Sample editor', 'SAMPLE01', NULL, 1);
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);
+
+-- Messages: mail integration 1 reads the help desk's mailbox (the Outlook stand-in's folder of
+-- helpdesk@census.example); its mails' attachments go to the project's files, the UIDs of the
+-- mails processed to tblMailIntegrationUIDLs.
+USE CensusLic;
+INSERT INTO tblProjects (nID, tName, nTemplate, tDataFilesLocation) VALUES (23, 'Messages', 23, '@ROOT@/.run/files/Messages');
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (23, 'CensusMessages', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (23, 'CensusMessages', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2);
+USE CensusMessages;
+ALTER TABLE tblDts ADD tName VARCHAR(255) NULL, ADD tEMailAddress VARCHAR(255) NULL, ADD tMailbox VARCHAR(255) NULL,
+    ADD tLastProcessedEmailUID VARCHAR(255) NULL, ADD dTimeStamp DATETIME NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 255, 'Name', 'Name', 'Name'), (45, 'tblDts', 'tEMailAddress', 0, 255, 'E-mail Address', 'EMailAddress', 'E-mail Address'),
+    (46, 'tblDts', 'tMailbox', 0, 255, 'Mailbox', 'Mailbox', 'Mailbox'),
+    (47, 'tblDts', 'tLastProcessedEmailUID', 0, 255, 'Last Processed E-mail', 'LastProcessedEmailUID', 'Last Processed E-mail'),
+    (48, 'tblDts', 'dTimeStamp', 3, 0, 'Time Stamp', 'TimeStamp', 'Time Stamp');
+INSERT INTO tblDts (nID, tName, tEMailAddress, tMailbox) VALUES (1, 'Help desk mail', 'helpdesk@census.example', 'helpdesk@census.example');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 2);
+CREATE TABLE tblMailIntegrationUIDLs (UID VARCHAR(255) NOT NULL PRIMARY KEY);

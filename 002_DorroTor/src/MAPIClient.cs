@@ -8,8 +8,8 @@ namespace DorroTor
     using System.Collections;
     using System.Collections.Generic;
     using System.IO;
+    using System.Globalization;
     using System.Runtime.InteropServices;
-    using System.Windows.Forms;
     using Exception = System.Exception;
 
     public partial class MAPIClient
@@ -24,6 +24,7 @@ namespace DorroTor
         {
             // WAIT is measured in milliseconds.
             WAIT = 5000;
+            ReservedNamesRegularAttachments = new ArrayList();
             _mailIntegration = mailIntegration;
             _project = mailIntegration.Project;
             _param = parameters;
@@ -74,7 +75,7 @@ namespace DorroTor
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.GetMails");
-                var oApp = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                var oApp = new Microsoft.Office.Interop.Outlook.Application();
                 _outlookNamespace = oApp.GetNamespace("MAPI");
                 MqUtilsNET.MqEventLog.LogInformation("using:" + _mailIntegration.EMailAddress);
                 string inboxFolder = "INBOX";
@@ -113,7 +114,7 @@ namespace DorroTor
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.Test.getMails");
-                var oApp = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                var oApp = new Microsoft.Office.Interop.Outlook.Application();
                 _outlookNamespace = oApp.GetNamespace("MAPI");
                 _mailIntegration.EMailAddress = "testuser@mail.example";
                 _mailIntegration.LastProcessedEmailUID = "0";
@@ -170,7 +171,7 @@ namespace DorroTor
                 if (messageID == "" || messageID == "0")
                 {
                     MqUtilsNET.MqEventLog.LogInformation("Date filter being applied:" + dateFilter);
-                    dateFilter = "[LastModificationTime] > '" + string.Format("01/10/22 10:10 AM", "ddddd h:nn AMPM")
+                    dateFilter = "[LastModificationTime] > '" + new DateTime(2022, 1, 10, 10, 10, 0).ToString(RESTRICT_DATE_FORMAT, CultureInfo.InvariantCulture)
                     + "'";
                 }
                 else
@@ -180,7 +181,7 @@ namespace DorroTor
                     // Only items modified strictly after it are kept, so that message itself is
                     // skipped unless it changed again.
                     MailItem item = (MailItem)_outlookNamespace.GetItemFromID(messageID, olParentFolder.StoreID);
-                    dateFilter = "[LastModificationTime] > '" + item.LastModificationTime.ToString("ddddd h:nn AMPM") + "'";
+                    dateFilter = "[LastModificationTime] > '" + item.LastModificationTime.ToString(RESTRICT_DATE_FORMAT, CultureInfo.InvariantCulture) + "'";
                 }
                 if (dateFilter != "")
                 {
@@ -206,10 +207,10 @@ namespace DorroTor
 
         private Microsoft.Office.Interop.Outlook.Items RemoveDuplicates(Microsoft.Office.Interop.Outlook.Items mails)
         {
-            var nmails = (Microsoft.Office.Interop.Outlook.Items)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00063052-0000-0000-C000-000000000046")));
+            var nmails = new Microsoft.Office.Interop.Outlook.Items();
             try
             {
-                var recordset = (ADODB.Recordset)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00000535-0000-0010-8000-00AA006D2EA4")));
+                var recordset = new ADODB.Recordset();
                 ArrayList processedMessages = new ArrayList();
                 // Every UID ever recorded is read into memory. Duplicate checks are then linear
                 // searches of this list.
@@ -341,7 +342,6 @@ namespace DorroTor
                         // An empty path means the name was rejected or could not be made valid,
                         // and that attachment is not saved.
                         var path = GetEmailAttachmentPath(name, mail.EntryID);
-                        MessageBox.Show(path);
                         MqUtilsNET.MqEventLog.LogInformation("path Assigned");
                         if (!string.IsNullOrEmpty(path))
                         {
@@ -381,6 +381,7 @@ namespace DorroTor
                 // Any directory part in the attachment's name is dropped, so only the bare file
                 // name is joined to the attachment folder.
                 FileName = Path.GetFileName(FileName);
+                newFileName = FileName;
                 MqEventLog.LogInformation($"The directory for the attachment is:{attachmentsDir} And the Filename is :{FileName}");
                 attachmentsDir = Path.Combine(attachmentsDir, FileName);
                 // This check runs before any name shortening and rejects names that would escape
@@ -396,14 +397,14 @@ namespace DorroTor
                 if (FileName.Length >= CenUtilsNETConstants.PATH_MAX_CHARACTER_LIMIT)
                 {
                     MqEventLog.LogInformation("File Name to long for " + FileName, logType: MqEventLog.EventLogLevel.Error);
-                    if (!FixLongNames(FileName, ReservedNamesRegularAttachments, attachmentsDir, out newFileName))
+                    if (!FixLongNames(FileName, ReservedNamesRegularAttachments, attachmentFolder, out newFileName))
                     {
                         MqEventLog.LogInformation("Error on creating the file with a shorten name", logType: MqEventLog.EventLogLevel.Error);
                     }
                 }
 
                 newFileName = RemoveUnvalidNames(newFileName);
-                newFileName = GetUniqueFileName(attachmentsDir, newFileName);
+                newFileName = GetUniqueFileName(attachmentFolder, newFileName);
             }
             catch (Exception ex)
             {

@@ -24,9 +24,15 @@ namespace Census.Tests.RalmeVikTests
         private readonly string _install = Path.Combine(Path.GetTempPath(), "census-service-" + Guid.NewGuid().ToString("N"));
         private readonly MqEventLog.EventLogLevel _logLevel = MqEventLog.CurrentLogLevel;
 
-        /// <summary>The installation folder is a new one, with the sample export files; the imports log warnings only.</summary>
+        /// <summary>
+        /// The sample installation and directory as set up (other tests change them), an
+        /// installation folder that is a new one, with the sample export files; the imports log
+        /// warnings only.
+        /// </summary>
         public ServiceTests()
         {
+            Script("db.sh setup");
+            Script("ldap.sh setup");
             MqEventLog.CurrentLogLevel = MqEventLog.EventLogLevel.WarningMessage;
             Directory.CreateDirectory(Path.Combine(_install, "DataExport", "VAM"));
             File.Copy(Path.Combine(Root, "db/files/DataExport/VAM/inventory.csv"), Path.Combine(_install, "DataExport", "VAM", "inventory.csv"));

@@ -180,10 +180,16 @@ namespace Census.Tests.RecordImporterTests
             MqCensusSessionCore session = LogOn(out ImportRule rule);
             try
             {
-                AtLocalTime(true, () => new GoogleAssetImporter(Directory(rule), session, rule).Import(new ImportProcessParameters()));
+                // The auto-update expiration (ms since 1970: 1 June 2031 0:00 UTC) is kept in local time.
+                DateTime expiration = default(DateTime);
+                AtLocalTime(true, () =>
+                {
+                    new GoogleAssetImporter(Directory(rule), session, rule).Import(new ImportProcessParameters());
+                    expiration = new DateTime(2031, 6, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
+                });
                 Assert.Equal("CB-1001|dev-1001|/Schools/North High|3|North School|192.0.2.11|In Use|52", Values(Asset(session, "CB-1001"), AssetFields));
                 Assert.Equal("CB-1002|dev-1002|/Schools/North High/Lab", Values(Asset(session, "CB-1002"), AssetFields.Take(3).ToArray()));
-                Assert.Equal("2031-06-01", Asset(session, "CB-1001").GetFieldValueD(MqCenCore.Asset.DtsFields.AutoUpdatesExpirationDate).ToString("yyyy-MM-dd"));
+                Assert.Equal(expiration, Asset(session, "CB-1001").GetFieldValueD(MqCenCore.Asset.DtsFields.AutoUpdatesExpirationDate));
                 Assert.Null(Asset(session, "CB-1004"));
 
                 // Synced since: moved to the lab, on another network and used today.

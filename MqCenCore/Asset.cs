@@ -29,6 +29,16 @@ namespace MqCenCore
             get { return _record.Exists ? _record : null; }
         }
 
+        public DtsRecord DtsRecAsset
+        {
+            get { return _record; }
+        }
+
+        public string SerialNumber
+        {
+            get { return _record.GetFieldValueS(DtsFields.SerialNumber); }
+        }
+
         /// <summary>Statuses that take an asset out of use.</summary>
         public enum AssetStatusType
         {
@@ -66,6 +76,20 @@ namespace MqCenCore
         public enum AssetClass
         {
             AssetType = 2
+        }
+
+        /// <summary>What may be done to a device at its source (a Google action names one by name or number).</summary>
+        public enum Action
+        {
+            DifferentModelReplacement = 1,
+            Retired = 2,
+            SameModelReplacement = 3,
+            UpgradeTransfer = 4,
+            Disable = 5,
+            Reenable = 6,
+            PowerwashDevice = 7,
+            WipeUserAccounts = 8,
+            RebootDevice = 9
         }
 
         /// <summary>Where an asset is in its life.</summary>
@@ -130,6 +154,10 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Approval_Needed_For = new DeclaredDtsField(55, "nApprovalNeededFor");
             public static readonly DeclaredDtsField Minimum_Approvers_Required = new DeclaredDtsField(56, "nMinimumApproversRequired");
             public static readonly DeclaredDtsField Allocation_Rule = new DeclaredDtsField(57, "nAllocationRule");
+            /// <summary>The action (a name or number of Asset.Action) waiting to be done at the device's source.</summary>
+            public static readonly DeclaredDtsField ToDoActions = new DeclaredDtsField(87, "tToDoActions");
+            public static readonly DeclaredDtsField ActivityLog = new DeclaredDtsField(88, "mActivityLog");
+            public static readonly DeclaredDtsField ID = new DeclaredDtsField(0, DBTable.DEFAULT_FLD_ID);
             public static readonly DeclaredDtsField Submitter = new DeclaredDtsField(58, "nSubmitter");
             public static readonly DeclaredDtsField IP_Address = new DeclaredDtsField(60, "tIPAddress");
             public static readonly DeclaredDtsField WAN_Address = new DeclaredDtsField(61, "tWANAddress");
@@ -215,6 +243,12 @@ namespace MqCenCore
         {
             get { return AdditionalData.GetValueS(Asset.DtsFields.ExternalID); }
             set { AdditionalData.Add(Asset.DtsFields.ExternalID, value); }
+        }
+
+        public string ToDoActions
+        {
+            get { return AdditionalData.GetValueS(Asset.DtsFields.ToDoActions); }
+            set { AdditionalData.Add(Asset.DtsFields.ToDoActions, value); }
         }
 
         public int AssetType

@@ -28,6 +28,18 @@ namespace MqCenCore
             Remove_sample_data_on_start_up = 78
         }
 
+        /// <summary>Where an integration of the IntegrationInfo project runs (its Type).</summary>
+        public enum IntegrationType
+        {
+            CLOUD = 1
+        }
+
+        /// <summary>What an integration of the IntegrationInfo project syncs from (its SourceType).</summary>
+        public enum IntegrationSyncSource
+        {
+            GSUITE_CHROMEBOOKS = 5
+        }
+
         /// <summary>Configuration records read by the web apps.</summary>
         public enum DtsRecords
         {
@@ -98,6 +110,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Mailbox = new DeclaredDtsField(46, "tMailbox");
             public static readonly DeclaredDtsField LastProcessedEmailUID = new DeclaredDtsField(47, "tLastProcessedEmailUID");
             public static readonly DeclaredDtsField TimeStamp = new DeclaredDtsField(48, "dTimeStamp");
+            // A Google integration's.
+            public static readonly DeclaredDtsField LostOU = new DeclaredDtsField(49, "tLostOU");
+            public static readonly DeclaredDtsField UserFieldToMap = new DeclaredDtsField(50, "tUserFieldToMap");
+            /// <summary>The integration's stored sign-in data (a Google token).</summary>
+            public static readonly DeclaredDtsField Configuration = new DeclaredDtsField(51, "mConfiguration");
         }
 
         private int _id;

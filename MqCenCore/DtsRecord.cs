@@ -32,6 +32,19 @@ namespace MqCenCore
             get { return _row != null; }
         }
 
+        /// <summary>Whether the record is among those the saved query selects (false for no query).</summary>
+        public bool InQuery(VNQuery query)
+        {
+            if (query == null)
+            {
+                return false;
+            }
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(DBTable.DEFAULT_FLD_ID, ID);
+            sql.AndToAllWhere(query.ConditionExpressions.ToString());
+            return Project.Records.GetCount(sql) > 0;
+        }
+
         private void Load()
         {
             var sql = new SQLStatementBuilder();

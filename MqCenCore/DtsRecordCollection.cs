@@ -88,6 +88,20 @@ namespace MqCenCore
             return Store.Execute_GetIDs(where) ?? new int[0];
         }
 
+        /// <summary>The given columns of the first records (by ID, at most top) matching the condition.</summary>
+        public DataTable Get(SQLStatementBuilder where, int top, string[] fields)
+        {
+            where.Select(fields, VNProject.TBL_RECORDS);
+            where.Sort(DBTable.DEFAULT_FLD_ID);
+            DataSet ds = Store.ExecuteQuery(where);
+            DataTable table = ds.Tables.Count > 0 ? ds.Tables[0] : null;
+            while (table != null && table.Rows.Count > top)
+            {
+                table.Rows.RemoveAt(top);
+            }
+            return table;
+        }
+
         public int GetCount(SQLStatementBuilder where)
         {
             where.SelectAll(VNProject.TBL_RECORDS);

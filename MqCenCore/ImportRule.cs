@@ -41,6 +41,12 @@ namespace MqCenCore
             Excel = 6
         }
 
+        /// <summary>The integrations an installation has one of: their records in the Configuration project.</summary>
+        public enum Types
+        {
+            MS_Azure_Integration = 59
+        }
+
         /// <summary>Whether a run may create new records, update matched ones, or both (Default: the rule's setting).</summary>
         public enum ImportNewItemsAndSyncEnum
         {
@@ -117,10 +123,14 @@ namespace MqCenCore
         }
 
         /// <summary>A query the source applies on its side.</summary>
+        /// <summary>The record's second source filter, or the one set on this rule object for a run (not saved).</summary>
         public string Source_Filter_2
         {
-            get { return DtsRecord.GetFieldValueS(DtsFields.Source_Filter_2); }
+            get { return _sourceFilter2 ?? DtsRecord.GetFieldValueS(DtsFields.Source_Filter_2); }
+            set { _sourceFilter2 = value; }
         }
+
+        private string _sourceFilter2;
 
         public bool SyncUsers
         {
@@ -479,6 +489,12 @@ namespace MqCenCore
             sql.AddEqualCondition(ConfigurationItem.DtsFields.SourceType.Name, (int)sourceSystem);
             int[] ids = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetIDs(sql);
             return ids.Select(id => new ImportRule(session) { ID = id }).ToList();
+        }
+
+        /// <summary>The installation's integration of that kind (null when there is none).</summary>
+        public static ImportRule Get(ImportRule.Types type, MqCensusSessionCore session)
+        {
+            return Get((int)type, session);
         }
 
         /// <summary>The rule of that ID (null when there is none).</summary>

@@ -317,6 +317,22 @@ namespace MqCenCore
     /// </summary>
     public class Oauth2
     {
+        public Oauth2()
+        {
+        }
+
+        /// <summary>Keeps an integration's tokens on its record (the refresh token stays when none is given).</summary>
+        public void SaveToken(string accessToken, string refreshToken, DtsRecord record)
+        {
+            FieldValueCollection values = record.FieldValuesToSave();
+            values.Add(ConfigurationItem.DtsFields.AccessToken, accessToken);
+            if (!string.IsNullOrEmpty(refreshToken))
+            {
+                values.Add(ConfigurationItem.DtsFields.RefreshToken, refreshToken);
+            }
+            record.Update(values);
+        }
+
         public Oauth2(int configurationItemID, MqCensusSessionCore session)
         {
             DtsRecord record = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetRecord(configurationItemID);

@@ -130,6 +130,11 @@ namespace MqCenCore
             return ids.Length == 0 ? null : new UserAccount(_session, ids[0]);
         }
 
+        public UserAccount Get(int userID)
+        {
+            return new UserAccount(_session, userID);
+        }
+
         public UserAccount FirstWithExternalID(string externalID)
         {
             return FirstWith(UserAccount.DtsFields.ExternalID, externalID);
@@ -353,6 +358,7 @@ namespace MqCenCore
         {
             public static readonly ChoiceValue Students = new ChoiceValue { Name = "Students" };
             public static readonly ChoiceValue Teachers = new ChoiceValue { Name = "Teachers" };
+            public static readonly ChoiceValue Employees = new ChoiceValue { Name = "Employees" };
         }
     }
 

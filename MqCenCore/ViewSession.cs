@@ -33,6 +33,22 @@ namespace MqCenCore
     public class ExternalLogonInfo
     {
         public string UserName { get; set; } = "";
+        /// <summary>The person as the sign-in's provider describes them.</summary>
+        public ExternalUserAccount UserAccount { get; } = new ExternalUserAccount();
+    }
+
+    /// <summary>A person as an outside sign-in (Google, Azure) describes them.</summary>
+    public class ExternalUserAccount
+    {
+        public string UserName { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string FirstName { get; set; } = "";
+        public string LastName { get; set; } = "";
+        public string PictureURL { get; set; } = "";
+        public string ExternalID { get; set; } = "";
+        /// <summary>How the person signs in (99: an outside provider).</summary>
+        public int Authentication { get; set; }
+        public string[] Groups { get; set; } = new string[0];
     }
 
     /// <summary>

@@ -90,6 +90,13 @@ namespace MqUtilsNET
             return ex;
         }
 
+        /// <summary>The message, then the exception.</summary>
+        public static Exception LogError(Exception ex, string message)
+        {
+            Write(message + "\n" + ex, EventLogLevel.Error, EventLogEntryType.Error);
+            return ex;
+        }
+
         public static void LogError(string msg, EventLogLevel logType = EventLogLevel.Error)
         {
             Write(msg, logType, EventLogEntryType.Error);

@@ -1,4 +1,4 @@
-using Google.Apis.Auth.OAuth2.Mvc;
+using Google2.Apis.Auth.OAuth2.Mvc;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;

@@ -20,6 +20,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Web.Http;
+using SecurityToken = Microsoft.IdentityModel.Tokens.SecurityToken;
 
 namespace ServiceCensusCore
 {

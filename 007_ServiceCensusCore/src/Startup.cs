@@ -23,7 +23,7 @@ namespace ServiceCensusCore
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "SESSION_CYPHER_PLACEHOLDER"))
+                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     InitGoogle(session);
                     InitDefaultCulture(session);

@@ -187,5 +187,51 @@ namespace Census.Tests.ServiceCensusCoreTests
             session.CloseSession();
             Assert.Contains("<div id=\"rulesactions\">", Get("RulesActions/Index"));
         }
+
+        [Fact]
+        public void TheAppStartsInTheTrustedSessionThatSetsTheHealthCheckCultureAndSignInOptions()
+        {
+            Assert.Equal("BRAVOVIO Health Check Passed.", Get("App/HealthCheck"));
+            // The installation has no culture of its own: the start-up's default, English.
+            Assert.Equal("en", Get("App/GetCulture"));
+            Assert.Equal("/connect/Assets/localization/en/Resourcesv.en.js", RedirectOf("vzui/Assets/GetResources"));
+            Assert.Equal("{\"GoogleClientID\":\"\",\"GoogleAPIKey\":null,\"MSAzureAuthEnabled\":\"0\"}", Get("App/LogonPageInfo"));
+        }
+
+        [Fact]
+        public void ATrustedCallerGetsALogonTokenWhoseSessionItsTokenKeepsAlive()
+        {
+            Assert.Equal("", Get("Logon?s=other&UN=ann"));
+            string token = Get("Logon?s=CALLER_TOKEN_PLACEHOLDER&UN=ann");
+            CyneZo.VNDataStore licences = CyneZoTests.TestDb.Open("CensusLic", CyneZo.VNDataStore.DataStoreType.cenLicenses);
+            string id = licences.ExecuteScalar("SELECT [nID] FROM [tblViewSessions] WHERE [tLogonName]='ann' AND [tToken]='" + token + "'").ToString();
+            licences.ExecuteNonQuery("UPDATE [tblViewSessions] SET [dTimestamp]='2024-01-01' WHERE [nID]=" + id);
+            Assert.Equal("False", Get("UpdateSessionStatus/" + id + "?token=0" + token.Substring(1)));
+            Assert.Equal("True", Get("UpdateSessionStatus/" + id + "?token=" + token));
+            Assert.True((DateTime)licences.ExecuteScalar("SELECT [dTimestamp] FROM [tblViewSessions] WHERE [nID]=" + id) > DateTime.Now.AddMinutes(-5));
+        }
+
+        /// <summary>A POST to /token with the form's values; the answer's JSON.</summary>
+        private static Newtonsoft.Json.Linq.JObject Token(string form)
+        {
+            HttpResponseMessage response = App.PostAsync("token", new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
+            var answer = Newtonsoft.Json.Linq.JObject.Parse(response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(answer["access_token"] != null ? HttpStatusCode.OK : HttpStatusCode.BadRequest, response.StatusCode);
+            return answer;
+        }
+
+        [Fact]
+        public void TheTokenEndpointGrantsBearerTokensToProductUsersAndRefusesOthers()
+        {
+            // The client is a product user and password; so is the resource owner.
+            var clientGrant = Token("grant_type=client_credentials&client_id=admin&client_secret=admin");
+            Assert.Equal("bearer|86400", clientGrant["token_type"] + "|" + clientGrant["expires_in"]);
+            Assert.NotNull(Token("grant_type=password&client_id=admin&client_secret=admin&username=ann&password=ann")["access_token"]);
+
+            Assert.Equal("invalid_grant", (string)Token("grant_type=password&client_id=admin&client_secret=admin&username=ann&password=bad")["error"]);
+            Assert.Equal("invalid_client", (string)Token("grant_type=client_credentials&client_id=admin&client_secret=bad")["error"]);
+            Assert.Equal("invalid_credentials|Missing credentials", string.Join("|", Token("grant_type=password&username=ann&password=ann").Properties().Select(p => (string)p.Value)));
+            Assert.Equal("unsupported_grant_type", (string)Token("grant_type=refresh_token&client_id=admin&client_secret=admin")["error"]);
+        }
     }
 }

@@ -194,7 +194,7 @@ namespace GSuiteAPI
             {
                 MqCensusSessionCore vnS = new MqCensusSessionCore();
                 VNLogonInfoFile vnLog = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                vnS.OpenTrustedSession(vnLog.User, vnLog.CenSessionFile, "TRUSTED_SESSION_SECRET_PLACEHOLDER");
+                vnS.OpenTrustedSession(vnLog.User, vnLog.CenSessionFile, MqCenCore.Database.AuthenticationCode);
                 // A record ID of 0 means no specific integration, so the first Gsuite
                 // configuration rule is read instead.
                 if (integrationRecordID != 0)
@@ -235,7 +235,7 @@ namespace GSuiteAPI
                 MqEventLog.LogInformation("Updating the Google config token", MqEventLog.EventLogLevel.Minimum);
                 MqCensusSessionCore vnS = new MqCensusSessionCore();
                 VNLogonInfoFile vnLog = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                vnS.OpenTrustedSession(vnLog.User, vnLog.CenSessionFile, "TRUSTED_SESSION_SECRET_PLACEHOLDER");
+                vnS.OpenTrustedSession(vnLog.User, vnLog.CenSessionFile, MqCenCore.Database.AuthenticationCode);
 
                 ImportRule vnD = ImportRuleCollection.Get(_integrationRecID, vnS);
                 if (vnD != null)

@@ -1,0 +1,7 @@
+namespace ServiceCensusCore
+{
+    public partial class GSessionDispatcher
+    {
+        private MqCenCore.MqCensusSessionCore _session;
+    }
+}

@@ -1,0 +1,7 @@
+namespace GSuiteAPI
+{
+    public partial class GSuiteClient
+    {
+        private MqCenCore.MqCensusSessionCore _session;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServiceCensusCore
+{
+    public partial class GoogleDeviceActionExecuter
+    {
+        private MqCenCore.MqCensusSessionCore _session;
+    }
+}

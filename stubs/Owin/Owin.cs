@@ -1,0 +1,504 @@
+// Stand-in for Owin and Microsoft.Owin.* (Katana 4; the Owin package is not served): the members the web
+// app calls. OwinHttpModule runs the app's Startup.Configuration(IAppBuilder) once, as Katana's
+// SystemWeb host does, then serves what it registered: the OAuth token endpoint through the app's
+// provider, and bearer sign-in with the tokens it issued. The cookie and OpenID Connect options are
+// kept on the app builder (OwinHttpModule.App) for the sign-in that uses them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Configuration;
+using Microsoft.IdentityModel.Protocols.OpenIdConnect;
+using Microsoft.IdentityModel.Tokens;
+using Microsoft.Owin.Infrastructure;
+using Microsoft.Owin.Security;
+using Microsoft.Owin.Security.Cookies;
+using Microsoft.Owin.Security.Notifications;
+using Microsoft.Owin.Security.OAuth;
+using Microsoft.Owin.Security.OpenIdConnect;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Owin;
+
+namespace Owin
+{
+    public interface IAppBuilder
+    {
+        IDictionary<string, object> Properties { get; }
+    }
+
+    /// <summary>What the app registers, kept for the host (Katana's Use* extensions).</summary>
+    public static class AppBuilderExtensions
+    {
+        public static void SetDefaultSignInAsAuthenticationType(this IAppBuilder app, string authenticationType)
+        {
+            app.Properties["SecurityConstants.DefaultSignInAsAuthenticationType"] = authenticationType;
+        }
+
+        public static IAppBuilder UseCookieAuthentication(this IAppBuilder app, CookieAuthenticationOptions options)
+        {
+            app.Properties[typeof(CookieAuthenticationOptions).FullName] = options;
+            return app;
+        }
+
+        public static IAppBuilder UseOpenIdConnectAuthentication(this IAppBuilder app, OpenIdConnectAuthenticationOptions options)
+        {
+            app.Properties[typeof(OpenIdConnectAuthenticationOptions).FullName] = options;
+            return app;
+        }
+
+        public static IAppBuilder UseOAuthAuthorizationServer(this IAppBuilder app, OAuthAuthorizationServerOptions options)
+        {
+            app.Properties[typeof(OAuthAuthorizationServerOptions).FullName] = options;
+            return app;
+        }
+
+        public static IAppBuilder UseOAuthBearerAuthentication(this IAppBuilder app, OAuthBearerAuthenticationOptions options)
+        {
+            app.Properties[typeof(OAuthBearerAuthenticationOptions).FullName] = options;
+            return app;
+        }
+
+        internal static T Get<T>(this IAppBuilder app) where T : class
+        {
+            object value;
+            return app.Properties.TryGetValue(typeof(T).FullName, out value) ? (T)value : null;
+        }
+    }
+}
+
+namespace Microsoft.Owin
+{
+    public struct PathString
+    {
+        public PathString(string value)
+        {
+            Value = value;
+        }
+
+        public string Value { get; }
+    }
+
+    public interface IOwinRequest
+    {
+        Uri Uri { get; }
+    }
+
+    public interface IOwinResponse
+    {
+        void Redirect(string location);
+    }
+
+    public interface IOwinContext
+    {
+        IOwinRequest Request { get; }
+        IOwinResponse Response { get; }
+        IAuthenticationManager Authentication { get; }
+    }
+}
+
+namespace Microsoft.Owin.Security
+{
+    public interface IAuthenticationManager
+    {
+        void Challenge(params string[] authenticationTypes);
+    }
+}
+
+namespace Microsoft.Owin.Infrastructure
+{
+    public interface ICookieManager
+    {
+    }
+}
+
+namespace Microsoft.Owin.Extensions
+{
+    /// <summary>The app builder the host hands to Startup.Configuration.</summary>
+    public class AppBuilder : global::Owin.IAppBuilder
+    {
+        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
+    }
+}
+
+namespace Microsoft.Owin.Security.Cookies
+{
+    public class CookieAuthenticationOptions
+    {
+        public string AuthenticationType { get; set; } = "Cookies";
+        public ICookieManager CookieManager { get; set; }
+    }
+}
+
+namespace Microsoft.Owin.Security.Notifications
+{
+    public class AuthenticationFailedNotification<TMessage, TOptions>
+    {
+        public AuthenticationFailedNotification(IOwinContext context, TOptions options)
+        {
+            OwinContext = context;
+            Options = options;
+        }
+
+        public IOwinContext OwinContext { get; }
+        public IOwinRequest Request => OwinContext.Request;
+        public TOptions Options { get; }
+        public TMessage ProtocolMessage { get; set; }
+        public Exception Exception { get; set; }
+        /// <summary>Whether the app answered the request itself.</summary>
+        public bool Handled { get; private set; }
+
+        public void HandleResponse()
+        {
+            Handled = true;
+        }
+    }
+}
+
+namespace Microsoft.Owin.Security.OpenIdConnect
+{
+    public class OpenIdConnectAuthenticationOptions
+    {
+        public string AuthenticationType { get; set; } = "OpenIdConnect";
+        public string ClientId { get; set; }
+        public string Authority { get; set; }
+        public string RedirectUri { get; set; }
+        public string PostLogoutRedirectUri { get; set; }
+        public string Scope { get; set; }
+        public string ResponseType { get; set; }
+        public TokenValidationParameters TokenValidationParameters { get; set; }
+        public OpenIdConnectAuthenticationNotifications Notifications { get; set; } = new OpenIdConnectAuthenticationNotifications();
+        public ICookieManager CookieManager { get; set; }
+    }
+
+    public class OpenIdConnectAuthenticationNotifications
+    {
+        public Func<AuthenticationFailedNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>, Task> AuthenticationFailed { get; set; }
+    }
+}
+
+namespace Microsoft.Owin.Host.SystemWeb
+{
+    /// <summary>Katana's cookies through ASP.NET's own (System.Web) cookie collection.</summary>
+    public class SystemWebCookieManager : ICookieManager
+    {
+    }
+
+    /// <summary>
+    /// Runs the app's Startup (appSetting owin:appStartup, else the class Startup in the namespace
+    /// named as the app's assembly) once, then on each request: the token endpoint, and the user
+    /// of a bearer token it issued.
+    /// </summary>
+    public class OwinHttpModule : IHttpModule
+    {
+        private static readonly object Lock = new object();
+        private static Extensions.AppBuilder _app;
+
+        /// <summary>What Startup registered; null before the first request.</summary>
+        public static global::Owin.IAppBuilder App => _app;
+
+        public void Init(HttpApplication context)
+        {
+            lock (Lock)
+            {
+                if (_app == null)
+                {
+                    _app = new Extensions.AppBuilder();
+                    Startup(context).GetMethod("Configuration").Invoke(Activator.CreateInstance(Startup(context)), new object[] { _app });
+                }
+            }
+            context.AuthenticateRequest += (sender, e) => Authenticate(new HttpContextWrapper(((HttpApplication)sender).Context));
+            context.PostAuthenticateRequest += (sender, e) => TokenEndpoint(((HttpApplication)sender).Context);
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static Type Startup(HttpApplication context)
+        {
+            string name = WebConfigurationManager.AppSettings["owin:appStartup"];
+            Type global = context.GetType().BaseType;
+            return name != null ? Type.GetType(name, true) : global.Assembly.GetType(global.Assembly.GetName().Name + ".Startup", true);
+        }
+
+        private static void Authenticate(HttpContextBase context)
+        {
+            string header = context.Request.Headers["Authorization"] ?? "";
+            if (_app.Get<OAuthBearerAuthenticationOptions>() != null && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            {
+                ClaimsIdentity identity = AccessToken.Unprotect(header.Substring(7).Trim());
+                if (identity != null)
+                {
+                    context.User = Thread.CurrentPrincipal = new ClaimsPrincipal(identity);
+                }
+            }
+        }
+
+        /// <summary>A POST to the token endpoint: the client, then its grant, as the provider says.</summary>
+        private static void TokenEndpoint(HttpContext context)
+        {
+            OAuthAuthorizationServerOptions options = _app.Get<OAuthAuthorizationServerOptions>();
+            if (options == null || context.Request.HttpMethod != "POST"
+                || !string.Equals(context.Request.AppRelativeCurrentExecutionFilePath, "~" + options.TokenEndpointPath.Value, StringComparison.OrdinalIgnoreCase)
+                || !options.AllowInsecureHttp && !context.Request.IsSecureConnection)
+            {
+                return;
+            }
+            var form = context.Request.Form;
+            var request = new HttpRequestWrapper(context.Request);
+            var client = new OAuthValidateClientAuthenticationContext(options, request);
+            // Off ASP.NET's synchronization context, whose thread waits here.
+            Task.Run(() => options.Provider.ValidateClientAuthentication(client)).Wait();
+            ClaimsIdentity identity = null;
+            BaseOAuthContext grant = client;
+            if (client.IsValidated)
+            {
+                switch (form["grant_type"])
+                {
+                    case "password":
+                        var owner = new OAuthGrantResourceOwnerCredentialsContext(options, client.ClientId, form["username"], form["password"]);
+                        Task.Run(() => options.Provider.GrantResourceOwnerCredentials(owner)).Wait();
+                        grant = owner;
+                        identity = owner.Identity;
+                        break;
+                    case "client_credentials":
+                        var credentials = new OAuthGrantClientCredentialsContext(options, client.ClientId);
+                        Task.Run(() => options.Provider.GrantClientCredentials(credentials)).Wait();
+                        grant = credentials;
+                        identity = credentials.Identity;
+                        break;
+                    default:
+                        grant = new BaseOAuthContext(options);
+                        grant.SetError("unsupported_grant_type");
+                        break;
+                }
+            }
+            JObject answer;
+            if (identity != null)
+            {
+                answer = new JObject
+                {
+                    ["access_token"] = AccessToken.Protect(identity, DateTime.UtcNow + options.AccessTokenExpireTimeSpan),
+                    ["token_type"] = "bearer",
+                    ["expires_in"] = (long)options.AccessTokenExpireTimeSpan.TotalSeconds
+                };
+            }
+            else
+            {
+                context.Response.StatusCode = 400;
+                answer = new JObject { ["error"] = grant.Error ?? (grant == client ? "invalid_client" : "invalid_grant") };
+                if (grant.ErrorDescription != null)
+                {
+                    answer["error_description"] = grant.ErrorDescription;
+                }
+            }
+            context.Response.ContentType = "application/json;charset=UTF-8";
+            context.Response.Headers["Cache-Control"] = "no-cache";
+            context.Response.Write(answer.ToString(Formatting.None));
+            context.ApplicationInstance.CompleteRequest();
+        }
+    }
+
+    /// <summary>
+    /// The access tokens the endpoint issues: the identity's claims and expiry, signed with
+    /// HMAC-SHA256 under a key made when the app starts (as Katana's tokens are protected by the
+    /// machine key).
+    /// </summary>
+    internal static class AccessToken
+    {
+        private static readonly byte[] Key = Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray();
+
+        internal static string Protect(ClaimsIdentity identity, DateTime expires)
+        {
+            var payload = new JObject
+            {
+                ["type"] = identity.AuthenticationType,
+                ["exp"] = expires.Ticks,
+                ["claims"] = new JArray(identity.Claims.Select(c => new JArray(c.Type, c.Value)))
+            };
+            string data = Base64UrlEncoder.Encode(payload.ToString(Formatting.None));
+            return data + "." + Sign(data);
+        }
+
+        internal static ClaimsIdentity Unprotect(string token)
+        {
+            string[] parts = token.Split('.');
+            if (parts.Length != 2 || parts[1] != Sign(parts[0]))
+            {
+                return null;
+            }
+            JObject payload = JObject.Parse(Base64UrlEncoder.Decode(parts[0]));
+            if (new DateTime((long)payload["exp"], DateTimeKind.Utc) <= DateTime.UtcNow)
+            {
+                return null;
+            }
+            return new ClaimsIdentity(payload["claims"].Select(c => new Claim((string)c[0], (string)c[1])), (string)payload["type"]);
+        }
+
+        private static string Sign(string data)
+        {
+            using (var hmac = new HMACSHA256(Key))
+            {
+                return Base64UrlEncoder.Encode(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            }
+        }
+    }
+}
+
+namespace Microsoft.Owin.Security.OAuth
+{
+    public class OAuthAuthorizationServerOptions
+    {
+        public string AuthenticationType { get; set; } = "Bearer";
+        public bool AllowInsecureHttp { get; set; }
+        public PathString TokenEndpointPath { get; set; }
+        public TimeSpan AccessTokenExpireTimeSpan { get; set; } = TimeSpan.FromMinutes(20);
+        public OAuthAuthorizationServerProvider Provider { get; set; } = new OAuthAuthorizationServerProvider();
+    }
+
+    public class OAuthBearerAuthenticationOptions
+    {
+        public string AuthenticationType { get; set; } = "Bearer";
+    }
+
+    /// <summary>The app's say on a token request; as in Katana, by default no client and no grant passes.</summary>
+    public class OAuthAuthorizationServerProvider
+    {
+        public virtual Task ValidateClientAuthentication(OAuthValidateClientAuthenticationContext context)
+        {
+            return Task.FromResult(0);
+        }
+
+        public virtual Task GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
+        {
+            return Task.FromResult(0);
+        }
+
+        public virtual Task GrantClientCredentials(OAuthGrantClientCredentialsContext context)
+        {
+            return Task.FromResult(0);
+        }
+    }
+
+    public class BaseOAuthContext
+    {
+        public BaseOAuthContext(OAuthAuthorizationServerOptions options)
+        {
+            Options = options;
+        }
+
+        public OAuthAuthorizationServerOptions Options { get; }
+        public bool IsValidated { get; protected set; }
+        public string Error { get; private set; }
+        public string ErrorDescription { get; private set; }
+
+        public void SetError(string error, string errorDescription = null)
+        {
+            Error = error;
+            ErrorDescription = errorDescription;
+            IsValidated = false;
+        }
+
+        public void Rejected()
+        {
+            IsValidated = false;
+        }
+    }
+
+    public class OAuthValidateClientAuthenticationContext : BaseOAuthContext
+    {
+        private readonly HttpRequestBase _request;
+
+        public OAuthValidateClientAuthenticationContext(OAuthAuthorizationServerOptions options, HttpRequestBase request) : base(options)
+        {
+            _request = request;
+        }
+
+        public string ClientId { get; private set; }
+
+        /// <summary>The client from the Authorization: Basic header.</summary>
+        public bool TryGetBasicCredentials(out string clientId, out string clientSecret)
+        {
+            clientId = clientSecret = null;
+            string header = _request.Headers["Authorization"] ?? "";
+            if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            string[] pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(new[] { ':' }, 2);
+            if (pair.Length != 2 || pair[0].Length == 0)
+            {
+                return false;
+            }
+            ClientId = clientId = pair[0];
+            clientSecret = pair[1];
+            return true;
+        }
+
+        /// <summary>The client from the form's client_id and client_secret.</summary>
+        public bool TryGetFormCredentials(out string clientId, out string clientSecret)
+        {
+            clientId = _request.Form["client_id"];
+            clientSecret = _request.Form["client_secret"];
+            if (string.IsNullOrEmpty(clientId))
+            {
+                clientId = clientSecret = null;
+                return false;
+            }
+            ClientId = clientId;
+            return true;
+        }
+
+        public bool Validated(string clientId)
+        {
+            IsValidated = clientId == ClientId && Error == null;
+            return IsValidated;
+        }
+    }
+
+    public class OAuthGrantResourceOwnerCredentialsContext : BaseOAuthContext
+    {
+        public OAuthGrantResourceOwnerCredentialsContext(OAuthAuthorizationServerOptions options, string clientId, string userName, string password) : base(options)
+        {
+            ClientId = clientId;
+            UserName = userName;
+            Password = password;
+        }
+
+        public string ClientId { get; }
+        public string UserName { get; }
+        public string Password { get; }
+        public ClaimsIdentity Identity { get; private set; }
+
+        public bool Validated(ClaimsIdentity identity)
+        {
+            Identity = identity;
+            IsValidated = identity != null;
+            return IsValidated;
+        }
+    }
+
+    public class OAuthGrantClientCredentialsContext : BaseOAuthContext
+    {
+        public OAuthGrantClientCredentialsContext(OAuthAuthorizationServerOptions options, string clientId) : base(options)
+        {
+            ClientId = clientId;
+        }
+
+        public string ClientId { get; }
+        public ClaimsIdentity Identity { get; private set; }
+
+        public bool Validated(ClaimsIdentity identity)
+        {
+            Identity = identity;
+            IsValidated = identity != null;
+            return IsValidated;
+        }
+    }
+}

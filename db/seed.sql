@@ -705,3 +705,9 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
 INSERT INTO tblDts (nID, tName, tEMailAddress, tMailbox) VALUES (1, 'Help desk mail', 'helpdesk@census.example', 'helpdesk@census.example');
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 2);
 CREATE TABLE tblMailIntegrationUIDLs (UID VARCHAR(255) NOT NULL PRIMARY KEY);
+
+-- The programs' own users, which sign in with the installation's trusted-session code only (no
+-- password): the Android app's and the fines app's.
+USE CensusLic;
+INSERT INTO tblUsers (nID, tName, tPassword, tFullName, tEmail, fAdmin, fEnabled) VALUES
+    (3, 'trustedappuser', '', 'Android app', NULL, 0, 1), (4, 'apisvc', '', 'API service', NULL, 0, 1);

@@ -233,5 +233,18 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal("invalid_credentials|Missing credentials", string.Join("|", Token("grant_type=password&username=ann&password=ann").Properties().Select(p => (string)p.Value)));
             Assert.Equal("unsupported_grant_type", (string)Token("grant_type=refresh_token&client_id=admin&client_secret=admin")["error"]);
         }
+
+        [Fact]
+        public void TheAndroidAppIsAnsweredWithABearerTokenOnly()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, App.GetAsync("AndroidApp/Get").Result.StatusCode);
+            string token = (string)Token("grant_type=client_credentials&client_id=admin&client_secret=admin")["access_token"];
+            var request = new HttpRequestMessage(HttpMethod.Get, "AndroidApp/Get");
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "0" + token.Substring(1));
+            Assert.Equal(HttpStatusCode.Unauthorized, App.SendAsync(request).Result.StatusCode);
+            request = new HttpRequestMessage(HttpMethod.Get, "AndroidApp/Get");
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            Assert.Equal("[]", App.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+        }
     }
 }

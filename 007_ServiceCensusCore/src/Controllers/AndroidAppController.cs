@@ -38,7 +38,7 @@ namespace ServiceCensusCore.Controllers
             {
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 MqCensusSessionCore session = new MqCensusSessionCore();
-                session.OpenTrustedSession("trustedappuser", logonInfo.CenSessionFile, "SESSION_CYPHER_PLACEHOLDER");
+                session.OpenTrustedSession("trustedappuser", logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
                 return session;
             }
             else

@@ -15,6 +15,19 @@ namespace MqCenCore
         }
     }
 
+    /// <summary>A user group named by the code (its ID, or 0 when it is known by name).</summary>
+    public class DeclaredUserGroup
+    {
+        public DeclaredUserGroup(int id, string name)
+        {
+            ID = id;
+            Name = name;
+        }
+
+        public int ID { get; private set; }
+        public string Name { get; private set; }
+    }
+
     /// <summary>A feature of the product that user groups are given.</summary>
     public class Feature
     {

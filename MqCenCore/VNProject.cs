@@ -71,6 +71,12 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>The project's web views that the session's user may see.</summary>
+        public List<WebView> WebViews
+        {
+            get { return new WebViewsManager(Session).GetViews().Where(v => v.Project?.ID == ID).ToList(); }
+        }
+
         /// <summary>The project's stores as the product's COM components take them.</summary>
         public MqDBTools404.CMqDataStoreCollection DataStores
         {

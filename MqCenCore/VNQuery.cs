@@ -2,23 +2,30 @@ using CyneZo;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace MqCenCore
 {
     /// <summary>One condition on a project's records, as SQL text.</summary>
     public class ConditionExpression
     {
+        public ConditionExpression()
+        {
+        }
+
         public ConditionExpression(string sql)
         {
             SQL = sql;
         }
 
-        public string SQL { get; internal set; }
+        public string SQL { get; set; }
     }
 
     /// <summary>Conditions that records must all meet.</summary>
-    public class ConditionExpressionCollection
+    public class ConditionExpressionCollection : IEnumerable<ConditionExpression>
     {
+        // A condition the query editor shows: a field compared with a literal, or tested for null.
+        private static readonly Regex SimpleCondition = new Regex(@"^\s*\[\w+\]\s*(?:(?:=|<>|<=|>=|<|>|LIKE)\s*(?:'(?:[^']|'')*'|-?\d+(?:\.\d+)?)|IS\s+(?:NOT\s+)?NULL)\s*$", RegexOptions.IgnoreCase);
         private readonly List<ConditionExpression> _expressions = new List<ConditionExpression>();
 
         public int Count
@@ -56,6 +63,22 @@ namespace MqCenCore
             _expressions.Add(expression);
         }
 
+        /// <summary>Whether each condition is one the query editor can show and change.</summary>
+        public bool IsSimple()
+        {
+            return _expressions.All(e => SimpleCondition.IsMatch(e.SQL ?? ""));
+        }
+
+        public IEnumerator<ConditionExpression> GetEnumerator()
+        {
+            return _expressions.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
         /// <summary>The field holds the value (null: holds none).</summary>
         public void AndEquals(Field field, object value)
         {
@@ -70,10 +93,10 @@ namespace MqCenCore
             return ToString();
         }
 
-        /// <summary>The SQL condition of all the expressions ("" when there is none).</summary>
+        /// <summary>The SQL condition of all the expressions, each in brackets when there are several ("" when there is none).</summary>
         public override string ToString()
         {
-            return string.Join(" AND ", _expressions.Select(e => "(" + e.SQL + ")"));
+            return _expressions.Count == 1 ? _expressions[0].SQL : string.Join(" AND ", _expressions.Select(e => "(" + e.SQL + ")"));
         }
     }
 
@@ -119,11 +142,20 @@ namespace MqCenCore
             get { return Project.DataStore(VNDataStore.DataStoreType.cenDef); }
         }
 
-        /// <summary>Saves the query as a new one of the project, with a new ID.</summary>
+        /// <summary>The query's access by user group (tblSystemObjectSecurity of its definitions store).</summary>
+        public VNSystemObjectSecurity Security
+        {
+            get { return new VNSystemObjectSecurity(Store, VNSystemObjectSecurity.ObjectType.Query, ID); }
+        }
+
+        /// <summary>Saves the query as a new one of the project, with its ID when it has one, else a new one.</summary>
         public bool AddToDB(VNProject project)
         {
             Project = project;
-            ID = IDGenerator.GetNextID(TBL_QUERIES, Store);
+            if (ID <= 0)
+            {
+                ID = IDGenerator.GetNextID(TBL_QUERIES, Store);
+            }
             var sql = new SQLStatementBuilder();
             sql.Start_Insert(TBL_QUERIES);
             sql.AddInsertField("nID", ID);
@@ -132,6 +164,21 @@ namespace MqCenCore
             bool added = Store.ExecuteNonQuery(sql) == 1;
             project.Queries.Reload();
             return added;
+        }
+
+        /// <summary>Saves a copy of the query (its name as set) as a new query of the project; its ID.</summary>
+        public int Copy(VNProject project)
+        {
+            var copy = new VNQuery
+            {
+                Name = Name,
+                Caption = Caption,
+                OwnerID = OwnerID,
+                DefaultSortID = DefaultSortID,
+                DefaultLayoutID = DefaultLayoutID,
+                ConditionExpressions = ConditionExpressions.Clone()
+            };
+            return copy.AddToDB(project) ? copy.ID : 0;
         }
 
         public void Save()
@@ -201,6 +248,57 @@ namespace MqCenCore
         {
             Get(queryID)?.Delete();
             _queries.RemoveAll(q => q.ID == queryID);
+        }
+    }
+
+    /// <summary>
+    /// Which user groups may do what with an object of a project (a saved query): rows of
+    /// tblSystemObjectSecurity in its definitions store, one per group and feature.
+    /// </summary>
+    public class VNSystemObjectSecurity
+    {
+        private const string TBL_SECURITY = "tblSystemObjectSecurity";
+        private readonly VNDataStore _store;
+        private readonly ObjectType _type;
+        private readonly int _objectID;
+
+        public enum ObjectType
+        {
+            Query = 1
+        }
+
+        public enum Access
+        {
+            Grant = 1,
+            Denied = 2
+        }
+
+        public VNSystemObjectSecurity(VNDataStore store, ObjectType type, int objectID)
+        {
+            _store = store;
+            _type = type;
+            _objectID = objectID;
+        }
+
+        /// <summary>The group's access to the feature, replacing what it had.</summary>
+        public void SetAccess(string group, GroupFeature.Features feature, Access access)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Start_Delete(TBL_SECURITY);
+            sql.AddEqualCondition("nObjectType", (int)_type);
+            sql.AddEqualCondition("nObjectID", _objectID);
+            sql.AddEqualCondition("tGroup", group);
+            sql.AddEqualCondition("nFeature", (int)feature);
+            _store.ExecuteNonQuery(sql);
+            sql = new SQLStatementBuilder();
+            sql.Start_Insert(TBL_SECURITY);
+            sql.AddInsertField("nObjectType", (int)_type);
+            sql.AddInsertField("nObjectID", _objectID);
+            sql.AddInsertField("tGroup", group);
+            sql.AddInsertField("nFeature", (int)feature);
+            sql.AddInsertField("nAccess", (int)access);
+            sql.FinishInsert();
+            _store.ExecuteNonQuery(sql);
         }
     }
 }

@@ -8,6 +8,9 @@ namespace MqCenCore
     /// <summary>A web view of a project's records: a row of tblWebViews in the licence database.</summary>
     public class WebView
     {
+        internal const string TBL_WEB_VIEW_QUERIES = "tblWebViewQueries";
+        private List<VNQuery> _queries;
+
         internal WebView(MqCensusSessionCore session, DataRow row)
         {
             ID = VNDataRow.GetL(row, "nID");
@@ -17,12 +20,76 @@ namespace MqCenCore
             Icon = VNDataRow.Get(row, "tIcon");
         }
 
+        /// <summary>The project's view of that ID (its queries and fields; its row is not read).</summary>
+        public WebView(VNProject project, int viewID)
+        {
+            Project = project;
+            ID = viewID;
+        }
+
+        /// <summary>The project's saved queries the view offers (tblWebViewQueries); set to null to read them again.</summary>
+        public List<VNQuery> Queries
+        {
+            get
+            {
+                if (_queries == null)
+                {
+                    var sql = new SQLStatementBuilder();
+                    sql.Select("nQueryID", TBL_WEB_VIEW_QUERIES);
+                    sql.AddEqualCondition("nViewID", ID);
+                    sql.Sort("nQueryID");
+                    _queries = Project.Session.LicenceStore.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
+                        .Select(r => Project.Queries.Get(VNDataRow.GetL(r, "nQueryID"))).Where(q => q != null).ToList();
+                }
+                return _queries;
+            }
+            set { _queries = value; }
+        }
+
+        /// <summary>The fields of the view's project, as the query editor offers them.</summary>
+        public List<WebViewField> Fields
+        {
+            get { return Project.Fields.Select(f => new WebViewField { ID = f.ID, Caption = f.Caption, CanQueryBy = f.CanQueryBy }).ToList(); }
+        }
+
+        /// <summary>Offers the query in the view.</summary>
+        public void Add(VNQuery query)
+        {
+            Remove(query);
+            var sql = new SQLStatementBuilder();
+            sql.Start_Insert(TBL_WEB_VIEW_QUERIES);
+            sql.AddInsertField("nViewID", ID);
+            sql.AddInsertField("nQueryID", query.ID);
+            sql.FinishInsert();
+            Project.Session.LicenceStore.ExecuteNonQuery(sql);
+            _queries = null;
+        }
+
+        /// <summary>The view no longer offers the query (the query stays).</summary>
+        public void Remove(VNQuery query)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Start_Delete(TBL_WEB_VIEW_QUERIES);
+            sql.AddEqualCondition("nViewID", ID);
+            sql.AddEqualCondition("nQueryID", query.ID);
+            Project.Session.LicenceStore.ExecuteNonQuery(sql);
+            _queries = null;
+        }
+
         public int ID { get; private set; }
         public string Name { get; private set; }
         public string URL { get; private set; }
         public VNProject Project { get; private set; }
         /// <summary>The URL of the view's own icon ("" when it has none).</summary>
         public string Icon { get; private set; }
+    }
+
+    /// <summary>A field of a web view.</summary>
+    public class WebViewField
+    {
+        public int ID { get; set; }
+        public string Caption { get; set; }
+        public bool CanQueryBy { get; set; }
     }
 
     /// <summary>

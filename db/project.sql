@@ -85,3 +85,12 @@ CREATE TABLE tblDtsHistory (
     dTimestamp DATETIME NOT NULL,
     tValue LONGTEXT NULL
 );
+-- Which user groups may do what with the project's objects (a saved query: type 1): 1 granted, 2 denied.
+CREATE TABLE tblSystemObjectSecurity (
+    nObjectType INT NOT NULL,
+    nObjectID INT NOT NULL,
+    tGroup VARCHAR(128) NOT NULL,
+    nFeature INT NOT NULL,
+    nAccess INT NOT NULL,
+    PRIMARY KEY (nObjectType, nObjectID, tGroup, nFeature)
+);

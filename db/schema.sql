@@ -40,6 +40,12 @@ CREATE TABLE tblWebViews (
     tIcon VARCHAR(255) NULL,
     fPending BOOLEAN NOT NULL DEFAULT 0 -- asked for: the service generates it
 );
+-- The saved queries (of the view's project) that a web view offers.
+CREATE TABLE tblWebViewQueries (
+    nViewID INT NOT NULL,
+    nQueryID INT NOT NULL,
+    PRIMARY KEY (nViewID, nQueryID)
+);
 -- The web views' logons and view sessions (a logon has no view), and the virtual directories
 -- that serve the views.
 CREATE TABLE tblViewSessions (

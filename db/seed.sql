@@ -711,3 +711,13 @@ CREATE TABLE tblMailIntegrationUIDLs (UID VARCHAR(255) NOT NULL PRIMARY KEY);
 USE CensusLic;
 INSERT INTO tblUsers (nID, tName, tPassword, tFullName, tEmail, fAdmin, fEnabled) VALUES
     (3, 'trustedappuser', '', 'Android app', NULL, 0, 1), (4, 'apisvc', '', 'API service', NULL, 0, 1);
+
+-- Saved queries: the Assets view offers the laptops and those in repair; the queries of no owner
+-- (-1) are everyone's, "Assets on loan" is ann's own; the Teachers may change "All laptops".
+USE CensusLic;
+INSERT INTO tblWebViewQueries (nViewID, nQueryID) VALUES (1, 1), (1, 2);
+USE CensusAssets;
+UPDATE tblSystemCustomQueries SET nOwnerID = CASE nID WHEN 3 THEN 2 ELSE -1 END;
+INSERT INTO tblSystemObjectSecurity (nObjectType, nObjectID, tGroup, nFeature, nAccess) VALUES (1, 1, 'Teachers', 1, 1);
+USE CensusUsers;
+UPDATE tblSystemCustomQueries SET nOwnerID = -1;

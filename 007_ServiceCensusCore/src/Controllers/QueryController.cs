@@ -2,7 +2,7 @@ using Entities;
 using MqCenCore;
 using MqUtilsNET;
 using ServiceCensusCore.RequestEntities;
-using ServiceCensusCore.RequestResponseEntities.ResponseEntities;
+using static ServiceCensusCore.RequestResponseEntities.ResponseEntities;
 using System;
 using System.Collections.Generic;
 using System.Web.Mvc;

@@ -147,6 +147,8 @@ namespace MqCenCore
         public static class DtsFields
         {
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(1, "tName");
+            /// <summary>The kind of a charge (a fine's type): a field of the Charges project.</summary>
+            public static readonly DeclaredDtsField Charge_Type = new DeclaredDtsField(10, "nChargeType");
             public static readonly DeclaredDtsField ActionType = new DeclaredDtsField(2, "nActionType");
             public static readonly DeclaredDtsField EventType = new DeclaredDtsField(3, "Event_Type");
             public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(4, "Employee_ID");

@@ -2,7 +2,9 @@ using CyneZo;
 using MqUtilsNET;
 using System;
 using System.Data;
+using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace MqCenCore
 {
@@ -168,6 +170,111 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Money_Transaction = new DeclaredDtsField(7, "nMoneyTransaction");
             /// <summary>The approval action (of the Actions project) of a money transaction.</summary>
             public static readonly DeclaredDtsField Approval_Action = new DeclaredDtsField(8, "nApprovalAction");
+            public static readonly DeclaredDtsField Amount_Paid = new DeclaredDtsField(9, "cAmountPaid");
+        }
+
+        public MoneyTransaction(DtsRecord record)
+        {
+            Record = record;
+        }
+
+        public DtsRecord Record { get; private set; }
+
+        public int ID
+        {
+            get { return Record.ID; }
+        }
+
+        /// <summary>What is still owed: the amount less what was paid.</summary>
+        public decimal Balance
+        {
+            get { return Record.GetFieldValueC(DtsFields.Amount) - Record.GetFieldValueC(DtsFields.Amount_Paid); }
+        }
+
+        /// <summary>Records a payment of the charge; one of nothing or of more than the balance is refused.</summary>
+        public bool ApplyPayment(VNProject charges, MoneyTransactionPayment payment)
+        {
+            if (payment.Amount <= 0 || payment.Amount > Balance)
+            {
+                MqEventLog.LogWarning("MoneyTransaction.ApplyPayment: " + payment.Amount + " refused on charge " + ID + ", balance " + Balance);
+                return false;
+            }
+            FieldValueCollection values = charges.FieldValuesToSave();
+            values.Add(DtsFields.Amount_Paid, Record.GetFieldValueC(DtsFields.Amount_Paid) + payment.Amount);
+            return Record.Update(values);
+        }
+    }
+
+    /// <summary>A payment of a charge, as the fines app sends it.</summary>
+    public class MoneyTransactionPayment
+    {
+        public decimal Amount { get; private set; }
+
+        public bool Convert(InTouchRequestResponseEntities.ChargeUpdateRequest request)
+        {
+            Amount = request.amount;
+            return request.amount > 0;
+        }
+    }
+
+    /// <summary>The money transactions of the Charges project.</summary>
+    public class MoneyTransactionCollection
+    {
+        private readonly MqCensusSessionCore _session;
+        private List<MoneyTransaction> _items = new List<MoneyTransaction>();
+
+        public MoneyTransactionCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        public void Load()
+        {
+            var sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(MoneyTransaction.DtsFields.Record_Type, (int)MoneyTransaction.RecordType.Money_Transaction);
+            VNProject charges = _session.Projects.Get(VNProject.ProjTemplate.Charges);
+            _items = charges.Records.GetIDs(sql).Select(id => new MoneyTransaction(charges.Records.GetRecord(id))).ToList();
+        }
+
+        /// <summary>Those not paid in full.</summary>
+        public void Load_BalanceOwing()
+        {
+            Load();
+            _items = _items.Where(t => t.Balance > 0).ToList();
+        }
+
+        public bool Exists(int id)
+        {
+            return Get(id) != null;
+        }
+
+        public MoneyTransaction Get(int id)
+        {
+            return _items.FirstOrDefault(t => t.ID == id);
+        }
+
+        /// <summary>The transactions as the fines app reads them (fineId, personId, description, amount, balance, date, typeId).</summary>
+        public T Convert<T>()
+        {
+            return JArray.FromObject(_items.Select(t => new
+            {
+                fineId = t.ID,
+                personId = t.Record.GetFieldValueL(MoneyTransaction.DtsFields.Person),
+                description = t.Record.GetFieldValueS(MoneyTransaction.DtsFields.Name),
+                amount = t.Record.GetFieldValueC(MoneyTransaction.DtsFields.Amount),
+                balance = t.Balance,
+                date = t.Record.GetFieldValueD(MoneyTransaction.DtsFields.Date),
+                typeId = t.Record.GetFieldValueL(VNAction.DtsFields.Charge_Type)
+            })).ToObject<T>();
+        }
+    }
+
+    /// <summary>Choices as the apps read them (id, name).</summary>
+    public class ChoiceListConverter
+    {
+        public T Convert<T>(List<ChoiceValue> choices)
+        {
+            return JArray.FromObject(choices.Select(c => new { id = c.ID, name = c.Name })).ToObject<T>();
         }
     }
 

@@ -721,3 +721,16 @@ UPDATE tblSystemCustomQueries SET nOwnerID = CASE nID WHEN 3 THEN 2 ELSE -1 END;
 INSERT INTO tblSystemObjectSecurity (nObjectType, nObjectID, tGroup, nFeature, nAccess) VALUES (1, 1, 'Teachers', 1, 1);
 USE CensusUsers;
 UPDATE tblSystemCustomQueries SET nOwnerID = -1;
+
+-- The fines app's charges: a library fine of ann's, not paid yet, and the kinds of charges.
+USE CensusCharges;
+ALTER TABLE tblDts ADD cAmountPaid DECIMAL(19,4) NULL, ADD nChargeType INT NULL;
+CREATE TABLE tblChargeType (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblChargeType VALUES (1, 1, 'Library fine'), (2, 2, 'Lost device');
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption, tLabelCaption) VALUES
+    (9, 'tblDts', 'cAmountPaid', 2, 0, 'Amount Paid', NULL, NULL, 'Amount_Paid', 'Amount Paid'),
+    (10, 'tblDts', 'nChargeType', 8, 3, 'Charge Type', 'tblChargeType', 64, 'Charge_Type', 'Charge Type');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES
+    (1, 'tblChargeType', 64, 'tblChargeType', 'Charge Type', 2);
+INSERT INTO tblDts (nID, tName, nRecordType, nPerson, cAmount, dDate, nChargeType) VALUES (2, 'Overdue books', 1, 2, 15.00, '2026-11-02', 1);
+UPDATE tblNextID SET nID = 3 WHERE tName = 'tblDts';

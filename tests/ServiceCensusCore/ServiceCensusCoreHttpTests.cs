@@ -234,6 +234,48 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal("unsupported_grant_type", (string)Token("grant_type=refresh_token&client_id=admin&client_secret=admin")["error"]);
         }
 
+        /// <summary>The body of a request that brings the bearer token (and a JSON body when given).</summary>
+        private static string WithToken(string token, string url, string json = null)
+        {
+            var request = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, url);
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+            return App.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void TheFinesAppReadsFinesTheirTypesAndLocationsAndPaysFinesWithABearerTokenOnly()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, App.GetAsync("InTouch/Get").Result.StatusCode);
+            string token = (string)Token("grant_type=client_credentials&client_id=admin&client_secret=admin")["access_token"];
+            var charges = CyneZoTests.TestDb.Open("CensusCharges", CyneZo.VNDataStore.DataStoreType.cenDat);
+            try
+            {
+                var fine = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JArray.Parse(WithToken(token, "InTouch/Get")).Single(f => (int)f["fineId"] == 2);
+                Assert.Equal("2|Overdue books|15|15|1", string.Join("|", fine["personId"], fine["description"], fine["amount"], fine["balance"], fine["typeId"]));
+                Assert.Equal("[{\"id\":1,\"name\":\"Library fine\"},{\"id\":2,\"name\":\"Lost device\"}]", WithToken(token, "InTouch/Items"));
+                // The people's locations (the imports add some).
+                string locations = WithToken(token, "InTouch/Locations");
+                Assert.Contains("{\"id\":1,\"name\":\"North School\"}", locations);
+                Assert.Contains("{\"id\":2,\"name\":\"South School\"}", locations);
+
+                // A payment of more than the balance is refused; two pay the fine off, and it is
+                // no longer listed.
+                Assert.Equal("False", WithToken(token, "InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":2,\"amount\":20}]}"));
+                Assert.Equal("True", WithToken(token, "InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":2,\"amount\":10}]}"));
+                Assert.Contains("\"balance\":5.0000", WithToken(token, "InTouch/Get"));
+                Assert.Equal("True", WithToken(token, "InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":2,\"amount\":5}]}"));
+                Assert.DoesNotContain("\"fineId\":2,", WithToken(token, "InTouch/Get"));
+            }
+            finally
+            {
+                charges.ExecuteNonQuery("UPDATE [tblDts] SET [cAmountPaid]=NULL WHERE [nID]=2");
+            }
+        }
+
         [Fact]
         public void TheAndroidAppIsAnsweredWithABearerTokenOnly()
         {

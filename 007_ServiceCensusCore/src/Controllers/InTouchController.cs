@@ -35,7 +35,7 @@ namespace ServiceCensusCore.Controllers
       {
         MqCenCore.VNLogonInfoFile logonInfo = new MqCenCore.VNLogonInfoFile(MqCenCore.VNLogonInfoFile.GetServiceLogonInfoFile());
         session = new MqCenCore.MqCensusSessionCore();
-        session.OpenTrustedSession("apisvc", logonInfo.CenSessionFile, "TRUSTED_SESSION_SECRET_PLACEHOLDER");
+        session.OpenTrustedSession("apisvc", logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
       }
       else
       {

@@ -70,7 +70,8 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Matches("^[0-9a-f]{32}\\.[0-9a-f]{64}$", token);
             Assert.NotEqual(token, Get("TokenCreator"));
             Assert.Equal(token, Get("TokenCreator?token=" + token));
-            Assert.NotEqual("0" + token.Substring(1), Get("TokenCreator?token=0" + token.Substring(1)));
+            string forged = (token[0] == '0' ? "1" : "0") + token.Substring(1);
+            Assert.NotEqual(forged, Get("TokenCreator?token=" + forged));
         }
 
         [Fact]
@@ -206,7 +207,7 @@ namespace Census.Tests.ServiceCensusCoreTests
             CyneZo.VNDataStore licences = CyneZoTests.TestDb.Open("CensusLic", CyneZo.VNDataStore.DataStoreType.cenLicenses);
             string id = licences.ExecuteScalar("SELECT [nID] FROM [tblViewSessions] WHERE [tLogonName]='ann' AND [tToken]='" + token + "'").ToString();
             licences.ExecuteNonQuery("UPDATE [tblViewSessions] SET [dTimestamp]='2024-01-01' WHERE [nID]=" + id);
-            Assert.Equal("False", Get("UpdateSessionStatus/" + id + "?token=0" + token.Substring(1)));
+            Assert.Equal("False", Get("UpdateSessionStatus/" + id + "?token=" + (token[0] == '0' ? "1" : "0") + token.Substring(1)));
             Assert.Equal("True", Get("UpdateSessionStatus/" + id + "?token=" + token));
             Assert.True((DateTime)licences.ExecuteScalar("SELECT [dTimestamp] FROM [tblViewSessions] WHERE [nID]=" + id) > DateTime.Now.AddMinutes(-5));
         }

@@ -93,6 +93,26 @@ namespace MqCenCore
         }
 
         /// <summary>Where an asset is in its life.</summary>
+        /// <summary>
+        /// Whether a check-in (1: back in stock), check-out (2: to a person) or repair (3) may be
+        /// done to an asset of that status: a lost asset takes none, a check-out needs one in stock,
+        /// a repair one not in repair.
+        /// </summary>
+        public static bool IsValidNewStatus(int checkOption, StatusLifeCycle status)
+        {
+            switch (checkOption)
+            {
+                case 1:
+                    return status != StatusLifeCycle.Lost;
+                case 2:
+                    return status == StatusLifeCycle.Ready;
+                case 3:
+                    return status != StatusLifeCycle.Lost && status != StatusLifeCycle.Repair;
+                default:
+                    return false;
+            }
+        }
+
         public enum StatusLifeCycle
         {
             Ready = 2,
@@ -158,6 +178,18 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ToDoActions = new DeclaredDtsField(87, "tToDoActions");
             public static readonly DeclaredDtsField ActivityLog = new DeclaredDtsField(88, "mActivityLog");
             public static readonly DeclaredDtsField ID = new DeclaredDtsField(0, DBTable.DEFAULT_FLD_ID);
+            // A monitored resource's (the Resource Monitor project).
+            public static readonly DeclaredDtsField LastAudit = new DeclaredDtsField(89, "dLastAudit");
+            public static readonly DeclaredDtsField User_Confirmation = new DeclaredDtsField(90, "dUserConfirmation");
+            /// <summary>The key of the link that a person follows to accept the asset.</summary>
+            public static readonly DeclaredDtsField UIDAcceptAsset = new DeclaredDtsField(91, "tUIDAcceptAsset");
+            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(92, "cLocationLatitude");
+            public static readonly DeclaredDtsField Location_Longitude = new DeclaredDtsField(93, "cLocationLongitude");
+            public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(94, "tPrimaryUser");
+            public static readonly DeclaredDtsField Track_As = new DeclaredDtsField(95, "nTrackAs");
+            public static readonly DeclaredDtsField Required_Assets = new DeclaredDtsField(96, "mRequiredAssets");
+            public static readonly DeclaredDtsField ActionOnAssignmentLimit = new DeclaredDtsField(97, "nActionOnAssignmentLimit");
+            public static readonly DeclaredDtsField Send_For_Repair = new DeclaredDtsField(98, "fSendForRepair");
             public static readonly DeclaredDtsField Submitter = new DeclaredDtsField(58, "nSubmitter");
             public static readonly DeclaredDtsField IP_Address = new DeclaredDtsField(60, "tIPAddress");
             public static readonly DeclaredDtsField WAN_Address = new DeclaredDtsField(61, "tWANAddress");

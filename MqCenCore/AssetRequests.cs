@@ -181,6 +181,52 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// An asset of the type for the person, as the type's allocation rule says: one in stock
+        /// and allocated to no one given to the person (when none is, a new one if
+        /// createWhenNoneInStock), or a new one, the person's or no one's. Its ID; 0 with the
+        /// reason when there is none.
+        /// </summary>
+        public int AssignBasedOnAllocationRule(int assetTypeID, int personID, bool createWhenNoneInStock, out string reason)
+        {
+            reason = "";
+            var rule = (AssetType.RequestAllocationRuleType)new DtsRecord(_project.Session, _project, assetTypeID).GetFieldValueL(Asset.DtsFields.Allocation_Rule);
+            FieldValueCollection values = _project.FieldValuesToSave();
+            switch (rule)
+            {
+                case AssetType.RequestAllocationRuleType.Assign_to_Requestor:
+                    var sql = new SQLStatementBuilder();
+                    sql.AddEqualCondition(Asset.DtsFields.AssetType, assetTypeID);
+                    sql.AddEqualCondition(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Ready);
+                    sql.AddCondition_IsNull(Asset.DtsFields.Allocated_To_Person);
+                    int inStock = _project.Records.GetIDs(sql).FirstOrDefault();
+                    if (inStock > 0)
+                    {
+                        values.Add(Asset.DtsFields.Allocated_To_Person, personID);
+                        _project.Records.GetRecord(inStock).Update(values);
+                        return inStock;
+                    }
+                    if (!createWhenNoneInStock)
+                    {
+                        reason = "No asset of type " + assetTypeID + " is in stock";
+                        return 0;
+                    }
+                    values.Add(Asset.DtsFields.Allocated_To_Person, personID);
+                    break;
+                case AssetType.RequestAllocationRuleType.Create_with_Requestor_as_Owner:
+                    values.Add(Asset.DtsFields.Allocated_To_Person, personID);
+                    break;
+                case AssetType.RequestAllocationRuleType.Create_without_Ownership:
+                    break;
+                default:
+                    reason = "Asset type " + assetTypeID + " has no allocation rule";
+                    return 0;
+            }
+            int id = new AssetCreator(_project).Create(assetTypeID, values, out UpdatableDtsRecord.UpdateResults results);
+            reason = results.Message;
+            return id;
+        }
+
+        /// <summary>
         /// A new asset made from a request: of the requested type, with the request's name; when
         /// the type's rule says so, allocated to the person it was requested for. Its ID (0 when
         /// none was made).

@@ -43,6 +43,43 @@ namespace MqCenCore
         }
 
         public List<ListLayoutColumn> Columns { get; } = new List<ListLayoutColumn>();
+
+        /// <summary>The fields of its columns, in their order.</summary>
+        public int[] GetFieldIDs()
+        {
+            return Columns.Select(c => c.FieldID).ToArray();
+        }
+    }
+
+    /// <summary>The records that a list field of a record holds (its sub-records).</summary>
+    public class SubRecordCollection
+    {
+        public SubRecordCollection(DtsRecord record, DeclaredDtsField field)
+        {
+            Record = record;
+            Field = field;
+        }
+
+        public DtsRecord Record { get; private set; }
+        public DeclaredDtsField Field { get; private set; }
+    }
+
+    /// <summary>The list layouts of a project.</summary>
+    public class ListLayoutCollection
+    {
+        private readonly VNProject _project;
+
+        public ListLayoutCollection(VNProject project)
+        {
+            _project = project;
+        }
+
+        /// <summary>The layout of that ID (null when it has no columns).</summary>
+        public ListLayout Get(int layoutID)
+        {
+            var layout = new ListLayout(_project, layoutID);
+            return layout.Columns.Count > 0 ? layout : null;
+        }
     }
 
     /// <summary>What a list of a project's records shows: which records, which columns, in what order.</summary>
@@ -63,6 +100,10 @@ namespace MqCenCore
         public int SortID { get; private set; }
         /// <summary>Whether each row of the list links to its record.</summary>
         public bool AddRecordURL { get; set; }
+        /// <summary>What names the columns of the list's JSON.</summary>
+        public MqQueryEngine.FieldAliasTemplateEnum FieldColumnsTemplate { get; set; }
+        /// <summary>At most this many records (0: all).</summary>
+        public int TopN { get; set; }
     }
 
     /// <summary>

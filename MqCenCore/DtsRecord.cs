@@ -145,6 +145,24 @@ namespace MqCenCore
             return written && Exists;
         }
 
+        /// <summary>
+        /// Writes the values as Update does; the results say why when it could not be written.
+        /// (The project's business rules are MqRulesNET's, which its callers run.)
+        /// </summary>
+        public bool Update(FieldValueCollection values, bool trackChanges, bool runRules, out UpdatableDtsRecord.UpdateResults results)
+        {
+            bool written = Update(values, trackChanges);
+            results = new UpdatableDtsRecord.UpdateResults { Message = written ? "" : "Record " + ID + " could not be saved" };
+            return written;
+        }
+
+        /// <summary>The record's revision: its field 33 (Revision), 1 for a record that has none yet.</summary>
+        public int GetRevision()
+        {
+            int revision = MqUtilsNET.MqCenUtils.IfNullL(GetFieldValue(33));
+            return revision > 0 ? revision : 1;
+        }
+
         /// <summary>The changes of the record's fields that keep history.</summary>
         public DtsRecHistory History
         {

@@ -88,6 +88,34 @@ namespace MqCenCore
             return Store.Execute_GetIDs(where) ?? new int[0];
         }
 
+        /// <summary>
+        /// The records (by ID) whose value in one of the fields is the key, among those the
+        /// additional condition selects ("" for all); the view names where the search is made.
+        /// </summary>
+        public int[] GetIDs(int viewID, int[] fieldIDs, string matchKey, string additionalWhere)
+        {
+            var sql = new SQLStatementBuilder();
+            var fields = fieldIDs.Select(id => _project.Fields.GetField(id)).Where(f => f != null).ToList();
+            if (fields.Count == 0)
+            {
+                return new int[0];
+            }
+            sql.AndToAllWhere(string.Join(" OR ", fields.Select(f =>
+            {
+                var one = new SQLStatementBuilder();
+                one.AddEqualCondition(f.Name, matchKey);
+                return "(" + one.WhereCondition + ")";
+            })));
+            sql.AndToAllWhere(additionalWhere);
+            return GetIDs(sql);
+        }
+
+        /// <summary>The first of those records (0 for none).</summary>
+        public int GetID(int viewID, int[] fieldIDs, string matchKey, string additionalWhere)
+        {
+            return GetIDs(viewID, fieldIDs, matchKey, additionalWhere).FirstOrDefault();
+        }
+
         /// <summary>The given columns of the first records (by ID, at most top) matching the condition.</summary>
         public DataTable Get(SQLStatementBuilder where, int top, string[] fields)
         {
@@ -146,6 +174,23 @@ namespace MqCenCore
                     ? f.ChoiceValues.GetName(MqCenUtils.IfNullL(row[f.Name])) : row[f.Name]).ToArray());
             }
             return list;
+        }
+
+        /// <summary>The list as a JSON array of its records, each an object of its columns (named as the list says).</summary>
+        public string GetJSON(DataListInfo listInfo)
+        {
+            DataTable list = Get(listInfo);
+            List<Field> fields = listInfo.Layout.Columns.Select(c => _project.Fields.GetField(c.FieldID)).Where(f => f != null).ToList();
+            for (int i = 0; i < fields.Count; i++)
+            {
+                list.Columns[i].ColumnName = listInfo.FieldColumnsTemplate == MqQueryEngine.FieldAliasTemplateEnum.Name ? fields[i].Name
+                    : listInfo.FieldColumnsTemplate == MqQueryEngine.FieldAliasTemplateEnum.ID ? fields[i].ID.ToString() : fields[i].Caption;
+            }
+            while (listInfo.TopN > 0 && list.Rows.Count > listInfo.TopN)
+            {
+                list.Rows.RemoveAt(listInfo.TopN);
+            }
+            return Newtonsoft.Json.JsonConvert.SerializeObject(list);
         }
 
         /// <summary>A new record with the values; returns its ID (0 when it could not be written).</summary>

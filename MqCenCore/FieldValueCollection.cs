@@ -9,6 +9,13 @@ namespace MqCenCore
     /// <summary>A value for one field of a project's record.</summary>
     public class FieldValue
     {
+        private int _id;
+
+        /// <summary>A value for the field of an ID (as a request's JSON gives it).</summary>
+        public FieldValue()
+        {
+        }
+
         public FieldValue(Field field, object value, string notes = null)
         {
             Field = field;
@@ -17,10 +24,21 @@ namespace MqCenCore
         }
 
         public Field Field { get; private set; }
-        public int ID { get { return Field.ID; } }
-        public string Name { get { return Field.Name; } }
+
+        public int ID
+        {
+            get { return Field?.ID ?? _id; }
+            set { _id = value; }
+        }
+
+        public string Name { get { return Field?.Name; } }
         public object Value { get; set; }
         public string Notes { get; set; }
+
+        public int ValueL
+        {
+            get { return MqCenUtils.IfNullL(Value); }
+        }
     }
 
     /// <summary>
@@ -71,8 +89,26 @@ namespace MqCenCore
         {
             foreach (FieldValue value in values)
             {
-                Add(value.Field, value.Value, value.Notes);
+                Field field = value.Field ?? Project.Fields.GetField(value.ID);
+                if (field != null)
+                {
+                    Add(field, value.Value, value.Notes);
+                }
             }
+        }
+
+        /// <summary>The values as a JSON object's properties, each named by its field as the mapping says.</summary>
+        public object ToJSON(DtsFieldDef.JSONPropertyMapping mapping)
+        {
+            var json = new Dictionary<string, object>();
+            foreach (FieldValue value in List)
+            {
+                string name = mapping == DtsFieldDef.JSONPropertyMapping.ID ? value.ID.ToString()
+                    : mapping == DtsFieldDef.JSONPropertyMapping.GID ? value.Field.GID
+                    : mapping == DtsFieldDef.JSONPropertyMapping.Caption ? value.Field.Caption : value.Name;
+                json[name] = value.Value is System.DBNull ? null : value.Value;
+            }
+            return json;
         }
 
         public FieldValue Get(DeclaredDtsField field)

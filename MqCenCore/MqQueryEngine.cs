@@ -19,6 +19,14 @@ namespace MqCenCore
     /// <summary>Runs a project's saved queries (query 0: all its records) on its records.</summary>
     public class MqQueryEngine
     {
+        /// <summary>What names a list's columns: the fields' captions, their column names or their IDs.</summary>
+        public enum FieldAliasTemplateEnum
+        {
+            Caption = 0,
+            Name = 1,
+            ID = 2
+        }
+
         private readonly VNProject _project;
 
         public MqQueryEngine(VNProject project)

@@ -68,6 +68,9 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Needs_Attention_Not_Seen_Recently = new DeclaredDtsField(33, "nNeedsAttentionNotSeen");
             public static readonly DeclaredDtsField State = new DeclaredDtsField(34, "nState");
             public static readonly DeclaredDtsField KPI_Members = new DeclaredDtsField(35, "nKPIMembers");
+            public static readonly DeclaredDtsField Lunch_ID = new DeclaredDtsField(36, "tLunchID");
+            public static readonly DeclaredDtsField Grade_Level = new DeclaredDtsField(37, "tGradeLevel");
+            public static readonly DeclaredDtsField NumberOfRepairs = new DeclaredDtsField(38, "nNumberOfRepairs");
             public static readonly DeclaredDtsField ID = new DeclaredDtsField(0, DBTable.DEFAULT_FLD_ID);
         }
 

@@ -71,6 +71,11 @@ namespace MqCenCore
             }
         }
 
+        public ListLayoutCollection ListLayouts
+        {
+            get { return new ListLayoutCollection(this); }
+        }
+
         /// <summary>The project's web views that the session's user may see.</summary>
         public List<WebView> WebViews
         {

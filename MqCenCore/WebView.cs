@@ -52,6 +52,12 @@ namespace MqCenCore
             get { return Project.Fields.Select(f => new WebViewField { ID = f.ID, Caption = f.Caption, CanQueryBy = f.CanQueryBy }).ToList(); }
         }
 
+        /// <summary>The view's settings (tblWebViewAttributes).</summary>
+        public WebViewAttributeCollection Attributes
+        {
+            get { return new WebViewAttributeCollection(this); }
+        }
+
         /// <summary>Offers the query in the view.</summary>
         public void Add(VNQuery query)
         {
@@ -82,6 +88,52 @@ namespace MqCenCore
         public VNProject Project { get; private set; }
         /// <summary>The URL of the view's own icon ("" when it has none).</summary>
         public string Icon { get; private set; }
+    }
+
+    /// <summary>The settings of a web view: rows of tblWebViewAttributes in the licence database.</summary>
+    public class WebViewAttributeCollection
+    {
+        private readonly WebView _view;
+
+        public enum Attribute
+        {
+            /// <summary>The XML a record of the view is given as: [column] stands for the record's value.</summary>
+            WebViewOutputXMLSchema = 1
+        }
+
+        public WebViewAttributeCollection(WebView view)
+        {
+            _view = view;
+        }
+
+        /// <summary>The setting's value ("" when the view has none).</summary>
+        public string GetValue(Attribute attribute)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Select("tValue", "tblWebViewAttributes");
+            sql.AddEqualCondition("nViewID", _view.ID);
+            sql.AddEqualCondition("nAttribute", (int)attribute);
+            DataTable rows = _view.Project.Session.LicenceStore.ExecuteQuery(sql).Tables[0];
+            return rows.Rows.Count > 0 ? VNDataRow.Get(rows.Rows[0], "tValue") : "";
+        }
+    }
+
+    /// <summary>The form of a web view: the fields of its project's records that it shows.</summary>
+    public class DtsForm
+    {
+        private readonly WebView _view;
+
+        public DtsForm(WebView view)
+        {
+            _view = view;
+        }
+
+        /// <summary>The SQL that reads a record's fields, %1 standing for its ID.</summary>
+        public string GetLoadRecordSQLTemplate()
+        {
+            var columns = new[] { DBTable.DEFAULT_FLD_ID }.Concat(_view.Project.Fields.Select(f => f.Name));
+            return "SELECT " + string.Join(",", columns.Select(SQLStatementBuilder.BracketColumn)) + " FROM [" + VNProject.TBL_RECORDS + "] WHERE [" + DBTable.DEFAULT_FLD_ID + "]=%1";
+        }
     }
 
     /// <summary>A field of a web view.</summary>

@@ -40,6 +40,13 @@ CREATE TABLE tblWebViews (
     tIcon VARCHAR(255) NULL,
     fPending BOOLEAN NOT NULL DEFAULT 0 -- asked for: the service generates it
 );
+-- The settings of a web view (1: the XML a record is given as).
+CREATE TABLE tblWebViewAttributes (
+    nViewID INT NOT NULL,
+    nAttribute INT NOT NULL,
+    tValue LONGTEXT NULL,
+    PRIMARY KEY (nViewID, nAttribute)
+);
 -- The saved queries (of the view's project) that a web view offers.
 CREATE TABLE tblWebViewQueries (
     nViewID INT NOT NULL,

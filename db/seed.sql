@@ -734,3 +734,55 @@ INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCapt
     (1, 'tblChargeType', 64, 'tblChargeType', 'Charge Type', 2);
 INSERT INTO tblDts (nID, tName, nRecordType, nPerson, cAmount, dDate, nChargeType) VALUES (2, 'Overdue books', 1, 2, 15.00, '2026-11-02', 1);
 UPDATE tblNextID SET nID = 3 WHERE tName = 'tblDts';
+
+-- Resources (the Resource Monitor project): monitored devices at the schools, their types (records
+-- 7200 Chromebook, assigned from stock; 7201 Headset, made for the person; 7207 the container
+-- type), and the view whose XML a record is given as.
+USE CensusLic;
+INSERT INTO tblProjects (nID, tName, nTemplate, tDataFilesLocation) VALUES (18, 'Resources', 18, NULL);
+INSERT INTO tblProjectDS (nProjectId, tName, tLocation, nDSType, nProviderType, tSecurityAccess, nOrder) VALUES
+    (18, 'CensusResources', '@SERVER@', 32, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 1),
+    (18, 'CensusResources', '@SERVER@', 64, 2, 'census:ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=', 2);
+INSERT INTO tblWebViews (nID, tName, nProjectID, tURL, fAdminOnly) VALUES (4, 'Resources', 18, '/connect/view/Resources', 0);
+INSERT INTO tblWebViewAttributes (nViewID, nAttribute, tValue) VALUES
+    (4, 1, '<resource id="[nID]"><name>[tName]</name><serial>[tSerialNumber]</serial></resource>');
+USE CensusResources;
+ALTER TABLE tblDts ADD tName VARCHAR(100) NULL, ADD tSerialNumber VARCHAR(50) NULL, ADD nStatus INT NULL, ADD nAssetType INT NULL,
+    ADD tAssetTag VARCHAR(50) NULL, ADD nAllocatedTo INT NULL, ADD nAssetClassID INT NULL, ADD tModel VARCHAR(100) NULL,
+    ADD tManufacturer VARCHAR(100) NULL, ADD nLocation INT NULL, ADD nRevision INT NULL, ADD nAllocationRule INT NULL,
+    ADD tToDoActions VARCHAR(50) NULL, ADD dLastAudit DATETIME NULL, ADD dUserConfirmation DATETIME NULL,
+    ADD tUIDAcceptAsset VARCHAR(64) NULL, ADD cLocationLatitude DECIMAL(19,6) NULL, ADD cLocationLongitude DECIMAL(19,6) NULL,
+    ADD tPrimaryUser VARCHAR(128) NULL, ADD nTrackAs INT NULL, ADD mRequiredAssets LONGTEXT NULL,
+    ADD nActionOnAssignmentLimit INT NULL, ADD fSendForRepair BOOLEAN NULL, ADD tAssetTypeFull VARCHAR(100) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tFieldValuesTable, nValueTableDSType, tOrigCaption) VALUES
+    (1, 'tblDts', 'tName', 0, 100, 'Name', NULL, NULL, 'Name'), (2, 'tblDts', 'tSerialNumber', 0, 50, 'Serial Number', NULL, NULL, 'SerialNumber'),
+    (3, 'tblDts', 'nStatus', 1, 0, 'Status', NULL, NULL, 'Status'), (4, 'tblDts', 'nAssetType', 1, 0, 'Asset Type', NULL, NULL, 'AssetType'),
+    (8, 'tblDts', 'tAssetTag', 0, 50, 'Asset Tag', NULL, NULL, 'AssetTag'), (10, 'tblDts', 'nAllocatedTo', 1, 0, 'Allocated To', NULL, NULL, 'AllocatedTo'),
+    (11, 'tblDts', 'tAssetTypeFull', 0, 100, 'Asset Type Name', NULL, NULL, 'AssetTypeFull'),
+    (12, 'tblDts', 'nAssetClassID', 1, 0, 'Asset Class', NULL, NULL, 'AssetClass'), (22, 'tblDts', 'tModel', 0, 100, 'Model', NULL, NULL, 'Model'),
+    (23, 'tblDts', 'tManufacturer', 0, 100, 'Manufacturer', NULL, NULL, 'Manufacturer'),
+    (24, 'tblDts', 'nLocation', 8, 3, 'Location', 'tblLocation', 64, 'Location'), (33, 'tblDts', 'nRevision', 1, 0, 'Revision', NULL, NULL, 'Revision'),
+    (57, 'tblDts', 'nAllocationRule', 1, 0, 'Allocation Rule', NULL, NULL, 'AllocationRule'),
+    (87, 'tblDts', 'tToDoActions', 0, 50, 'To Do Actions', NULL, NULL, 'ToDoActions'), (89, 'tblDts', 'dLastAudit', 3, 0, 'Last Audit', NULL, NULL, 'LastAudit'),
+    (90, 'tblDts', 'dUserConfirmation', 3, 0, 'User Confirmation', NULL, NULL, 'UserConfirmation'),
+    (91, 'tblDts', 'tUIDAcceptAsset', 0, 64, 'Accept Key', NULL, NULL, 'UIDAcceptAsset'),
+    (92, 'tblDts', 'cLocationLatitude', 2, 0, 'Latitude', NULL, NULL, 'LocationLatitude'),
+    (93, 'tblDts', 'cLocationLongitude', 2, 0, 'Longitude', NULL, NULL, 'LocationLongitude'),
+    (94, 'tblDts', 'tPrimaryUser', 0, 128, 'Primary User', NULL, NULL, 'PrimaryUser'), (95, 'tblDts', 'nTrackAs', 1, 0, 'Track As', NULL, NULL, 'TrackAs'),
+    (96, 'tblDts', 'mRequiredAssets', 0, 0, 'Required Assets', NULL, NULL, 'RequiredAssets'),
+    (97, 'tblDts', 'nActionOnAssignmentLimit', 1, 0, 'Action On Assignment Limit', NULL, NULL, 'ActionOnAssignmentLimit'),
+    (98, 'tblDts', 'fSendForRepair', 6, 0, 'Send For Repair', NULL, NULL, 'SendForRepair');
+CREATE TABLE tblLocation (nID INT NOT NULL PRIMARY KEY, nChoiceID INT NULL, tName VARCHAR(255) NULL);
+INSERT INTO tblLocation VALUES (1, 1, 'North School'), (2, 2, 'South School');
+INSERT INTO tblDtsFieldValueTables (nID, tSourceTableName, nDSType, tName, tCaption, nType) VALUES (1, 'tblLocation', 64, 'tblLocation', 'Location', 2);
+INSERT INTO tblDts (nID, tName, tSerialNumber, tAssetTag, nStatus, nAssetType, nAllocatedTo, nLocation, tModel, tManufacturer,
+    cLocationLatitude, cLocationLongitude, tUIDAcceptAsset, nAssetClassID, nAllocationRule) VALUES
+    (1, 'Chromebook 1', 'CB-01', 'T-01', 2, 7200, NULL, 1, 'Chromebook 314', 'HP', 51.500000, -0.120000, NULL, 1, NULL),
+    (2, 'Chromebook 2', 'CB-02', 'T-02', 1, 7200, 2, 2, 'Chromebook 314', 'HP', 51.500000, -0.120000, 'accept-cb-02', 1, NULL),
+    (3, 'Laptop 3', 'LP-03', 'T-03', 5, NULL, NULL, 2, 'Latitude 5440', 'Dell', NULL, NULL, NULL, 1, NULL),
+    (7200, 'Chromebook', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 1),
+    (7201, 'Headset', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 3),
+    (7207, 'Container', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, NULL);
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 10);
+INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES (1, 'Devices', 'Devices', -1, '[nAssetClassID]=1');
+INSERT INTO tblListLayoutColumns (nLayoutID, nOrder, nFieldID, tTitle, nWidth, nAlign) VALUES (1, 1, 1, 'Name', 50, 0), (1, 2, 2, 'Serial', 50, 0);

@@ -32,7 +32,7 @@ start() {
 }
 
 # The databases of the sample installation's projects, each made from db/project.sql.
-PROJECT_DBS="CensusChanges CensusHelpDesk CensusActions CensusDashboard CensusConfig CensusUsers CensusAssets CensusCharges CensusInstallations CensusMessages"
+PROJECT_DBS="CensusChanges CensusHelpDesk CensusActions CensusDashboard CensusConfig CensusUsers CensusAssets CensusCharges CensusInstallations CensusMessages CensusResources"
 
 setup() {
     start

@@ -13,6 +13,8 @@ namespace ServiceCensusCore
         {
             // Ignore WebResource.axd calls by using the following wildcard pattern expression: 
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            // The [Route] attributes of the controllers (Resources/...).
+            routes.MapMvcAttributeRoutes();
 
             //Ignore the base route ("")
             routes.IgnoreRoute("");

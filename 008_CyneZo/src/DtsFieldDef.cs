@@ -113,7 +113,9 @@ namespace CyneZo
 		{
 			ID = 1,
 			GID = 2,
-			Caption = 3
+			Caption = 3,
+			/// <summary>The field's column name.</summary>
+			PropName = 4
 
 		}
 		public enum ControlTypeEnum

@@ -61,8 +61,8 @@ namespace Census.Tests.MqCenCoreTests
             Assert.Same(assets, session.OpenProject("it assets", false));
             Assert.Same(session.Projects.GetUsersProject(), session.OpenProject(8, false));
             Assert.True(session.Projects.Exists(15));
-            Assert.Null(session.OpenProject("Resource Monitor", false));
-            Assert.Null(session.OpenProject(VNProject.ProjTemplate.ResourceMonitor));
+            Assert.Null(session.OpenProject("User Manager", false));
+            Assert.Null(session.OpenProject(VNProject.ProjTemplate.UserManager));
             Assert.Equal(76, assets.Fields.Count());
             Assert.Equal("CensusAssets", assets.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).DatabaseName);
             session.CloseProject();

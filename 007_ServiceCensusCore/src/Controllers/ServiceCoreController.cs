@@ -12,7 +12,7 @@ using MqCenCore;
 using MqUtilsNET;
 using ServiceCensusCore.RequestEntities;
 using ServiceCensusCore.RequestResponseEntities;
-using ServiceCensusCore.RequestResponseEntities.ResponseEntities;
+using static ServiceCensusCore.RequestResponseEntities.ResponseEntities;
 using CyneZo;
 
 namespace ServiceCensusCore.Controllers
@@ -985,7 +985,7 @@ namespace ServiceCensusCore.Controllers
 
                 VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 MqCensusSessionCore sess = new MqCensusSessionCore();
-                if (sess.OpenTrustedSession(info.User, info.CenSessionFile, "<TRUSTED_SESSION_KEY>"))
+                if (sess.OpenTrustedSession(info.User, info.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     var proj = sess.OpenProject(VNProject.ProjTemplate.ResourceMonitor);
 

@@ -37,6 +37,8 @@ stop() {
             kill -0 "$pid" 2>/dev/null || break
             sleep 1
         done
+        # A process that has not ended by then is ended, as the service manager ends a service.
+        kill -9 "$pid" 2>/dev/null || true
         rm -f "$RUN/service.lock"
     fi
 }

@@ -111,11 +111,11 @@ namespace CyneZo
 
 		public enum JSONPropertyMapping
 		{
+			/// <summary>The field's column name.</summary>
+			PropName = 4,
 			ID = 1,
 			GID = 2,
-			Caption = 3,
-			/// <summary>The field's column name.</summary>
-			PropName = 4
+			Caption = 3
 
 		}
 		public enum ControlTypeEnum

@@ -113,7 +113,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public string Name { get; private set; }
         public string StoreID { get; private set; }
-        public bool ShowItemCount { get; set; }
+        public bool ShowItemCount { get; }
 
         public string FolderPath
         {

@@ -139,16 +139,13 @@ namespace Microsoft.Owin.Security.Notifications
 {
     public class AuthenticationFailedNotification<TMessage, TOptions>
     {
-        public AuthenticationFailedNotification(IOwinContext context, TOptions options)
+        public AuthenticationFailedNotification(IOwinContext context)
         {
             OwinContext = context;
-            Options = options;
         }
 
         public IOwinContext OwinContext { get; }
         public IOwinRequest Request => OwinContext.Request;
-        public TOptions Options { get; }
-        public TMessage ProtocolMessage { get; set; }
         public Exception Exception { get; set; }
         /// <summary>Whether the app answered the request itself.</summary>
         public bool Handled { get; private set; }

@@ -28,16 +28,23 @@ namespace MqCenCore
             Remove_sample_data_on_start_up = 78
         }
 
-        /// <summary>Where an integration of the IntegrationInfo project runs (its Type).</summary>
+        /// <summary>What an integration of the IntegrationInfo project is (its Type; 2: a Google Workspace rule's).</summary>
         public enum IntegrationType
         {
-            CLOUD = 1
+            CLOUD = 2
         }
 
         /// <summary>What an integration of the IntegrationInfo project syncs from (its SourceType).</summary>
         public enum IntegrationSyncSource
         {
             GSUITE_CHROMEBOOKS = 5
+        }
+
+        /// <summary>The mail services a mail integration signs in to (its SourceType).</summary>
+        public enum MessageSourceTypes
+        {
+            MS_Office_365 = 1,
+            GSuite = 2
         }
 
         /// <summary>Configuration records read by the web apps.</summary>
@@ -115,6 +122,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField UserFieldToMap = new DeclaredDtsField(50, "tUserFieldToMap");
             /// <summary>The integration's stored sign-in data (a Google token).</summary>
             public static readonly DeclaredDtsField Configuration = new DeclaredDtsField(51, "mConfiguration");
+            // A mail integration's OAuth 2 consent (Office 365, Google).
+            public static readonly DeclaredDtsField MailClientID = new DeclaredDtsField(52, "tMailClientID");
+            public static readonly DeclaredDtsField MailSecret = new DeclaredDtsField(53, "tMailSecret");
+            public static readonly DeclaredDtsField Scope = new DeclaredDtsField(54, "tScope");
+            public static readonly DeclaredDtsField AuthEndPoint = new DeclaredDtsField(55, "tAuthEndPoint");
         }
 
         private int _id;

@@ -335,27 +335,52 @@ namespace MqCenCore
 
         public Oauth2(int configurationItemID, MqCensusSessionCore session)
         {
-            DtsRecord record = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetRecord(configurationItemID);
+            RefreshToken(session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetRecord(configurationItemID), true);
+        }
+
+        private string _accessToken;
+
+        /// <summary>The access token the last refresh gave (null before, or when it was refused).</summary>
+        public string GetToken()
+        {
+            return _accessToken;
+        }
+
+        /// <summary>
+        /// Refreshes the record's access token at its token endpoint (TokenEnd, the tenant filled in)
+        /// with its refresh token and client (ClientID and SecretKey, else the mail client's), keeping
+        /// the new tokens and their expiration in the record when save is set.
+        /// </summary>
+        public void RefreshToken(DtsRecord record, bool save)
+        {
+            _accessToken = null;
             try
             {
+                string clientID = record.GetFieldValueS(ConfigurationItem.DtsFields.ClientID);
+                bool mailClient = string.IsNullOrEmpty(clientID);
                 var form = new NameValueCollection
                 {
                     { "grant_type", "refresh_token" },
                     { "refresh_token", record.GetFieldValueS(ConfigurationItem.DtsFields.RefreshToken) },
-                    { "client_id", record.GetFieldValueS(ConfigurationItem.DtsFields.ClientID) },
-                    { "client_secret", record.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey) }
+                    { "client_id", mailClient ? record.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID) : clientID },
+                    { "client_secret", record.GetFieldValueS(mailClient ? ConfigurationItem.DtsFields.MailSecret : ConfigurationItem.DtsFields.SecretKey) }
                 };
                 using (var client = new WebClient())
                 {
-                    JObject answer = JObject.Parse(Encoding.UTF8.GetString(client.UploadValues(record.GetFieldValueS(ConfigurationItem.DtsFields.TokenEnd), form)));
-                    FieldValueCollection values = record.FieldValuesToSave();
-                    values.Add(ConfigurationItem.DtsFields.AccessToken, (string)answer["access_token"]);
-                    values.Add(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Now.AddSeconds((int?)answer["expires_in"] ?? 0));
-                    if (answer["refresh_token"] != null)
+                    string tokenEnd = string.Format(record.GetFieldValueS(ConfigurationItem.DtsFields.TokenEnd), record.GetFieldValueS(ConfigurationItem.DtsFields.TenantID));
+                    JObject answer = JObject.Parse(Encoding.UTF8.GetString(client.UploadValues(tokenEnd, form)));
+                    _accessToken = (string)answer["access_token"];
+                    if (save)
                     {
-                        values.Add(ConfigurationItem.DtsFields.RefreshToken, (string)answer["refresh_token"]);
+                        FieldValueCollection values = record.FieldValuesToSave();
+                        values.Add(ConfigurationItem.DtsFields.AccessToken, _accessToken);
+                        values.Add(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Now.AddSeconds((int?)answer["expires_in"] ?? 0));
+                        if (answer["refresh_token"] != null)
+                        {
+                            values.Add(ConfigurationItem.DtsFields.RefreshToken, (string)answer["refresh_token"]);
+                        }
+                        record.Update(values);
                     }
-                    record.Update(values);
                     MqEventLog.LogInformation("Oauth2: refreshed the access token of " + record.GetFieldValueS(ConfigurationItem.DtsFields.Name));
                 }
             }

@@ -94,11 +94,87 @@ namespace MqCenCore
             get { return DtsRecUser?.GetFieldValueS(DtsFields.ExternalID) ?? ""; }
         }
 
+        /// <summary>The ID of the installation's logon of that name (0 for none).</summary>
+        public static int GetUserID(string userName, MqCensusSessionCore session)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Select("nID", UserAccountManager.TBL_USERS);
+            sql.AddEqualCondition("tName", userName ?? "");
+            return MqCenUtils.IfNullL(session.LicenceStore.ExecuteScalar(sql));
+        }
+
         /// <summary>Marks the person as no longer employed.</summary>
         public void Terminate()
         {
             DtsRecUser?.UpdateField(DtsFields.Status.ID, (int)EmploymentStatus.Terminated);
             MqEventLog.LogInformation("Person " + ID + " is terminated");
+        }
+    }
+
+    /// <summary>The installation's logons (the licence database's users).</summary>
+    public class UserAccountManager
+    {
+        internal const string TBL_USERS = "tblUsers";
+        private readonly MqCensusSessionCore _session;
+
+        /// <summary>What must not hold for an account to be created.</summary>
+        public enum ValidateConditions
+        {
+            None = 0,
+            /// <summary>A logon with the account's email exists.</summary>
+            UserEmailExists = 1
+        }
+
+        public UserAccountManager(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        /// <summary>
+        /// Creates an enabled logon for a person an outside sign-in vouches for, with no password of
+        /// its own, in the groups of the account that exist when addToGroups is set; its ID, else 0
+        /// (no user name, the name taken, or a condition holds).
+        /// </summary>
+        public int CreateUser(ExternalUserAccount account, bool addToGroups, ValidateConditions conditions)
+        {
+            var sql = new SQLStatementBuilder();
+            sql.Select("nID", TBL_USERS);
+            sql.AddEqualCondition("tEmail", account.Email);
+            if (string.IsNullOrWhiteSpace(account.UserName) || UserAccount.GetUserID(account.UserName, _session) > 0
+                || conditions == ValidateConditions.UserEmailExists && account.Email != "" && _session.LicenceStore.ExecuteScalar(sql) != null)
+            {
+                MqEventLog.LogWarning("UserAccountManager.CreateUser: no logon is created for [" + account.UserName + "]");
+                return 0;
+            }
+            int id = MqCenUtils.IfNullL(_session.LicenceStore.ExecuteScalar("SELECT MAX([nID]) FROM [" + TBL_USERS + "]")) + 1;
+            sql = new SQLStatementBuilder();
+            sql.Start_Insert(TBL_USERS);
+            sql.AddInsertField("nID", id);
+            sql.AddInsertField("tName", account.UserName);
+            sql.AddInsertField("tPassword", Guid.NewGuid().ToString("N"));
+            sql.AddInsertField("tFullName", (account.FirstName + " " + account.LastName).Trim());
+            sql.AddInsertField("tEmail", account.Email);
+            sql.AddInsertField("fAdmin", false);
+            sql.AddInsertField("fEnabled", true);
+            sql.FinishInsert();
+            _session.LicenceStore.ExecuteNonQuery(sql);
+            foreach (string group in addToGroups ? account.Groups : new string[0])
+            {
+                sql = new SQLStatementBuilder();
+                sql.Select("nID", "tblUserGroups");
+                sql.AddEqualCondition("tName", group);
+                int groupID = MqCenUtils.IfNullL(_session.LicenceStore.ExecuteScalar(sql));
+                sql = new SQLStatementBuilder();
+                sql.Start_Insert("tblUserGroupMembers");
+                sql.AddInsertField("nGroupID", groupID);
+                sql.AddInsertField("nUserID", id);
+                if (groupID > 0)
+                {
+                    _session.LicenceStore.ExecuteNonQuery(sql);
+                }
+            }
+            MqEventLog.LogInformation("UserAccountManager.CreateUser: logon " + id + " created for [" + account.UserName + "]");
+            return id;
         }
     }
 

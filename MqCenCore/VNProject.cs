@@ -26,6 +26,8 @@ namespace MqCenCore
             Actions = 3, Action = 3, HRActions = 3,
             TmpMQDashBoard = 4,
             ConfigurationItems = 6, ConfigurationItem = 6, Configuration = 6, ADD_ASSET_CONFIG = 6, SysChanges = 6, ServiceCensus = 6, Preferences = 6, DataTools = 6,
+            // The integrations are import rules, records of the Configuration project.
+            IntegrationInfo = 6, Gsuite = 6,
             CenStar_DB = 7,
             Users = 8, User = 8, UserAccounts = 8, Students = 8,
             Assets = 15, CenAsset = 15, IT_Assets = 15, AssetProj = 15, cenData_StdAssetsProject = 15, GENERIC_ASSETS = 15,
@@ -33,8 +35,6 @@ namespace MqCenCore
             Charges = 17,
             ResourceMonitor = 18,
             UserManager = 19,
-            IntegrationInfo = 21,
-            Gsuite = 22,
             BRAVOVIOMessages = 23,
             Installations = 24
         }

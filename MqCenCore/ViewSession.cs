@@ -32,7 +32,22 @@ namespace MqCenCore
     /// <summary>A logon that an outside identity provider vouches for.</summary>
     public class ExternalLogonInfo
     {
-        public string UserName { get; set; } = "";
+        private string _userName = "";
+
+        /// <summary>The logon name; also the account's, when the provider gave the account none.</summary>
+        public string UserName
+        {
+            get { return _userName; }
+            set
+            {
+                _userName = value;
+                if (string.IsNullOrEmpty(UserAccount.UserName))
+                {
+                    UserAccount.UserName = value;
+                }
+            }
+        }
+
         /// <summary>The person as the sign-in's provider describes them.</summary>
         public ExternalUserAccount UserAccount { get; } = new ExternalUserAccount();
     }
@@ -65,10 +80,12 @@ namespace MqCenCore
         public static string Get(HttpRequestBase request)
         {
             string token = request.QueryString[QS_TOKEN];
-            if (IsValid(token))
-            {
-                return token;
-            }
+            return IsValid(token) ? token : New();
+        }
+
+        /// <summary>A new token (it needs the installation's AuthenticationCode: a session was opened).</summary>
+        public static string New()
+        {
             byte[] nonce = new byte[16];
             using (var random = RandomNumberGenerator.Create())
             {
@@ -100,6 +117,34 @@ namespace MqCenCore
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
             {
                 return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(part))).Replace("-", "").ToLowerInvariant();
+            }
+        }
+    }
+
+    /// <summary>The ways a logon reaches the product's logon page.</summary>
+    public static class HttpMenu
+    {
+        public enum LogonType
+        {
+            EXTERNAL = 3
+        }
+    }
+
+    /// <summary>
+    /// The signature of a logon that the web app vouches for, for the product's logon page: an
+    /// HMAC-SHA256, keyed with the installation's AuthenticationCode, of the data and ID given and,
+    /// when asked, of the client's address and of the time (UTC, to the minute), which then leads it.
+    /// </summary>
+    public class LogonSignatureValidator
+    {
+        public string Generate(HttpRequestBase request, bool withClientAddress, bool withTime, string data, int id)
+        {
+            string time = withTime ? DateTime.UtcNow.ToString("yyyyMMddHHmm") : "";
+            string signed = string.Join("|", withClientAddress ? request.UserHostAddress : "", time, data, id);
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Database.AuthenticationCode ?? "")))
+            {
+                string signature = BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(signed))).Replace("-", "").ToLowerInvariant();
+                return withTime ? time + "." + signature : signature;
             }
         }
     }

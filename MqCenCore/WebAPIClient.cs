@@ -7,7 +7,8 @@ namespace MqCenCore
 {
     /// <summary>
     /// The client of the web app's API (ServiceCensusCore, at /connect of the installation's
-    /// PublicURL unless another address is given) that the service and the importers call.
+    /// PublicURL unless another address is given) that the service and the importers call, with a
+    /// logon token of the installation (SecurityToken) as its trusted logon.
     /// </summary>
     public class VIZORWebAPIClient
     {
@@ -21,7 +22,9 @@ namespace MqCenCore
 
         public VIZORWebAPIClient(MqCensusSessionCore session, string baseURL)
         {
-            _baseURL = string.IsNullOrEmpty(baseURL) ? URI.Combine(session.PublicURL(), "connect") : baseURL;
+            string publicURL = session.PublicURL();
+            // As the web app reads it: an address without the app's path ("connect") is the site's.
+            _baseURL = !string.IsNullOrEmpty(baseURL) ? baseURL : publicURL.Contains("connect") ? publicURL : URI.Combine(publicURL, "connect");
         }
 
         /// <summary>
@@ -34,7 +37,7 @@ namespace MqCenCore
             {
                 using (var client = new WebClient())
                 {
-                    return (bool)JObject.Parse(client.DownloadString(URI.Combine(_baseURL, "MSAuth/SyncAll")))["Result"];
+                    return (bool)JObject.Parse(client.DownloadString(URI.Combine(_baseURL, "MSAuth/SyncAll?token=" + SecurityToken.New())))["Result"];
                 }
             }
             catch (Exception e)
@@ -51,13 +54,21 @@ namespace MqCenCore
             {
                 using (var client = new WebClient())
                 {
-                    client.DownloadString(URI.Combine(_baseURL, "GSuite/ExecutePendingActions"));
+                    client.DownloadString(URI.Combine(_baseURL, "GSuite/ExecutePendingActions?token=" + SecurityToken.New()));
                 }
             }
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
             }
+        }
+    }
+
+    /// <summary>The same client under its other name.</summary>
+    public class BRAVOVIOWebAPIClient : VIZORWebAPIClient
+    {
+        public BRAVOVIOWebAPIClient(MqCensusSessionCore session, string baseURL) : base(session, baseURL)
+        {
         }
     }
 }

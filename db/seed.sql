@@ -786,3 +786,48 @@ INSERT INTO tblDts (nID, tName, tSerialNumber, tAssetTag, nStatus, nAssetType, n
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 10);
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES (1, 'Devices', 'Devices', -1, '[nAssetClassID]=1');
 INSERT INTO tblListLayoutColumns (nLayoutID, nOrder, nFieldID, tTitle, nWidth, nAlign) VALUES (1, 1, 1, 'Name', 50, 0), (1, 2, 2, 'Serial', 50, 0);
+
+-- Sign-in and consent, at the stand-ins of scripts/microsoft.sh and google.sh. Azure sign-in is on
+-- (setting 11) through integration 59 (the North District tenant's app census-signin; its
+-- authority is the Service URL, the tenant filled in); Google sign-in and the Workspace operations
+-- through rule 52 (setting 10), whose token is kept in its Configuration field; integration 62 is the
+-- help desk's Office 365 mail (app census-mail), whose consent keeps its tokens. People signing in
+-- for the first time get a logon (setting 9); Google's are Employees. Query 95: the Google devices.
+USE CensusLic;
+INSERT INTO tblSettings (nID, tName, tValue) VALUES (10, 'ENABLE_GSUITE', 'Yes'), (11, 'MsAuthEnabled', '1');
+INSERT INTO tblUserGroups (nID, tName) VALUES (3, 'Employees');
+USE CensusConfig;
+ALTER TABLE tblDts ADD tLostOU VARCHAR(255) NULL, ADD tUserFieldToMap VARCHAR(255) NULL, ADD mConfiguration LONGTEXT NULL,
+    ADD tMailClientID VARCHAR(255) NULL, ADD tMailSecret VARCHAR(255) NULL, ADD tScope VARCHAR(1024) NULL, ADD tAuthEndPoint VARCHAR(512) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (49, 'tblDts', 'tLostOU', 0, 255, 'Lost OU', 'LostOU', 'Lost OU'),
+    (50, 'tblDts', 'tUserFieldToMap', 0, 255, 'User Field To Map', 'UserFieldToMap', 'User Field To Map'),
+    (51, 'tblDts', 'mConfiguration', 7, 0, 'Configuration', 'Configuration', 'Configuration'),
+    (52, 'tblDts', 'tMailClientID', 0, 255, 'Mail Client ID', 'MailClientID', 'Mail Client ID'),
+    (53, 'tblDts', 'tMailSecret', 11, 255, 'Mail Secret', 'MailSecret', 'Mail Secret'),
+    (54, 'tblDts', 'tScope', 0, 1024, 'Scope', 'Scope', 'Scope'),
+    (55, 'tblDts', 'tAuthEndPoint', 0, 512, 'Authorization Endpoint', 'AuthEndPoint', 'Authorization Endpoint');
+UPDATE tblDts SET tLostOU = '/Schools/Lost' WHERE nID = 52;
+INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tTenantID, tClientID, tServiceURL, tMailClientID, tMailSecret, tTokenEnd) VALUES
+    (59, 'Entra ID sign-in', 3, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', 'census-signin',
+        'https://localhost:@MICROSOFT_PORT@/{0}/v2.0', NULL, NULL, NULL),
+    (62, 'Office 365 mail (help desk)', 3, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', NULL, NULL, 'census-mail',
+        'sample-mail-secret', 'https://localhost:@MICROSOFT_PORT@/{0}/oauth2/v2.0/token');
+USE CensusAssets;
+INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES (95, 'Google devices', 'Google devices', -1, '[nIntegrationSource]=52');
+ALTER TABLE tblDts ADD tToDoActions VARCHAR(50) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption, nTableDSType) VALUES
+    (87, 'tblDts', 'tToDoActions', 0, 50, 'To Do Actions', 'ToDoActions', 'To Do Actions', 32);
+-- The help desk's mailbox (Messages, 1) signs in to Office 365 with the mail app; its consent URL is
+-- the TokenEnd format (the tenant filled in, the parameters appended).
+USE CensusMessages;
+ALTER TABLE tblDts ADD nSourceType INT NULL, ADD tTenantID VARCHAR(255) NULL, ADD tMailClientID VARCHAR(255) NULL,
+    ADD tScope VARCHAR(1024) NULL, ADD tAuthEndPoint VARCHAR(512) NULL, ADD tTokenEnd VARCHAR(512) NULL;
+INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption) VALUES
+    (6, 'tblDts', 'nSourceType', 1, 0, 'Source Type', 'SourceType', 'Source Type'), (21, 'tblDts', 'tTenantID', 0, 255, 'Tenant ID', 'TenantID', 'Tenant ID'),
+    (52, 'tblDts', 'tMailClientID', 0, 255, 'Mail Client ID', 'MailClientID', 'Mail Client ID'), (54, 'tblDts', 'tScope', 0, 1024, 'Scope', 'Scope', 'Scope'),
+    (55, 'tblDts', 'tAuthEndPoint', 0, 512, 'Authorization Endpoint', 'AuthEndPoint', 'Authorization Endpoint'),
+    (43, 'tblDts', 'tTokenEnd', 0, 512, 'Token Endpoint', 'TokenEnd', 'Token Endpoint');
+UPDATE tblDts SET nSourceType = 1, tTenantID = '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', tMailClientID = 'census-mail',
+    tScope = 'offline_access https://outlook.office.com/IMAP.AccessAsUser.All', tTokenEnd = 'https://localhost:@MICROSOFT_PORT@/{0}/oauth2/v2.0/authorize?'
+    WHERE nID = 1;

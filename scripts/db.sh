@@ -44,7 +44,7 @@ setup() {
         client -e "CREATE DATABASE $db"
         client "$db" < "$ROOT/db/project.sql"
     done
-    sed -e "s/@SERVER@/127.0.0.1,$PORT/g" -e "s|@ROOT@|$ROOT|g" -e "s/@LDAP_PORT@/${CENSUS_LDAP_PORT:-3890}/g" -e "s/@SOURCES_PORT@/${CENSUS_SOURCES_PORT:-8094}/g" -e "s/@GOOGLE_PORT@/${CENSUS_GOOGLE_PORT:-8092}/g" "$ROOT/db/seed.sql" | client
+    sed -e "s/@SERVER@/127.0.0.1,$PORT/g" -e "s|@ROOT@|$ROOT|g" -e "s/@LDAP_PORT@/${CENSUS_LDAP_PORT:-3890}/g" -e "s/@SOURCES_PORT@/${CENSUS_SOURCES_PORT:-8094}/g" -e "s/@GOOGLE_PORT@/${CENSUS_GOOGLE_PORT:-8092}/g" -e "s/@MICROSOFT_PORT@/${CENSUS_MICROSOFT_PORT:-8093}/g" "$ROOT/db/seed.sql" | client
     # The installation's own logon, which the data stores use.
     # Anonymous users would take the place of census@% for connections from this machine.
     client -e "DELETE FROM mysql.global_priv WHERE User=''; FLUSH PRIVILEGES;
@@ -61,7 +61,7 @@ Database=CensusLic
 User=census
 Password=ejlDNw7CVN0+JpYgR9ri2alJrAd2kuvtI6gaUJNEC44=
 AuthenticationCode=$(od -An -N16 -tx1 /dev/urandom | tr -d ' \n')
-PublicURL=${CENSUS_PUBLIC_URL:-http://127.0.0.1:8080}
+PublicURL=${CENSUS_PUBLIC_URL:-http://127.0.0.1:8080/connect/}
 EOT
     printf 'User=admin\nCenSessionFile=%s\n' "$conf/CenSession.txt" > "$conf/ServiceLogonInfo.txt"
 }

@@ -1,5 +1,5 @@
 #!/bin/bash
-# The stand-in for Google's Admin SDK Directory API and token endpoint (stubs/GoogleServer, built
+# The stand-in for Google's Admin SDK Directory API, OAuth (consent, token, certs) and Drive files (stubs/GoogleServer, built
 # beforehand), run under mono on 127.0.0.1:${CENSUS_GOOGLE_PORT:-8092} with the sample data of
 # db/google.json held in memory; its pid and log are in .run/google.
 #   scripts/google.sh start   start the server if it is not answering

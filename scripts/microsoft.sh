@@ -3,6 +3,7 @@
 # beforehand), run under mono on https://localhost:${CENSUS_MICROSOFT_PORT:-8093} with the sample data of
 # db/microsoft.json held in memory; its pid, log and key are in .run/microsoft. Its self-signed
 # certificate is trusted by mono programs run with XDG_CONFIG_HOME=.run/mono-config.
+# It also serves the sign-in endpoints (OpenID Connect metadata, keys, authorize, code and refresh grants).
 #   scripts/microsoft.sh start   start the server if it is not answering
 #   scripts/microsoft.sh setup   stop, then start with fresh sample data
 #   scripts/microsoft.sh stop    stop the server

@@ -1,6 +1,6 @@
 #!/bin/bash
 # Hosts an ASP.NET application of this repo under Mono: fastcgi-mono-server4 on a unix socket behind
-# an nginx on 127.0.0.1:PORT. Config, pid files, logs and temp folders are in .run/web-NAME/.
+# an nginx on 127.0.0.1:PORT. Config, pid files, logs, the app's event log and temp folders are in .run/web-NAME/.
 #   scripts/web.sh start NAME APPDIR VPATH PORT   (re)start; serve the application whose root
 #       folder (Web.config, markup, bin/) is APPDIR at http://127.0.0.1:PORT/VPATH, wait until
 #       it answers and print its URL
@@ -16,8 +16,9 @@ start() {
     vpath="/${vpath#/}"; vpath="${vpath%/}"          # "/" -> "", "connect/" -> "/connect"
     stop "$name"
     local run="$ROOT/.run/web-$name"
-    mkdir -p "$run/tmp" "$ROOT/.run/eventlog"
-    MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$ROOT/.run/eventlog" \
+    # The app's own event log (Mono's file log slows down as its folder fills), new at each start.
+    rm -rf "$run/eventlog" && mkdir -p "$run/tmp" "$run/eventlog"
+    MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$run/eventlog" \
         setsid fastcgi-mono-server4 --applications="${vpath:-/}:$app" --socket=unix --filename="$run/fastcgi.sock" \
         </dev/null >"$run/fastcgi.log" 2>&1 &
     echo $! > "$run/fastcgi.pid"

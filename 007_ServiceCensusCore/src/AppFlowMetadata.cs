@@ -22,7 +22,7 @@ namespace ServiceCensusCore
   {
     const string QRY_STR_INTEGRATIONID_NAME = "intid";
     const string QRY_STR_GOOGLE_STATE = "state";
-      private static IAuthorizationCodeFlow _flow;
+      private IAuthorizationCodeFlow _flow;
       public int VZIntegrationRecID;
       const string PREFIX_USER = "VZGSuiteUser_";
 
@@ -30,7 +30,7 @@ namespace ServiceCensusCore
       {
         MqEventLog.LogInformation("AppFlowMetadata...stor, creating new AppFlowMetadata. For OAuth client id:[" + clientId + "]",MqEventLog.EventLogLevel.NoMultimedia, ".ctor");
         this.VZIntegrationRecID = integrationRecID;
-        _flow = new GoogleOfflineAuthCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+        _flow = new GoogleOfflineAuthCodeFlow(new GoogleOfflineAuthCodeFlow.Initializer
         {
           ClientSecrets = new ClientSecrets
           {

@@ -21,7 +21,7 @@ namespace ServiceCensusCore
           _request = request;
           _session = new MqCensusSessionCore();
           VNLogonInfoFile logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-          _session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"); 
+          _session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode); 
         }  
         ~ExternalLogon()
         {

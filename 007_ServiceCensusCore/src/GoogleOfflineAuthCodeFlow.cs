@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Web;
+using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Requests;
 
@@ -11,6 +12,19 @@ namespace ServiceCensusCore
     {
 
         public GoogleOfflineAuthCodeFlow(GoogleAuthorizationCodeFlow.Initializer initializer) : base(initializer) { }
+
+        /// <summary>The flow's settings with Google's sign-in endpoints, or the stand-in's (see Url).</summary>
+        public new class Initializer : GoogleAuthorizationCodeFlow.Initializer
+        {
+            public Initializer() : base(Url(GoogleAuthConsts.OidcAuthorizationUrl, "o/oauth2/v2/auth"), Url(GoogleAuthConsts.OidcTokenUrl, "token"), Url(GoogleAuthConsts.RevokeTokenUrl, "revoke")) { }
+        }
+
+        /// <summary>A Google sign-in address; under CENSUS_GOOGLE_URL (the installation's setting for a stand-in) when set.</summary>
+        public static string Url(string google, string path)
+        {
+            string standIn = Environment.GetEnvironmentVariable("CENSUS_GOOGLE_URL");
+            return string.IsNullOrEmpty(standIn) ? google : standIn + path;
+        }
 
         /// <summary>
         /// Offline access makes Google return a refresh token, and forcing the consent prompt makes

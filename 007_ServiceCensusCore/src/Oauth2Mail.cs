@@ -14,13 +14,13 @@ namespace ServiceCensusCore
     /// This class does a 2-step authentication with the mail service chosen; MailAddr must point to the oAuth server to use
     /// to authenticate.
     /// </summary>
-    public partial class Oauth2Mail : Controller
+    public partial class Oauth2MailController : Controller
     {
         private MqCenCore.VNProject _project = null;
         private string PublicURL = null;
         private ActionResult _ret = null;
 
-        public Oauth2Mail() : base() {
+        public Oauth2MailController() : base() {
             // Each controller instance opens its own trusted service session. If opening fails,
             // _project and PublicURL stay null and Phase1 will fail.
             _session = new MqCenCore.MqCensusSessionCore();
@@ -28,7 +28,7 @@ namespace ServiceCensusCore
             MqCenCore.VNLogonInfoFile logonInfo = new MqCenCore.VNLogonInfoFile(
                 MqCenCore.VNLogonInfoFile.GetServiceLogonInfoFile());
 
-            if (_session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER")) {
+            if (_session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode)) {
                 _project = _session.Projects.Get(MqCenCore.VNProject.ProjTemplate.BRAVOVIOMessages);
                 if (PublicURL == null) {
                     PublicURL = _session.PublicURL();
@@ -37,7 +37,7 @@ namespace ServiceCensusCore
         }
 
         [HttpGetAttribute]
-        public ActionResult Phase1(int id, ActionResult ret)
+        public ActionResult Phase1(int id, [Bind(Prefix = "ret")] ActionResult ret)
         {
             // _ret holds the fallback result that Phase2 returns, and is replaced once a login
             // redirect has been built.
@@ -111,7 +111,7 @@ namespace ServiceCensusCore
         }
 
         [HttpGetAttribute]
-        public ActionResult Phase2(int id, ActionResult ret) {
+        public ActionResult Phase2(int id, [Bind(Prefix = "ret")] ActionResult ret) {
             // Both arguments are ignored; this returns whatever Phase1 stored on this same
             // controller instance.
             return _ret;

@@ -1,10 +1,11 @@
 // Stand-in for Owin and Microsoft.Owin.* (Katana 4; the Owin package is not served): the members the web
 // app calls. OwinHttpModule runs the app's Startup.Configuration(IAppBuilder) once, as Katana's
 // SystemWeb host does, then serves what it registered: the OAuth token endpoint through the app's
-// provider, and bearer sign-in with the tokens it issued. The cookie and OpenID Connect options are
-// kept on the app builder (OwinHttpModule.App) for the sign-in that uses them.
+// provider, bearer sign-in with the tokens it issued, and OpenID Connect sign-in (a refused
+// request goes to the authority; its id_token, posted back, signs the user in with a cookie).
 using System;
 using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Security.Claims;
 using System.Security.Cryptography;
@@ -13,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Configuration;
+using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin.Infrastructure;
@@ -64,7 +66,7 @@ namespace Owin
             return app;
         }
 
-        internal static T Get<T>(this IAppBuilder app) where T : class
+        public static T Get<T>(this IAppBuilder app) where T : class
         {
             object value;
             return app.Properties.TryGetValue(typeof(T).FullName, out value) ? (T)value : null;
@@ -87,6 +89,7 @@ namespace Microsoft.Owin
     public interface IOwinRequest
     {
         Uri Uri { get; }
+        IEnumerable<KeyValuePair<string, string>> Cookies { get; }
     }
 
     public interface IOwinResponse
@@ -100,13 +103,85 @@ namespace Microsoft.Owin
         IOwinResponse Response { get; }
         IAuthenticationManager Authentication { get; }
     }
+
+    /// <summary>An ASP.NET request as OWIN's: its URL, cookies, redirect and sign-in.</summary>
+    public class OwinContext : IOwinContext, IOwinRequest, IOwinResponse, IAuthenticationManager
+    {
+        private readonly HttpContextBase _context;
+
+        public OwinContext(HttpContextBase context)
+        {
+            _context = context;
+        }
+
+        public IOwinRequest Request => this;
+        public IOwinResponse Response => this;
+        public IAuthenticationManager Authentication => this;
+        public Uri Uri => _context.Request.Url;
+        public IEnumerable<KeyValuePair<string, string>> Cookies =>
+            _context.Request.Cookies.AllKeys.Select(k => new KeyValuePair<string, string>(k, _context.Request.Cookies[k].Value));
+        public ClaimsPrincipal User => _context.User as ClaimsPrincipal;
+
+        public void Redirect(string location)
+        {
+            _context.Response.Redirect(location, false);
+        }
+
+        /// <summary>Answers 401, which the active sign-in turns into its challenge.</summary>
+        public void Challenge(params string[] authenticationTypes)
+        {
+            _context.Response.StatusCode = 401;
+        }
+
+        public IEnumerable<AuthenticationDescription> GetAuthenticationTypes()
+        {
+            return Host.SystemWeb.OwinHttpModule.App.Properties.Values.Select(o => o.GetType().GetProperty("AuthenticationType")?.GetValue(o) as string)
+                .Where(t => t != null).Distinct().Select(t => new AuthenticationDescription { AuthenticationType = t });
+        }
+
+        /// <summary>Signs the user out of the cookie sign-in when it is one of the types.</summary>
+        public void SignOut(params string[] authenticationTypes)
+        {
+            if (authenticationTypes.Contains(Host.SystemWeb.OwinHttpModule.App.Get<CookieAuthenticationOptions>()?.AuthenticationType))
+            {
+                _context.Response.Cookies.Add(new HttpCookie(Host.SystemWeb.OwinHttpModule.CookieName, "") { Expires = DateTime.UtcNow.AddDays(-1), HttpOnly = true });
+            }
+        }
+    }
+}
+
+namespace System.Web
+{
+    public static class HttpContextBaseExtensions
+    {
+        public static Microsoft.Owin.IOwinContext GetOwinContext(this HttpContextBase context)
+        {
+            return new Microsoft.Owin.OwinContext(context);
+        }
+    }
+
+    public static class HttpRequestExtensions
+    {
+        public static Microsoft.Owin.IOwinContext GetOwinContext(this HttpRequestBase request)
+        {
+            return new Microsoft.Owin.OwinContext(request.RequestContext.HttpContext);
+        }
+    }
 }
 
 namespace Microsoft.Owin.Security
 {
     public interface IAuthenticationManager
     {
+        ClaimsPrincipal User { get; }
         void Challenge(params string[] authenticationTypes);
+        void SignOut(params string[] authenticationTypes);
+        IEnumerable<AuthenticationDescription> GetAuthenticationTypes();
+    }
+
+    public class AuthenticationDescription
+    {
+        public string AuthenticationType { get; set; }
     }
 }
 
@@ -211,7 +286,12 @@ namespace Microsoft.Owin.Host.SystemWeb
             }
             context.AuthenticateRequest += (sender, e) => Authenticate(new HttpContextWrapper(((HttpApplication)sender).Context));
             context.PostAuthenticateRequest += (sender, e) => TokenEndpoint(((HttpApplication)sender).Context);
+            context.PostAuthenticateRequest += (sender, e) => OpenIdConnect.Callback(((HttpApplication)sender).Context);
+            context.EndRequest += (sender, e) => OpenIdConnect.Challenge(((HttpApplication)sender).Context);
         }
+
+        /// <summary>The cookie of the cookie sign-in (Katana's name for it).</summary>
+        internal const string CookieName = ".AspNet.Cookies";
 
         public void Dispose()
         {
@@ -226,6 +306,12 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static void Authenticate(HttpContextBase context)
         {
+            HttpCookie cookie = context.Request.Cookies[CookieName];
+            ClaimsIdentity signedIn = cookie != null && _app.Get<CookieAuthenticationOptions>() != null ? AccessToken.Unprotect(cookie.Value) : null;
+            if (signedIn != null)
+            {
+                context.User = Thread.CurrentPrincipal = new ClaimsPrincipal(signedIn);
+            }
             string header = context.Request.Headers["Authorization"] ?? "";
             if (_app.Get<OAuthBearerAuthenticationOptions>() != null && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             {
@@ -338,12 +424,117 @@ namespace Microsoft.Owin.Host.SystemWeb
             return new ClaimsIdentity(payload["claims"].Select(c => new Claim((string)c[0], (string)c[1])), (string)payload["type"]);
         }
 
-        private static string Sign(string data)
+        internal static string Sign(string data)
         {
             using (var hmac = new HMACSHA256(Key))
             {
                 return Base64UrlEncoder.Encode(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)));
             }
+        }
+    }
+}
+
+namespace Microsoft.Owin.Host.SystemWeb
+{
+    /// <summary>
+    /// OpenID Connect sign-in as Katana's active handler does it, with the authority's metadata
+    /// and keys: a refused request (401) is sent to the authorization endpoint for an id_token
+    /// (form_post, with a nonce cookie and a signed state holding the page asked for); the
+    /// id_token posted back to the redirect URI is validated (signature, issuer, audience, expiry,
+    /// nonce), its identity is signed in with the cookie and the browser goes back to the page.
+    /// A failure goes to the app's AuthenticationFailed notification, then fails the request.
+    /// </summary>
+    internal static class OpenIdConnect
+    {
+        private const string NoncePrefix = "OpenIdConnect.nonce.";
+        private static readonly Dictionary<string, ConfigurationManager<OpenIdConnectConfiguration>> Metadata = new Dictionary<string, ConfigurationManager<OpenIdConnectConfiguration>>();
+
+        private static OpenIdConnectConfiguration Configuration(OpenIdConnectAuthenticationOptions options)
+        {
+            ConfigurationManager<OpenIdConnectConfiguration> manager;
+            lock (Metadata)
+            {
+                if (!Metadata.TryGetValue(options.Authority, out manager))
+                {
+                    Metadata[options.Authority] = manager = new ConfigurationManager<OpenIdConnectConfiguration>(
+                        options.Authority.TrimEnd('/') + "/.well-known/openid-configuration", new OpenIdConnectConfigurationRetriever());
+                }
+            }
+            return Task.Run(() => manager.GetConfigurationAsync(CancellationToken.None)).Result;
+        }
+
+        internal static void Challenge(HttpContext context)
+        {
+            OpenIdConnectAuthenticationOptions options = OwinHttpModule.App?.Get<OpenIdConnectAuthenticationOptions>();
+            if (options == null || context.Response.StatusCode != 401)
+            {
+                return;
+            }
+            string nonce = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+            string page = Base64UrlEncoder.Encode(context.Request.Url.AbsoluteUri);
+            var message = new OpenIdConnectMessage
+            {
+                IssuerAddress = Configuration(options).AuthorizationEndpoint,
+                ClientId = options.ClientId,
+                RedirectUri = options.RedirectUri,
+                ResponseType = options.ResponseType,
+                ResponseMode = OpenIdConnectResponseMode.FormPost,
+                Scope = options.Scope,
+                Nonce = nonce,
+                State = page + "." + AccessToken.Sign(page)
+            };
+            context.Response.ClearContent();
+            context.Response.Cookies.Add(new HttpCookie(NoncePrefix + nonce, "N") { HttpOnly = true, Expires = DateTime.UtcNow.AddHours(1) });
+            context.Response.StatusCode = 302;
+            context.Response.RedirectLocation = message.CreateAuthenticationRequestUrl();
+        }
+
+        internal static void Callback(HttpContext context)
+        {
+            OpenIdConnectAuthenticationOptions options = OwinHttpModule.App?.Get<OpenIdConnectAuthenticationOptions>();
+            if (options == null || context.Request.HttpMethod != "POST" || context.Request.Form["state"] == null
+                || !string.Equals(context.Request.Url.AbsolutePath, new Uri(options.RedirectUri).AbsolutePath, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+            var message = new OpenIdConnectMessage(context.Request.Form.AllKeys.ToDictionary(k => k, k => new[] { context.Request.Form[k] }));
+            try
+            {
+                string[] state = message.State.Split('.');
+                if (state.Length != 2 || AccessToken.Sign(state[0]) != state[1])
+                {
+                    throw new OpenIdConnectProtocolInvalidStateException("The state is not one this app made.");
+                }
+                if (message.Error != null)
+                {
+                    throw new OpenIdConnectProtocolException(message.Error + ": " + message.ErrorDescription);
+                }
+                OpenIdConnectConfiguration configuration = Configuration(options);
+                TokenValidationParameters parameters = (options.TokenValidationParameters ?? new TokenValidationParameters()).Clone();
+                parameters.ValidAudience = options.ClientId;
+                parameters.ValidIssuer = configuration.Issuer;
+                parameters.IssuerSigningKeys = configuration.SigningKeys;
+                parameters.AuthenticationType = OwinHttpModule.App.Get<CookieAuthenticationOptions>()?.AuthenticationType;
+                ClaimsPrincipal principal = new JwtSecurityTokenHandler().ValidateToken(message.IdToken, parameters, out SecurityToken token);
+                string nonce = ((JwtSecurityToken)token).Payload.Nonce;
+                if (nonce == null || context.Request.Cookies[NoncePrefix + nonce] == null)
+                {
+                    throw new OpenIdConnectProtocolInvalidNonceException("IDX21323: the nonce is not one this browser was given.");
+                }
+                context.Response.Cookies.Add(new HttpCookie(NoncePrefix + nonce, "") { Expires = DateTime.UtcNow.AddDays(-1) });
+                context.Response.Cookies.Add(new HttpCookie(OwinHttpModule.CookieName, AccessToken.Protect((ClaimsIdentity)principal.Identity, DateTime.UtcNow.AddDays(14))) { HttpOnly = true });
+                context.Response.Redirect(Base64UrlEncoder.Decode(state[0]), false);
+            }
+            catch (Exception e)
+            {
+                var failed = new AuthenticationFailedNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>(new OwinContext(new HttpContextWrapper(context))) { Exception = e };
+                options.Notifications.AuthenticationFailed?.Invoke(failed).Wait();
+                if (!failed.Handled)
+                {
+                    throw;
+                }
+            }
+            context.ApplicationInstance.CompleteRequest();
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Census.Tests.MqCenCoreTests
             Assert.True(session.Projects.Exists(15));
             Assert.Null(session.OpenProject("User Manager", false));
             Assert.Null(session.OpenProject(VNProject.ProjTemplate.UserManager));
-            Assert.Equal(76, assets.Fields.Count());
+            Assert.Equal(77, assets.Fields.Count());
             Assert.Equal("CensusAssets", assets.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).DatabaseName);
             session.CloseProject();
             session.CloseSession();

@@ -97,6 +97,25 @@ namespace Census.Tests.RecordImporterTests
         }
 
         [Fact]
+        public void TheWebAppRunsTheSyncForItsClientAndReportsItsResult()
+        {
+            Reseed();
+            MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn("admin", "admin");
+            try
+            {
+                SetRule(session, 55, ConfigurationItem.DtsFields.Enabled, false);
+                Assert.True(new VIZORWebAPIClient(session, "").syncMS(true));
+                Assert.NotNull(User(session, "nora@north.example"));
+                SetRule(session, 55, ConfigurationItem.DtsFields.Enabled, true);
+                Assert.False(new VIZORWebAPIClient(session, "").syncMS(true));
+            }
+            finally
+            {
+                session.CloseSession();
+            }
+        }
+
+        [Fact]
         public void SyncAllImportsTheUsersAndDevicesOfEachDueRuleAndUpdatesKnownOnes()
         {
             Reseed();

@@ -21,7 +21,7 @@ namespace Census.Tests.ServiceCensusCoreTests
 
         public void Dispose()
         {
-            _assets.ExecuteNonQuery("DELETE FROM [tblSystemCustomQueries] WHERE [nID]>3");
+            _assets.ExecuteNonQuery("DELETE FROM [tblSystemCustomQueries] WHERE [nID] BETWEEN 4 AND 94");
             _assets.ExecuteNonQuery("UPDATE [tblSystemCustomQueries] SET [tName]=CASE [nID] WHEN 1 THEN 'Laptops' WHEN 2 THEN 'InRepair' ELSE 'OnLoan' END,"
                 + "[tCaption]=CASE [nID] WHEN 1 THEN 'All laptops' WHEN 2 THEN 'Assets in repair' ELSE 'Assets on loan' END,"
                 + "[nOwnerID]=CASE [nID] WHEN 3 THEN 2 ELSE -1 END,[nDefaultSortID]=NULL,[nDefaultLayoutID]=NULL,"

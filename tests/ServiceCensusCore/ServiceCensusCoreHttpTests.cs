@@ -36,6 +36,13 @@ namespace Census.Tests.ServiceCensusCoreTests
             return response.Headers.Location.OriginalString;
         }
 
+        /// <summary>A refused request (401) goes to the Azure sign-in, which the sample's installation has on.</summary>
+        internal static void AssertSentToSignIn(HttpResponseMessage response)
+        {
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.StartsWith(Environment.GetEnvironmentVariable("AZURE_AUTHORITY_HOST"), response.Headers.Location.AbsoluteUri);
+        }
+
         private static string Post(string url, HttpContent content)
         {
             return App.PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
@@ -196,7 +203,8 @@ namespace Census.Tests.ServiceCensusCoreTests
             // The installation has no culture of its own: the start-up's default, English.
             Assert.Equal("en", Get("App/GetCulture"));
             Assert.Equal("/connect/Assets/localization/en/Resourcesv.en.js", RedirectOf("vzui/Assets/GetResources"));
-            Assert.Equal("{\"GoogleClientID\":\"\",\"GoogleAPIKey\":null,\"MSAzureAuthEnabled\":\"0\"}", Get("App/LogonPageInfo"));
+            // Google and Azure sign-in are on: rule 52's client, integration 59.
+            Assert.Equal("{\"GoogleClientID\":\"census-sample.apps.googleusercontent.com\",\"GoogleAPIKey\":null,\"MSAzureAuthEnabled\":\"1\"}", Get("App/LogonPageInfo"));
         }
 
         [Fact]
@@ -250,7 +258,7 @@ namespace Census.Tests.ServiceCensusCoreTests
         [Fact]
         public void TheFinesAppReadsFinesTheirTypesAndLocationsAndPaysFinesWithABearerTokenOnly()
         {
-            Assert.Equal(HttpStatusCode.Unauthorized, App.GetAsync("InTouch/Get").Result.StatusCode);
+            AssertSentToSignIn(App.GetAsync("InTouch/Get").Result);
             string token = (string)Token("grant_type=client_credentials&client_id=admin&client_secret=admin")["access_token"];
             var charges = CyneZoTests.TestDb.Open("CensusCharges", CyneZo.VNDataStore.DataStoreType.cenDat);
             try
@@ -280,11 +288,11 @@ namespace Census.Tests.ServiceCensusCoreTests
         [Fact]
         public void TheAndroidAppIsAnsweredWithABearerTokenOnly()
         {
-            Assert.Equal(HttpStatusCode.Unauthorized, App.GetAsync("AndroidApp/Get").Result.StatusCode);
+            AssertSentToSignIn(App.GetAsync("AndroidApp/Get").Result);
             string token = (string)Token("grant_type=client_credentials&client_id=admin&client_secret=admin")["access_token"];
             var request = new HttpRequestMessage(HttpMethod.Get, "AndroidApp/Get");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "0" + token.Substring(1));
-            Assert.Equal(HttpStatusCode.Unauthorized, App.SendAsync(request).Result.StatusCode);
+            AssertSentToSignIn(App.SendAsync(request).Result);
             request = new HttpRequestMessage(HttpMethod.Get, "AndroidApp/Get");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             Assert.Equal("[]", App.SendAsync(request).Result.Content.ReadAsStringAsync().Result);

@@ -64,7 +64,7 @@ namespace Census.Tests.ServiceCensusCoreTests
                 (string)JObject.Parse(Post("vzc/Resources/GetData/0", "{\"ProjID\":18,\"ViewID\":4,\"Srch\":\"CB-01\",\"SrchFlds\":[2]}"))["xml"]);
 
             // The list of a saved query in a layout, sorted by serial number, with a bearer token only.
-            Assert.Equal(HttpStatusCode.Unauthorized, App.GetAsync("vzc/Resources/GetList/0?QueryID=1&LayoutID=1").Result.StatusCode);
+            ServiceCensusCoreHttpTests.AssertSentToSignIn(App.GetAsync("vzc/Resources/GetList/0?QueryID=1&LayoutID=1").Result);
             string token = (string)JObject.Parse(App.PostAsync("token", new StringContent("grant_type=client_credentials&client_id=admin&client_secret=admin", Encoding.UTF8, "application/x-www-form-urlencoded")).Result.Content.ReadAsStringAsync().Result)["access_token"];
             var list = new HttpRequestMessage(HttpMethod.Get, "vzc/Resources/GetList/0?QueryID=1&LayoutID=1&SortID=2");
             list.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);

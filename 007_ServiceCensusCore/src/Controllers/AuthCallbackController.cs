@@ -60,7 +60,7 @@ namespace ServiceCensusCore.Controllers
                 var currentUri = Request.Url.ToString();
                 currentUri = currentUri.Substring(0, currentUri.IndexOf("?"));
 
-                var flowData = AuthResources.GetFlowData(integrationRecID);
+                var flowData = AuthResources.GetFlowData(integrationRecID, "", "");
                 if (flowData != null)
                 {
                     var flow = flowData.Flow;

@@ -31,7 +31,7 @@ namespace ServiceCensusCore.Controllers
     {
         public const string LOGON_TYPE_PARAMETER = "LogonType";
         public const string USER_NAME_PARAMETER = "UserName";
-        private const string MICROSOFT_LOGIN = "https://login.microsoftonline.com/{0}/oauth2/v2.0/";
+        private static readonly string MICROSOFT_LOGIN = (Environment.GetEnvironmentVariable("AZURE_AUTHORITY_HOST") ?? "https://login.microsoftonline.com/") + "{0}/oauth2/v2.0/";
 
         /// <summary>
         /// This method is used to exchange an Authorization Grant Code for a Security Token.
@@ -95,7 +95,7 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogInformation("Synchronizing devices or users for Azure.", MqEventLog.EventLogLevel.Verbose);
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "YOUR_TRUSTED_APP_ID"))
+                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     AzureImporter importer = new AzureImporter(session);
                     if (!importer.SyncAll())
@@ -118,7 +118,7 @@ namespace ServiceCensusCore.Controllers
         {
             StandardResponse contentResult = await Sync();
 
-            return Json(contentResult);
+            return Json(contentResult, JsonRequestBehavior.AllowGet);
         }
         public RedirectResult GetIdentity()
         {
@@ -209,7 +209,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "YOUR_TRUSTED_APP_ID"))
+                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
                     var publicUrl = session.PublicURL();
                     if (!publicUrl.Contains("connect"))//legacy we dont want double connects. 
@@ -244,7 +244,7 @@ namespace ServiceCensusCore.Controllers
 
                         httpRequest.AddParam("state", state);
 
-                        var auth_url = string.Format(MICROSOFT_LOGIN, fields.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + httpRequest.GetUrlEncodedParams();
+                        var auth_url = string.Format(MICROSOFT_LOGIN, fields.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "authorize?" + httpRequest.GetUrlEncodedParams();
                         MqEventLog.LogInformation("using auth_url:" + auth_url, MqEventLog.EventLogLevel.Verbose);
 
                         retValue = Redirect(auth_url);
@@ -288,7 +288,7 @@ namespace ServiceCensusCore.Controllers
 
                     MqCensusSessionCore session = new MqCensusSessionCore();
                     VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "YOUR_TRUSTED_APP_ID"))
+                    if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                     {
                         var publicUrl = session.PublicURL();
                         if (!publicUrl.Contains("connect"))//legacy we dont want double connects. 
@@ -368,7 +368,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "YOUR_TRUSTED_APP_ID"))
+                if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, MqCenCore.Database.AuthenticationCode))
                 {
 
                     var project = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem);
@@ -507,7 +507,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var options = new TokenCredentialOptions
                 {
-                    AuthorityHost = AzureAuthorityHosts.AzurePublicCloud,
+                    AuthorityHost = new Uri(Environment.GetEnvironmentVariable("AZURE_AUTHORITY_HOST") ?? AzureAuthorityHosts.AzurePublicCloud.ToString()),
                 };
 
                 MqEventLog.LogInformation("Starting the Users,Devices Intune get token", MqEventLog.EventLogLevel.Information);

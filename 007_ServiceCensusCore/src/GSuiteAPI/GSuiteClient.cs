@@ -326,7 +326,11 @@ namespace GSuiteAPI
                 // The token's audience must equal the client ID stored by ConfigureAuthentication;
                 // until that runs, validation has no usable client ID.
                 settings.Audience = new List<string>() { GlobalVariables.Get(GLOBAL_GOOGLE_CLIENTID) };
-                validPayloadTask = GoogleJsonWebSignature.ValidateAsync(token, settings);
+                var options = new SignedTokenVerificationOptions { CertificatesUrl = ServiceCensusCore.GoogleOfflineAuthCodeFlow.Url(GoogleAuthConsts.JsonWebKeySetUrl, "oauth2/v3/certs") };
+                options.TrustedIssuers.Add("https://accounts.google.com");
+                options.TrustedIssuers.Add("accounts.google.com");
+                options.TrustedAudiences.Add(GlobalVariables.Get(GLOBAL_GOOGLE_CLIENTID));
+                validPayloadTask = JsonWebSignature.VerifySignedTokenAsync<GoogleJsonWebSignature.Payload>(token, options);
                 // Waits up to MAX_WAITING (60000 ms, 60 s) for validation. A timeout returns false
                 // and leaves payload null. A rejected token makes Wait throw, which is logged and
                 // also gives false.

@@ -23,9 +23,10 @@ namespace GSuiteAPI
         {
             MqEventLog.LogInformation("GSuiteDataStore.GSuiteDataStore being created.", MqEventLog.EventLogLevel.Minimum);
 
-            // Every new instance replaces the session-wide list. Tokens held by an earlier
-            // instance in the same session are dropped, and only the database copy remains.
-            SessionGsuite.Credentials = new System.Collections.Generic.List<Item>();
+            if (SessionGsuite.Credentials == null)
+            {
+                SessionGsuite.Credentials = new System.Collections.Generic.List<Item>();
+            }
             _integrationRecID = integrationRecID;
         }
 

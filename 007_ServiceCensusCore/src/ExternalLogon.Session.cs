@@ -1,0 +1,9 @@
+using MqCenCore;
+
+namespace ServiceCensusCore
+{
+    public partial class ExternalLogon
+    {
+        private MqCensusSessionCore _session;
+    }
+}

@@ -1,0 +1,9 @@
+using MqCenCore;
+
+namespace ServiceCensusCore
+{
+    public partial class Oauth2MailController
+    {
+        private MqCensusSessionCore _session;
+    }
+}

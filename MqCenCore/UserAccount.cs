@@ -120,7 +120,6 @@ namespace MqCenCore
         /// <summary>What must not hold for an account to be created.</summary>
         public enum ValidateConditions
         {
-            None = 0,
             /// <summary>A logon with the account's email exists.</summary>
             UserEmailExists = 1
         }

@@ -140,16 +140,11 @@ namespace Census.Tests.ServiceCensusCoreTests
             AssertDone("GSuite/Reset/52");
             token["Issued"] = DateTime.Now.AddHours(-2);
             token["IssuedUtc"] = DateTime.UtcNow.AddHours(-2);
-            _config.ExecuteNonQuery("UPDATE [tblDts] SET [mConfiguration]=" + VNStringQuote(token.ToString(Newtonsoft.Json.Formatting.None)) + " WHERE [nID]=52");
+            _config.ExecuteNonQuery("UPDATE [tblDts] SET [mConfiguration]=" + MqUtilsNET.VNString.SurroundSingleQuote(token.ToString(Newtonsoft.Json.Formatting.None)) + " WHERE [nID]=52");
             AssertDone("GSuite/SyncOUs/52");
             JObject refreshed = JObject.Parse(StoredToken());
             Assert.NotEqual((string)token["access_token"], (string)refreshed["access_token"]);
             Assert.Equal((string)token["refresh_token"], (string)refreshed["refresh_token"]);
-        }
-
-        private static string VNStringQuote(string text)
-        {
-            return "'" + text.Replace("'", "''") + "'";
         }
 
         [Fact]

@@ -618,6 +618,8 @@ INSERT INTO tblDts (nID, tName, nIntervalInMinutes, nUseLocalConnector, nRunNow,
 INSERT INTO tblDts (nID, tName, tClientID, tSecretKey, tRefreshToken, tTokenEnd) VALUES
     (79, 'Google mail (OAuth 2)', 'census-sample.apps.googleusercontent.com', 'sample-google-secret', 'sample-google-refresh-token',
         'http://127.0.0.1:@GOOGLE_PORT@/token');
+-- The Google Workspace integration's tokens are refreshed at the same endpoint.
+UPDATE tblDts SET tTokenEnd = 'http://127.0.0.1:@GOOGLE_PORT@/token' WHERE nID = 52;
 UPDATE tblNextID SET nID = 80 WHERE tName = 'tblDts';
 
 USE CensusDef;

@@ -4,7 +4,8 @@
 # export files of db/files/DataExport). Its cycle runs every ${CENSUS_SERVICE_INTERVAL:-60} seconds
 # (IntervalSeconds of the copy's RalmeVik.exe.config); its log is the event log in .run/service/eventlog.
 #   scripts/service.sh start   build it, start MariaDB (setting up the sample installation when it is
-#                              not there), the directory and the import sources' stand-ins, then it
+#                              not there), the directory and the stand-ins of the import sources,
+#                              Google and Microsoft (token endpoints), then it
 #   scripts/service.sh stop    stop it
 #   scripts/service.sh log     print its log, oldest entry first
 set -euo pipefail
@@ -14,16 +15,21 @@ RUN="$ROOT/.run/service"
 start() {
     stop
     dotnet build "$ROOT/009_RalmeVik/RalmeVik.csproj" -c Release -nologo -v q
+    for standIn in GoogleServer MicrosoftServer SourcesServer; do
+        dotnet build "$ROOT/stubs/$standIn/$standIn.csproj" -c Release -nologo -v q
+    done
     bash "$ROOT/scripts/db.sh" start
     mariadb --protocol=socket -S "$ROOT/.run/mariadb.sock" -uroot -e "USE CensusLic" 2>/dev/null || bash "$ROOT/scripts/db.sh" setup
     bash "$ROOT/scripts/ldap.sh" start
     bash "$ROOT/scripts/google.sh" start
+    bash "$ROOT/scripts/microsoft.sh" start
     bash "$ROOT/scripts/sources.sh" start
     rm -rf "$RUN" && mkdir -p "$RUN/eventlog"
     cp -r "$ROOT/009_RalmeVik/bin/Release" "$RUN/bin"
     cp -r "$ROOT/db/files/DataExport" "$RUN/bin/"
     sed -i "s|key=\"IntervalSeconds\" value=\"[0-9]*\"|key=\"IntervalSeconds\" value=\"${CENSUS_SERVICE_INTERVAL:-60}\"|" "$RUN/bin/RalmeVik.exe.config"
-    MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry" \
+    # XDG_CONFIG_HOME: the Mono configuration that trusts the Microsoft stand-in's certificate (its token endpoint).
+    MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry" XDG_CONFIG_HOME="$ROOT/.run/mono-config" \
         mono-service -l:"$RUN/service.lock" -d:"$RUN/bin" -n:RalmeVikService "$RUN/bin/RalmeVik.exe"
     echo "RalmeVikService: a cycle every ${CENSUS_SERVICE_INTERVAL:-60} s; log: bash scripts/service.sh log"
 }

@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using Xunit;
 
@@ -183,10 +184,19 @@ namespace Census.Tests.RalmeVikTests
         }
 
         [Fact]
-        public void TheStartedServiceRunsCyclesOnItsTimerPastASourceThatDoesNotAnswerUntilItIsStopped()
+        public void TheStartedServiceRunsCyclesOnItsTimerPastASourceThatDoesNotAnswerRefreshingTokensUntilItIsStopped()
         {
             // PowerSchool's address answers nothing.
-            CyneZoTests.TestDb.Open("CensusConfig", VNDataStore.DataStoreType.cenDat).ExecuteNonQuery("UPDATE [tblDts] SET [tServiceURL]='http://127.0.0.1:9/powerschool/' WHERE [nID]=58");
+            VNDataStore config = CyneZoTests.TestDb.Open("CensusConfig", VNDataStore.DataStoreType.cenDat);
+            config.ExecuteNonQuery("UPDATE [tblDts] SET [tServiceURL]='http://127.0.0.1:9/powerschool/' WHERE [nID]=58");
+            // Office 365 mail's consent through the web app (Microsoft's token endpoint, over https);
+            // Google Workspace's refresh token is its client's.
+            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                Uri consent = browser.GetAsync("http://127.0.0.1:8080/connect/MSAuth/Mail/62").Result.Headers.Location;
+                browser.GetAsync(browser.GetAsync(consent).Result.Headers.Location).Wait();
+            }
+            config.ExecuteNonQuery("UPDATE [tblDts] SET [tRefreshToken]='sample-google-refresh-token' WHERE [nID]=52");
             try
             {
                 Assert.Contains("a cycle every 2 s", Script("service.sh start", "CENSUS_SERVICE_INTERVAL=2"));
@@ -208,6 +218,10 @@ namespace Census.Tests.RalmeVikTests
                 Assert.DoesNotContain(log.Skip(start + 1).Take(end - start), m => m.StartsWith("Start ExecuteAll"));
                 int powerSchool = Array.FindIndex(log, m => m.StartsWith("Importing from PowerSchool"));
                 Assert.Contains(log.Skip(powerSchool).Take(end - powerSchool), m => m.Contains("Connection refused"));
+                foreach (string integration in new[] { "Google Workspace", "Office 365 mail (help desk)", "Google mail (OAuth 2)" })
+                {
+                    Assert.Contains("Oauth2: refreshed the access token of " + integration, log);
+                }
                 Assert.False(File.Exists(Path.Combine(Root, ".run/service/service.lock")));
             }
             finally

@@ -25,7 +25,7 @@ namespace Census.Tests.ServiceCensusCoreTests
             _assets.ExecuteNonQuery("UPDATE [tblSystemCustomQueries] SET [tName]=CASE [nID] WHEN 1 THEN 'Laptops' WHEN 2 THEN 'InRepair' ELSE 'OnLoan' END,"
                 + "[tCaption]=CASE [nID] WHEN 1 THEN 'All laptops' WHEN 2 THEN 'Assets in repair' ELSE 'Assets on loan' END,"
                 + "[nOwnerID]=CASE [nID] WHEN 3 THEN 2 ELSE -1 END,[nDefaultSortID]=NULL,[nDefaultLayoutID]=NULL,"
-                + "[tWhere]=CASE [nID] WHEN 1 THEN '[nAssetType]=101' WHEN 2 THEN '[nStatus]=3' ELSE '[fLoaned]=1' END");
+                + "[tWhere]=CASE [nID] WHEN 1 THEN '[nAssetType]=101' WHEN 2 THEN '[nStatus]=3' ELSE '[fLoaned]=1' END WHERE [nID] BETWEEN 1 AND 3");
             _assets.ExecuteNonQuery("DELETE FROM [tblSystemObjectSecurity]");
             _assets.ExecuteNonQuery("INSERT INTO [tblSystemObjectSecurity] ([nObjectType],[nObjectID],[tGroup],[nFeature],[nAccess]) VALUES (1,1,'Teachers',1,1)");
             _licences.ExecuteNonQuery("DELETE FROM [tblWebViewQueries]");

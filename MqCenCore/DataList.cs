@@ -62,6 +62,14 @@ namespace MqCenCore
 
         public DtsRecord Record { get; private set; }
         public DeclaredDtsField Field { get; private set; }
+
+        /// <summary>Adds the record to the list: its ID joins the IDs the field keeps (";" between them).</summary>
+        public void Add(DtsRecord subRecord)
+        {
+            var ids = new MultiChoiceValues(Record.GetFieldValueS(Field));
+            ids.Values.Add(subRecord.ID.ToString());
+            Record.UpdateField(Field.ID, ids.GetValue());
+        }
     }
 
     /// <summary>The list layouts of a project.</summary>

@@ -20,5 +20,7 @@ bash "$ROOT/scripts/microsoft.sh" start
 export CENSUS_GOOGLE_URL="${CENSUS_GOOGLE_URL:-http://127.0.0.1:${CENSUS_GOOGLE_PORT:-8092}/}"
 export AZURE_AUTHORITY_HOST="${AZURE_AUTHORITY_HOST:-https://localhost:${CENSUS_MICROSOFT_PORT:-8093}/}"
 export CENSUS_GRAPH_URL="${CENSUS_GRAPH_URL:-${AZURE_AUTHORITY_HOST}v1.0}" XDG_CONFIG_HOME="${XDG_CONFIG_HOME:-$ROOT/.run/mono-config}"
+# The app listens on 127.0.0.1 alone, over http: its token endpoint may answer there.
+export CENSUS_TOKEN_OVER_HTTP="${CENSUS_TOKEN_OVER_HTTP:-1}"
 bash "$ROOT/scripts/web.sh" start connect "$ROOT/007_ServiceCensusCore" /connect "$PORT" >/dev/null
 echo "ServiceCensusCore: http://127.0.0.1:$PORT/connect/"

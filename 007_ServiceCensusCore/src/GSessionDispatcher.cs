@@ -73,11 +73,11 @@ namespace ServiceCensusCore
                         // Keeps both tokens on the integration record so later non-interactive
                         // sessions can refresh without a user.
                         oaer.SaveToken(result.Credential.Token.AccessToken, result.Credential.Token.RefreshToken, importRule.DtsRecord);
+                        //Extra functionality after google successfully authenticated
+                        OnAfterOpenSession(service, importRule);
                         rc.Result = true; rc.Redirect = "";
                         //Add to list of available sessions
                         _GoogleDirServices[importRule.ID] = service;
-                        //Extra functionality after google successfully authenticated
-                        OnAfterOpenSession(service, importRule);
                     }
                     else
                     {
@@ -132,11 +132,11 @@ namespace ServiceCensusCore
                             HttpClientInitializer = result.Credential,
                             ApplicationName = ApplicationName
                         });
+                        //Extra functionality after google successfully authenticated
+                        OnAfterOpenSession(service, importRule);
                         rc = true;
                         //Add to list of available sessions
                         _GoogleDirServices[importRule.ID] = service;
-                        //Extra functionality after google successfully authenticated
-                        OnAfterOpenSession(service, importRule);
                     }
                     else
                     {
@@ -247,8 +247,8 @@ namespace ServiceCensusCore
         /// <param name="importRule"></param>
         private void OnAfterOpenSession(DirectoryService directoryService, ImportRule importRule)
         {
-            // Runs after the service is stored, so the organization load can use the session; its
-            // exceptions reach the caller's catch and turn the result into a failure.
+            // Runs before the service is stored and the result is set, so its exceptions reach the
+            // caller's catch and leave a failure with no session kept.
             GoogleConnector connector = new GoogleConnector(importRule, directoryService);
             connector.LoadOrganization();
         }

@@ -169,10 +169,10 @@ namespace ServiceCensusCore
 
         //Give GSuite And Others a way to authenticate with Web API
         public void SetAuth(IAppBuilder app) {
-            // Bearer tokens issued at /token stay valid for one day. AllowInsecureHttp lets the
-            // token endpoint answer over plain http as well.
+            // Bearer tokens issued at /token stay valid for one day. The token endpoint answers over
+            // https only, unless CENSUS_TOKEN_OVER_HTTP is 1 (an app served on this machine alone).
             OAuthAuthorizationServerOptions oAuthServerOptions = new OAuthAuthorizationServerOptions() {
-                AllowInsecureHttp = true,
+                AllowInsecureHttp = Environment.GetEnvironmentVariable("CENSUS_TOKEN_OVER_HTTP") == "1",
                 TokenEndpointPath = new PathString("/token"),
                 AccessTokenExpireTimeSpan = TimeSpan.FromDays(1),
                 Provider = new AuthorizationProvider()

@@ -92,9 +92,9 @@ namespace ServiceCensusCore
                     myRequest.AddParam("redirect_uri", redirect_uri);
                     myRequest.AddParam("response_type", "code");
                     myRequest.AddParam("scope", scope);
-                    // The record id is sent as OAuth state so step two can find which integration
-                    // record started the flow.
-                    string st = id.ToString();
+                    // The record id is sent in the OAuth state, bound to this browser, so step two
+                    // can find which integration record started the flow.
+                    string st = ServiceCensusCore.Controllers.MSAuthController.MailState(Response, id);
                     myRequest.AddParam("state", st);
 
                     string url = myRequest.GetUrlEncodedParams();
@@ -112,9 +112,9 @@ namespace ServiceCensusCore
 
         [HttpGetAttribute]
         public ActionResult Phase2(int id, [Bind(Prefix = "ret")] ActionResult ret) {
-            // Both arguments are ignored; this returns whatever Phase1 stored on this same
-            // controller instance.
-            return _ret;
+            // What Phase1 stored on this instance, else what Phase1 gives for the integration on
+            // this new request.
+            return _ret ?? Phase1(id, ret);
         }
     }
 }

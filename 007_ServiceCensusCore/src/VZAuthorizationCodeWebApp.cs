@@ -59,7 +59,7 @@ namespace ServiceCensusCore {
                 "adding callback on URI:" + flowData.AuthCallback + "\n" +
                 "Request for authorization to page (State):" + urlPageToAuthorize.ToString());
             // This constructor leaves controller null, so AuthorizeAsync on such an instance
-            // throws inside GetUserId and returns null.
+            // gives a faulted task when GetUserId needs the controller.
             this.flowData = flowData;
         }
 
@@ -76,9 +76,8 @@ namespace ServiceCensusCore {
                 return base.AuthorizeAsync(userId, taskCancellationToken);
             } catch (Exception ex) {
                 MqEventLog.LogError(ex);
-                // On failure this returns a null task rather than a faulted one, so an await on it
-                // throws NullReferenceException.
-                return null;
+                // On failure this returns a faulted task, so an await on it throws the error.
+                return Task.FromException<AuthorizationCodeWebApp.AuthResult>(ex);
             }
         }
 

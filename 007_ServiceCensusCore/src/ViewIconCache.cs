@@ -8,7 +8,8 @@ using CyneZo;
 namespace ServiceCensusCore {
     /// <summary>
     /// The icon lists are static, so every instance shares the lists passed to the most recent
-    /// constructor call.
+    /// constructor call. The uploaded icons change under a lock on their list, which its readers
+    /// take too.
     /// </summary>
     public class ViewIconCache {
         static System.Collections.Generic.List<ViewDisplayPic> _defaultViewIcons;
@@ -86,17 +87,21 @@ namespace ServiceCensusCore {
         void StoreUploadedIcon(ViewDisplayPic viewDisplayPic, int project, int id) {
             // Only one icon is kept per project and record pair; a repeat is ignored rather than
             // replaced.
-            if (viewDisplayPic != null && _uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id) == false) {
-                viewDisplayPic.ProjectID = project;
-                viewDisplayPic.RecordID = id;
-                MqEventLog.LogInformation("Storing " + viewDisplayPic.Path + " for " + project + "." + id);
-                _uploadedIcons.Add(viewDisplayPic);
+            lock (_uploadedIcons) {
+                if (viewDisplayPic != null && _uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id) == false) {
+                    viewDisplayPic.ProjectID = project;
+                    viewDisplayPic.RecordID = id;
+                    MqEventLog.LogInformation("Storing " + viewDisplayPic.Path + " for " + project + "." + id);
+                    _uploadedIcons.Add(viewDisplayPic);
+                }
             }
         }
 
         void UnstoreUploadedIcon(int project, int id) {
-            if (_uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id) == true) {
-                _uploadedIcons.RemoveAll(x => x.ProjectID == project && x.RecordID == id);
+            lock (_uploadedIcons) {
+                if (_uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id) == true) {
+                    _uploadedIcons.RemoveAll(x => x.ProjectID == project && x.RecordID == id);
+                }
             }
         }
     }

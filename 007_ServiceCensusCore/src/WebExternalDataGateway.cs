@@ -37,9 +37,8 @@ namespace ServiceCensusCore
 					}
 					
 					HTTPFileUpload.SaveToFile(httpRequest, fileRequest.FileName, saveFolder);
+					result = true;
 				}
-
-				result = true;
 			}
 			catch (Exception e)
 			{

@@ -129,6 +129,8 @@ namespace Census.Tests.ServiceCensusCoreTests
             callback = Consent("GSuite/SyncOUs/52");
             Assert.StartsWith("Error: access_denied", Browser.GetStringAsync(callback).Result);
             Assert.Equal("", StoredToken());
+            // The error's words are given back as text.
+            Assert.StartsWith("Error: access_denied, Staff &amp; students only,", Browser.GetStringAsync(callback + "&error_description=" + Uri.EscapeDataString("Staff & students only")).Result);
         }
 
         [Fact]
@@ -145,6 +147,15 @@ namespace Census.Tests.ServiceCensusCoreTests
             JObject refreshed = JObject.Parse(StoredToken());
             Assert.NotEqual((string)token["access_token"], (string)refreshed["access_token"]);
             Assert.Equal((string)token["refresh_token"], (string)refreshed["refresh_token"]);
+
+            // A refresh token that Google no longer takes is forgotten, in the record too: the
+            // next operation asks for consent.
+            AssertDone("GSuite/Reset/52");
+            token["refresh_token"] = "revoked";
+            _config.ExecuteNonQuery("UPDATE [tblDts] SET [mConfiguration]=" + MqUtilsNET.VNString.SurroundSingleQuote(token.ToString(Newtonsoft.Json.Formatting.None)) + " WHERE [nID]=52");
+            Browser.GetAsync(App + "GSuite/SyncOUs/52").Wait();
+            Assert.Equal("", StoredToken());
+            Assert.StartsWith(StandIn, Browser.GetAsync(App + "GSuite/SyncOUs/52").Result.Headers.Location.AbsoluteUri);
         }
 
         [Fact]

@@ -132,19 +132,22 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", consent.AbsoluteUri);
             Uri back = browser.GetAsync(consent).Result.Headers.Location;
             Assert.StartsWith(App + "MSAuth/mail_step2/?code=", back.AbsoluteUri);
+            // Only the browser that asked has its answer taken.
+            Assert.Equal("/connect/AzureAD/NotEnabled.htm", Browser().GetAsync(back).Result.Headers.Location.OriginalString);
             Assert.Equal("/connect/Success.html", browser.GetAsync(back).Result.Headers.Location.OriginalString);
             var row = _config.ExecuteQuery("SELECT [tAccessToken],[tRefreshToken],[dExpirationDate] FROM [tblDts] WHERE [nID]=62").Tables[0].Rows[0];
             Assert.NotEmpty(row[0].ToString());
             Assert.NotEmpty(row[1].ToString());
             Assert.True((DateTime)row[2] > DateTime.Now.AddMinutes(50));
-
-            // The mailbox's own consent (Oauth2Mail) asks the same app, for the mailbox (state 1).
-            Uri mailbox = browser.GetAsync(App + "Oauth2Mail/Phase1/1").Result.Headers.Location;
-            Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", mailbox.AbsoluteUri);
-            Assert.EndsWith("&state=1", mailbox.AbsoluteUri);
-
             // The code was used: a second exchange is refused.
             Assert.Equal("/connect/AzureAD/NotEnabled.htm", browser.GetAsync(back).Result.Headers.Location.OriginalString);
+
+            // The mailbox's own consent (Oauth2Mail) asks the same app, for the mailbox (state 1),
+            // in its first phase and in its second, on a request of its own.
+            Uri mailbox = browser.GetAsync(App + "Oauth2Mail/Phase1/1").Result.Headers.Location;
+            Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", mailbox.AbsoluteUri);
+            Assert.Contains("&state=1.", mailbox.AbsoluteUri);
+            Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", browser.GetAsync(App + "Oauth2Mail/Phase2/1").Result.Headers.Location.AbsoluteUri);
         }
 
         [Fact]

@@ -77,12 +77,13 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal(id, Data("Rename/" + id, new { Name = "Dell" }));
             Assert.Equal("All laptops,Assets in repair,Dell,Dell copy", ViewQueries());
 
-            // Removed from the view, a query stays; deleted, it is gone.
+            // Removed from the view, a query stays; deleted (by a POST only), it is gone.
             Assert.True((bool)Call("Remove/2", new { ViewID = 1 })["Result"]);
-            Assert.True((bool)Call("Delete/" + copy)["Result"]);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, App.GetAsync("Delete/" + copy).Result.StatusCode);
+            Assert.True((bool)Call("Delete/" + copy, new { })["Result"]);
             Assert.Equal("All laptops,Dell", ViewQueries());
             Assert.Equal("Assets in repair", (string)JObject.Parse(Data("Get/2"))["Name"]);
-            Assert.False((bool)Call("Delete/" + copy)["Result"]);
+            Assert.False((bool)Call("Delete/" + copy, new { })["Result"]);
             Assert.False((bool)Call("Get/" + copy)["Result"]);
         }
 

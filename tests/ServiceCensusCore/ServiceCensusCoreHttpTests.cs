@@ -112,6 +112,16 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal("1;4", Get("15/GetIconRecs"));
             Assert.Contains("<svg", Get("15/ViewIcon/1"));
             Assert.Contains("fill=\"#684\"", Get("15/ViewIconNoCache/4"));
+            string tablet = Path.Combine(Path.GetDirectoryName(typeof(ServiceCensusCoreHttpTests).Assembly.Location), "../../../db/files/assets/icons/tablet.svg");
+            File.Move(tablet, tablet + ".away");
+            try
+            {
+                Assert.Equal("/connect/theme/images/images/sliconrec.png", RedirectOf("15/ViewIcon/4"));
+            }
+            finally
+            {
+                File.Move(tablet + ".away", tablet);
+            }
             Assert.Equal("/connect/theme/images/views/assets.svg", RedirectOf("15/ViewIcon/3?View=1"));
             Assert.Equal("/connect/theme/images/views/assets.svg", RedirectOf("15/ViewIcon?View=1"));
             Assert.Equal("/connect/theme/images/projects/8.png", RedirectOf("8/ViewIconNoCache/2?View=2"));
@@ -164,10 +174,13 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal(new[] { "8 checked", "4", "1 checked", "2 checked" }, Sliders(Get("vzconfig/GetSettingsUI/32?type=1")));
             Assert.Equal(new[] { "8", "2 checked" }, Sliders(Get("vzconfig/GetSettingsUI/32?type=2&selPossFlds=2,8&selUniqFlds=2")));
 
-            string save = "{\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":4,\"Caption\":\"Asset Type\"}],\"AllPossibleUniqueFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"}]}";
+            // The unique fields kept are the selected ones, not all that could be.
+            string save = "{\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":4,\"Caption\":\"Asset Type\"}],"
+                + "\"AllPossibleUniqueFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"},{\"ID\":2,\"Caption\":\"Serial Number\"}],\"SelectedUniqueFields\":[{\"ID\":8,\"Caption\":\"Asset Tag\"}]}";
             Assert.Equal("{\"Data\":null,\"Result\":true,\"ErrorCodes\":[]}", Post("vzconfig/Save/32", new StringContent(save, Encoding.UTF8, "application/json")));
             Assert.Contains("\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Serial Number\"},{\"ID\":4,\"Caption\":\"Asset Type\"}],", Get("vzconfig/Get/32"));
-            string restore = "{\"SelectedPossibleFields\":[{\"Caption\":\"Name\"},{\"Caption\":\"Serial Number\"},{\"Caption\":\"Asset Tag\"}],\"AllPossibleUniqueFields\":[{\"Caption\":\"Serial Number\"}]}";
+            Assert.Equal("Asset Tag", CyneZoTests.TestDb.Open("CensusConfig", CyneZo.VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT [mAddAssetsUniqueFields] FROM [tblDts] WHERE [nID]=32"));
+            string restore = "{\"SelectedPossibleFields\":[{\"Caption\":\"Name\"},{\"Caption\":\"Serial Number\"},{\"Caption\":\"Asset Tag\"}],\"SelectedUniqueFields\":[{\"Caption\":\"Serial Number\"}]}";
             Post("vzconfig/Save/32", new StringContent(restore, Encoding.UTF8, "application/json"));
         }
 

@@ -79,7 +79,8 @@ namespace Census.Tests.ServiceCensusCoreTests
             Assert.Equal("", Row(1, "[dLastAudit]"));
             Assert.NotEqual("", Row(2, "[dLastAudit]"));
             Assert.Equal("Location is required", Errors(Post("Resources/FindRecordsByLocation", "{\"ProjectName\":\"Resources\"}")));
-            Assert.Equal("2=CB-01;24=1", (string)JObject.Parse(Post("Resources/GetConfigurationSettings", "{\"ProjectName\":\"Resources\",\"RecordId\":1,\"fieldValues\":[{\"ID\":2,\"Value\":\"?\"},{\"ID\":24,\"Value\":\"?\"}]}"))["Data"]);
+            JObject settings = JObject.Parse(Post("Resources/GetConfigurationSettings", "{\"ProjectName\":\"Resources\",\"RecordId\":1,\"fieldValues\":[{\"ID\":2,\"Value\":\"?\"},{\"ID\":24,\"Value\":\"?\"}]}"));
+            Assert.Equal("2=CB-01;24=1|True", settings["Data"] + "|" + settings["Result"]);
         }
 
         [Fact]
@@ -124,10 +125,10 @@ namespace Census.Tests.ServiceCensusCoreTests
                 Errors(Post("vzc/Resources/CIOMultiple/0", "{\"Project\":18,\"Values\":[\"CB-01\",\"LP-03\"],\"CheckOption\":2,\"AllocatedTo\":2,\"DoApply\":1}")));
             Assert.Equal("2", Row(1, "[nAllocatedTo]"));
 
-            // A new container takes the list: its items get the action, its revision moves on.
-            Assert.Equal("NOPE", Errors(Post("vzc/Resources/AddListToContainer/0", "{\"Project\":18,\"Values\":[\"CB-01\",\"NOPE\"],\"CheckOption\":4}")));
+            // A new container takes the list: its items get the action and are its required assets, its revision moves on.
+            Assert.Equal("NOPE", Errors(Post("vzc/Resources/AddListToContainer/0", "{\"Project\":18,\"Values\":[\"CB-01\",\"T-02\",\"NOPE\"],\"CheckOption\":4}")));
             Assert.Equal("4", Row(1, "[tToDoActions]"));
-            Assert.Equal("7207|3|2", Row(10, "[nAssetType],[nTrackAs],[nRevision]"));
+            Assert.Equal("7207|3|2|1;2", Row(10, "[nAssetType],[nTrackAs],[nRevision],[mRequiredAssets]"));
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 var s = GetSession(true);
+                s.CloseSession();
 
                 WebSessionProxy.OnEndRequest(Request);
             }

@@ -23,7 +23,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var msg = errorResponse.Error + ", " + errorResponse.ErrorDescription + "," + errorResponse.ErrorUri;
                 MqEventLog.LogError(msg);
-                return Content("Error: " + msg);
+                return Content("Error: " + System.Web.HttpUtility.HtmlEncode(msg));
             }
             catch (Exception ex)
             {
@@ -79,7 +79,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
-                return Content("Error: " + ex);
+                return Content("Error: " + System.Web.HttpUtility.HtmlEncode(ex));
             }
             
         }

@@ -183,9 +183,9 @@ namespace ServiceCensusCore.Controllers
                 
                 MultiChoiceValues uniqValues = new MultiChoiceValues();
 
-                if (request.AllPossibleUniqueFields != null)
+                if (request.SelectedUniqueFields != null)
                 {
-                    foreach (FieldSimple fld in request.AllPossibleUniqueFields)
+                    foreach (FieldSimple fld in request.SelectedUniqueFields)
                     {
                         uniqValues.Values.Add(fld.Caption);
                     }

@@ -32,6 +32,18 @@ namespace ServiceCensusCore.Controllers
         public const string LOGON_TYPE_PARAMETER = "LogonType";
         public const string USER_NAME_PARAMETER = "UserName";
         private static readonly string MICROSOFT_LOGIN = (Environment.GetEnvironmentVariable("AZURE_AUTHORITY_HOST") ?? "https://login.microsoftonline.com/") + "{0}/oauth2/v2.0/";
+        private const string MAIL_STATE_COOKIE = "MailState";
+
+        /// <summary>
+        /// The OAuth state of a mail consent: the integration's ID and a random part, kept in a cookie
+        /// of the browser that asks, so that step two takes only that browser's answer.
+        /// </summary>
+        internal static string MailState(HttpResponseBase response, int id)
+        {
+            string state = id + "." + Guid.NewGuid().ToString("N");
+            response.Cookies.Add(new HttpCookie(MAIL_STATE_COOKIE, state) { HttpOnly = true });
+            return state;
+        }
 
         /// <summary>
         /// This method is used to exchange an Authorization Grant Code for a Security Token.
@@ -240,7 +252,7 @@ namespace ServiceCensusCore.Controllers
                         httpRequest.AddParam("response_type", "code");
 
                         httpRequest.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All  https://outlook.office.com/SMTP.Send");
-                        var state = id.ToString();
+                        var state = MailState(Response, id);
 
                         httpRequest.AddParam("state", state);
 
@@ -278,7 +290,10 @@ namespace ServiceCensusCore.Controllers
                 if (!string.IsNullOrEmpty(this.Request["state"]))
                 {
                     stateString = this.Request["state"];
-                    int.TryParse(stateString, out id);
+                    if (stateString == this.Request.Cookies[MAIL_STATE_COOKIE]?.Value)
+                    {
+                        int.TryParse(stateString.Split('.')[0], out id);
+                    }
                     MqEventLog.LogInformation("State:" + stateString + " id:" + id, MqEventLog.EventLogLevel.Verbose);
                 }
 

@@ -82,6 +82,7 @@ namespace ServiceCensusCore.Controllers
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
+        [HttpPost]
         public string Delete(string project, string id, QueryDetails request)
         {
             OperationResult<string> response = new OperationResult<string>();
@@ -119,6 +120,7 @@ namespace ServiceCensusCore.Controllers
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
+        [HttpPost]
         public string Rename(string project, string id, QueryDetails request)
         {
             OperationResult<string> response = new OperationResult<string>();
@@ -162,6 +164,7 @@ namespace ServiceCensusCore.Controllers
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
+        [HttpPost]
         public string Copy(string project, string id, QueryDetails request)
         {
             OperationResult<string> response = new OperationResult<string>();

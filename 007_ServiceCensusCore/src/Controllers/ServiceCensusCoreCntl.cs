@@ -14,18 +14,22 @@ namespace ServiceCensusCore.Controllers
     public static class GlobalState
     {
         private static List<WebFieldSQL> _sqls;
+        private static readonly object _sqlsLock = new object();
 
         /// <summary>
-        /// One list for the whole application domain; every caller gets the same instance and adds
-        /// to it directly.
+        /// One list for the whole application domain; every caller gets the same instance and reads
+        /// or adds to it under a lock on it.
         /// </summary>
         public static List<WebFieldSQL> WebFieldSQLs
         {
             get { 
                 // Created on first read, so the getter never returns null.
-                if (_sqls == null)
+                lock (_sqlsLock)
                 {
-                    _sqls = new List<WebFieldSQL>();
+                    if (_sqls == null)
+                    {
+                        _sqls = new List<WebFieldSQL>();
+                    }
                 }
                 return _sqls; }
         }

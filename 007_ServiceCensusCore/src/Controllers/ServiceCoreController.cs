@@ -367,6 +367,7 @@ namespace ServiceCensusCore.Controllers
                     vals.Add(request.fieldValues);
 
                     result.Data = issueManager.GetInfo(request.RecordId, vals.ToStringIDs(false));
+                    result.Result = true;
                     WebSessionProxy.OnEndRequest(Request);
                 }
 
@@ -929,6 +930,7 @@ namespace ServiceCensusCore.Controllers
                                 if (asset != null)
                                 {
                                     asset.UpdateField(Asset.DtsFields.ToDoActions.ID, request.CheckOption);
+                                    subRecCollection.Add(asset);
                                 }
                                 else
                                 {
@@ -1129,22 +1131,25 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 string sql = "";
-                if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
+                lock (GlobalState.WebFieldSQLs)
                 {
-                    sql = GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID).SQL;
-                }
-
-                if (sql == "")
-                {
-                    DtsForm dtsFormUtil = new DtsForm(view);
-                    sql = dtsFormUtil.GetLoadRecordSQLTemplate();
-
-                    if (sql != "")
+                    if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
                     {
-                        WebFieldSQL ws = new WebFieldSQL();
-                        ws.ViewID = view.ID;
-                        ws.SQL = sql;
-                        GlobalState.WebFieldSQLs.Add(ws);
+                        sql = GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID).SQL;
+                    }
+
+                    if (sql == "")
+                    {
+                        DtsForm dtsFormUtil = new DtsForm(view);
+                        sql = dtsFormUtil.GetLoadRecordSQLTemplate();
+
+                        if (sql != "")
+                        {
+                            WebFieldSQL ws = new WebFieldSQL();
+                            ws.ViewID = view.ID;
+                            ws.SQL = sql;
+                            GlobalState.WebFieldSQLs.Add(ws);
+                        }
                     }
                 }
 

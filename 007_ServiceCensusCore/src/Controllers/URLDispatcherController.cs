@@ -164,6 +164,7 @@ namespace ServiceCensusCore.Controllers
 
                         nextVD = vdir.GetNextAvailable(session, null);
                     }
+                    vecSess.CloseSession();
 
                 }
 

@@ -151,19 +151,19 @@ namespace ServiceCensusCore.Controllers
             ActionResult icon;
             try
             {
-                //Preload the icon cache only if it hasn't been loaded yet (might need a check to see if it has been done recently)
-                if (_uploadedIcons.Count == 0)
-                {
-                    ViewIconCache vIcnCache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
-                    vIcnCache.PreloadAllIcons();
-                }
-
                 ViewDisplayPic displayPic;
-                if (_uploadedIcons.Exists(x => (x.ProjectID == project && x.RecordID == id)))
+                lock (_uploadedIcons)
                 {
+                    //Preload the icon cache only if it hasn't been loaded yet (might need a check to see if it has been done recently)
+                    if (_uploadedIcons.Count == 0)
+                    {
+                        ViewIconCache vIcnCache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
+                        vIcnCache.PreloadAllIcons();
+                    }
+
                     displayPic = _uploadedIcons.Find(x => (x.ProjectID == project && x.RecordID == id));
                 }
-                else
+                if (displayPic == null)
                 {
                     displayPic = GetDisplayPic(project, id);
                 }
@@ -226,7 +226,11 @@ namespace ServiceCensusCore.Controllers
 
                 if (_uploadedIcons.Count > 0)
                 {
-                    List<ViewDisplayPic> vDspPic = _uploadedIcons.FindAll(x => x.ProjectID == project);
+                    List<ViewDisplayPic> vDspPic;
+                    lock (_uploadedIcons)
+                    {
+                        vDspPic = _uploadedIcons.FindAll(x => x.ProjectID == project);
+                    }
                     if (vDspPic != null)
                     {
                         List<int> recList = new List<int>();
@@ -307,6 +311,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                returnAction = Redirect(defaultIconPath);
             }
             return returnAction;
         }

@@ -60,6 +60,11 @@ namespace GSuiteAPI
                 // When no item matches, item is null. List.Remove then finds nothing and returns
                 // false without throwing.
                 SessionGsuite.Credentials.Remove(item);
+                // The copy in the record goes too, as StoreAsync keeps one for such keys.
+                if (!key.Contains("oauth_"))
+                {
+                    SaveTokenToDB("");
+                }
             }
             );
         }

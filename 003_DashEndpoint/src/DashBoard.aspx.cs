@@ -14,17 +14,15 @@ namespace DashEndpoint
     public partial class DashBoard : System.Web.UI.Page
     {
         /// <summary>
-        /// Widgets are built only on first load; on a postback nothing is added to the columns.
+        /// Widgets are built on every load, postbacks included, since controls loaded at run time
+        /// are not kept between requests.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
             try
             {
                 MqEventLog.LogInformation("Loading", MqEventLog.EventLogLevel.Information);
-                if (!Page.IsPostBack)
-                {
-                    DrawWidgets();
-                }
+                DrawWidgets();
             }
 
             catch (Exception ex)

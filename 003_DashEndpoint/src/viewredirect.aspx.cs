@@ -10,7 +10,8 @@ using MqDashBoard;
 namespace DashEndpoint
 {
     /// <summary>
-    /// Looks up a saved view's URL and sends the browser there with a permanent redirect.
+    /// Looks up a saved view's URL and sends the browser there with a permanent redirect; a view
+    /// that has none answers 404 Not Found.
     /// </summary>
     public class viewredirect : System.Web.UI.Page
     {
@@ -30,6 +31,11 @@ namespace DashEndpoint
             string viewURL = GetViewURL(ViewID, queryID);
 
             // Redirect to the view URL:
+            if (viewURL == "")
+            {
+                Response.StatusCode = 404;
+                return;
+            }
             Response.RedirectPermanent(viewURL);
         }
 

@@ -72,6 +72,11 @@ namespace Census.Tests.DashEndpointTests
             Assert.Contains("'GetPercentage', { Provider: 'Census', TotalProjectName: 'VIEWID1', TotalQueryID: '0'", page);
             Assert.DoesNotContain("Assets by type", page);
             Assert.Contains("Assets by type", Get(admin, "DashBoard.aspx"));
+
+            // A postback (the page's form sent back) draws them again.
+            string viewState = System.Text.RegularExpressions.Regex.Match(page, "name=\"__VIEWSTATE\" id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            string postBack = ann.PostAsync("DashBoard.aspx", new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("__VIEWSTATE", viewState) })).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("Assets on loan", postBack);
         }
 
         [Fact]
@@ -106,15 +111,13 @@ namespace Census.Tests.DashEndpointTests
         }
 
         [Fact]
-        public void ViewsRedirectToTheirURLAndOthersToTheRoot()
+        public void ViewsRedirectToTheirURLAndOthersAreNotFound()
         {
             HttpClient ann = Client();
             Assert.Equal("/connect/view/Assets?QueryID=2", ann.GetAsync("viewredirect.aspx?ViewID=1&QueryID=2").Result.Headers.Location.OriginalString);
             foreach (string view in new[] { "", "abc", "2", "99" })
             {
-                HttpResponseMessage response = ann.GetAsync("viewredirect.aspx?ViewID=" + view).Result;
-                Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
-                Assert.Equal("/", response.Headers.Location.OriginalString);
+                Assert.Equal(HttpStatusCode.NotFound, ann.GetAsync("viewredirect.aspx?ViewID=" + view).Result.StatusCode);
             }
         }
 

@@ -47,7 +47,8 @@ namespace MqHRITActionExec
         {
             try
             {
-                Regex reg = new Regex("\".*?\"", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                // A quoted program comes first; quotes further on are the arguments'.
+                Regex reg = new Regex("^\\s*\".*?\"", RegexOptions.IgnoreCase);
 
                 Match m = reg.Match(commandLine);
                 string file;
@@ -83,10 +84,13 @@ namespace MqHRITActionExec
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.Start();
+                // The output is read as it comes, so a chatty program never waits on a full pipe.
+                p.BeginOutputReadLine();
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(MqException.Wrap(ex));
+                throw;
             }
         }
 

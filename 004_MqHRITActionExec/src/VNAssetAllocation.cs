@@ -118,8 +118,8 @@ namespace MqHRITActionExec
                 avgUnitCost = 0;
                 lngAmountToOrder = 0;
 
-                // Failures in the two helpers are logged and read as zero, so totals can come out
-                // low with GetTotals still returning true.
+                // Failures in the two helpers are logged and reach the catch below, so GetTotals
+                // returns false and nothing is written.
                 lngTotalPurchased = GetTotalPurchased(ref costTotal, assetID, assetProject); 
                 lngTotalAllocated = GetTotalAllocated(assetID, assetProject);
 
@@ -188,7 +188,7 @@ namespace MqHRITActionExec
             catch (Exception tEx)
             {
                 MqEventLog.LogError(tEx);
-                return 0;
+                throw;
             }
         }
 
@@ -221,7 +221,7 @@ namespace MqHRITActionExec
             catch (Exception tEx)
             {
                 MqEventLog.LogError(tEx);
-                return 0;
+                throw;
             }
         }
 
@@ -238,7 +238,7 @@ namespace MqHRITActionExec
             catch (Exception tEx)
             {
                 MqEventLog.LogError(tEx);
-                return null;
+                throw;
             }
         }
 

@@ -47,13 +47,14 @@ namespace MqHRITActionExec
         }
 
         /// <summary>
-        /// Closes the session but keeps the reference, so a later Initialize won't open a new one.
+        /// Closes the session and drops it, so a later Initialize opens a new one.
         /// </summary>
         private void Terminate()
         {
             if (_session != null)
             {
                 _session.CloseSession();
+                _session = null;
             }
         }
 
@@ -316,7 +317,8 @@ namespace MqHRITActionExec
 
         /// <summary>
         /// Returns true if voters were added for this level. A level outside 1 to 3 leaves the
-        /// fields null, and the lookup error is logged and read as no approvers.
+        /// fields null, and the lookup error is logged and reaches the caller, so the request is
+        /// not taken as needing no approval.
         /// </summary>
         private bool SetApproverVals(FieldValueCollection fieldVals, FieldValueCollection assetTypeFldVals, int iRequestedForID, int iRequestedAsset, int approvalLevel)
         {
@@ -369,6 +371,7 @@ namespace MqHRITActionExec
             catch (Exception tEx)
             {
                 MqEventLog.LogError(tEx);
+                throw;
             }
             return bAnyApprovers;
         }

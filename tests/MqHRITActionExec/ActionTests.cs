@@ -196,24 +196,69 @@ namespace Census.Tests.MqHRITActionExecTests
         }
 
         [Fact]
+        public void ACommandRunsItsProgramWithItsQuotedArgumentsAndOneThatCannotStartIsNotComplete()
+        {
+            MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn("admin", "admin");
+            VNProject actionsProject = session.Projects.Get(VNProject.ProjTemplate.Actions);
+            string flag = "/tmp/census command " + Guid.NewGuid().ToString("N") + ".flag";
+            var ids = new List<int>();
+            foreach (string command in new[] { "sh -c \"seq 1 100000; touch '" + flag + "'\"", "/nonexistent/census-program" })
+            {
+                FieldValueCollection values = actionsProject.FieldValuesToSave();
+                values.Add(VNAction.DtsFields.ActionType, (int)VNAction.ActionTypeEnum.Command);
+                values.Add(VNAction.DtsFields.Command, command);
+                ids.Add(actionsProject.Records.Create(values));
+            }
+            try
+            {
+                new ExecutableActions(session).AddToBeExecuted(ids.ToArray());
+                var queued = new MqActionCol();
+                queued.Load("a.[nID] IN (" + string.Join(",", ids) + ")", ActionsStore(session), null);
+                Type type = typeof(VNAssetMgr).Assembly.GetType("MqHRITActionExec.MqCommand");
+                Func<int, object> run = id => type.GetMethod("HandleRunCommand").Invoke(Activator.CreateInstance(type), new object[] {
+                    session.CenSessionApp, actionsProject.MqProject, queued.Item(id), ActionsStore(session).MQDataStore, ExecutableActions.ExecuteMode.ExecuteActionsOnly });
+
+                // The program is sh, whatever is quoted after it; its long output does not hold it up.
+                Assert.True((bool)run(ids[0]));
+                for (int i = 0; i < 100 && !File.Exists(flag); i++)
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+                Assert.True(File.Exists(flag));
+                Assert.False((bool)run(ids[1]));
+                Assert.Equal("3,1", Statuses(session, ids.ToArray()));
+            }
+            finally
+            {
+                File.Delete(flag);
+                ActionsStore(session).ExecuteNonQuery("DELETE FROM [tblActionExec] WHERE [nActionID] IN (" + string.Join(",", ids) + ")");
+                var messages = new List<string>();
+                actionsProject.Records.Delete(ids.ToArray(), ref messages);
+                session.CloseSession();
+            }
+        }
+
+        [Fact]
         public void ARequestGetsAnActionWithItsOwnerAndVotersUnlessThePersonIsExempt()
         {
             MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn("admin", "admin");
             VNProject actionsProject = session.Projects.Get(VNProject.ProjTemplate.Actions);
             DtsRecord ann = Record(session, VNProject.ProjTemplate.Users, 2);
             var created = new List<int>();
+            var manager = new VNAssetMgr();
             try
             {
-                created.Add(new VNAssetMgr().GenerateRequestAction(102, 7, null, null, assetRequestType.request));
+                created.Add(manager.GenerateRequestAction(102, 7, null, null, assetRequestType.request));
                 DeclaredDtsField[] fields = { VNAction.DtsFields.Name, VNAction.DtsFields.Summary, VNAction.DtsFields.Owner, VNAction.DtsFields.Voters_ID1,
                     VNAction.DtsFields.Voters_ID2, VNAction.DtsFields.Status, VNAction.DtsFields.Priority, VNAction.DtsFields.Assigned_Work_Team,
                     VNAction.DtsFields.Submitter, VNAction.DtsFields.RequestedAssetOwner, VNAction.DtsFields.Asset_Request_ID, VNAction.DtsFields.ActionType };
                 // Level 2's voters name the request's owner (bob, 3) through a macro.
                 Assert.Equal("Asset request|Request for a Tablet|1|IT Managers|Principals;3|14|2|3|1|2|7|8", Values(actionsProject.Records.GetRecord(created[0]), fields));
 
-                // In the IT group, ann needs no level 1 approval: level 2 decides.
+                // In the IT group, ann needs no level 1 approval: level 2 decides (the same manager
+                // opens a session again).
                 ann.UpdateField(UserAccount.DtsFields.Groups.ID, "IT");
-                created.Add(new VNAssetMgr().GenerateRequestAction(102, 7, null, null, assetRequestType.request));
+                created.Add(manager.GenerateRequestAction(102, 7, null, null, assetRequestType.request));
                 Assert.Equal("|Principals;3|15", Values(actionsProject.Records.GetRecord(created[1]), VNAction.DtsFields.Voters_ID1, VNAction.DtsFields.Voters_ID2, VNAction.DtsFields.Status));
             }
             finally
@@ -275,9 +320,27 @@ namespace Census.Tests.MqHRITActionExecTests
                 Assert.True(new VNAssetAllocation().SetBulkAssetAllocatedTotals(8, assets));
                 Assert.Equal("8|2|10|1234.5000|123.4500|0", Values(assets.Records.GetRecord(8), totals));
                 Assert.False(new VNAssetAllocation().SetBulkAssetAllocatedTotals(0, assets));
+
+                // Purchases or allocations that cannot be read leave the totals as they were.
+                assets.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery("RENAME TABLE [tblAssetPurch] TO [tblAssetPurchAway]");
+                Assert.False(new VNAssetAllocation().SetBulkAssetAllocatedTotals(8, assets));
+                assets.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery("RENAME TABLE [tblAssetPurchAway] TO [tblAssetPurch]");
+                assets.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery("ALTER TABLE [tblDts] RENAME COLUMN [nRelatedBulkAsset] TO [nRelatedBulkAssetAway]");
+                Assert.False(new VNAssetAllocation().SetBulkAssetAllocatedTotals(8, assets));
+                assets.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery("ALTER TABLE [tblDts] RENAME COLUMN [nRelatedBulkAssetAway] TO [nRelatedBulkAsset]");
+                Assert.Equal("8|2|10|1234.5000|123.4500|0", Values(assets.Records.GetRecord(8), totals));
             }
             finally
             {
+                VNDataStore store = assets.DataStore(VNDataStore.DataStoreType.cenDat);
+                if (store.ExecuteScalar("SELECT COUNT(*) FROM information_schema.tables WHERE table_name='tblAssetPurchAway'").ToString() != "0")
+                {
+                    store.ExecuteNonQuery("RENAME TABLE [tblAssetPurchAway] TO [tblAssetPurch]");
+                }
+                if (store.ExecuteScalar("SELECT COUNT(*) FROM information_schema.columns WHERE column_name='nRelatedBulkAssetAway'").ToString() != "0")
+                {
+                    store.ExecuteNonQuery("ALTER TABLE [tblDts] RENAME COLUMN [nRelatedBulkAssetAway] TO [nRelatedBulkAsset]");
+                }
                 assets.Records.GetRecord(6).UpdateField(Asset.DtsFields.Status.ID, 4);
                 session.CloseSession();
             }

@@ -112,10 +112,10 @@ namespace RecordImporter
                             // process records in file
                             while (!recset.EOF)
                             {
-                                // count grows only when an existing asset is updated, and the
-                                // check is "<=", so with a limit of N up to N + 1 assets are
-                                // updated per file; unmatched records do not use up the limit.
-                                if (count <= maxCompPerFile || maxCompPerFile == 0)
+                                // count grows only when an existing asset is updated, so with a
+                                // limit of N up to N assets are updated per file; unmatched records
+                                // do not use up the limit.
+                                if (count < maxCompPerFile || maxCompPerFile == 0)
                                 {
                                     FieldValueCollection fvc = projAssets.FieldValuesToSave();
 

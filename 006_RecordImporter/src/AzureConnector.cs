@@ -213,11 +213,11 @@ namespace RecordImporter
                 {
                     if(iWaitTotal < Max_Waiting)
                     {
-                        // The counter grows by only 100 per pass while each Wait may block up to
-                        // Max_Waiting, so the budget is not a real elapsed time. A task that ends
-                        // faulted or cancelled keeps looping until the counter reaches its limit.
+                        // Each pass waits up to 100 ms and counts them, so the budget is
+                        // Max_Waiting ms of real time. A task that ends faulted or cancelled makes
+                        // Wait throw.
                         iWaitTotal += 100;
-                        task.Wait(Max_Waiting);
+                        task.Wait(100);
                     }
                     else
                     {

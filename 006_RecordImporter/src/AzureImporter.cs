@@ -359,6 +359,7 @@ namespace RecordImporter
                         userImpRule.ImpRuleDefinition.Logger.LogInformation("Starting getting Users from group " + group.DisplayName + " at: " + DateTime.Now.ToString(), MqEventLog.EventLogLevel.Medium);
 
                         var usrTask = azureGroupImporter.ImportUsers(group, mappedUserGroup.InternalName);
+                        connector.WaitForTask(usrTask);
 
                         // Any status other than completed, including faulted, is logged as a
                         // timeout.

@@ -117,7 +117,7 @@ namespace RecordImporter
 
 					foreach (T obj in sourceCollectionObjects)
 					{
-                        ConvertibleObject<T> convObj = new ConvertibleObject<T>(obj, this);
+                        ConvertibleObject<T> convObj = new ConvertibleObject<T>(obj, CustomConverter ?? this);
 						convObj.ConvertToRecord(rs, _objProps);
                         // This writes to whichever record is current. That is the one just added
                         // only when ValidateAdd accepted the object.
@@ -249,8 +249,8 @@ namespace RecordImporter
         {
             try
             {
-                // The converter is the owning Converter. If ValidateAdd returns false, the object
-                // produces no record.
+                // The converter is the owning Converter's custom converter, else the Converter
+                // itself. If ValidateAdd returns false, the object produces no record.
                 if (_converter != null && _converter.ValidateAdd<T>(_objToConvert))
                 {
                     // AddNew, setting the values, then Update must run in this order. Values set

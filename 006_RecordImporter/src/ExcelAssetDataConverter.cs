@@ -130,10 +130,8 @@ namespace RecordImporter
 
         /// <summary>
         /// The value parameter is the spreadsheet column name. Only an empty existing detail is
-        /// replaced by the cell text. When the detail is already set, an empty string is added
-        /// under the same field instead. A missing column throws, is logged at DEBUG level and is
-        /// rethrown. SetComputersDetails then stops at that column, so any later details are not
-        /// set.
+        /// replaced by the cell text; one already set is kept. A missing column throws and is
+        /// logged at DEBUG level, and SetComputersDetails goes on with the later details.
         /// </summary>
         private void setDetail(CyneZo.DeclaredDtsField detail, string value, DataRow sourceObj, MqCenCore.AssetBase targetObject)
         {
@@ -145,14 +143,12 @@ namespace RecordImporter
                 if (string.IsNullOrEmpty(targetObject.AdditionalData.GetValueS(detail)))
                 {
                     temvalue = sourceObj[value].ToString();
+                    targetObject.AdditionalData.Add(detail, temvalue);
                 }
-
-                targetObject.AdditionalData.Add(detail, temvalue);
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex, MqUtilsNET.MqEventLog.EventLogLevel.DEBUG);
-                throw;
             }
         }
 

@@ -428,9 +428,9 @@ namespace RecordImporter
                     MqEventLog.LogInformation($"GetFolderFiles looking for files in {importFolder}", MqEventLog.EventLogLevel.LOG_HIGH);
                     foreach (string fileType in fileTypes)
                     {
-                        // Under Windows wildcard rules, "*.xls" also matches ".xlsx" files, so an
-                        // .xlsx file is listed twice: once for each pattern.
-                        var tmpFileLst = Directory.GetFiles(importFolder, $"*{fileType}");
+                        // Under Windows wildcard rules, "*.xls" also matches ".xlsx" files: only the
+                        // files of this very extension are taken, so each is listed once.
+                        var tmpFileLst = Directory.GetFiles(importFolder, $"*{fileType}").Where(f => Path.GetExtension(f).Equals(fileType, StringComparison.OrdinalIgnoreCase));
                         foreach (string filePath in tmpFileLst)
                         {
                             VNAttachment file = new VNAttachment(project)

@@ -40,7 +40,8 @@ namespace RecordImporter
                         MappedField locMapFld = rule.MappedFields.Where(f => f.FieldID == UserAccount.DtsFields.Location.ID)
                                                                 .FirstOrDefault();
 
-                        if (locMapFld != null)
+                        // As for the organization, a location column the sheet lacks is skipped.
+                        if (locMapFld != null && records.Columns.Contains(locMapFld.ExternalFieldName))
                         {
                             MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll Before convert, loc value = " + record[locMapFld.ExternalFieldName].IfNull(), MqEventLog.EventLogLevel.AdminSuccessesInformation);
                             string extLoc = record[locMapFld.ExternalFieldName].IfNull();

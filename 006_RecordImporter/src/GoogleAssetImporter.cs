@@ -158,8 +158,8 @@ namespace RecordImporter
 				}
 				
 				
-				// Adds the process-wide TotalProcessed after every root OU.
-				totalProcessed += importProcess.Progress.TotalProcessed;
+				// The process-wide TotalProcessed already counts the earlier root OUs.
+				totalProcessed = importProcess.Progress.TotalProcessed;
 				
 				// Rate in devices per minute since the start, e.g. 300 devices after 2.5 minutes
 				// gives 120.

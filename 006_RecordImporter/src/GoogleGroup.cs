@@ -36,8 +36,8 @@ namespace RecordImporter
 
         /// <summary>
         /// Fetches one page of members. As a side effect it moves request.PageToken to the next
-        /// page, which the caller's loop relies on. If the page is empty or the response is null,
-        /// the token is left unchanged and an empty list comes back.
+        /// page, which the caller's loop relies on. If the page is empty, the token is left
+        /// unchanged and an empty list comes back; a page that could not be read gives null.
         /// </summary>
         private List<string> GetMemberUsers_OnePage(MembersResource.ListRequest request)
         {
@@ -89,11 +89,16 @@ namespace RecordImporter
                         request.PageToken = response.NextPageToken;                        
                     }
                 }
+                else
+                {
+                    memberUserEmails = null;
+                }
                 _importRule.Logger.LogInformation("Member Users: " + VNString.JSON_Serialize(memberUserEmails));                
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                memberUserEmails = null;
             }
             return memberUserEmails;
         }
@@ -170,10 +175,16 @@ namespace RecordImporter
                         break;
                     }
                 }
+                // A page that could not be read leaves the members unknown (null), not fewer.
+                if (users == null)
+                {
+                    memberUserEmails = null;
+                }
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                memberUserEmails = null;
             }
             return memberUserEmails;
         }

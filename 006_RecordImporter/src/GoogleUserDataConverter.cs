@@ -117,7 +117,7 @@ namespace RecordImporter
         public ImportRule ImportRule
         {
             get { return _importRule; }
-            set { _importRule = value; }
+            set { _importRule = value; _userDataConverter.ImportRule = value; }
         }
 
         public bool ConvertPropertiesInLowerLevels

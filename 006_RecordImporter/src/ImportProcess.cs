@@ -149,14 +149,14 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Uses &lt;= against the limit, so one extra item gets in. AfterImportOneEntity then stops
-        /// the page.
+        /// Lets an item in while fewer than the limit were processed; AfterImportOneEntity stops
+        /// the page at the limit.
         /// </summary>
         private bool BeforeImportOneEntity<T0>(T0 itemToImport)
         {
 
             bool shouldContinueImport = false;
-            if (Progress.TotalProcessed <= RuleDefinition.MaxToProcess || RuleDefinition.MaxToProcess == 0)
+            if (Progress.TotalProcessed < RuleDefinition.MaxToProcess || RuleDefinition.MaxToProcess == 0)
             {
                 shouldContinueImport = true;
             }
@@ -174,9 +174,8 @@ namespace RecordImporter
             Progress.TotalProcessed++;
             if (!string.IsNullOrEmpty(idOfItem)) Progress.LastItemProcessed = idOfItem;
 
-            // With a limit of 10, items 1 to 10 continue. Item 11 is imported, then stops the
-            // page, so one more than the limit goes through.
-            if (Progress.TotalProcessed <= RuleDefinition.MaxToProcess  || RuleDefinition.MaxToProcess == 0)
+            // With a limit of 10, items 1 to 9 continue and item 10 stops the page.
+            if (Progress.TotalProcessed < RuleDefinition.MaxToProcess  || RuleDefinition.MaxToProcess == 0)
             {
                 shouldContinueImport = true;
             }
@@ -497,8 +496,8 @@ namespace RecordImporter
                         while (Converter.GetPageToImport(param1, ref param2, ref itemsToImport) && shouldContinue)
                         {
                             _profiler.Stop();
-                            //Check if the page has already been processed
-                            if (BeforePageImport(Converter.GetCommonID(itemsToImport.Last())))
+                            //Check if the page has already been processed (an empty page has nothing to import)
+                            if (itemsToImport != null && itemsToImport.Count > 0 && BeforePageImport(Converter.GetCommonID(itemsToImport.Last())))
                             {
                                 ImportPage(itemsToImport);
                             }

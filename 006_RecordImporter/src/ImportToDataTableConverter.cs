@@ -147,7 +147,7 @@ namespace RecordImporter
                 if (!wasConverted)
                 {
                     // check if this is a custom type
-                    if (prop.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && ConvertPropertiesInLowerLevels)
                     {
                         // process lower levels
                         PropertyInfo[] subLevelPropertyInfos = prop.PropertyType.GetProperties();
@@ -274,7 +274,7 @@ namespace RecordImporter
                 {
                     MqEventLog.LogInformation("Processing property: " + prop.Name + ", Type: " + prop.PropertyType.ToString(), MqEventLog.EventLogLevel.AdminSuccessesInformation);
                     // check if this is a custom type
-                    if (prop.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && ConvertPropertiesInLowerLevels)
                     {
                         // process lower levels
                         PropertyInfo[] subLevelType = prop.PropertyType.GetProperties();

@@ -249,7 +249,7 @@ namespace RecordImporter
                     Token = ((string)json.GetValue("token")).ToString();
                     // The expiry is parsed with a fixed culture, so the result does not depend on
                     // the server's regional settings.
-                    CultureInfo culture = new CultureInfo("EN-EN");
+                    CultureInfo culture = new CultureInfo("en-US");
                     Expires = DateTime.Parse(json.GetValue("expires").ToString(), culture);
                     ret = true;
                 }

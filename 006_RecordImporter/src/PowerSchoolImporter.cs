@@ -860,6 +860,7 @@ namespace RecordImporter
 				string strQuery = "ws/v1/student/" + studentID + "?extensions=" + extensions;
 				MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery, MqEventLog.EventLogLevel.EnableAll, "FillStudentExtensions");
 				var response = await client.GetAsync(strQuery).ConfigureAwait(false);
+				client.Dispose();
 				if (response.IsSuccessStatusCode)
 				{
 					var studentStringWithExtensions = await response.Content.ReadAsStringAsync();

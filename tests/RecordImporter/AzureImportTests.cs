@@ -173,6 +173,13 @@ namespace Census.Tests.RecordImporterTests
                 Assert.True(LoggedSince(since, "Not Enough Permissions For intune."));
                 Assert.NotNull(User(session, "quinn@south.example"));
                 Assert.NotNull(Asset(session, "SA-5001"));
+
+                // A tenant without Entra ID devices finishes their import all the same.
+                Reseed(data => data["tenants"][1]["devices"] = new JArray());
+                SetRule(session, 55, ConfigurationItem.DtsFields.LastRun, null);
+                since = LogSize();
+                new AzureImporter(session).SyncAll();
+                Assert.True(LoggedSince(since, "Finished importing Devices Azure"));
             }
             finally
             {

@@ -68,9 +68,12 @@ namespace Census.Tests.RecordImporterTests
             {
                 string folder = RuleFolder(rule);
                 File.WriteAllText(Path.Combine(folder, "users.csv"), "Login,Name,Email,School,Organization,Department,Job,Category\n"
-                    + "carol,Carol King,carol@census.example,East School,,Mathematics,,Faculty\nerin,Erin Moss,erin@census.example,,,,,\n");
+                    + "carol,Carol King,carol@census.example,East School,,Mathematics,,Faculty\n");
+                // A sheet without the mapped School column is read all the same.
+                File.WriteAllText(Path.Combine(folder, "erin.csv"), "Login,Name,Email,Category\nerin,Erin Moss,erin@census.example,Staff\n");
                 new ExcelImporter(session).ImportUsers("");
                 File.Delete(Path.Combine(folder, "users.csv"));
+                File.Delete(Path.Combine(folder, "erin.csv"));
                 File.Copy(Data("users.xlsx"), Path.Combine(folder, "users.xlsx"));
                 File.Copy(Data("users.xls"), Path.Combine(folder, "users.xls"));
                 File.WriteAllText(Path.Combine(folder, "bad.csv"), "User,Name\nfrank,Frank Hill\n");
@@ -87,7 +90,7 @@ namespace Census.Tests.RecordImporterTests
                 // category aliases resolved; a location is only looked up (West School is none).
                 Assert.Equal("Gina Ross|gina@census.example||South District|Science|Teacher|Teacher", Values(Person(session, "gina"), fields));
                 Assert.Equal("Dave Lee|dave@census.example|South School|South District|Science|Counselor|Student", Values(Person(session, "dave"), fields));
-                Assert.Equal("Erin Moss|erin@census.example|||||", Values(Person(session, "erin"), fields));
+                Assert.Equal("Erin Moss|erin@census.example|||||Staff Member", Values(Person(session, "erin"), fields));
                 Assert.Equal(carol, Person(session, "carol").ID);
                 Assert.Equal(1, users.Records.GetCount(Where(UserAccount.DtsFields.Full_Name, "South District")));
                 Assert.Single(users.Fields.GetField(UserAccount.DtsFields.Department).ChoiceValues.GetChoices().Where(c => c.Name == "Science"));
@@ -124,13 +127,12 @@ namespace Census.Tests.RecordImporterTests
             MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn("admin", "admin");
             var rule = new ImportRule(session) { ID = 51 };
             File.Copy(Data("assets.xlsx"), Path.Combine(RuleFolder(rule), "assets.xlsx"));
-            SetRuleField(rule, ConfigurationItem.DtsFields.MaximumItems, 1);
+            SetRuleField(rule, ConfigurationItem.DtsFields.MaximumItems, 2);
             SetRuleField(rule, ConfigurationItem.DtsFields.LastImportedItem, "");
             try
             {
-                // A maximum of 1 lets two rows through (the process counts before it stops):
-                // SN-1001 updates asset 1, SN-5001 is created as a laptop ("Notebook" is an
-                // alias) at a new location.
+                // A maximum of 2 lets two rows through: SN-1001 updates asset 1, SN-5001 is
+                // created as a laptop ("Notebook" is an alias) at a new location.
                 new ExcelImporter(session).ImportAssets(false, "");
                 DeclaredDtsField[] fields = { Asset.DtsFields.Name, Asset.DtsFields.AssetType, Asset.DtsFields.AssetTag, Asset.DtsFields.Location,
                     Asset.DtsFields.Allocated_To_Person, Asset.DtsFields.Manufacturer, Asset.DtsFields.Source_Name, Asset.DtsFields.ExternalID_Excel };
@@ -191,6 +193,14 @@ namespace Census.Tests.RecordImporterTests
             public string os { get; set; }
         }
 
+        public class NoRetiredDevices : Converter
+        {
+            public override bool ValidateAdd<T>(T sourceValue)
+            {
+                return ((Device)(object)sourceValue).os != "Retired";
+            }
+        }
+
         /// <summary>The installation's server key (in the tests' own registry, MONO_REGISTRY_PATH).</summary>
         private const string ServerRegistryKey = "SOFTWARE\\PelsaVik\\CensusWeb\\Server\\1.0";
 
@@ -206,8 +216,10 @@ namespace Census.Tests.RecordImporterTests
             {
                 string folder = Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), "ChromeOsDevices");
                 Directory.CreateDirectory(folder);
-                new Converter().ConvertToXML(new List<Device> { new Device { tExternalID = "DEV-0001", os = "ChromeOS 120" } },
-                    new ExtDataConversionParams { OutputFolderPath = folder, OutputFileName = "devices.xml" });
+                // The custom converter decides which objects are taken.
+                new Converter { CustomConverter = new NoRetiredDevices() }.ConvertToXML(new List<Device> { new Device { tExternalID = "DEV-0001", os = "ChromeOS 120" },
+                    new Device { tExternalID = "DEV-0005", os = "Retired" } }, new ExtDataConversionParams { OutputFolderPath = folder, OutputFileName = "devices.xml" });
+                Assert.DoesNotContain("DEV-0005", File.ReadAllText(Path.Combine(folder, "devices.xml")));
                 string csv = Path.Combine(install, "models.csv");
                 File.WriteAllText(csv, "tExternalID,model\nDEV-0001,CB-11\nDEV-0404,CB-12\n");
                 new Converter().ConvertCSVToXML(csv, new ExtDataConversionParams { OutputFolderPath = folder, OutputFileName = "models.xml" });
@@ -253,6 +265,12 @@ namespace Census.Tests.RecordImporterTests
                 Assert.Equal(new[] { "tSID", "Name", "Count", "Since", "Tags" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
                 Assert.Equal(new[] { "|a|3|" + new DateTime(2024, 2, 1).ToShortDateString() + "|x", "||0|" + new DateTime(2024, 3, 1).ToShortDateString() + "|" },
                     table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(MqCenUtils.IfNull))));
+
+                // Converting the levels below, numbers and dates are cells of their own.
+                var stamps = new[] { new { Name = "a", Count = 3, Since = new DateTime(2024, 2, 1) } }.ToList();
+                table = new ImportToDataTableConverter(null) { ConvertPropertiesInLowerLevels = true }.Convert(stamps, new ImportRule(session) { ID = 50 });
+                Assert.Equal("tSID,Name,Count,Since|a|3|" + new DateTime(2024, 2, 1).ToShortDateString(), string.Join(",", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName))
+                    + string.Join("|", table.Rows[0].ItemArray.Select(MqCenUtils.IfNull)));
             }
             finally
             {

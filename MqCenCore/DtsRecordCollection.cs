@@ -197,6 +197,10 @@ namespace MqCenCore
         public int Create(FieldValueCollection values)
         {
             int id = IDGenerator.GetNextID(VNProject.TBL_RECORDS, _project.DataStore(VNDataStore.DataStoreType.cenDef));
+            if (id <= 0)
+            {
+                return 0;
+            }
             var sql = new SQLStatementBuilder();
             sql.Start_Insert(VNProject.TBL_RECORDS);
             sql.AddInsertField(DBTable.DEFAULT_FLD_ID, id);

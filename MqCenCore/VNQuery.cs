@@ -156,6 +156,10 @@ namespace MqCenCore
             {
                 ID = IDGenerator.GetNextID(TBL_QUERIES, Store);
             }
+            if (ID <= 0)
+            {
+                return false;
+            }
             var sql = new SQLStatementBuilder();
             sql.Start_Insert(TBL_QUERIES);
             sql.AddInsertField("nID", ID);

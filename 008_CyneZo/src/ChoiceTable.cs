@@ -623,8 +623,7 @@ namespace CyneZo
             }
 
             /// <summary>
-            /// Rows are deleted by nID only; cached entries for the removed ID stay in
-            /// _choiceValues.
+            /// Rows are deleted by nID only; cached entries for the removed ID go too.
             /// </summary>
             public void RemoveChoice(int choiceIDToRemove)
             {
@@ -632,6 +631,7 @@ namespace CyneZo
                 builder.Start_Delete(SourceTableName);
                 builder.AddEqualCondition(ChoiceTable.FLD_ID, choiceIDToRemove);
                 ChoicesDataStore.ExecuteNonQuery(builder);
+                _choiceValues.RemoveAll(c => c.ID == choiceIDToRemove);
             }
 
             public void RegisterInDB(VNDataStore defDatastore)
@@ -1061,6 +1061,8 @@ namespace CyneZo
                     // before enum values. Enum values keep their numeric IDs, while default names
                     // take the next free nID.
                     tbl.CopyFrom(tblDef);
+                    tbl.IDField = ChoiceTable.FLD_ID;
+                    tbl.NameField = ChoiceTable.FLD_NAME;
                     tbl.CreateInDB(dataStores.Get(tblDef.DSType));
                     tbl.RegisterInDB(dataStores.Get(tblDef.DSType));
 

@@ -202,20 +202,18 @@ namespace CyneZo
                     }
 
                     AddField("AlterTempField", dataType, dataSize);
-                    // The copy converts each value to the new type; a value that cannot convert
-                    // raises an error, the original column and its data stay, and the removed
-                    // indexes are not recreated.
+                    // The copy converts each value to the new type.
                     string sqlQuery = "UPDATE [" + QuoteName(_tableName) + "] SET [AlterTempField]=[" + QuoteName(fieldName) + "]";
                     _ds.ExecuteScalar(sqlQuery);
-                    // The indexes are recreated only when the drop succeeds; the rename result
-                    // decides the return value, but index creation does not.
+                    // The rename result decides the return value, but index creation does not.
                     if (DeleteField(fieldName))
                     {
                         fieldAltered = RenameField("AlterTempField", fieldName);
-                        foreach (var index in indexes)
-                        {
-                            CreateIndex(index);
-                        }
+                    }
+                    // The indexes are recreated on the column, altered or not.
+                    foreach (var index in indexes)
+                    {
+                        CreateIndex(index);
                     }
                 }
                 

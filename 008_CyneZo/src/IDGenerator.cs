@@ -172,7 +172,12 @@ namespace CyneZo
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // No ID could be taken: 0, which callers read as none.
+                MqEventLog.LogError(ex);
+                intNewID = 0;
+            }
 
             return intNewID;
         }

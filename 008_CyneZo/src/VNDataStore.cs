@@ -44,11 +44,11 @@ namespace CyneZo
                 // identifiers.
                 string SQL = " SELECT TOP 0 * INTO " + table + " FROM " + OriginalTable;
                 int lStatus;
+                LastErrorMessage = "";
                 lStatus = ExecuteNonQuery(SQL);
                 // ExecuteNonQuery returns 0 both on failure and when SELECT INTO copies no rows.
-                // TOP 0 copies none, so success is judged by a zero count. A logged failure also
-                // yields 0.
-                lRet = (lStatus == 0);
+                // TOP 0 copies none, so success is a zero count with no error recorded.
+                lRet = (lStatus == 0 && LastErrorMessage == "");
             }
             catch (Exception ex)
             {
@@ -387,14 +387,21 @@ namespace CyneZo
                     MqEventLog.LogError(ex);
                 }
                 // On a timeout the fill is retried once with three times the timeout, for example
-                // 30 s becoming 90 s. This retry runs inside the catch block, so an exception from
-                // it propagates to the caller. The connection must not be closed before the
-                // finally block.
+                // 30 s becoming 90 s. An error of the retry is logged as the first one was. The
+                // connection must not be closed before the finally block.
                 if (ex.Message.ToLower().Contains("timeout"))
                 {
                     MqEventLog.LogWarning("Increasing the timeout and trying again", MqEventLog.EventLogLevel.Minimal);
                     daMQAdapter.SelectCommand.CommandTimeout = VNDataStore.GetCommandTimeout() * 3;  
-                    daMQAdapter.Fill(dsMQData);
+                    try
+                    {
+                        daMQAdapter.Fill(dsMQData);
+                    }
+                    catch (Exception retryEx)
+                    {
+                        LastErrorMessage = retryEx.Message;
+                        MqEventLog.LogError(retryEx);
+                    }
                 }
                 
             }

@@ -24,6 +24,7 @@ namespace Census.Tests.CyneZoTests
                     (int)VNDataStore.DataStoreType.cenDef, ChoiceTable.FLD_SRC_TBL_NAME, name, def));
                 var loaded = new ChoiceTable(name, VNDataStore.DataStoreType.cenDef, stores);
                 Assert.Equal(new[] { "Green", "Red" }, loaded.GetChoices().Select(c => c.Name));
+                Assert.Equal(new[] { "Green", "Red" }, list.GetChoices().Select(c => c.Name));
 
                 int blue = list.AddChoiceToDB(" Blue ");
                 Assert.Equal(3, blue);
@@ -43,6 +44,7 @@ namespace Census.Tests.CyneZoTests
 
                 fresh.RemoveChoice(blue);
                 Assert.False(new ChoiceTable(name, VNDataStore.DataStoreType.cenDef, stores).ValueExists(blue));
+                Assert.False(fresh.ValueExists(blue));
 
                 // A field names its list; the definition registered above is found for it.
                 var field = new Field { ChoiceTable = name, ChoiceTable_DSType = VNDataStore.DataStoreType.cenDef, ChoiceTable_IDField = "nID", ChoiceTable_NameField = "tName", ChoiceTable_Where = "" };

@@ -44,6 +44,22 @@ namespace Census.Tests.CyneZoTests
                     IDsTableName = "tblNextID", IDsFieldName = "nID", IDsFilterWhere = filter
                 };
                 Assert.Equal(5, IDGenerator.GetNextID(nextMax, def));
+
+                // Counters that cannot be read give no ID, and no record is made with ID 0.
+                MqCenCore.MqCensusSessionCore session = MqCenCoreTests.SessionTests.LogOn("admin", "admin");
+                MqCenCore.VNProject project = session.Projects.Get(15);
+                VNDataStore projectDef = project.DataStore(VNDataStore.DataStoreType.cenDef);
+                projectDef.ExecuteNonQuery("RENAME TABLE [tblNextID] TO [tblNextIDAway]");
+                try
+                {
+                    Assert.Equal(0, project.Records.Create(project.FieldValuesToSave()));
+                    Assert.Null(project.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteScalar("SELECT [nID] FROM [tblDts] WHERE [nID]=0"));
+                }
+                finally
+                {
+                    projectDef.ExecuteNonQuery("RENAME TABLE [tblNextIDAway] TO [tblNextID]");
+                    session.CloseSession();
+                }
             }
             finally
             {

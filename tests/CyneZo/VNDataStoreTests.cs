@@ -26,6 +26,10 @@ namespace Census.Tests.CyneZoTests
                 }
 
                 Assert.Equal(4, (int)ds.ExecuteScalar("SELECT COUNT(*) FROM [" + table + "]"));
+                // A copy of the structure is made once; a second, onto the table it made, fails.
+                Assert.True(ds.CopyTableStructure(table, table + "c"));
+                Assert.False(ds.CopyTableStructure(table, table + "c"));
+                ds.ExecuteNonQuery("DROP TABLE [" + table + "c]");
                 var sql = new SQLStatementBuilder();
                 sql.Select("nID", table);
                 sql.Sort("nID");

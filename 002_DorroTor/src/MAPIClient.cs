@@ -266,10 +266,15 @@ namespace DorroTor
             {
                 if (mails != null && mails.Count > 0)
                 {
-                    // The same cast applies here. A failure on one mail stops the loop, and only
-                    // the mails converted before it are returned.
-                    foreach (MailItem mail in mails)
+                    // Items that are not mails (meeting requests, reports) are left out, so the
+                    // loop goes on past them.
+                    foreach (object item in mails)
                     {
+                        MailItem mail = item as MailItem;
+                        if (mail == null)
+                        {
+                            continue;
+                        }
                         MqUtilsNET.MqEventLog.LogInformation(mail.Subject);
                         MqUtilsNET.MqEventLog.LogInformation("Starting with:" + mail.Subject + "Contains attachment:" + mail.Attachments.Count);
                         // EntryID becomes the UID, which is what RemoveDuplicates checks on later
@@ -282,7 +287,7 @@ namespace DorroTor
                             BodyText = mail.Body,
                             CC = mail.CC,
                             EmailUTCDate = mail.ReceivedTime.ToUniversalTime(),
-                            From = mail.Sender.Address,
+                            From = mail.Sender?.Address,
                             MessageDate = mail.CreationTime,
                             UID = mail.EntryID,
                             Recipients = Getrecipents(mail.Recipients),

@@ -25,7 +25,9 @@ namespace DirectoryServicesAdapter
             }
             catch (Exception ex)
             {
+                // Logged, and passed on: the caller must know the password is not changed.
                 MqUtilsNET.MqEventLog.LogError(MqException.Wrap(ex));
+                throw;
             }
         }
 
@@ -195,7 +197,9 @@ namespace DirectoryServicesAdapter
             }
             catch (Exception ex)
             {
+                // Logged, and passed on: the caller must know the account is not made.
                 MqUtilsNET.MqEventLog.LogError(MqException.Wrap(ex));
+                throw;
             }
         }
 
@@ -279,7 +283,9 @@ namespace DirectoryServicesAdapter
             }
             catch (Exception ex)
             {
+                // Logged, and passed on: the caller must know the user is not moved.
                 MqUtilsNET.MqEventLog.LogError(MqException.Wrap(ex));
+                throw;
             }
         }
 

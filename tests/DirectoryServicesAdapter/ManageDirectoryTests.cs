@@ -200,13 +200,11 @@ namespace Census.Tests.DirectoryServicesAdapterTests
             const string nobody = "nobody";
             var logging = new Dictionary<string, Action>
             {
-                ["UpdateUserPassword"] = () => _directory.UpdateUserPassword(Domain, nobody, "x", Admin, AdminPass),
                 ["ExpireUserPassword"] = () => _directory.ExpireUserPassword(Domain, nobody, Admin, AdminPass),
                 ["UnlockUser"] = () => _directory.UnlockUser(Domain, nobody, Admin, AdminPass),
                 ["LockUser"] = () => _directory.LockUser(Domain, nobody, Admin, AdminPass),
                 ["EnableAccount"] = () => _directory.EnableAccount(Domain, nobody, Admin, AdminPass),
                 ["DisableAccount"] = () => _directory.DisableAccount(Domain, nobody, Admin, AdminPass),
-                ["ChangeUserOU"] = () => _directory.ChangeUserOU(Domain, nobody, "ou=Staff,dc=census,dc=example", Admin, AdminPass),
             };
             // Group changes, the home directory and deleting do nothing for a user that is not there.
             var quiet = new Dictionary<string, Action>
@@ -221,6 +219,19 @@ namespace Census.Tests.DirectoryServicesAdapterTests
                 int size = LogSize();
                 call.Value();
                 Assert.Equal((call.Key, logging.ContainsKey(call.Key) ? 1 : 0), (call.Key, Logged(call.Key, size)));
+            }
+            // A password, an account or a move that could not be made is logged and reported.
+            var reported = new Dictionary<string, Action>
+            {
+                ["UpdateUserPassword"] = () => _directory.UpdateUserPassword(Domain, nobody, "x", Admin, AdminPass),
+                ["ChangeUserOU"] = () => _directory.ChangeUserOU(Domain, nobody, "ou=Staff,dc=census,dc=example", Admin, AdminPass),
+                ["CreateUser"] = () => _directory.CreateUser(Domain, "ou=Staff,dc=census,dc=example", "ann", "Ann", "Again", "Tmp.Pass1", Admin, AdminPass),
+            };
+            foreach (var call in reported)
+            {
+                int size = LogSize();
+                Assert.ThrowsAny<Exception>(call.Value);
+                Assert.Equal((call.Key, 1), (call.Key, Logged(call.Key, size)));
             }
             Assert.False(_directory.IsUserExisting(Domain, nobody, Admin, AdminPass));
             Assert.False(_directory.IsUserGroupMember(Domain, nobody, "IT", Admin, AdminPass));

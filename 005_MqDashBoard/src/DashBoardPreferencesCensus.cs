@@ -108,7 +108,7 @@ namespace MqDashBoard
                                                      new XElement("TemplateWidget", w["bTemplateWidget"]),
                                                      new XElement("SubTitle", w["tSubTitle"]),
                                                      new XElement("QueryID", w["nQueryID"]),
-                                                     new XElement("SecondaryQueryID", w["nSecondaryQueryID"] ?? 0),
+                                                     new XElement("SecondaryQueryID", w["nSecondaryQueryID"] == DBNull.Value ? 0 : w["nSecondaryQueryID"]),
                                                      new XElement("FieldID", w["nFieldID"]),
                                                      new XElement("ViewID", w["nViewID"]));
 

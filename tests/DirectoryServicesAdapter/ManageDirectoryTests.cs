@@ -195,7 +195,7 @@ namespace Census.Tests.DirectoryServicesAdapterTests
         }
 
         [Fact]
-        public void AnUnknownUserIsLoggedOrIgnored()
+        public void WhatCannotBeDoneForAUserIsLoggedReportedOrIgnored()
         {
             const string nobody = "nobody";
             var logging = new Dictionary<string, Action>

@@ -1,8 +1,8 @@
 // The directory calls of 001 (DirectoryServicesAdapter) as its callers make them, against the local
 // slapd that stands in for Active Directory. For Mono's csharp shell, from the checkout:
 //   bash scripts/ldap.sh setup
-//   dotnet build 001_DirectoryServicesAdapter/DirectoryServicesAdapter.csproj -c Release -nologo -v q
-//   MONO_PATH=001_DirectoryServicesAdapter/bin/Release csharp -r:DirectoryServicesAdapter.dll examples/directory.cs
+//   dotnet build DirectoryServicesAdapter/DirectoryServicesAdapter.csproj -c Release -nologo -v q
+//   MONO_PATH=DirectoryServicesAdapter/bin/Release csharp -r:DirectoryServicesAdapter.dll examples/directory.cs
 // The domain names the directory server (host:port); the administrator is found as uid=Administrator.
 using DirectoryServicesAdapter;
 

@@ -9,7 +9,6 @@ namespace DorroTor
     using System.Collections.Generic;
     using System.IO;
     using System.Globalization;
-    using System.Runtime.InteropServices;
     using Exception = System.Exception;
 
     public partial class MAPIClient
@@ -36,24 +35,24 @@ namespace DorroTor
             var _emailsFound = new List<MqEMail>();
             if (_olParentFolder != null)
             {
-                string filter;
-                var stringFilter = filter = "";
+                string dateFilter;
+                var messageID = dateFilter = "";
                 if (!string.IsNullOrEmpty(_mailIntegration.LastProcessedEmailUID))
                 {
-                    stringFilter = _mailIntegration.LastProcessedEmailUID;
-                    MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.lastproccessed:" + stringFilter);
+                    messageID = _mailIntegration.LastProcessedEmailUID;
+                    MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.lastproccessed:" + messageID);
                 }
 
                 if (!string.IsNullOrEmpty(_mailIntegration.TimeStamp.ToString()))
                 {
-                    filter = _mailIntegration.TimeStamp.ToString();
-                    MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.date" + filter);
+                    dateFilter = _mailIntegration.TimeStamp.ToString();
+                    MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.date" + dateFilter);
                 }
 
                 try
                 {
                     MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.ReadMailbox");
-                    var mails = ReadMailBox(_olParentFolder, filter, stringFilter);
+                    var mails = ReadMailBox(_olParentFolder, dateFilter, messageID);
                     MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.RemoveDuplicate with " + mails.Count);
                     mails = RemoveDuplicates(mails);
                     MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.ProcessMails" + mails.Count);
@@ -71,7 +70,7 @@ namespace DorroTor
 
         public MAPIFolder GetMails()
         {
-            var olParentFolder = null as MAPIFolder;
+            MAPIFolder olParentFolder = null;
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Starting MAPI.GetMails");
@@ -91,11 +90,9 @@ namespace DorroTor
                 // 5000. The folder is opened afterwards even if the session is still offline.
                 while (_outlookNamespace.Offline && loop < WAIT)
                 {
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                        loop += 1000;
-                        MqUtilsNET.MqEventLog.LogWarning("Connection took long" + loop);
-                    }
+                    System.Threading.Thread.Sleep(1000);
+                    loop += 1000;
+                    MqUtilsNET.MqEventLog.LogWarning("Connection took long" + loop);
                 }
                 // Both the store and the folder are looked up by name. An unknown name throws, and
                 // the method returns null.
@@ -124,11 +121,9 @@ namespace DorroTor
                 int loop = 0;
                 while (_outlookNamespace.Offline && loop < WAIT)
                 {
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                        loop += 1000;
-                        MqUtilsNET.MqEventLog.LogWarning("Connection took long" + loop);
-                    }
+                    System.Threading.Thread.Sleep(1000);
+                    loop += 1000;
+                    MqUtilsNET.MqEventLog.LogWarning("Connection took long" + loop);
                 }
                 var inboxFolder = "INBOX";
                 olParentFolder = _outlookNamespace.Folders["testuser@mail.example"].Folders[inboxFolder];
@@ -162,7 +157,7 @@ namespace DorroTor
         private Microsoft.Office.Interop.Outlook.Items ReadMailBox(MAPIFolder olParentFolder, string dateFilter, string messageID)
         {
             MqUtilsNET.MqEventLog.LogInformation(string.Concat("Reading mailbox [", olParentFolder.ShowItemCount, "]"));
-            Microsoft.Office.Interop.Outlook.Items mail = null;
+            Microsoft.Office.Interop.Outlook.Items mails = null;
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation(string.Concat("Reading mailbox [", olParentFolder.FolderPath, "]"));
@@ -187,14 +182,14 @@ namespace DorroTor
                 {
                     // Restrict returns a filtered view of the folder, leaving the folder's
                     // contents unchanged.
-                    mail = olParentFolder.Items.Restrict(dateFilter);
+                    mails = olParentFolder.Items.Restrict(dateFilter);
                 }
                 else
                 {
-                    mail = olParentFolder.Items;
+                    mails = olParentFolder.Items;
                 }
 
-                MqUtilsNET.MqEventLog.LogInformation("No of Mails are: " + mail.Count);
+                MqUtilsNET.MqEventLog.LogInformation("No of Mails are: " + mails.Count);
             }
             catch (Exception ex)
             {
@@ -202,7 +197,7 @@ namespace DorroTor
             }
             // This is null when the lookup or the restriction threw. RemoveDuplicates then fails
             // on it and GetList logs the error.
-            return mail;
+            return mails;
         }
 
         private Microsoft.Office.Interop.Outlook.Items RemoveDuplicates(Microsoft.Office.Interop.Outlook.Items mails)
@@ -243,10 +238,10 @@ namespace DorroTor
                 {
                     // Each item is cast to MailItem. A non-mail item in the folder throws here,
                     // and the mails gathered up to that point are returned.
-                    string name = ((MailItem)mail).EntryID;
+                    string entryID = ((MailItem)mail).EntryID;
                     // Mails whose EntryID is already stored are dropped. This guards against
                     // messages the date filter lets through a second time.
-                    if (!_processedMessages.Contains(name))
+                    if (!_processedMessages.Contains(entryID))
                     {
                         nmails.Add(mail);
                     }
@@ -435,18 +430,18 @@ namespace DorroTor
 
         private string GetUniqueFileName(string attachmentsDir, string newName)
         {
-            string str = string.Empty;
+            string uniqueFileName = string.Empty;
             try
             {
-                str = MqUtilsNET.MqFileUtils.GetUniqueFileName(Path.Combine(attachmentsDir, newName));
+                uniqueFileName = MqUtilsNET.MqFileUtils.GetUniqueFileName(Path.Combine(attachmentsDir, newName));
             }
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex, logType: MqUtilsNET.MqEventLog.EventLogLevel.Error);
             }
 
-            MqUtilsNET.MqEventLog.LogInformation("new name:" + str);
-            return str;
+            MqUtilsNET.MqEventLog.LogInformation("new name:" + uniqueFileName);
+            return uniqueFileName;
         }
 
         private string RemoveUnvalidNames(string newName)
@@ -469,8 +464,7 @@ namespace DorroTor
             // The budget for the name is the limit minus the directory length. For example, with a
             // limit of 260 and a directory of 100 characters, the name may use 160.
             int currentDirLenght = attachmentsDir.Length;
-            String truncName = FileName;
-            truncName = MqUtils.ShortenFilenameToCharLimit(CenUtilsNETConstants.PATH_MAX_CHARACTER_LIMIT - currentDirLenght, truncName, reservedNamesRegularAttachments);
+            String truncName = MqUtils.ShortenFilenameToCharLimit(CenUtilsNETConstants.PATH_MAX_CHARACTER_LIMIT - currentDirLenght, FileName, reservedNamesRegularAttachments);
 
             // A shortened name not yet reserved is recorded, so a later attachment that shortens
             // to the same text gets a numeric suffix instead.

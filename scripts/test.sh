@@ -25,7 +25,7 @@ bash "$ROOT/scripts/google.sh" setup
 bash "$ROOT/scripts/microsoft.sh" setup
 bash "$ROOT/scripts/sources.sh" setup
 CENSUS_DASHBOARD_PORT=8081 bash "$ROOT/scripts/start-dashboard.sh" >/dev/null
-rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/003_DashEndpoint" "$ROOT/.run/dashboard-xml"
+rm -rf "$ROOT/.run/dashboard-xml" && cp -r "$ROOT/DashEndpoint" "$ROOT/.run/dashboard-xml"
 sed -i 's|<value>Census</value>|<value>XML</value>|' "$ROOT/.run/dashboard-xml/Web.config"
 bash "$ROOT/scripts/web.sh" start dashboard-xml "$ROOT/.run/dashboard-xml" / 8082 >/dev/null
 CENSUS_CONNECT_PORT=8080 bash "$ROOT/scripts/start-connect.sh" >/dev/null

@@ -186,10 +186,10 @@ namespace DashEndpoint
                 // Parsing through DashBoardLayout and writing back its own output stores the
                 // string in the layout's form rather than verbatim.
                 var Layout = new DashBoardLayout(SettingsString);
-                var string1 = Layout.GetSettingsString();
+                var layoutSettings = Layout.GetSettingsString();
 
                 var Preferences = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));                
-                Preferences.SetSettingsString(string1);
+                Preferences.SetSettingsString(layoutSettings);
             }
 
             catch (Exception ex)

@@ -1,8 +1,8 @@
 // The HR/IT action executor (004 MqHRITActionExec) called as the product's application and its
 // service call it, on the sample installation. For Mono's csharp shell, from the checkout:
 //   bash scripts/db.sh setup && bash scripts/ldap.sh setup
-//   dotnet build 004_MqHRITActionExec/MqHRITActionExec.csproj -c Release -nologo -v q
-//   MONO_PATH=004_MqHRITActionExec/bin/Release csharp -r:CyneZo.dll -r:MqCenCore.dll -r:MqDBTools404.dll -r:MqHRITActionExec.dll examples/actions.cs
+//   dotnet build MqHRITActionExec/MqHRITActionExec.csproj -c Release -nologo -v q
+//   MONO_PATH=MqHRITActionExec/bin/Release csharp -r:CyneZo.dll -r:MqCenCore.dll -r:MqDBTools404.dll -r:MqHRITActionExec.dll examples/actions.cs
 using MqCenCore;
 using MqHRITActionExec;
 

@@ -22,29 +22,29 @@ namespace MqHRITActionExec
     {
       // Day and month are not zero-padded, e.g. 5 March 2024 gives "5_3_2024.log".
       string name = DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log";
-      string text = "";
-      string text2 = mInstallPath;
-      if (text2 == "")
+      string log = "";
+      string logPath = mInstallPath;
+      if (logPath == "")
       {
-        text2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
       }
-      text2 = Path.Combine(text2, "ActionExecLogs");
-      if (!Directory.Exists(text2))
+      logPath = Path.Combine(logPath, "ActionExecLogs");
+      if (!Directory.Exists(logPath))
       {
-        Directory.CreateDirectory(text2);
+        Directory.CreateDirectory(logPath);
       }
-      text2 = Path.Combine(text2, name);
+      logPath = Path.Combine(logPath, name);
       MqUtilsNET.MqEventLog.LogInformation("Logging to file:" + name);
-      if (File.Exists(text2))
+      if (File.Exists(logPath))
       {
-        StreamReader streamReader = new StreamReader(text2);
-        text = streamReader.ReadToEnd();
+        StreamReader streamReader = new StreamReader(logPath);
+        log = streamReader.ReadToEnd();
         streamReader.Close();
       }
       // The whole file is read and rewritten for each entry, so the cost grows with the size of
       // the day's log.
-      text = text + Environment.NewLine + DateTime.Now + "   -   " + msg;
-      File.WriteAllText(text2, text);
+      log = log + Environment.NewLine + DateTime.Now + "   -   " + msg;
+      File.WriteAllText(logPath, log);
     }
   }
 }

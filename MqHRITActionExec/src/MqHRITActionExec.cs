@@ -180,10 +180,10 @@ namespace MqHRITActionExec
                   // when no other active job of the employee shares that same value.
                   for (int i = jobFields.GetLowerBound(0); i <= jobFields.GetUpperBound(0); i++)
                   {
-                    int jobTitle = VNDataRow.GetL(dataRow, jobFields[i]);
-                    if (!EmployeeHasOtherJobsSameRole(empID, jobTitle, jobFields[i], usersDB, session))
+                    int roleID = VNDataRow.GetL(dataRow, jobFields[i]);
+                    if (!EmployeeHasOtherJobsSameRole(empID, roleID, jobFields[i], usersDB, session))
                     {
-                      TerminateJobResources(resourcesDat, actionsDat, empID, jobTitle, session);
+                      TerminateJobResources(resourcesDat, actionsDat, empID, roleID, session);
                     }
                   }
                 }

@@ -325,31 +325,31 @@ namespace MqHRITActionExec
             bool bAnyApprovers = false;
             try
             {
-                CyneZo.DeclaredDtsField allocationFld = null;
+                CyneZo.DeclaredDtsField approversFld = null;
                 CyneZo.DeclaredDtsField neededFld = null;
                 CyneZo.DeclaredDtsField actionVotersFld = null;
 
                 switch (approvalLevel)
                 {
                     case 1:
-                        allocationFld = Asset.DtsFields.Asset_Request_Level_1_Approvers;
+                        approversFld = Asset.DtsFields.Asset_Request_Level_1_Approvers;
                         neededFld = Asset.DtsFields.No_Approval_Needed_Level_1;
                         actionVotersFld = VNAction.DtsFields.Voters_ID1;
                         break;
                     case 2:
-                        allocationFld = Asset.DtsFields.Asset_Request_Level_2_Approvers;
+                        approversFld = Asset.DtsFields.Asset_Request_Level_2_Approvers;
                         neededFld = Asset.DtsFields.No_Approval_Needed_Level_2;
                         actionVotersFld = VNAction.DtsFields.Voters_ID2;
                         break;
                     case 3:
-                        allocationFld = Asset.DtsFields.Asset_Request_Level_3_Approvers;
+                        approversFld = Asset.DtsFields.Asset_Request_Level_3_Approvers;
                         neededFld = Asset.DtsFields.No_Approval_Needed_Level_3;
                         actionVotersFld = VNAction.DtsFields.Voters_ID3;
                         break;
                 }
 
                 string approvers;
-                approvers = assetTypeFldVals.GetValueS(allocationFld);
+                approvers = assetTypeFldVals.GetValueS(approversFld);
                 if (!string.IsNullOrEmpty(approvers))
                 {
                     string noApprovalNeeded = assetTypeFldVals.GetValueS(neededFld);
@@ -448,12 +448,12 @@ namespace MqHRITActionExec
                     fieldVals.Add(VNAction.DtsFields.Submitter, iRequestor);
                 }
 
-                int iTemp = vals.GetValueL(Asset.DtsFields.Allocated_To_Person);
-                if (iTemp > 0)
+                int iAllocatedTo = vals.GetValueL(Asset.DtsFields.Allocated_To_Person);
+                if (iAllocatedTo > 0)
                 {
-                    iRequestedFor = iTemp;
-                    fieldVals.Add(VNAction.DtsFields.RequestedAssetOwner, iTemp);
-                    fieldVals.Add(VNAction.DtsFields.EmployeeID, iTemp);
+                    iRequestedFor = iAllocatedTo;
+                    fieldVals.Add(VNAction.DtsFields.RequestedAssetOwner, iAllocatedTo);
+                    fieldVals.Add(VNAction.DtsFields.EmployeeID, iAllocatedTo);
                 }
 
             }
@@ -510,8 +510,7 @@ namespace MqHRITActionExec
                 bool bRet = false;
                 if ((iEmployeeID > 0) && (sGroups != ""))
                 {
-                    MqCenInt.IMqGroupMgr grpMgr;
-                    grpMgr = (MqCenInt.IMqGroupMgr)new MqCenX20.CMqGroupMgr();
+                    MqCenInt.IMqGroupMgr grpMgr = new MqCenX20.CMqGroupMgr();
                     grpMgr.Initialize(_session.DataStore(VNDataStore.DataStoreType.dsCensus).MQDataStore);
                     object[] groups = grpMgr.GetGroups(false, iEmployeeID);
                     foreach (string g in sGroups.Split(';'))
@@ -555,8 +554,8 @@ namespace MqHRITActionExec
                             actRec.Status == StatusApprovedCreateWithOwnerAssigned)
                         {
                             var allocator = new AssetAllocator(censusProj);
-                            var Record = new Asset(censusProj, actRec.AssetRequestID);
-                            int allocatedAssetID = allocator.ProcessRequestedAsset(Record);
+                            var requestedAsset = new Asset(censusProj, actRec.AssetRequestID);
+                            int allocatedAssetID = allocator.ProcessRequestedAsset(requestedAsset);
                             MqEventLog.LogInformation("allocatedAssetID=" + allocatedAssetID);
                             // An ID of 0 or less leaves the action pending, so it is retried on
                             // the next run.

@@ -20,17 +20,17 @@ namespace MqDashBoard
             {
                 if (row.ItemArray.Count() == 2 && !string.IsNullOrWhiteSpace(row[0].ToString()))
                 {
-                    XElement XData1 = new XElement("Item",
+                    XElement XItem = new XElement("Item",
                         new XElement("Value", row[1]),
                         new XElement("Field", row[0]));
-                    XData.Add(XData1);
+                    XData.Add(XItem);
                 }
                 if (row.ItemArray.Count() == 1)
                 {
-                    XElement XData1 = new XElement("Item",
+                    XElement XItem = new XElement("Item",
                         new XElement("Value", row[0])
                         );
-                    XData.Add(XData1);
+                    XData.Add(XItem);
                 }
             }
             return XData;

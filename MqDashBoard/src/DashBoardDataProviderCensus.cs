@@ -58,12 +58,12 @@ namespace MqDashBoard
             // Each project name argument may be a VIEWID reference, so it is resolved to a real
             // project name before the project is opened.
             VNProject project = _session.OpenProject(ProjectName, false);
-            MqQueryEngine mstrQueryEngine = new MqQueryEngine(project);
+            MqQueryEngine queryEngine = new MqQueryEngine(project);
 
             int[] iFieldIDs = new int[1] { GroupByFieldID };
             // The query is grouped by one field, so each row is expected to hold the field text
             // and its count, which GetXMLFromDataSet turns into Field/Value.
-            DataSet dsMainCount = mstrQueryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.DataEntry);
+            DataSet dsMainCount = queryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.DataEntry);
 
             XElement XData = DashBoardQueryHelper.GetXMLFromDataSet(dsMainCount);
 
@@ -112,9 +112,8 @@ namespace MqDashBoard
             int[] iFieldIDs = new int[1] { 0 };
 
             VNProject project = _session.OpenProject(ProjectName, false);
-            MqQueryEngine mstrQueryEngine = new MqQueryEngine(project);
-            DataSet dsMainCount = new DataSet();
-            dsMainCount = mstrQueryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.DataText);
+            MqQueryEngine queryEngine = new MqQueryEngine(project);
+            DataSet dsMainCount = queryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.DataText);
 
             XElement XData = DashBoardQueryHelper.GetXMLFromDataSet(dsMainCount);
 
@@ -136,9 +135,9 @@ namespace MqDashBoard
                 int[] iFieldIDs = new int[1] { 0 };
 
                 VNProject project = _session.OpenProject(ProjectName, false);
-                MqQueryEngine mstrQueryEngine = new MqQueryEngine(project);
+                MqQueryEngine queryEngine = new MqQueryEngine(project);
                 dsCount = new DataSet();
-                dsCount = mstrQueryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.Count);
+                dsCount = queryEngine.GetQueryDataSet(QueryID, iFieldIDs, QueryStyle.Count);
 
                 // The project is closed only on success, and this is the only method here that
                 // closes it.

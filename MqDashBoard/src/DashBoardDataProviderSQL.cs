@@ -69,7 +69,6 @@ namespace MqDashBoard
             OleDbConnection conn = new OleDbConnection(ConnectionString);
             try
             {
-                OleDbDataAdapter adapter = new OleDbDataAdapter(SQLQuery, conn);
                 conn.Open();
                 OleDbCommand command = new OleDbCommand(SQLQuery, conn);
                 return command.ExecuteScalar();
@@ -87,9 +86,9 @@ namespace MqDashBoard
         {
             OleDbConnection conn = new OleDbConnection(ConnectionString);
             OleDbDataAdapter adapter = new OleDbDataAdapter(SQLQuery, conn);
-            DataSet dataSet1 = new DataSet();
-            adapter.Fill(dataSet1);
-            return dataSet1;
+            DataSet dataSet = new DataSet();
+            adapter.Fill(dataSet);
+            return dataSet;
         }
     }
 }

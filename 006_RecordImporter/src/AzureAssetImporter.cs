@@ -20,8 +20,7 @@ namespace RecordImporter
             _importRule = importRule;
             // A separate rule built only from the session is used to clear the logger before any
             // import runs, so each importer starts with an empty log.
-            var ruleLogger = new ImportRule(_session);
-            ruleLogger.Logger.Clear();
+            new ImportRule(_session).Logger.Clear();
         }
 
         public void ImportDevices(AzureConnector connector)

@@ -45,15 +45,14 @@ namespace RecordImporter
             IGraphServiceDevicesCollectionPage returnValue = null;
             try
             {
-                var devices1 = _graphSvcClient.Devices;
-                var request = devices1.Request();
-                Task<IGraphServiceDevicesCollectionPage> request2 = request.GetAsync();
-                WaitForTask(request2);
+                var request = _graphSvcClient.Devices.Request();
+                Task<IGraphServiceDevicesCollectionPage> pageTask = request.GetAsync();
+                WaitForTask(pageTask);
                 // The result is used only when the task finished successfully; a timed-out or
                 // faulted task leaves the return value null.
-                if (request2.Status == TaskStatus.RanToCompletion)
+                if (pageTask.Status == TaskStatus.RanToCompletion)
                 {
-                    IGraphServiceDevicesCollectionPage azureDevices = request2.Result;
+                    IGraphServiceDevicesCollectionPage azureDevices = pageTask.Result;
                     _rule.Logger.LogInformation($"Azure/Entra devices #:{azureDevices.Count}", MqEventLog.EventLogLevel.LOG_HIGH);
                     if(azureDevices !=null)
                     {
@@ -82,8 +81,7 @@ namespace RecordImporter
                     if(_csc == null)
                     {
                         MqEventLog.LogInformation($"Starting with the Tennant:{_rule.TenantID} clientID:{_rule.ClientID}");
-                        ClientSecretCredential clientSecretCredential = null;
-                        clientSecretCredential = new ClientSecretCredential(
+                        ClientSecretCredential clientSecretCredential = new ClientSecretCredential(
                             _rule.TenantID,
                             _rule.ClientID,
                             _rule.SecretKey);
@@ -145,15 +143,14 @@ namespace RecordImporter
             IGraphServiceGroupsCollectionPage returnValue = null;
             try
             {
-                var groups1 = _graphSvcClient.Groups;
                 // Single quotes are doubled to escape them in the OData string literal, so a name
                 // like O'Brien becomes 'O''Brien' and does not break the filter.
-                var request = groups1.Request().Filter("displayName eq '" + mappedUserGroup.ExternalName?.Replace("'", "''") + "'");
-                Task<IGraphServiceGroupsCollectionPage> request2 = request.GetAsync();
-                WaitForTask(request2);
-                if (request2.Status == TaskStatus.RanToCompletion)
+                var request = _graphSvcClient.Groups.Request().Filter("displayName eq '" + mappedUserGroup.ExternalName?.Replace("'", "''") + "'");
+                Task<IGraphServiceGroupsCollectionPage> pageTask = request.GetAsync();
+                WaitForTask(pageTask);
+                if (pageTask.Status == TaskStatus.RanToCompletion)
                 {
-                    IGraphServiceGroupsCollectionPage azureGroups = request2.Result;
+                    IGraphServiceGroupsCollectionPage azureGroups = pageTask.Result;
                     userImportRule.ImpRuleDefinition.Logger.LogInformation($"Azure/Entra devices #:{azureGroups.Count}", MqEventLog.EventLogLevel.LOG_HIGH);
                     if (azureGroups != null)
                     {
@@ -173,16 +170,14 @@ namespace RecordImporter
             IDeviceManagementManagedDevicesCollectionPage returnValue = null;
             try
             {
-                var devices1 = _graphSvcClient.DeviceManagement;
-
                 // Only the first page of up to 100 devices is requested; following pages are not
                 // fetched here.
-                var request = devices1.ManagedDevices.Request().Top(100);
-                Task<IDeviceManagementManagedDevicesCollectionPage> request2 = request.GetAsync();
-                WaitForTask(request2);
-                if (request2.Status == TaskStatus.RanToCompletion)
+                var request = _graphSvcClient.DeviceManagement.ManagedDevices.Request().Top(100);
+                Task<IDeviceManagementManagedDevicesCollectionPage> pageTask = request.GetAsync();
+                WaitForTask(pageTask);
+                if (pageTask.Status == TaskStatus.RanToCompletion)
                 {
-                    IDeviceManagementManagedDevicesCollectionPage intuneDevices = request2.Result;
+                    IDeviceManagementManagedDevicesCollectionPage intuneDevices = pageTask.Result;
                     _rule.Logger.LogInformation($"Intune devices #:{intuneDevices.Count}", MqEventLog.EventLogLevel.LOG_HIGH);
                     if (intuneDevices != null)
                     {

@@ -66,7 +66,7 @@ namespace RecordImporter
             }
         }
 
-        private void SetActivesTimes(Device assetSrc, AssetBase assetToImport)
+        private void SetActiveTimes(Device assetSrc, AssetBase assetToImport)
         {
             try
             {
@@ -84,7 +84,7 @@ namespace RecordImporter
         /// Unknown keys and null values are skipped, and a throw in one key stops the rest of the
         /// loop but not the device import.
         /// </summary>
-        private void SetAddtionalData(Device assetSrc, AssetBase assetToImport)
+        private void SetAdditionalData(Device assetSrc, AssetBase assetToImport)
         {
             try
             {
@@ -273,7 +273,7 @@ namespace RecordImporter
                     targetObject.AdditionalData.Add(Asset.DtsFields.ComputerName, assetSrc.DeviceId);
                     if (assetSrc.AdditionalData != null)
                     {
-                        SetAddtionalData(assetSrc, targetObject);
+                        SetAdditionalData(assetSrc, targetObject);
                     }
                     if (assetSrc.ApproximateLastSignInDateTime != null)
                     {
@@ -297,7 +297,7 @@ namespace RecordImporter
                     {
                         SetUsers(assetSrc, targetObject);
                     }
-                    SetActivesTimes(assetSrc, targetObject);
+                    SetActiveTimes(assetSrc, targetObject);
 
                     // Returns true even if some helpers failed, because each one logs and swallows
                     // its own errors.

@@ -58,24 +58,24 @@ namespace RecordImporter
                         {
                             break;
                         }
-                        IList<DirectoryObject> b = dObjects;
+                        IList<DirectoryObject> members = dObjects;
                         // A fresh converter is bound to this group, so the organisation fallback
                         // uses this group's name.
                         _importUserRule.CustomConverter = new AzureUserDataConverter(_session, _graphSvcClient, _importUserRule.ImpRuleDefinition, group);
 
                         // Every user on the page is also assigned to addToInternalGroup.
-                        _importUserRule.SyncPage(b,new[]{ addToInternalGroup });
+                        _importUserRule.SyncPage(members,new[]{ addToInternalGroup });
                         bool moreToImport = false;
                         if (dObjects.NextPageRequest!=null)
                         {
                             _importUserRule.ImpRuleDefinition.Logger.LogInformation("There are more users to import from " + group.DisplayName, MqEventLog.EventLogLevel.Info);
-                            var membersTask2 = dObjects.NextPageRequest.GetAsync();
-                            _connector.WaitForTask(membersTask2);
+                            var nextPageTask = dObjects.NextPageRequest.GetAsync();
+                            _connector.WaitForTask(nextPageTask);
                             // If fetching the next page does not complete, moreToImport stays
                             // false and the remaining pages are skipped without an error entry.
-                            if (membersTask2.Status == TaskStatus.RanToCompletion)
+                            if (nextPageTask.Status == TaskStatus.RanToCompletion)
                             {
-                                dObjects = membersTask2.Result;
+                                dObjects = nextPageTask.Result;
                                 moreToImport = true;
                             }
                         }

@@ -33,7 +33,7 @@ namespace RecordImporter
         /// Every Azure asset rule, enabled or not, loaded once at construction; Sync filters them
         /// each time it runs.
         /// </summary>
-        private readonly List<ImportRule> _mIntegr;
+        private readonly List<ImportRule> _rules;
         private readonly MqCensusSessionCore _session;
 
         public AzureImporter(MqCensusSessionCore session)
@@ -42,14 +42,14 @@ namespace RecordImporter
             // Sets the TLS versions for the whole process, not just this importer, since
             // ServicePointManager is global.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            _mIntegr = ImportRuleCollection.Load(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Azure, session);
+            _rules = ImportRuleCollection.Load(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Azure, session);
         }
 
         /// <summary>
         ///     Fetch asset import rules.
         /// </summary>
         /// <returns></returns>
-        public List<ImportRule> GetImportList() => _mIntegr;
+        public List<ImportRule> GetImportList() => _rules;
 
 
 
@@ -71,9 +71,8 @@ namespace RecordImporter
                 {
                     //iterate kvp of azure extensions from AzureAD
                     if (values.Value == null) continue;
-                    var dtsDb = values.Key;
                     var dtsValue = values.Value;
-                    // Every non-null extension value goes to the Notes field; the key is read but
+                    // Every non-null extension value goes to the Notes field; the key is
                     // not stored, so the values cannot be told apart by name.
                     assetToImport.AdditionalData.Add(Asset.DtsFields.Notes, dtsValue, "");
                 }
@@ -161,11 +160,11 @@ namespace RecordImporter
             try
             {
                 rule.InitializeImport();
-                var impMessage = _session.Projects.Get(VNProject.ProjTemplate.Preferences)
+                var logField = _session.Projects.Get(VNProject.ProjTemplate.Preferences)
                     .Fields.GetField(ConfigurationItem.DtsFields.Log);
 
                 //CLEAN LOGGER for imports as each additional rule creates a different import log
-                rule.DtsRecord.UpdateField(impMessage.ID, string.Empty);
+                rule.DtsRecord.UpdateField(logField.ID, string.Empty);
 
                 var userImpRule = new UserImportRule(_session, rule);
                 rule.Logger.LogInformation("Staring User Import.");
@@ -177,9 +176,7 @@ namespace RecordImporter
                                            " \n serviceURL:" + rule.ServiceURL +
                                            " \ntennantiD" + rule.TenantID, MqEventLog.EventLogLevel.Highest);
 
-                GraphServiceClient graphSvcClient = null;
-                
-                graphSvcClient = this.connector.GetGraphClient();
+                GraphServiceClient graphSvcClient = this.connector.GetGraphClient();
 
                 try
                 {
@@ -208,14 +205,13 @@ namespace RecordImporter
         /// </summary>
         public void Sync()
         {
-            foreach (var rule in _mIntegr)
+            foreach (var rule in _rules)
             {
                 if (!rule.Enabled) continue;
                 var sTask = rule.GetScheduledTask();
                 if (sTask == null) continue;
                 if (!sTask.IsTimeToRun()) continue;
-                var vApiClient = new VIZORWebAPIClient(_session, "");
-                var ret = vApiClient.syncMS(false);
+                new VIZORWebAPIClient(_session, "").syncMS(false);
                 sTask.FinishRun();
             }
         }
@@ -306,20 +302,20 @@ namespace RecordImporter
         /// Tries keys from most to least specific: external ID, email, logon name, then any key. A
         /// throw partway through returns null, not the match so far.
         /// </summary>
-        private static UserAccount GetAccount(string User, UserAccountCollection uac)
+        private static UserAccount GetAccount(string user, UserAccountCollection uac)
         {
             UserAccount macc = null;
             try
             {
-                macc = uac.FirstWithExternalID(User);
+                macc = uac.FirstWithExternalID(user);
 
                 // if no account could be found , ie orphaned account not found in uac
-                if (macc == null) macc = uac.FirstWithEmail(User);
+                if (macc == null) macc = uac.FirstWithEmail(user);
 
                 // if no account could be found with email check the logon user
-                if (macc == null) macc = uac.FirstWithLogonName(User);
+                if (macc == null) macc = uac.FirstWithLogonName(user);
 
-                if (macc == null) macc = uac.FirstWithAnyKey(User);
+                if (macc == null) macc = uac.FirstWithAnyKey(user);
             }
             catch (Exception ex)
             {

@@ -48,7 +48,7 @@ namespace RecordImporter
                     // throws on a duplicate key.
                     if (assetSrc.AdditionalData != null)
                     {   // here, only ExtensionAttributes are found in regular MqCenCore.DConnect.AssetField columns :
-                        SetAddtionalData(assetSrc, targetObject);
+                        SetAdditionalData(assetSrc, targetObject);
                     }
 
                     // ExternalID is taken from the Azure AD device id, while GetCommonID uses the
@@ -94,8 +94,8 @@ namespace RecordImporter
                     if (assetSrc.PhysicalMemoryInBytes != null)
                     {
                         // For example, 17179869184 bytes gives 16.0 GB.
-                        var physicalMemoryInBytes = ConvertToGB((long)assetSrc.PhysicalMemoryInBytes); /* GB RAM */
-                        targetObject.AdditionalData.Add(Asset.DtsFields.Memory, physicalMemoryInBytes);
+                        var memoryInGB = ConvertToGB((long)assetSrc.PhysicalMemoryInBytes); /* GB RAM */
+                        targetObject.AdditionalData.Add(Asset.DtsFields.Memory, memoryInGB);
                     }
 
 
@@ -110,7 +110,7 @@ namespace RecordImporter
                     // This runs last because it dereferences LastSyncDateTime.Value and
                     // EnrolledDateTime.Value. A null there throws, is caught below, and the method
                     // returns false after all earlier fields have already been filled.
-                    SetActivesTimes(assetSrc, targetObject);
+                    SetActiveTimes(assetSrc, targetObject);
 
 
 
@@ -156,15 +156,15 @@ namespace RecordImporter
                 {
                     // The cast requires the concrete Graph page type. Any other implementation
                     // throws and is logged, and the method returns false.
-                    DeviceManagementManagedDevicesCollectionPage param22 = (DeviceManagementManagedDevicesCollectionPage)param2;
+                    DeviceManagementManagedDevicesCollectionPage page = (DeviceManagementManagedDevicesCollectionPage)param2;
 
-                    nextPageToImport = param22.CurrentPage;
+                    nextPageToImport = page.CurrentPage;
 
                     if (nextPageToImport != null)
                     {
                         // The serial number of the last device is read with Count - 1. An empty
                         // CurrentPage throws here, so the method returns false.
-                        _importRule.Logger.LogInformation("GetPageToImport, SN of next page:" + param22.CurrentPage[param22.CurrentPage.Count - 1].SerialNumber, MqEventLog.EventLogLevel.LogAlways);
+                        _importRule.Logger.LogInformation("GetPageToImport, SN of next page:" + page.CurrentPage[page.CurrentPage.Count - 1].SerialNumber, MqEventLog.EventLogLevel.LogAlways);
 
                         succeed = true;
                     }
@@ -284,41 +284,41 @@ namespace RecordImporter
         {
             try
             {
-                var EnabledFeat = assetSrc.ConfigurationManagerClientEnabledFeatures;
+                var enabledFeatures = assetSrc.ConfigurationManagerClientEnabledFeatures;
                 var sb = new StringBuilder();
-                if (EnabledFeat != null)
+                if (enabledFeatures != null)
                 {
-                    if (EnabledFeat.Inventory != null)
+                    if (enabledFeatures.Inventory != null)
                     {
                         // Each enabled-feature value is written as its nullable bool text and
                         // followed by a trailing comma. Features that are null are skipped
                         // altogether.
-                        sb.Append("\nIntune inventory is active:" + EnabledFeat.Inventory);
+                        sb.Append("\nIntune inventory is active:" + enabledFeatures.Inventory);
                         sb.Append(",");
                     }
-                    if (EnabledFeat.ModernApps != null)
+                    if (enabledFeatures.ModernApps != null)
                     {
-                        sb.Append("\nIntune modern application is active:" + EnabledFeat.ModernApps);
+                        sb.Append("\nIntune modern application is active:" + enabledFeatures.ModernApps);
                         sb.Append(",");
                     }
-                    if (EnabledFeat.ResourceAccess != null)
+                    if (enabledFeatures.ResourceAccess != null)
                     {
-                        sb.Append("\nIntune resource access  is active:" + EnabledFeat.ResourceAccess);
+                        sb.Append("\nIntune resource access  is active:" + enabledFeatures.ResourceAccess);
                         sb.Append(",");
                     }
-                    if (EnabledFeat.DeviceConfiguration != null)
+                    if (enabledFeatures.DeviceConfiguration != null)
                     {
-                        sb.Append("\nIntune device configuration is active:" + EnabledFeat.DeviceConfiguration);
+                        sb.Append("\nIntune device configuration is active:" + enabledFeatures.DeviceConfiguration);
                         sb.Append(",");
                     }
-                    if (EnabledFeat.CompliancePolicy != null)
+                    if (enabledFeatures.CompliancePolicy != null)
                     {
-                        sb.Append("\nIntune compliance policy is active:" + EnabledFeat.CompliancePolicy);
+                        sb.Append("\nIntune compliance policy is active:" + enabledFeatures.CompliancePolicy);
                         sb.Append(",");
                     }
-                    if (EnabledFeat.WindowsUpdateForBusiness != null)
+                    if (enabledFeatures.WindowsUpdateForBusiness != null)
                     {
-                        sb.Append("\nIntune Windows Update for Business is active:" + EnabledFeat.WindowsUpdateForBusiness);
+                        sb.Append("\nIntune Windows Update for Business is active:" + enabledFeatures.WindowsUpdateForBusiness);
                         sb.Append(",");
                     }
                     // This runs whenever the features object exists, even if every flag is null.
@@ -378,7 +378,7 @@ namespace RecordImporter
         /// </summary>
         /// <param name="assetSrc"></param>
         /// <param name="assetToImport"></param>
-        private void SetActivesTimes(ManagedDevice assetSrc, AssetBase assetToImport)
+        private void SetActiveTimes(ManagedDevice assetSrc, AssetBase assetToImport)
         {
             DateTime dt = assetSrc.LastSyncDateTime.Value.DateTime;
             assetToImport.AdditionalData.Add(Asset.DtsFields.ActiveTimes, dt);
@@ -393,7 +393,7 @@ namespace RecordImporter
         /// </summary>
         /// <param name="assetSrc"></param>
         /// <param name="assetToImport"></param>
-        private void SetAddtionalData(ManagedDevice assetSrc, AssetBase assetToImport)
+        private void SetAdditionalData(ManagedDevice assetSrc, AssetBase assetToImport)
         {
             try
             {
@@ -533,20 +533,20 @@ namespace RecordImporter
 
                 if (!String.IsNullOrEmpty(assetSrc.Model))
                 {
-                    assetToImport.AssetType = (int)assetMaintenance.GetAssetType(assetSrc.Model);
+                    assetToImport.AssetType = assetMaintenance.GetAssetType(assetSrc.Model);
                     return;
 
                 }
 
                 if (!String.IsNullOrEmpty(assetSrc.DeviceName))
                 {
-                    assetToImport.AssetType = (int)assetMaintenance.GetAssetType(assetSrc.DeviceName);
+                    assetToImport.AssetType = assetMaintenance.GetAssetType(assetSrc.DeviceName);
                     return;
                 }
 
                 if (!String.IsNullOrEmpty(assetSrc.DeviceCategoryDisplayName))
                 {
-                    assetToImport.AssetType = (int)assetMaintenance.GetAssetType(assetSrc.DeviceCategoryDisplayName);
+                    assetToImport.AssetType = assetMaintenance.GetAssetType(assetSrc.DeviceCategoryDisplayName);
                     return;
                 }
             }

@@ -263,17 +263,17 @@ namespace RecordImporter
                     }
                     if (strVal != "")
                     {
-                        OrganizationCollection OuList = new OrganizationCollection(_session);
+                        OrganizationCollection organizations = new OrganizationCollection(_session);
 
-                        if (!OuList.Exists(strVal))
+                        if (!organizations.Exists(strVal))
                         {
-                            UserAccountBase newOU = new UserAccountBase()
+                            UserAccountBase newOrganization = new UserAccountBase()
                             {
                                 Name = strVal
                             };
                             // Only a newly created organisation is replaced by its ID as text. An
                             // existing one stays as its name.
-                            strVal = OuList.Create(newOU).ToString();
+                            strVal = organizations.Create(newOrganization).ToString();
                         }
                     }
                     record.VNDataRow.DataRow[mappedField.ExternalFieldName] = strVal;
@@ -333,7 +333,7 @@ namespace RecordImporter
                     {
                         String supervisor = "";
                         string userEmail = MqCenUtils.IfNull(record.VNDataRow.DataRow[externalID.ExternalFieldName]);
-                        User man = null;
+                        User manager = null;
                         if (userEmail != "")
                         {
                             try
@@ -347,15 +347,15 @@ namespace RecordImporter
                                     msTimeOut += AzureConnector.Max_Waiting / 10;
                                     t.Wait(AzureConnector.Max_Waiting / 10);
                                 }
-                                // A request that faulted or has not finished leaves man null, so
+                                // A request that faulted or has not finished leaves manager null, so
                                 // the field is left unchanged.
                                 if (t.Status == TaskStatus.RanToCompletion)
                                 {
-                                    man = (User)t.Result;
+                                    manager = (User)t.Result;
                                 }
-                                if (man != null)
+                                if (manager != null)
                                 {
-                                    supervisor = man.DisplayName;
+                                    supervisor = manager.DisplayName;
                                 }
                             }
                             catch

@@ -109,16 +109,16 @@ namespace RecordImporter
                     // Columns come from the runtime type of the first element. Every later object
                     // is read with these PropertyInfos, so a differently typed element makes
                     // GetValue throw, and that is only logged per property.
-                    PropertyInfo[] _objProps = sourceCollectionObjects[0].GetType().GetProperties();
+                    PropertyInfo[] objProps = sourceCollectionObjects[0].GetType().GetProperties();
 					// Column order is additional fields, then the converter's required mapped
 					// fields, then tSID, then the properties. A repeated name makes Append throw,
 					// so rs comes back null.
-					rs = CreateRSToSave(_objProps, additionalFields);
+					rs = CreateRSToSave(objProps, additionalFields);
 
 					foreach (T obj in sourceCollectionObjects)
 					{
                         ConvertibleObject<T> convObj = new ConvertibleObject<T>(obj, CustomConverter ?? this);
-						convObj.ConvertToRecord(rs, _objProps);
+						convObj.ConvertToRecord(rs, objProps);
                         // This writes to whichever record is current. That is the one just added
                         // only when ValidateAdd accepted the object.
                         SaveRecordCustomFields(rs, additionalFldValues);

@@ -129,11 +129,11 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// The value parameter is the spreadsheet column name. Only an empty existing detail is
+        /// columnName names the spreadsheet column to read. Only an empty existing detail is
         /// replaced by the cell text; one already set is kept. A missing column throws and is
         /// logged at DEBUG level, and SetComputersDetails goes on with the later details.
         /// </summary>
-        private void setDetail(CyneZo.DeclaredDtsField detail, string value, DataRow sourceObj, MqCenCore.AssetBase targetObject)
+        private void setDetail(CyneZo.DeclaredDtsField detail, string columnName, DataRow sourceObj, MqCenCore.AssetBase targetObject)
         {
             try
             {
@@ -142,7 +142,7 @@ namespace RecordImporter
 
                 if (string.IsNullOrEmpty(targetObject.AdditionalData.GetValueS(detail)))
                 {
-                    temvalue = sourceObj[value].ToString();
+                    temvalue = sourceObj[columnName].ToString();
                     targetObject.AdditionalData.Add(detail, temvalue);
                 }
             }
@@ -222,9 +222,9 @@ namespace RecordImporter
 
                 if (lst != null)
                 {
-                    var fild = lst.FirstOrDefault();
-                    if (fild != null)
-                        fild.Disabled = true;
+                    var field = lst.FirstOrDefault();
+                    if (field != null)
+                        field.Disabled = true;
                 }
             }
             catch (Exception ex)

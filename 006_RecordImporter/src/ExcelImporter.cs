@@ -181,15 +181,15 @@ namespace RecordImporter
                     // Extension tests are ordinal and case-sensitive, so a file named "A.XLSX"
                     // matches no case and returns null. ".xlsx" is tested before ".xls", although
                     // neither suffix can match the other.
-                    case string filePath2 when filePath.EndsWith(EXT_XLSX):
+                    case string _ when filePath.EndsWith(EXT_XLSX):
                         // Get XLSX
                         src = GetSrcData_xlsx(filePath);
                         break;
-                    case string filePath2 when filePath.EndsWith(EXT_XLS):
+                    case string _ when filePath.EndsWith(EXT_XLS):
                         // Get XLS
                         src = GetSrcData_xls(filePath);
                         break;
-                    case string filePath2 when filePath.EndsWith(EXT_CSV):
+                    case string _ when filePath.EndsWith(EXT_CSV):
                         // Get CSV
                         src = GetSrcData_csv(filePath);
                         break;
@@ -218,10 +218,9 @@ namespace RecordImporter
         private DataTable GetSrcData_xlsx(string filePath)
         {
             DataTable src = null;
-            var _tmpFilePath = filePath;
             try
             {
-                FileStream fs = File.OpenRead(_tmpFilePath);
+                FileStream fs = File.OpenRead(filePath);
                 if (fs != null)
                 {
                     // ExcelDataReader detects the workbook format from the stream contents, not
@@ -263,7 +262,6 @@ namespace RecordImporter
         /// <returns></returns>
         private DataTable GetSrcData_xls(string filePath)
         {
-            string _tmpFilePath = filePath;
             DataTable src;
             try
             {
@@ -272,7 +270,7 @@ namespace RecordImporter
                 OleDbConnectionStringBuilder connectionBuilder = new OleDbConnectionStringBuilder
                 {
                     Provider = "Microsoft.Jet.OLEDB.4.0",
-                    DataSource = _tmpFilePath
+                    DataSource = filePath
                 };
                 // HDR=Yes makes the first row the column names. IMEX=0 leaves the mixed-type
                 // column inference to the Jet driver.
@@ -306,14 +304,14 @@ namespace RecordImporter
 
                 // Select from the Worksheet
                 myCommand.CommandText = "SELECT * FROM " + excelSheetName;
-                OleDbDataAdapter objDataAdapter1 = new OleDbDataAdapter(myCommand);
+                OleDbDataAdapter dataAdapter = new OleDbDataAdapter(myCommand);
 
                 // Fill the DataSet
                 src = new DataTable()
                 {
                     Locale = CultureInfo.CurrentCulture
                 };
-                objDataAdapter1.Fill(src);
+                dataAdapter.Fill(src);
 
                 // Close Connection
                 excelConnection.Close();

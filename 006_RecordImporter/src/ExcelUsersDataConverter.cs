@@ -68,8 +68,7 @@ namespace RecordImporter
                                     // and that result is cached as well.
                                     if (foundLoc != null)
                                     {
-                                        int foundLocID = foundLoc.ID;
-                                        extLoc = foundLocID.ToString();
+                                        extLoc = foundLoc.ID.ToString();
                                     }
                                     dataConverter.AddMatch(locMapFld.ExternalFieldName, origExtLoc, extLoc);
                                 }

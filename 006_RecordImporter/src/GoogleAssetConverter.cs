@@ -60,7 +60,7 @@ namespace RecordImporter
                     UserAccount user = _session.UserAccounts.FirstWithAnyKey(assetSrc.AnnotatedUser);
                     if (user != null)
                     {
-                        var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Allocated_To_Person, user.ID);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Allocated_To_Person, user.ID);
                     }
                 }
             }
@@ -72,7 +72,7 @@ namespace RecordImporter
             {
                 if (Parameters.OnlyImportTheseFields == null || Parameters.OnlyImportTheseFields.Contains(CoreGlobals.DtsFields.AssetTag.ID))
                 {
-                    var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.AssetTag, assetSrc.AnnotatedAssetId);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.AssetTag, assetSrc.AnnotatedAssetId);
                 }
             }
         }
@@ -83,7 +83,7 @@ namespace RecordImporter
             {
                 if (Parameters.OnlyImportTheseFields == null || Parameters.OnlyImportTheseFields.Contains(CoreGlobals.DtsFields.Notes.ID))
                 {
-                    var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Notes, assetSrc.Notes);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Notes, assetSrc.Notes);
                 }
             }
         }
@@ -100,9 +100,9 @@ namespace RecordImporter
                     {
                         if (networkData != null)
                         {
-                            var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.IP_Address, MqCenUtils.IfNull(networkData.IpAddress));
+                            assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.IP_Address, MqCenUtils.IfNull(networkData.IpAddress));
 
-                            additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.WAN_Address, MqCenUtils.IfNull(networkData.WanIpAddress));
+                            assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.WAN_Address, MqCenUtils.IfNull(networkData.WanIpAddress));
                         }
                     }
                 }
@@ -182,7 +182,7 @@ namespace RecordImporter
                 if (fld != null)
                 { 
                     ChoiceTable table2 = fld.ChoiceValues;
-                    newChoice.ID = -5554;
+                    newChoice.ID = ChoiceTable.Take_Next_ID;
                     newChoice.Name = model;
                     newChoice.DependentValue = iManufacturerId;
                     table2.AddChoiceToDB(newChoice);
@@ -205,11 +205,11 @@ namespace RecordImporter
                     // The manufacturer is taken to be the first word of the trimmed model, so "HP
                     // Chromebook 14" gives model "HP Chromebook 14" and manufacturer "HP".
                     string strManufacturer = strModel.Split(' ')[0];
-                    var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Model, strModel);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Model, strModel);
                     if (!string.IsNullOrEmpty(strManufacturer))
                     {
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Manufacturer, strManufacturer);
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Manufacturer_Discovery, strManufacturer);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Manufacturer, strManufacturer);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Manufacturer_Discovery, strManufacturer);
 
                         ChoiceValue newChoice = new ChoiceValue();
                         int iManufacturerId = 0;
@@ -227,9 +227,9 @@ namespace RecordImporter
                             if (fld != null)
                             { 
                                 ChoiceTable table2 = fld.ChoiceValues;
-                                // The model choice is created with ID -5554 and is added only when
+                                // The model choice is created with ID Take_Next_ID and is added only when
                                 // both the Manufacturer and the Model fields exist.
-                                newChoice.ID = -5554;
+                                newChoice.ID = ChoiceTable.Take_Next_ID;
                                 newChoice.Name = strModel;
                                 newChoice.DependentValue = iManufacturerId;
                                 table2.AddChoiceToDB(newChoice);
@@ -353,8 +353,7 @@ namespace RecordImporter
             // check runs only while the earlier ones have not matched.
             if (device.LastSync != null)
             {
-                var lastSyncStub = device.LastSync;
-                DateTime? lastSync = lastSyncStub.Value;
+                DateTime? lastSync = device.LastSync.Value;
                 if (lastSync >= timestamp)
                 {
                     bHasChanged = true;
@@ -404,13 +403,13 @@ namespace RecordImporter
                 }
                 else
                 {
-                    VNProject Assets = _session.Projects.Get(VNProject.ProjTemplate.Assets);
-                    CyneZo.Field serialNumberFld = Assets.Fields.GetField(CoreGlobals.DtsFields.SerialNumber);
+                    VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Assets);
+                    CyneZo.Field serialNumberFld = assets.Fields.GetField(CoreGlobals.DtsFields.SerialNumber);
                     ConditionExpressionCollection conds = new ConditionExpressionCollection();
                     conds.AndEquals(serialNumberFld, device.SerialNumber);
-                    // -5555 is taken to mean that no asset record matched the serial, so a device
+                    // ID_NotFound is taken to mean that no asset record matched the serial, so a device
                     // not yet imported is let through regardless of its dates.
-                    if (Assets.Records.GetID(conds) == -5555)
+                    if (assets.Records.GetID(conds) == ChoiceTable.ID_NotFound)
                     {
                         log += $"\nThe device: {device.SerialNumber} has a last active time {lastActiveTime}, older than the timestamp [{timestamp} but it does not exist in VIZOR yet so we will continue to checkl and try to import it into VIZOR.";
                         bHasChanged = true;
@@ -566,27 +565,27 @@ namespace RecordImporter
                     assetToImport.AssetType = 7180;
                     assetToImport.ExternalID = assetSrc.DeviceId;
                     /************************************************/
-                    var additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.ComputerName, assetSrc.DeviceId);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.ComputerName, assetSrc.DeviceId);
                     // This raw model value is added again in trimmed form by
                     // SetModelAndManufacturer.
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Model, assetSrc.Model);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Name, assetSrc.SerialNumber);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.SerialNumber, assetSrc.SerialNumber);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.SerialNumber_Discovery, assetSrc.SerialNumber);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OSVersion, assetSrc.OsVersion);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Bios_Firmware_Version, assetSrc.FirmwareVersion);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.MAC_Address, assetSrc.MacAddress);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.System_Version, assetSrc.PlatformVersion);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.IMEI_MEID, assetSrc.Meid);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OrderNumber, assetSrc.OrderNumber);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OSName, "Chrome OS", "");
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Model, assetSrc.Model);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Name, assetSrc.SerialNumber);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.SerialNumber, assetSrc.SerialNumber);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.SerialNumber_Discovery, assetSrc.SerialNumber);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OSVersion, assetSrc.OsVersion);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Bios_Firmware_Version, assetSrc.FirmwareVersion);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.MAC_Address, assetSrc.MacAddress);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.System_Version, assetSrc.PlatformVersion);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.IMEI_MEID, assetSrc.Meid);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OrderNumber, assetSrc.OrderNumber);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.OSName, "Chrome OS", "");
 
                     string location = GetAnnotatedLocation(assetSrc, assetSrc.AnnotatedLocation);
                     if (!string.IsNullOrWhiteSpace(location))
                     {
                         if (Parameters.OnlyImportTheseFields == null || Parameters.OnlyImportTheseFields.Contains(CoreGlobals.DtsFields.Location.ID))
                         {
-                            additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Location, location);
+                            assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Location, location);
                         }
                     }
                     SetAnnotatedUser(assetSrc, assetToImport);
@@ -594,12 +593,12 @@ namespace RecordImporter
                     SetNotes(assetSrc, assetToImport);
                     SetModelAndManufacturer(assetSrc, assetToImport);
                     SetLastNetworkData(assetSrc, assetToImport);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Source_Enrollment_Time, assetSrc.LastEnrollmentTime);
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Google_Status, assetSrc.Status);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Source_Enrollment_Time, assetSrc.LastEnrollmentTime);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Google_Status, assetSrc.Status);
                     location = GetRecentUsers(assetSrc.RecentUsers);
                     if (!string.IsNullOrWhiteSpace(location))
                     {
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.RecentUsers, location);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.RecentUsers, location);
                     }
                     if (assetSrc.AutoUpdateExpiration != null)
                     {
@@ -607,22 +606,22 @@ namespace RecordImporter
                         // AutoUpdateExpiration is in milliseconds and is divided down to seconds
                         // for the Unix conversion, so 1700000000000 becomes 1700000000.
                         autoUpdateExpiration = autoUpdateExpiration / 1000;
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.AutoUpdatesExpirationDate, VNDate.UnixTimestampToDate((long)autoUpdateExpiration));
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.AutoUpdatesExpirationDate, VNDate.UnixTimestampToDate((long)autoUpdateExpiration));
                     }
 
                     location = ProcessOU(assetSrc.OrgUnitPath);
                     if (!string.IsNullOrWhiteSpace(location))
                     {
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Organizational_Unit, location);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Organizational_Unit, location);
                     }
 
                     location = GetActiveTimes(assetSrc.ActiveTimeRanges);
                     if (!string.IsNullOrWhiteSpace(location))
                     {
-                        additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.ActiveTimes, location);
+                        assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.ActiveTimes, location);
                     }                    
 
-                    additionalData = assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Source_Timestamp, assetSrc.LastSync);
+                    assetToImport.AdditionalData.Add(CoreGlobals.DtsFields.Source_Timestamp, assetSrc.LastSync);
 
                     bResult = true;
                 }
@@ -675,13 +674,13 @@ namespace RecordImporter
                 var request = (ChromeosdevicesResource.ListRequest)param1;
                 ChromeOsDevices list = param2;
 
-                string output2 = "";
+                string message = "";
                 // A further page is fetched only when Google returns a NextPageToken. The new page
                 // replaces param2, and a true result tells the caller to keep going.
                 if (!string.IsNullOrEmpty(list.NextPageToken))
                 {
                     request.PageToken = list.NextPageToken;
-                    output2 += "This is not the last page. There is one or more pages of devices to retrieve from Google.";
+                    message += "This is not the last page. There is one or more pages of devices to retrieve from Google.";
                     list = GoogleConnector.ExecuteRequest<ChromeOsDevices>(request, _importRule, request.PageToken);
                     param2 = list;
                     bResult = true;
@@ -691,11 +690,11 @@ namespace RecordImporter
                     // This clears only the local variable. param2 still holds the last page, and
                     // the false result is what ends the paging.
                     list = null;
-                    output2 += ". This was the last page. There are no more pages to retrieve from Google.";
+                    message += ". This was the last page. There are no more pages to retrieve from Google.";
                 }
 
-                output2 += "(" + Parameters.FirstLogHeader + ")";
-                _importRule.Logger.LogInformation(output2, MqEventLog.EventLogLevel.Low);
+                message += "(" + Parameters.FirstLogHeader + ")";
+                _importRule.Logger.LogInformation(message, MqEventLog.EventLogLevel.Low);
             }
             catch (Exception eX)
             {

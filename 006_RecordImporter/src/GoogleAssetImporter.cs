@@ -100,11 +100,11 @@ namespace RecordImporter
 				
 			if (parameters.ImportUntilTS == DateTime.MaxValue)
 			{
-				DateTime PrjEndDate = _importRule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.Planned_End_Date);
+				DateTime plannedEndDate = _importRule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.Planned_End_Date);
 				
 				// MinValue means the rule has no planned end date, so the end stays unbounded.
-				if (PrjEndDate != DateTime.MinValue)
-					parameters.ImportUntilTS = PrjEndDate;
+				if (plannedEndDate != DateTime.MinValue)
+					parameters.ImportUntilTS = plannedEndDate;
 			}
 		}
 
@@ -136,15 +136,15 @@ namespace RecordImporter
 			MultiChoiceValues ouRoots = new MultiChoiceValues( _importRule.Source_Filter_1);
 			int totalProcessed = 0;
 			importProcess.Progress.StartTime=DateTime.Now;
-			double assetsPerMinut=0;
+			double assetsPerMinute=0;
 			
-			string devicsSyncChangedOrNew = "ALL devices changed after the last sync";
+			string devicesSyncChangedOrNew = "ALL devices changed after the last sync";
 			
 			if (parameters.QueryNewEntitiesOnly)
-				devicsSyncChangedOrNew =  "NEW devices enrolled after the last sync";
+				devicesSyncChangedOrNew =  "NEW devices enrolled after the last sync";
 			
 			_importRule.Logger.LogInformation("\n***************************************\n" +
-				importProcess.Progress.StartTime +": Starting to Sync " + devicsSyncChangedOrNew + ". The devices will be synchronized scanning each Org Unit (OU) and down in each child OU.. Top level OUs to scan: " + string.Join(",", ouRoots.Values), MqEventLog.EventLogLevel.InformativeMessage);
+				importProcess.Progress.StartTime +": Starting to Sync " + devicesSyncChangedOrNew + ". The devices will be synchronized scanning each Org Unit (OU) and down in each child OU.. Top level OUs to scan: " + string.Join(",", ouRoots.Values), MqEventLog.EventLogLevel.InformativeMessage);
 			
 			foreach (string strOU in ouRoots.Values)
 			{
@@ -163,15 +163,15 @@ namespace RecordImporter
 				
 				// Rate in devices per minute since the start, e.g. 300 devices after 2.5 minutes
 				// gives 120.
-				assetsPerMinut = totalProcessed/(DateTime.Now - importProcess.Progress.StartTime).TotalMinutes;
+				assetsPerMinute = totalProcessed/(DateTime.Now - importProcess.Progress.StartTime).TotalMinutes;
 				
-				_importRule.Logger.LogInformation(DateTime.Now +": Imported devices from OU " + strOU +" and child OUs.. Total Processed so far: " + totalProcessed + ". Rate (assets/min): " + assetsPerMinut, MqEventLog.EventLogLevel.InformativeMessage);
+				_importRule.Logger.LogInformation(DateTime.Now +": Imported devices from OU " + strOU +" and child OUs.. Total Processed so far: " + totalProcessed + ". Rate (assets/min): " + assetsPerMinute, MqEventLog.EventLogLevel.InformativeMessage);
 				
 				_importRule.CommitLog(parameters.LogNumber);
 			}
 
 			_importRule.Logger.LogInformation(DateTime.Now + ": Finished importing All devices. Total Processed: " + totalProcessed + 
-				". Top level OUs to scan: " + ouRoots + "\n***************************************\n. Rate (assets/min): " + assetsPerMinut, MqEventLog.EventLogLevel.InformativeMessage);
+				". Top level OUs to scan: " + ouRoots + "\n***************************************\n. Rate (assets/min): " + assetsPerMinute, MqEventLog.EventLogLevel.InformativeMessage);
 		}
 
 
@@ -379,11 +379,11 @@ namespace RecordImporter
 		/// Country comes from the organisation account, not from the user location. The remaining
 		/// fields map one-to-one from the Google building, floor, section and desk.
 		/// </summary>
-		public static MqUtilsNET.LocationBase ComvertTo(UserLocation glocation,OrganizationAccount Organization)
+		public static MqUtilsNET.LocationBase ConvertTo(UserLocation glocation,OrganizationAccount organization)
     {	
 				MqUtilsNET.LocationBase vZLocation = new MqUtilsNET.LocationBase();
 					
-			vZLocation.Country= Organization.ResolveCountry();	
+			vZLocation.Country= organization.ResolveCountry();	
 			vZLocation.City = glocation.Area;	
 			
 			if (vZLocation.City !=null)
@@ -450,9 +450,9 @@ namespace RecordImporter
 				// Limits the listing to groups of this user within the given domain.
 				list.Domain =googleDomain;
 					list.UserKey = userGoogleID;
-					Groups users = list.Execute();	
+					Groups groupsPage = list.Execute();	
 					
-					IList<Google.Apis.Admin.Directory.directory_v1.Data.Group>  userGroups = users.GroupsValue;
+					IList<Google.Apis.Admin.Directory.directory_v1.Data.Group>  userGroups = groupsPage.GroupsValue;
 					
 					if (userGroups != null)
 					{

@@ -348,13 +348,13 @@ namespace RecordImporter
             }
         }
         /// <summary>
-        /// Setting wasHealthy to true records a problem, and the method returns its negation. One
+        /// foundProblem is set to true on a problem, and the method returns its negation. One
         /// failed check on any enabled integration makes the whole result false. An exception
         /// returns whatever had been found so far.
         /// </summary>
         private static bool AssetSyncIsHealthy(MqCensusSessionCore session, ref string log)
         {
-            bool wasHealthy = false;
+            bool foundProblem = false;
 
             log = "\nAnalyzing the Google integrations...";
             try
@@ -372,7 +372,7 @@ namespace RecordImporter
                         // only 5 or more whole days fail.
                         if ((DateTime.Now - ir.ScheduledTask.LastRun).Days > 4) {
                             log += "... NOT OK";
-                            wasHealthy = true;
+                            foundProblem = true;
                         }
                         else
                         {
@@ -410,7 +410,7 @@ namespace RecordImporter
                             else
                             {
                                 log += "\nThe total imported/synchronized recently in Assets is not close to the registered imported in the Configuration Item...Not necessarily a problem.";
-                                wasHealthy = true;
+                                foundProblem = true;
                             }
 
 
@@ -438,7 +438,7 @@ namespace RecordImporter
                             else
                             {
                                 log += "\nThe % of assets synchronized recently ("+ totalImportedInVZRecently + ") vs the total active is NOT close...Not OK";
-                                wasHealthy = true;
+                                foundProblem = true;
                             }
 
                             // A run that processed nothing is flagged even when every other check
@@ -446,7 +446,7 @@ namespace RecordImporter
                             if (totalProcessed == 0)
                             {
                                 log += "\nTotal processed last time: 0 ??? ... NOT OK";
-                                wasHealthy = true;
+                                foundProblem = true;
                             }
                         }
                         
@@ -461,7 +461,7 @@ namespace RecordImporter
             }
 
 
-            return !wasHealthy;
+            return !foundProblem;
         }
         /// <summary>
         /// Needs the user's ExternalID. Without it, or when the call throws, it returns false and

@@ -83,12 +83,12 @@ namespace RecordImporter
             {
                 GoogleUser gu = new GoogleUser();
                 string mainDomain = GetMainDomain();
-                string resolvedDept = gu.GetVZGroups(record.Get(UserAccount.DtsFields.Organizational_Unit),
+                string resolvedGroups = gu.GetVZGroups(record.Get(UserAccount.DtsFields.Organizational_Unit),
                     record.Get(UserAccount.DtsFields.ExternalID), rule, mainDomain, _directorySvc);
 
-                if (resolvedDept != "")
+                if (resolvedGroups != "")
                 {
-                    record.Set(UserAccount.DtsFields.Groups, resolvedDept);
+                    record.Set(UserAccount.DtsFields.Groups, resolvedGroups);
                 }
             }
         }
@@ -134,62 +134,62 @@ namespace RecordImporter
       List<MappedField> requiredMappedFields = new List<MappedField>();
       MappedField rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = "Id";
-      rf.FieldID = (int)UserAccount.DtsFields.ExternalID.ID;
+      rf.FieldID = UserAccount.DtsFields.ExternalID.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.First_Name.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.First_Name.ID;
+      rf.FieldID = UserAccount.DtsFields.First_Name.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Last_Name.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Last_Name.ID;
+      rf.FieldID = UserAccount.DtsFields.Last_Name.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Country.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Country.ID;
+      rf.FieldID = UserAccount.DtsFields.Country.ID;
       rf.CreateChoiceValIfMissing = true;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.StateProv.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.StateProv.ID;
+      rf.FieldID = UserAccount.DtsFields.StateProv.ID;
       rf.CreateChoiceValIfMissing = true;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.PostalCode.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.PostalCode.ID;
+      rf.FieldID = UserAccount.DtsFields.PostalCode.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.City.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.City.ID;
+      rf.FieldID = UserAccount.DtsFields.City.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.StreetAddress_1.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.StreetAddress_1.ID;
+      rf.FieldID = UserAccount.DtsFields.StreetAddress_1.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.EmployeeID.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.EmployeeID.ID;
+      rf.FieldID = UserAccount.DtsFields.EmployeeID.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Phone_1.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Phone_1.ID;
+      rf.FieldID = UserAccount.DtsFields.Phone_1.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Phone_2.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Phone_2.ID;
+      rf.FieldID = UserAccount.DtsFields.Phone_2.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Phone_3.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Phone_3.ID;
+      rf.FieldID = UserAccount.DtsFields.Phone_3.ID;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Location.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Location.ID;
+      rf.FieldID = UserAccount.DtsFields.Location.ID;
       rf.CreateChoiceValIfMissing = true;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Department.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Department.ID;
+      rf.FieldID = UserAccount.DtsFields.Department.ID;
       // New department choices are only created when the rule's AddNewUserDepts setting is 1; any
       // other value makes an unknown department not be added.
       if (_importRule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.AddNewUserDepts) == 1)  
@@ -199,39 +199,39 @@ namespace RecordImporter
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.JobTitle.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.JobTitle.ID;
+      rf.FieldID = UserAccount.DtsFields.JobTitle.ID;
       rf.CreateChoiceValIfMissing = true;
       requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = UserAccount.DtsFields.Groups.Name;
-      rf.FieldID = (int)UserAccount.DtsFields.Groups.ID;
+      rf.FieldID = UserAccount.DtsFields.Groups.ID;
       requiredMappedFields.Add(rf);
       // PrimaryEmail feeds two fields, so the email and the user name always come from the same
       // source value.
       rf = new MappedField(_session, _importRule.ID); 
       rf.ExternalFieldName = "PrimaryEmail";
-      rf.FieldID = (int)UserAccount.DtsFields.Email_1.ID;
+      rf.FieldID = UserAccount.DtsFields.Email_1.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID); 
       rf.ExternalFieldName = "PrimaryEmail";
-      rf.FieldID = (int)UserAccount.DtsFields.UserName.ID;
+      rf.FieldID = UserAccount.DtsFields.UserName.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = "LastLoginTime";
-      rf.FieldID = (int)UserAccount.DtsFields.LastLogonTime.ID;
+      rf.FieldID = UserAccount.DtsFields.LastLogonTime.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = "OrgUnitPath";
-      rf.FieldID = (int)UserAccount.DtsFields.Organizational_Unit.ID;
+      rf.FieldID = UserAccount.DtsFields.Organizational_Unit.ID;
       rf.CreateChoiceValIfMissing = true;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = "Notes";
-      rf.FieldID = (int)UserAccount.DtsFields.Comments.ID;
+      rf.FieldID = UserAccount.DtsFields.Comments.ID;
         requiredMappedFields.Add(rf);
       rf = new MappedField(_session, _importRule.ID);
       rf.ExternalFieldName = "ThumbnailPhotoUrl";
-      rf.FieldID = (int)UserAccount.DtsFields.DisplayPic.ID;
+      rf.FieldID = UserAccount.DtsFields.DisplayPic.ID;
         requiredMappedFields.Add(rf);
       return requiredMappedFields;
   }
@@ -365,9 +365,9 @@ namespace RecordImporter
                 {
                     GoogleUser gu = new GoogleUser();
                     string mainDomain = GetMainDomain();
-                    string resolvedDept = gu.GetVZGroups(gUser.OrgUnitPath, gUser.Id, _importRule, mainDomain, _directorySvc);
+                    string resolvedGroups = gu.GetVZGroups(gUser.OrgUnitPath, gUser.Id, _importRule, mainDomain, _directorySvc);
 
-                    if (!string.IsNullOrEmpty(resolvedDept))
+                    if (!string.IsNullOrEmpty(resolvedGroups))
                     {
                         validate = true;
                     }
@@ -569,10 +569,10 @@ namespace RecordImporter
         {
             var validate = true;
             VNProject usersProject = _session.Projects.Get(VNProject.ProjTemplate.Users);
-            var EmployeeeQuery = usersProject.Queries.Get(49); 
-            if (EmployeeeQuery != null && EmployeeeQuery.ConditionExpressions.Count > 0)
+            var employeeQuery = usersProject.Queries.Get(49); 
+            if (employeeQuery != null && employeeQuery.ConditionExpressions.Count > 0)
             {
-                var count = usersProject.Records.GetCountInQueryAndID(EmployeeeQuery.ConditionExpressions,
+                var count = usersProject.Records.GetCountInQueryAndID(employeeQuery.ConditionExpressions,
                     UserAccount.DtsFields.ExternalID, user.Id);
                 if (count > 0)
                 {

@@ -192,20 +192,20 @@ namespace RecordImporter
                                                 group,
                                                 _directoryService, _importRule);
 
-                //This list would contain all the devices and users updated
+                //This list would contain the e-mails of all the users updated
                 //in the service
-                List<string> deviceIdsSynched = new List<string>();
+                List<string> emailsSynced = new List<string>();
 
-                List<string> forUsers = googleGroup.GetAllMemberUsers();
-                if (forUsers != null)
+                List<string> memberEmails = googleGroup.GetAllMemberUsers();
+                if (memberEmails != null)
                 {
-                    foreach (string email in forUsers)
+                    foreach (string email in memberEmails)
                     {
                         //Only synch the the same user once
-                        if (!deviceIdsSynched.Contains(email))
+                        if (!emailsSynced.Contains(email))
                         {
                             SyncOneUser(userImpRule, email, progress, parameters);
-                            deviceIdsSynched.Add(email);
+                            emailsSynced.Add(email);
                         }
                     }
                 }
@@ -272,15 +272,15 @@ namespace RecordImporter
             // or a fetch returns null.
             try
             {
-                Users outJSON = GoogleConnector.ExecuteRequest(request, _importRule, "");
+                Users usersPage = GoogleConnector.ExecuteRequest(request, _importRule, "");
 
 
                 //This triggers the processing
-                while (outJSON != null)
+                while (usersPage != null)
                 {
                     // UsersValue can be null on an empty result. The page step then only logs it,
                     // and paging still continues.
-                    IList<User> usersList = outJSON.UsersValue;
+                    IList<User> usersList = usersPage.UsersValue;
 
                     // Kept equal to MaxResults of 100 in GetUsersRequest; change both together.
                     progress.PageSize = 100;
@@ -291,7 +291,7 @@ namespace RecordImporter
                     else
                     {
 
-                        if (!string.IsNullOrEmpty(outJSON.NextPageToken))
+                        if (!string.IsNullOrEmpty(usersPage.NextPageToken))
                         {
                             _importRule.Logger.LogInformation(System.DateTime.Now + ": Finish synchronizing page "
                                 + progress.CurrentPage.ToString() + ". There are more users to sync.",
@@ -299,15 +299,15 @@ namespace RecordImporter
 
                             // The token is set on the same request object, so the filter and sort
                             // order stay the same across pages.
-                            request.PageToken = outJSON.NextPageToken;
-                            outJSON = GoogleConnector.ExecuteRequest(request, _importRule, request.PageToken);
+                            request.PageToken = usersPage.NextPageToken;
+                            usersPage = GoogleConnector.ExecuteRequest(request, _importRule, request.PageToken);
                         }
                         else
                         {
                             _importRule.Logger.LogInformation(
                                 System.DateTime.Now + ": Finish synchronizing page "
                                 + progress.CurrentPage.ToString() + ". No more users", MqEventLog.EventLogLevel.ErrorsOnly);
-                            outJSON = null;
+                            usersPage = null;
                             break;
                         }
                     }

@@ -171,10 +171,10 @@ namespace RecordImporter
 				if (_projectImportedTo.TemplateID == VNProject.ProjTemplate.Assets)
 				{
 
-					DateTime LastImportedUserTS = _importRule.LastTSRecordImported_Assets(_projectImportedTo);
+					DateTime lastImportedAssetTS = _importRule.LastTSRecordImported_Assets(_projectImportedTo);
 					
-					if (LastImportedUserTS > dt)
-						dt = LastImportedUserTS;
+					if (lastImportedAssetTS > dt)
+						dt = lastImportedAssetTS;
 				}
 			}
 			catch (Exception ex)

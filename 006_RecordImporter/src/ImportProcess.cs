@@ -239,8 +239,8 @@ namespace RecordImporter
                             string idOfItemImported = "";
                             if (Converter.ValidateAdd(itemToImport, this))
                             {
-                                T directoryDevice = Converter.ImportOne(itemToImport, this);
-                                if (directoryDevice != null) idOfItemImported = Converter.GetCommonID(directoryDevice);
+                                T importedEntity = Converter.ImportOne(itemToImport, this);
+                                if (importedEntity != null) idOfItemImported = Converter.GetCommonID(importedEntity);
                             }
 
                             //If one of the item import instruct to stop, then stop the import.
@@ -330,12 +330,12 @@ namespace RecordImporter
                 //We will only update the log and the progress per page if the total estimated is set
                 if (shouldUpdateStatusField)
                 {
-                    // Despite the name, this is items per minute, and it divides by elapsed
+                    // This is items per minute, and it divides by elapsed
                     // minutes; at the very start it can be very large or infinite.
-                    double pagesPerMinute = ((double)Progress.TotalProcessed / (System.DateTime.Now - Progress.StartTime).TotalMinutes);
+                    double itemsPerMinute = (Progress.TotalProcessed / (System.DateTime.Now - Progress.StartTime).TotalMinutes);
                     string message = DateTime.Now + ": Estimated progress: " + Progress.ProgressPercentage
                                     + " % \nProcessed: " + Progress.TotalProcessed + " of estimated " + Progress.TotalEstimated +
-                                    ". Rate (assets/min): " + pagesPerMinute;
+                                    ". Rate (assets/min): " + itemsPerMinute;
 
 
 
@@ -381,11 +381,11 @@ namespace RecordImporter
             DtsRecord foundRecord = null;
             try
             {
-                int extenalID_FLD = Converter.GetExternalIDField();
-                foundRecord = _importToProject.Records.GetRecordWithAnyKey(externalID, new int[] { extenalID_FLD });
+                int externalIDField = Converter.GetExternalIDField();
+                foundRecord = _importToProject.Records.GetRecordWithAnyKey(externalID, new int[] { externalIDField });
                 if (foundRecord == null)
                 {
-                    Field extID_Fld = _importToProject.Fields.GetField(extenalID_FLD);
+                    Field extID_Fld = _importToProject.Fields.GetField(externalIDField);
                     RuleDefinition.Logger.LogInformation("Could not find an existing asset with [" +
                         extID_Fld.Name + "] =" + externalID, MqEventLog.EventLogLevel.Debug);
                 }
@@ -454,7 +454,7 @@ namespace RecordImporter
 
             try
             {
-                string messageso = DateTime.Now + ": Finished processing page #" + Progress.CurrentPage + " (" +
+                string message = DateTime.Now + ": Finished processing page #" + Progress.CurrentPage + " (" +
                     Parameters.FirstLogHeader + "), Total Processed: " + Progress.TotalProcessed;
 
                 bool importIsFinished = Converter.AfterPageImport(param1, ref param2);
@@ -466,7 +466,7 @@ namespace RecordImporter
                     shouldContinueImport = true;
                 }
                 //log info messages
-                RuleDefinition.Logger.LogInformation(messageso, MqEventLog.EventLogLevel.ErrorsOnly);
+                RuleDefinition.Logger.LogInformation(message, MqEventLog.EventLogLevel.ErrorsOnly);
                 RuleDefinition.CommitLog(Parameters.LogNumber);
             }
             catch (Exception e)

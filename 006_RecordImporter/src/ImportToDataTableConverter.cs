@@ -201,12 +201,12 @@ namespace RecordImporter
                                         {
                                             // The column is of type string, so the DataRow stores
                                             // the int as its text form.
-                                            row[propertyName] = (int)val;
+                                            row[propertyName] = val;
                                             break;
                                         }
                                     case PropertyValueType.StringType:
                                         {
-                                            row[propertyName] = ((string)val.ToString());
+                                            row[propertyName] = val.ToString();
                                             break;
                                         }
                                     case PropertyValueType.Unknown:
@@ -277,17 +277,17 @@ namespace RecordImporter
                     if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && ConvertPropertiesInLowerLevels)
                     {
                         // process lower levels
-                        PropertyInfo[] subLevelType = prop.PropertyType.GetProperties();
+                        PropertyInfo[] subLevelPropertyInfos = prop.PropertyType.GetProperties();
 
                         // Nested types with no public properties get no column at all.
-                        if (subLevelType != null && subLevelType.Length > 0)
+                        if (subLevelPropertyInfos != null && subLevelPropertyInfos.Length > 0)
                         {
                             string newParentName = prop.Name;
                             if (parentName != "")
                             {
                                 newParentName = parentName + "." + newParentName;
                             }
-                            subLevelType = CreateDataTableStructure(dataTable, subLevelType, newParentName);
+                            subLevelPropertyInfos = CreateDataTableStructure(dataTable, subLevelPropertyInfos, newParentName);
                         }
 
                     }

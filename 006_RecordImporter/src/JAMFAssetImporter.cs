@@ -20,8 +20,7 @@ namespace RecordImporter
 
             // A throwaway rule whose only use is clearing its logger; _importRule's own logger is
             // left as it was.
-            ImportRule reset = new ImportRule(_session);
-            reset.Logger.Clear();
+            new ImportRule(_session).Logger.Clear();
         }
         #endregion
 

@@ -67,8 +67,8 @@ namespace RecordImporter
             _session = session;
             // Loads the first JAMF asset rule. Its scheduled task decides whether SyncAll runs at
             // all.
-            _mIntegr = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.JAMF, session);
-            IsEnabled = _mIntegr != null && _mIntegr.Enabled;
+            _rule = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.JAMF, session);
+            IsEnabled = _rule != null && _rule.Enabled;
         }
         public bool IsEnabled { get; set; }
 
@@ -88,7 +88,7 @@ namespace RecordImporter
 
         readonly MqCensusSessionCore _session;
 
-        readonly ImportRule _mIntegr;
+        readonly ImportRule _rule;
 
 
 
@@ -97,7 +97,7 @@ namespace RecordImporter
             bool ret = false;
             try
             {
-                ScheduledTask task = this._mIntegr.GetScheduledTask();
+                ScheduledTask task = this._rule.GetScheduledTask();
                 // With no scheduled task nothing is logged and the method returns without
                 // importing.
                 if (task != null)

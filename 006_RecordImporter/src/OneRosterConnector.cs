@@ -81,13 +81,13 @@ namespace RecordImporter
                                 // empty string or "***".
                                 MqEventLog.LogInformation("authToken=" + (String.IsNullOrEmpty(authToken) ? "" : "***"));
 
-                                OneRosterImporter OR_user_importer = new OneRosterImporter(importRule, session, authToken);
+                                OneRosterImporter userImporter = new OneRosterImporter(importRule, session, authToken);
                                 // A failed token yields an empty string, and the import still runs
                                 // with an empty Bearer value; Import catches its own errors, so
                                 // true here means it finished, not that it succeeded.
-                                bool fetc = OR_user_importer.Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_OR);
+                                bool finished = userImporter.Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_OR);
 
-                                if (fetc)
+                                if (finished)
                                 {
                                     MqEventLog.LogInformation("Finished getting Users");
                                     // Last run data is only recorded when the import finished

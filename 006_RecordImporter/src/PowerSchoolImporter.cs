@@ -35,7 +35,7 @@ namespace RecordImporter
 		/// Set once GetExtensionsFromMappings has scanned the mappings. After that, _extensions is
 		/// reused for the life of this instance, even if the mappings change.
 		/// </summary>
-		bool _extensionsRetreived;
+		bool _extensionsRetrieved;
 		/// <summary>
 		/// Mapped external field names that start with this prefix take the form
 		/// EXT.extension_name.column_name. These fields are filled by a separate per-student
@@ -493,28 +493,28 @@ namespace RecordImporter
 					if (school.addresses != null && school.addresses.physical != null)
 					{
 						string country = DefaultCountry();
-						VNLocation country1 = new VNLocation(_session, 0)
+						VNLocation countryLocation = new VNLocation(_session, 0)
 						{
 							ShortName = country,
 							Level = VNLocation.LevelEnum.Country,
 							Status = Role.Status.Active
 						};
-						country1.SetParentID(0);
+						countryLocation.SetParentID(0);
 						// A new country and city record is added for every new school, even when
 						// one with the same name already exists.
-						int country1ID = country1.Add();
+						int countryID = countryLocation.Add();
 
-						VNLocation loc2 = new VNLocation(_session, 0)
+						VNLocation cityLocation = new VNLocation(_session, 0)
 						{
 							ShortName = school.addresses.physical.city,
 							Level = VNLocation.LevelEnum.City,
 							Country = country,
 							Status = Role.Status.Active
 						};
-						loc2.SetParentID(country1ID);
-						int loc2ID = loc2.Add();
+						cityLocation.SetParentID(countryID);
+						int cityID = cityLocation.Add();
 
-						VNLocation loc3 = new VNLocation(_session, 0)
+						VNLocation newLocation = new VNLocation(_session, 0)
 						{
 							ShortName = school.name,
 							Level = VNLocation.LevelEnum.School,
@@ -524,11 +524,11 @@ namespace RecordImporter
 						};
 						// Each level's parent ID is the ID returned by Add for the level above, so
 						// Add must succeed in this order.
-						loc3.SetParentID(loc2ID);
-						int loc3ID = loc3.Add();
-						if (loc3ID > 0)
+						newLocation.SetParentID(cityID);
+						int newLocationID = newLocation.Add();
+						if (newLocationID > 0)
 						{
-							retLocation = _session.Locations.Get(loc3ID);
+							retLocation = _session.Locations.Get(newLocationID);
 						}
 					}
 				}
@@ -739,8 +739,7 @@ namespace RecordImporter
 			{
 				if (type == UserAccount.CategoryEnum.Student)
 				{
-					string extensions = "";
-					extensions = GetExtensionsFromMappings();
+					string extensions = GetExtensionsFromMappings();
 					MqEventLog.LogInformation("AddExtensionData extensions=" + extensions, MqEventLog.EventLogLevel.EnableAll, "AddExtensionData");
 					if (!string.IsNullOrEmpty(extensions))
 					{
@@ -780,7 +779,7 @@ namespace RecordImporter
 			string extensions = "";
 			try
 			{
-				if (_extensionsRetreived == false) // only retrieve once for performance
+				if (_extensionsRetrieved == false) // only retrieve once for performance
 				{
 
 					var exts = new List<string>();
@@ -811,7 +810,7 @@ namespace RecordImporter
 						extensions = string.Join(",", exts);
 					}
 					_extensions = extensions;
-					_extensionsRetreived = true;
+					_extensionsRetrieved = true;
 				}
 
 				MqEventLog.LogInformation("GetExtensionsFromMappings returning " + _extensions, MqEventLog.EventLogLevel.EnableAll, "GetExtensionsFromMappings");

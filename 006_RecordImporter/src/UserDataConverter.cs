@@ -186,7 +186,7 @@ namespace RecordImporter
                                     // as not found. An unmatched value passes through unchanged
                                     // and is still cached, so later rows with it skip the alias
                                     // search.
-                                    if (dtsId != 0 && dtsId != -5555)
+                                    if (dtsId != 0 && dtsId != ChoiceTable.ID_NotFound)
                                     {
                                         sourceRecordValue = dtsNameValue;
                                     }

@@ -99,7 +99,7 @@ namespace RecordImporter
                             case "createdDateTime":
                                 // A fixed culture keeps date parsing independent of the server
                                 // locale.
-                                assetToImport.AdditionalData.Add(Asset.DtsFields.Source_Enrollment_Time, DateTime.Parse(val, new CultureInfo("En-En")));
+                                assetToImport.AdditionalData.Add(Asset.DtsFields.Source_Enrollment_Time, DateTime.Parse(val, new CultureInfo("en-US")));
                                 break;
                             case "deviceCategory":
                                 if (!string.IsNullOrEmpty(val))
@@ -157,7 +157,7 @@ namespace RecordImporter
                             case "registrationDateTime":
                                 if (!string.IsNullOrEmpty(val))
                                 {
-                                    assetToImport.AdditionalData.Add(Asset.DtsFields.Last_Imported_Date, DateTime.Parse(val, new CultureInfo("En-En")));
+                                    assetToImport.AdditionalData.Add(Asset.DtsFields.Last_Imported_Date, DateTime.Parse(val, new CultureInfo("en-US")));
                                 }
                                 break;
                             default:

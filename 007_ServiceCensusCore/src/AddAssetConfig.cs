@@ -54,27 +54,27 @@ namespace ServiceCensusCore
             }
         }
 
-        private void LoadSelectedPossibleFields(VNProject configProject2, VNProject assetsProject2)
+        private void LoadSelectedPossibleFields(VNProject configProject, VNProject assetsProject)
         {
             //*** Load Posible Fields Selected at configuration project
             // Get control  definition from configuretion project field
-            Field MultiChoice_fAddAssetNF2 = configProject2.Fields.GetField(MqCenCore.ConfigurationItem.DtsFields.AddAssetsFields);
-            if (MultiChoice_fAddAssetNF2 != null)
+            Field MultiChoice_fAddAssetNF = configProject.Fields.GetField(MqCenCore.ConfigurationItem.DtsFields.AddAssetsFields);
+            if (MultiChoice_fAddAssetNF != null)
             {
                 this.Settings.SelectedPossibleFields = new List<FieldSimple>();
 
-                DtsRecord record = configProject2.Records.GetRecord(32, false);
+                DtsRecord record = configProject.Records.GetRecord((int)MqCenCore.ConfigurationItem.ConfigurationData.AddAssets, false);
                 MultiChoiceValues multiChoice = record.GetFieldValueMC(MqCenCore.ConfigurationItem.DtsFields.AddAssetsFields);
                 if (multiChoice != null)
                 {
-                    List<int> itIds = multiChoice.ValueIDs(MultiChoice_fAddAssetNF2);
+                    List<int> itIds = multiChoice.ValueIDs(MultiChoice_fAddAssetNF);
                     foreach (int fieldId in itIds)
                     {
-                        if (assetsProject2.Fields.Exists(fieldId))
+                        if (assetsProject.Fields.Exists(fieldId))
                         {
                             FieldSimple fld = new FieldSimple();
                             fld.ID = fieldId;
-                            fld.Caption = assetsProject2.Fields.GetField(fieldId).LabelCaption;
+                            fld.Caption = assetsProject.Fields.GetField(fieldId).LabelCaption;
                             if (!this.Settings.SelectedPossibleFields.Exists(x => x.ID == fld.ID))
                             {
                                 this.Settings.SelectedPossibleFields.Add(fld);
@@ -115,7 +115,7 @@ namespace ServiceCensusCore
             {
                 this.Settings.SelectedUniqueFields = new List<FieldSimple>();
 
-                DtsRecord record = configProject.Records.GetRecord(32, false);
+                DtsRecord record = configProject.Records.GetRecord((int)MqCenCore.ConfigurationItem.ConfigurationData.AddAssets, false);
                 MultiChoiceValues multiChoice = record.GetFieldValueMC(MqCenCore.ConfigurationItem.DtsFields.AddAssetsUniqueFields);
                 if (multiChoice != null)
                 {

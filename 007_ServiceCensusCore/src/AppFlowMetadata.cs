@@ -1,4 +1,4 @@
-using Google2.Apis.Auth.OAuth2.Mvc;
+using Google.Apis.Auth.OAuth2.Mvc;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
@@ -63,12 +63,12 @@ namespace ServiceCensusCore
         //*** users identity must be unique in order to reference the unique data store for that user.
         //*** Integration rec ID is sent as unique tolken instead of user ID 
         //* in this file a unique user is assigned to a unique integration account
-        StringBuilder lable = new StringBuilder();
-        lable.Append(PREFIX_USER);
-        lable.Append(this.VZIntegrationRecID);
-        MqEventLog.LogInformation("AppFlowMetadata.GetUserId, User:[" + lable.ToString(), MqEventLog.EventLogLevel.NoMultimedia, "GetUserId");
+        StringBuilder label = new StringBuilder();
+        label.Append(PREFIX_USER);
+        label.Append(this.VZIntegrationRecID);
+        MqEventLog.LogInformation("AppFlowMetadata.GetUserId, User:[" + label.ToString(), MqEventLog.EventLogLevel.NoMultimedia, "GetUserId");
 
-        return lable.ToString();
+        return label.ToString();
       }
 
       public override IAuthorizationCodeFlow Flow

@@ -69,10 +69,10 @@ namespace ServiceCensusCore
                             HttpClientInitializer = result.Credential,
                             ApplicationName = ApplicationName
                         });
-                        Oauth2 oaer = new Oauth2();
+                        Oauth2 oAuth2 = new Oauth2();
                         // Keeps both tokens on the integration record so later non-interactive
                         // sessions can refresh without a user.
-                        oaer.SaveToken(result.Credential.Token.AccessToken, result.Credential.Token.RefreshToken, importRule.DtsRecord);
+                        oAuth2.SaveToken(result.Credential.Token.AccessToken, result.Credential.Token.RefreshToken, importRule.DtsRecord);
                         //Extra functionality after google successfully authenticated
                         OnAfterOpenSession(service, importRule);
                         rc.Result = true; rc.Redirect = "";
@@ -229,8 +229,7 @@ namespace ServiceCensusCore
             int iID = asset.DtsRecAsset.GetFieldValueL(Asset.DtsFields.IntegrationSource);
             if (!Exists(iID))
             {
-                StandardResponse response = await OpenSession(importRule, controller);
-                rc = response;
+                rc = await OpenSession(importRule, controller);
             }
             else
             {

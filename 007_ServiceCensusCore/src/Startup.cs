@@ -67,9 +67,9 @@ namespace ServiceCensusCore
         {
             try
             {
-                string striLic = session.DataStore(VNDataStore.DataStoreType.LIC).MQDataStore.ConnectionString();
+                string licConStr = session.DataStore(VNDataStore.DataStoreType.LIC).MQDataStore.ConnectionString();
                 MqEventLog.LogInformation("Setting static value for lic conn str");
-                GlobalVariables.Set("LicConStr", striLic);
+                GlobalVariables.Set("LicConStr", licConStr);
             }
             catch (Exception ex)
             {

@@ -1,4 +1,4 @@
-using Google2.Apis.Auth.OAuth2.Mvc;
+using Google.Apis.Auth.OAuth2.Mvc;
 using Google.Apis.Auth.OAuth2.Web;
 using MqUtilsNET;
 using System;

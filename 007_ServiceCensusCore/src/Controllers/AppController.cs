@@ -58,8 +58,7 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 logonPageResponse.GoogleClientID = MqUtilsNET.GlobalVariables.Get("GoogleClientID");
-                int gsuiteVal = MqUtilsNET.GlobalVariables.GetL(MqCenCore.ConfigurationItemManager.Setting.MsAuthEnabled.ToString());
-                logonPageResponse.MSAzureAuthEnabled = gsuiteVal.ToString();
+                logonPageResponse.MSAzureAuthEnabled = MqUtilsNET.GlobalVariables.GetL(MqCenCore.ConfigurationItemManager.Setting.MsAuthEnabled.ToString()).ToString();
 
             }
             catch (System.Exception error)

@@ -315,21 +315,21 @@ namespace ServiceCensusCore.Controllers
             {
                 string assetType = fieldValues.GetValueS(MqCenCore.Asset.DtsFields.AssetTypeFull);
                 MqEventLog.LogInformation("assetType=" + assetType, MqEventLog.EventLogLevel.CustomOption2);
-                var iAssetTypes = assetsProject.Fields.ConvertToChoiceID(MqCenCore.Asset.DtsFields.AssetTypeFull, assetType);
-                MqEventLog.LogInformation("iAssetType=" + iAssetTypes, MqEventLog.EventLogLevel.CustomOption2);
+                var iAssetType = assetsProject.Fields.ConvertToChoiceID(MqCenCore.Asset.DtsFields.AssetTypeFull, assetType);
+                MqEventLog.LogInformation("iAssetType=" + iAssetType, MqEventLog.EventLogLevel.CustomOption2);
 
                 // check to see if the asset type is a known ID aready
-                if (iAssetTypes == -5555
+                if (iAssetType == ChoiceTable.ID_NotFound
                     && assetType.IsNumeric())
                 {
-                    iAssetTypes = MqCenUtils.IfNullL(assetType);
+                    iAssetType = MqCenUtils.IfNullL(assetType);
                 }
 
-                if (iAssetTypes > 0)
+                if (iAssetType > 0)
                 {
                     var creator = new MqCenCore.AssetCreator(assetsProject);
                     MqCenCore.UpdatableDtsRecord.UpdateResults results;
-                    id = creator.Create(iAssetTypes, fieldValues, out results);
+                    id = creator.Create(iAssetType, fieldValues, out results);
                 }
                 else
                 {
@@ -531,7 +531,6 @@ namespace ServiceCensusCore.Controllers
                 MqCensusSessionCore sess = WebSessionProxy.Get(Request);
                 VNProject proj = sess.OpenProject(project, false);
 
-                int maxRecords = MAX_RECORDS_LIST;
 
                 if (proj != null
                     && proj.Queries.Exists(request.QueryID))
@@ -541,7 +540,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         info.FieldColumnsTemplate = (MqQueryEngine.FieldAliasTemplateEnum)request.FieldTemplate;
                     }
-                    info.TopN = maxRecords;
+                    info.TopN = MAX_RECORDS_LIST;
                     data = proj.Records.GetJSON(info);
 
                 }
@@ -865,8 +864,7 @@ namespace ServiceCensusCore.Controllers
                         ErrorMessage = item
                     });
                 }
-                IEnumerable<ErrorCode> cutList = errorCodeResult.Take(20);
-                result.ErrorCodes = cutList;
+                result.ErrorCodes = errorCodeResult.Take(20);
 
                 WebSessionProxy.OnEndRequest(Request);
             }
@@ -909,9 +907,9 @@ namespace ServiceCensusCore.Controllers
                 iRecord = assetCreator.Create(7207, fieldValues, out updateResults);
                 if (iRecord > 0)
                 {
-                    var fieldValue = proj.Records.GetRecord(iRecord, false);
+                    var container = proj.Records.GetRecord(iRecord, false);
                     var field = new CyneZo.DeclaredDtsField(Asset.DtsFields.Required_Assets.ID, Asset.DtsFields.Required_Assets.Name);
-                    var subRecCollection = new SubRecordCollection(fieldValue, field);
+                    var subRecCollection = new SubRecordCollection(container, field);
                     if (request.Values.Any())
                     {
                         var searchFieldIds = new[]
@@ -920,7 +918,7 @@ namespace ServiceCensusCore.Controllers
                             MqCenCore.Asset.DtsFields.AssetTag.ID
                         };
 
-                        int iRev = fieldValue.GetRevision();
+                        int iRev = container.GetRevision();
                         if (iRev != 0)
                         {
                             foreach (string value in request.Values) // serial numbers/Asset tags as provided.
@@ -937,7 +935,7 @@ namespace ServiceCensusCore.Controllers
                                     itemIssues.Add(value);
                                 }
                             }
-                            fieldValue.UpdateField(33, iRev + 1);
+                            container.UpdateField(33, iRev + 1);
                         }
 
                     }
@@ -961,8 +959,7 @@ namespace ServiceCensusCore.Controllers
                     });
                 }
 
-                IEnumerable<ErrorCode> cutList = errorCodeResult.Take(20);
-                result.ErrorCodes = cutList;
+                result.ErrorCodes = errorCodeResult.Take(20);
 
                 WebSessionProxy.OnEndRequest(Request);
             }

@@ -9,7 +9,7 @@ using Google.Apis.Admin.Directory.directory_v1.Data;
 using Google.Apis.Auth;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
-using Google2.Apis.Auth.OAuth2.Mvc;
+using Google.Apis.Auth.OAuth2.Mvc;
 using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
@@ -561,20 +561,20 @@ namespace GSuiteAPI
             try
             {
                 var project = _session.Projects.Get(VNProject.ProjTemplate.Assets);
-                var allDeviecs = project.Records.GetRecord(asset.ID, false);
-                if (allDeviecs != null)
+                var assetRecord = project.Records.GetRecord(asset.ID, false);
+                if (assetRecord != null)
                 {
-                    var rule = allDeviecs.GetFieldValueL(Asset.DtsFields.IntegrationSource);
+                    var ruleID = assetRecord.GetFieldValueL(Asset.DtsFields.IntegrationSource);
                     VNQuery deviceQuery = project.Queries.Get(95);
                     // Only assets matching stored query 95 are pushed to Google; any other asset
                     // returns false without a call.
-                    if (allDeviecs.InQuery(deviceQuery))
+                    if (assetRecord.InQuery(deviceQuery))
                     {
-                        ImportRule importRule = ImportRuleCollection.Get(rule, _session);
+                        ImportRule importRule = ImportRuleCollection.Get(ruleID, _session);
                         if (importRule != null)
                         {
                             var deviceToUpdate = ConvertToDevice(asset, importRule);
-                            var directoryService = SessionDispatcher.Get(rule);
+                            var directoryService = SessionDispatcher.Get(ruleID);
                             // The update is sent through the directory session of the rule stored
                             // on the asset, so the device must belong to that rule's tenant.
                             var device = directoryService.Chromeosdevices.Update(deviceToUpdate, importRule.TenantID, deviceToUpdate.DeviceId);

@@ -1,7 +1,8 @@
+// Google.Apis.Auth.Mvc's FlowMetadata (the package is not served): what an app's flow metadata gives its authorization.
 using System.Web.Mvc;
 using Google.Apis.Auth.OAuth2.Flows;
 
-namespace Google2.Apis.Auth.OAuth2.Mvc
+namespace Google.Apis.Auth.OAuth2.Mvc
 {
     public abstract class FlowMetadata
     {

@@ -1,13 +1,13 @@
 #!/bin/bash
 # Starts the ServiceCensusCore web app (007, MVC 5 / Web API 2): builds it, starts MariaDB (setting
 # up the sample installation when it is not there yet) and the Google and Microsoft stand-ins, then
-# nginx and fastcgi-mono-server4 serving 007_ServiceCensusCore/ at
+# nginx and fastcgi-mono-server4 serving ServiceCensusCore/ at
 # http://127.0.0.1:${CENSUS_CONNECT_PORT:-8080}/connect/. Stop it with `bash scripts/web.sh stop connect`,
 # `bash scripts/google.sh stop`, `bash scripts/microsoft.sh stop` and `bash scripts/db.sh stop`.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 PORT="${CENSUS_CONNECT_PORT:-8080}"
-dotnet build "$ROOT/007_ServiceCensusCore/ServiceCensusCore.csproj" -c Release -nologo -v q
+dotnet build "$ROOT/ServiceCensusCore/ServiceCensusCore.csproj" -c Release -nologo -v q
 dotnet build "$ROOT/stubs/GoogleServer/GoogleServer.csproj" -c Release -nologo -v q
 dotnet build "$ROOT/stubs/MicrosoftServer/MicrosoftServer.csproj" -c Release -nologo -v q
 bash "$ROOT/scripts/db.sh" start
@@ -22,5 +22,5 @@ export AZURE_AUTHORITY_HOST="${AZURE_AUTHORITY_HOST:-https://localhost:${CENSUS_
 export CENSUS_GRAPH_URL="${CENSUS_GRAPH_URL:-${AZURE_AUTHORITY_HOST}v1.0}" XDG_CONFIG_HOME="${XDG_CONFIG_HOME:-$ROOT/.run/mono-config}"
 # The app listens on 127.0.0.1 alone, over http: its token endpoint may answer there.
 export CENSUS_TOKEN_OVER_HTTP="${CENSUS_TOKEN_OVER_HTTP:-1}"
-bash "$ROOT/scripts/web.sh" start connect "$ROOT/007_ServiceCensusCore" /connect "$PORT" >/dev/null
+bash "$ROOT/scripts/web.sh" start connect "$ROOT/ServiceCensusCore" /connect "$PORT" >/dev/null
 echo "ServiceCensusCore: http://127.0.0.1:$PORT/connect/"

@@ -96,7 +96,7 @@ namespace Census.Tests.ServiceCensusCoreTests
         [Fact]
         public void ExternalImportFilesAreKeptOnlyForEntitiesTheConnectorSynchronizes()
         {
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(ServiceCensusCoreHttpTests).Assembly.Location), "../../../007_ServiceCensusCore/ExternalImports");
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(ServiceCensusCoreHttpTests).Assembly.Location), "../../../ServiceCensusCore/ExternalImports");
             string name = Guid.NewGuid().ToString("N") + ".csv";
             var upload = new MultipartFormDataContent { { new StringContent("serial\nSN-1"), "file", "laptops.csv" } };
             Assert.Equal("True", Post("App/SyncAgentFile?ImpID=Assets%20-%20SCCM%20Laptops&FN=" + name, upload));

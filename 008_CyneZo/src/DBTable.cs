@@ -104,7 +104,7 @@ namespace CyneZo
                 // are all ignored; the formula text is inserted as given.
                 lastPart += " AS (" + formula + ") ";
             }
-            return lastPart; ;
+            return lastPart;
         }
         /// <summary>
         /// Add a field to the database table.
@@ -260,8 +260,7 @@ namespace CyneZo
         {
             string sqlQuery = "SELECT COUNT(*) FROM sys.indexes  WHERE name = '" + QuoteValue(indexName) + "' AND object_id = OBJECT_ID('" + QuoteValue(_tableName) + "')";
             // The count comes back as an object; IfNullL turns it into an int.
-            int count = MqCenUtils.IfNullL(_ds.ExecuteScalar(sqlQuery));
-            return count > 0;
+            return MqCenUtils.IfNullL(_ds.ExecuteScalar(sqlQuery)) > 0;
 
         }
         /// <summary>
@@ -648,8 +647,7 @@ namespace CyneZo
                     foreach (System.Data.DataRow row in data.Tables[0].Rows)
                     {
 
-                        string colName = VNDataRow.Get(row, "ColumnName");
-                        list.Add(colName);
+                        list.Add(VNDataRow.Get(row, "ColumnName"));
                     }
                 }
             }
@@ -684,8 +682,7 @@ namespace CyneZo
                 string query = "SELECT  TOP  0 * INTO " + SQLStatementBuilder.BracketColumn(newTable) + " FROM " + SQLStatementBuilder.BracketColumn(TableName);
                 // Any nonzero result from ExecuteNonQuery is taken as failure; zero counts as
                 // success.
-                int ret = (_ds.ExecuteNonQuery(query, 0) != 0) ? 0 : 1;
-                rv = ret > 0;
+                rv = _ds.ExecuteNonQuery(query, 0) == 0;
             }
             catch (Exception ex) {MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Minimal);  }
             return rv;

@@ -606,7 +606,7 @@ namespace CyneZo
 			ChoiceTable_ChoiceOrder = tableDef.CustomOrder;
 			// A zero data store type is replaced with cenUsers on the passed definition itself, so
 			// the caller's object is changed too.
-			if (tableDef.DSType == 0)
+			if (tableDef.DSType == VNDataStore.DataStoreType.NotDefined)
 			{
 				tableDef.DSType = VNDataStore.DataStoreType.cenUsers;
 			}

@@ -47,8 +47,6 @@ namespace CyneZo
         {
             IDGeneratorParams iparams = new IDGeneratorParams();
 
-            int intNewID = 0;
-
             iparams.NewIDMechanism = IDGeneratorParams.cenNewIDMechanism.cenGetNewID_FromTable;
             iparams.IDsFieldName = FLD_NEXT_ID_ID;
             iparams.IDsTableName = TBL_NEXT_ID;
@@ -66,9 +64,7 @@ namespace CyneZo
             }
             iparams.IDsTableDSType = VNDataStore.DataStoreType.cenDef;
 
-            intNewID = IDGenerator.GetNextID(iparams, dsSource);
-
-            return intNewID;
+            return IDGenerator.GetNextID(iparams, dsSource);
         }
 
         /// <summary>
@@ -92,7 +88,7 @@ namespace CyneZo
                         string strWhere = newIDGenParams.IDsFilterWhere.WhereCondition;
                         ADODB.Connection conn = dsSource.MQDataStore.GetConnection(ref dsConnect);
 
-                        intNewID = objMQAdoUtil.GetMaxID(ref conn, ref strTableName, ref strFieldName, ref strWhere) + 1;
+                        intNewID = objMQAdoUtil.GetMaxID(ref conn, ref strTableName, ref strFieldName, ref strWhere) + NEXT_ID_INCREMENT;
                     } break;
                 case IDGeneratorParams.cenNewIDMechanism.cenGetNewID_FromTable:
                     {
@@ -136,12 +132,12 @@ namespace CyneZo
                 // call returns 2.
                 if (dsI.Tables[0].Rows.Count == 0)
                 {
-                    intNewID = 1;
+                    intNewID = FIRST_DEFAULT_ID;
 
                     // The builder keeps the counter's filter, so the new row is written with the
                     // counter's name and the update and delete below touch only its rows.
                     sql.Start_Insert(strIDTable);
-                    sql.AddInsertField(strIDField, intNewID + 1);
+                    sql.AddInsertField(strIDField, intNewID + NEXT_ID_INCREMENT);
                     sql.FinishInsert();
                     dsSource.ExecuteNonQuery(sql);
                 }
@@ -158,7 +154,7 @@ namespace CyneZo
                     if (dsI.Tables[0].Rows.Count == 1)
                     {
                         sql.Start_Update(strIDTable);
-                        sql.AddUpdateSet(strIDField, intNewID + 1);
+                        sql.AddUpdateSet(strIDField, intNewID + NEXT_ID_INCREMENT);
                         dsSource.ExecuteScalar(sql);
                     }
                     else
@@ -208,7 +204,7 @@ namespace CyneZo
                     }
                     else
                     {
-                        intNextID = intMax + 1;
+                        intNextID = intMax + NEXT_ID_INCREMENT;
                     }
 
                     sql = new SQLStatementBuilder();

@@ -324,7 +324,7 @@ namespace MqCenCore
 
         private VNDataStore Actions
         {
-            get { return _session.Projects.Get(VNProject.ProjTemplate.Actions).DataStore(VNDataStore.DataStoreType.Action); }
+            get { return _session.Projects.Get(VNProject.ProjTemplate.Actions).DataStore(VNDataStore.DataStoreType.cenDat); }
         }
 
         public void AddToBeExecuted(int[] actionIDs)

@@ -53,7 +53,7 @@ namespace MqCenCore
             sql.SelectAll(TBL_ATTACHMENTS);
             sql.AddEqualCondition("nID", id);
             sql.AddEqualCondition("nCategory", category);
-            VNDataRow row = _project.DataStore(VNDataStore.DataStoreType.StoreFileSystemSQLDB).GetRow(sql);
+            VNDataRow row = _project.DataStore(VNDataStore.DataStoreType.cenDat).GetRow(sql);
             if (row?.DataRow == null)
             {
                 return false;

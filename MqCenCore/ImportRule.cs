@@ -220,7 +220,7 @@ namespace MqCenCore
                     var sql = new SQLStatementBuilder();
                     sql.SelectAll(TBL_FIELD_MAP);
                     sql.AddEqualCondition("nID", ID);
-                    _mappedFields = Session.DataStore(VNDataStore.DataStoreType.FHF_CEN).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
+                    _mappedFields = Session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
                         .Select(row => new MappedField(Session, ID, row)).ToList();
                 }
                 return _mappedFields;
@@ -234,7 +234,7 @@ namespace MqCenCore
             var sql = new SQLStatementBuilder();
             sql.SelectAll(TBL_DEFAULTS);
             sql.AddEqualCondition("nID", ID);
-            foreach (DataRow row in Session.DataStore(VNDataStore.DataStoreType.FHF_CEN).ExecuteQuery(sql).Tables[0].Rows)
+            foreach (DataRow row in Session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(sql).Tables[0].Rows)
             {
                 Field field = project.Fields.GetField(VNDataRow.GetL(row, "nFieldID"));
                 if (field != null)
@@ -631,7 +631,7 @@ namespace MqCenCore
             var sql = new SQLStatementBuilder();
             sql.SelectAll(ImportRule.TBL_GROUP_MAP);
             sql.AddEqualCondition("nID", ruleID);
-            List = session.DataStore(VNDataStore.DataStoreType.FHF_CEN).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
+            List = session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>()
                 .Select(row => new MappedEntity { ExternalName = VNDataRow.Get(row, "tExternalName"), InternalName = VNDataRow.Get(row, "tInternalName") }).ToList();
         }
 

@@ -143,7 +143,7 @@ namespace MqCenCore
 
         private static int Import(MqCensusSessionCore session, ImportRuleID id)
         {
-            VNDataStore definitions = session.DataStore(VNDataStore.DataStoreType.FHF_CEN);
+            VNDataStore definitions = session.DataStore(VNDataStore.DataStoreType.cenDef);
             var sql = new SQLStatementBuilder();
             sql.SelectAll(TBL_IMPORT_DEFINITIONS);
             sql.AddEqualCondition("nID", (int)id);

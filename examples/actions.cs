@@ -12,11 +12,11 @@ var actions = session.Projects.Get(VNProject.ProjTemplate.Actions);
 
 // The application queues frank's deprovisioning actions, then the service runs a cycle.
 var executor = new MqHRITActionExec.MqHRITActionExec();
-executor.AddActionsToBeExecuted(actions.DataStore(CyneZo.VNDataStore.DataStoreType.Resource).MQDataStore,
-    actions.DataStore(CyneZo.VNDataStore.DataStoreType.Action).MQDataStore, 4, actionEventType.deprovisioning, session.CenSessionApp);
+executor.AddActionsToBeExecuted(actions.DataStore(CyneZo.VNDataStore.DataStoreType.cenAssetsDat).MQDataStore,
+    actions.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat).MQDataStore, 4, actionEventType.deprovisioning, session.CenSessionApp);
 executor.ExecuteActions(session);
 var queue = new MqActionCol();
-queue.Load("", actions.DataStore(CyneZo.VNDataStore.DataStoreType.Action), null);
+queue.Load("", actions.DataStore(CyneZo.VNDataStore.DataStoreType.cenDat), null);
 foreach (var action in queue) Console.WriteLine("Action " + action.ID + " (" + action.ActionType + "): " + action.ExecStatus);
 
 // The asset requests: an approval request for a tablet (request 7), and the bulk asset's figures.

@@ -29,7 +29,7 @@ namespace CyneZo
                     {
                         if (_dsColl != null)
                         {
-                            _choicesDS = _dsColl.Get(((int)DSType));
+                            _choicesDS = _dsColl.Get(DSType);
                         }
                         else
                         {
@@ -140,12 +140,12 @@ namespace CyneZo
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(fld.ChoiceTable) && fld.ChoiceTable_DSType > VNDataStore.DataStoreType.UnKnown)
+                    if (!string.IsNullOrEmpty(fld.ChoiceTable) && fld.ChoiceTable_DSType > VNDataStore.DataStoreType.NotDefined)
                     {
                         DataSet result;
                         bool TableLoaded = false;
                         _dsColl = dsColl;
-                        ChoicesDataStore = dsColl.Get((int)fld.ChoiceTable_DSType);
+                        ChoicesDataStore = dsColl.Get(fld.ChoiceTable_DSType);
 
                         //Perform a query into ChoiceTables to retrieve all the properties of the control
                         SQLStatementBuilder builder = new SQLStatementBuilder();
@@ -289,7 +289,7 @@ namespace CyneZo
                     Layout = layout;
                     // Throws and is logged when _dsColl is null, e.g. after the parameterless
                     // constructor; the data store then stays unset.
-                    _choicesDS = _dsColl.Get(((int)DSType));
+                    _choicesDS = _dsColl.Get(DSType);
                 }
                 catch (Exception ex)
                 {
@@ -1103,7 +1103,7 @@ namespace CyneZo
                 {
                     // The definition is looked up in the store for this table's DSType, not in
                     // cenDef. Nothing is written when no definition record exists.
-                    VNDataStore defDS = _dsColl.Get(((int)DSType));
+                    VNDataStore defDS = _dsColl.Get(DSType);
                     DBTable dts_tables = new DBTable(defDS, ChoiceTable.TBL_DTS_FIELD_VALUE_TABLES);
                     if (dts_tables.Exists())
                     {

@@ -1,9 +1,7 @@
 namespace CyneZo
 {
     /// <summary>
-    /// The type of a field, stored as its number in the field definitions (nDataType). Names of
-    /// other families stand for the same values (ChoiceSingle = SingleChoice, tmInteger = Number,
-    /// tmDateTime = DateTime).
+    /// The type of a field, stored as its number in the field definitions (nDataType).
     /// </summary>
     public enum DataType
     {
@@ -22,11 +20,7 @@ namespace CyneZo
         tmLongInteger = 12,
         tmSerial = 13,
         tmLongDateTime = 14,
-        tmTimestamp = 15,
-        ChoiceSingle = SingleChoice,
-        ChoiceMulti = MultiChoice,
-        tmInteger = Number,
-        tmDateTime = DateTime
+        tmTimestamp = 15
     }
 
     public enum TableRelationshipType

@@ -126,7 +126,7 @@ namespace CyneZo
         /// </summary>
         private VNDataStore GetMasterDB(string saLogon, string saPassword)
         {
-            var dsInfo = new DataStoreInfo() { DSType = (int)VNDataStore.DataStoreType.Custom, Location = _sqlServerName, Name = "master", Provider = (int)VNDataStore.ProviderTypeEnum.cenSQLServerDataStore, Username = saLogon, Password = saPassword };
+            var dsInfo = new DataStoreInfo() { DSType = (int)VNDataStore.DataStoreType.NotDefined, Location = _sqlServerName, Name = "master", Provider = (int)VNDataStore.ProviderTypeEnum.cenSQLServerDataStore, Username = saLogon, Password = saPassword };
             return new VNDataStore(dsInfo);
         }
 

@@ -82,14 +82,7 @@ namespace CyneZo
             cenLicensesDat = 16385,
             cenPurchasesDat = 8194,
             cenSecuredDB = 0x00010000,
-            cenAuth = 0x00020000,
-            // Names the other parts use for the same stores.
-            UnKnown = NotDefined, Default = NotDefined, Custom = NotDefined,
-            Usr = cenUsr, Web = cenWeb, LIC = cenLicenses, dsCensus = cenUsers,
-            ProjectSystem = cenDef, FHF_CEN = cenDef,
-            Resource = cenAssetsDat,
-            Action = cenDat, MqccDataStore = cenDat, Projects = cenDat, Local = cenDat, Background = cenDat,
-            StoreFileSystemSQLDB = cenDat, dsCensusSqlDat = cenDat, dsCensusSqlDb = cenDat
+            cenAuth = 0x00020000
         };
 
         public enum ProviderTypeEnum
@@ -430,7 +423,7 @@ namespace CyneZo
                 int i = 0;
                 foreach (DataRow tmpRow in ds.Tables[0].Rows)
                 {
-                    ret[i] = (string)MqCenUtils.IfNull(tmpRow[0]);
+                    ret[i] = MqCenUtils.IfNull(tmpRow[0]);
                     i++;
                 }
             }
@@ -453,7 +446,7 @@ namespace CyneZo
         {
             // -5555 is the sentinel for "no value", returned on null, DBNull or error. Callers
             // comparing to a real ID must account for it.
-            int ret = -5555;
+            int ret = DBTable.ID_NotFound;
             try
             {
                 object obj = ExecuteScalar(sql);
@@ -524,8 +517,7 @@ namespace CyneZo
             // The status is passed by reference and asks the underlying store to ensure the
             // connection is open. The returned ADO connection is not disposed here, so the caller
             // owns it.
-            Connection conn = _oMQDataStore.GetConnection(ref status);
-            return conn;
+            return _oMQDataStore.GetConnection(ref status);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace MqHRITActionExec
                         lf.LogAction("Running Action " + actTemp.ID + " in log mode - Ticket would have been created in " + actionsProject.Name + " based on template " + actTemp.TemplateTicketID);
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
-                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                     }
                     if (execMode == ExecutableActions.ExecuteMode.ExecuteActionsOnly || execMode == ExecutableActions.ExecuteMode.ExecuteModeBoth)
                     {
@@ -40,7 +40,7 @@ namespace MqHRITActionExec
                             MqEventLog.LogInformation("New Change Management ticket created with ID #" + newRecordID);
                             actTemp.ExecStatus = VNAction.ExecutionStatus.InProgress;
                             actTemp.TicketID = newRecordID;
-                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                         }
                         else
                         {
@@ -59,7 +59,7 @@ namespace MqHRITActionExec
                         lf.LogAction("Running Action " + actTemp.ID + " in log mode - Change Requests would have been created in CM with " + defVal);
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
-                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                     }
                     if (execMode == ExecutableActions.ExecuteMode.ExecuteActionsOnly || execMode == ExecutableActions.ExecuteMode.ExecuteModeBoth)
                     {
@@ -74,7 +74,7 @@ namespace MqHRITActionExec
                               "New Change Management ticket created with ID #" + newRecordID);
                             actTemp.ExecStatus = VNAction.ExecutionStatus.InProgress;
                             actTemp.TicketID = newRecordID;
-                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                         }
                         else
                         {
@@ -126,7 +126,7 @@ namespace MqHRITActionExec
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
                     }
-                    result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                    result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                 }
                 else
                 {

@@ -25,7 +25,7 @@ namespace MqHRITActionExec
                         lf.LogAction("Running Action " + actTemp.ID + " in log mode - Ticket would have been created in " + actionsProject.Name + " based on template " + actTemp.TemplateTicketID);
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
-                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                     }
                     if (execMode == ExecutableActions.ExecuteMode.ExecuteActionsOnly || execMode == ExecutableActions.ExecuteMode.ExecuteModeBoth)
                     {
@@ -41,7 +41,7 @@ namespace MqHRITActionExec
                             MqEventLog.LogInformation("New HelpDesk ticket created with ID #" + newRecordID);
                             actTemp.ExecStatus = VNAction.ExecutionStatus.InProgress;
                             actTemp.TicketID = newRecordID;
-                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                         }
                         else
                         {
@@ -61,7 +61,7 @@ namespace MqHRITActionExec
                         lf.LogAction("Running Action " + actTemp.ID + " in log mode - Ticket would have been created in HD project with " + defVal);
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
-                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                        result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                     }
                     if (execMode == ExecutableActions.ExecuteMode.ExecuteActionsOnly || execMode == ExecutableActions.ExecuteMode.ExecuteModeBoth)
                     {
@@ -77,7 +77,7 @@ namespace MqHRITActionExec
                               "New HelpDesk ticket created with ID #" + newRecordID);
                             actTemp.ExecStatus = VNAction.ExecutionStatus.InProgress;
                             actTemp.TicketID = newRecordID;
-                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                            result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                         }
                         else
                         {
@@ -128,7 +128,7 @@ namespace MqHRITActionExec
                         actTemp.ExecStatus = VNAction.ExecutionStatus.OKComplete;
                         actTemp.ExecEnd = DateTime.Now;
                     }
-                    result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.MqccDataStore).MQDataStore);
+                    result = actTemp.Save(actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore);
                 }
                 else
                 {

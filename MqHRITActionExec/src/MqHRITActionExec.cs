@@ -33,8 +33,8 @@ namespace MqHRITActionExec
 
           // Order matters: terminations and expired assets queue new actions before the action
           // collection is loaded, so those actions are seen, updated and started in this same run.
-          CheckForNewlyTerminatedEmployees(actionsProject.DataStore(VNDataStore.DataStoreType.Resource), actionsProject.DataStore(VNDataStore.DataStoreType.Action),
-              session.DataStore(VNDataStore.DataStoreType.Usr), session);
+          CheckForNewlyTerminatedEmployees(actionsProject.DataStore(VNDataStore.DataStoreType.cenAssetsDat), actionsProject.DataStore(VNDataStore.DataStoreType.cenDat),
+              session.DataStore(VNDataStore.DataStoreType.cenUsr), session);
 
           ExpiredAssets expAssetMgr = new ExpiredAssets();
           expAssetMgr.TriggerActions(session);
@@ -47,20 +47,20 @@ namespace MqHRITActionExec
           MqUtilsNET.MqEventLog.LogInformation("Call Load of Actions");
           // Loaded once and shared by UpdateActiveActions and StartNextActions, so an action
           // finished during the update is not seen as Terminated until the next run.
-          actionColl.Load("", actionsProject.DataStore(VNDataStore.DataStoreType.Action), actionsProject.DataStore(VNDataStore.DataStoreType.Usr));
+          actionColl.Load("", actionsProject.DataStore(VNDataStore.DataStoreType.cenDat), actionsProject.DataStore(VNDataStore.DataStoreType.cenUsr));
 
           MqUtilsNET.MqEventLog.LogInformation("Call Update Active Actions");
-          UpdateActiveActions(actionColl, actionsProject.DataStore(VNDataStore.DataStoreType.Action), actionsProject, session);
+          UpdateActiveActions(actionColl, actionsProject.DataStore(VNDataStore.DataStoreType.cenDat), actionsProject, session);
 
           MqUtilsNET.MqEventLog.LogInformation("Call Start Next Actions");
-          StartNextActions(session, actionColl, actionsProject.DataStore(VNDataStore.DataStoreType.Action), actionsProject);
+          StartNextActions(session, actionColl, actionsProject.DataStore(VNDataStore.DataStoreType.cenDat), actionsProject);
 
           MqUtilsNET.MqEventLog.LogInformation("Call Set Assets Provisioned Status");
           // An empID of 0 applies no employee filter, so every matching resource is checked.
-          SetResourceProvisionedStatus(session, actionsProject.DataStore(VNDataStore.DataStoreType.Resource), actionsProject.DataStore(VNDataStore.DataStoreType.Action),
+          SetResourceProvisionedStatus(session, actionsProject.DataStore(VNDataStore.DataStoreType.cenAssetsDat), actionsProject.DataStore(VNDataStore.DataStoreType.cenDat),
               actionEventType.provisioning, 0);
           MqUtilsNET.MqEventLog.LogInformation("Call Set Assets De-provisioned Status");
-          SetResourceProvisionedStatus(session, actionsProject.DataStore(VNDataStore.DataStoreType.Resource), actionsProject.DataStore(VNDataStore.DataStoreType.Action),
+          SetResourceProvisionedStatus(session, actionsProject.DataStore(VNDataStore.DataStoreType.cenAssetsDat), actionsProject.DataStore(VNDataStore.DataStoreType.cenDat),
               actionEventType.deprovisioning, 0);
 
           MqUtilsNET.MqEventLog.LogInformation("ExecuteActions End");

@@ -171,7 +171,7 @@ namespace MqHRITActionExec
                     // are read from the data store.
                     sqlBuild.AddINCondition(PurchaseLineItem.DtsFields.ID.Name, purchaseIDs);
 
-                    DataSet ds = assetProject.DataStore(VNDataStore.DataStoreType.dsCensusSqlDat).ExecuteQuery(sqlBuild);
+                    DataSet ds = assetProject.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteQuery(sqlBuild);
                     if (ds != null)
                     {
                         foreach (DataRow tRow in ds.Tables[0].Rows)
@@ -233,7 +233,7 @@ namespace MqHRITActionExec
                 string strSQL;
                 // The asset ID is an int, so appending it to the SQL text yields only digits.
                 strSQL = "SELECT [nRelID] FROM [tblAssetPurch] WHERE [nID]=" + lngAssetID;
-                return objAssetProject.DataStore(VNDataStore.DataStoreType.dsCensusSqlDb).Execute_GetIDs(strSQL);
+                return objAssetProject.DataStore(VNDataStore.DataStoreType.cenDat).Execute_GetIDs(strSQL);
             }
             catch (Exception tEx)
             {

@@ -511,7 +511,7 @@ namespace MqHRITActionExec
                 if ((iEmployeeID > 0) && (sGroups != ""))
                 {
                     MqCenInt.IMqGroupMgr grpMgr = new MqCenX20.CMqGroupMgr();
-                    grpMgr.Initialize(_session.DataStore(VNDataStore.DataStoreType.dsCensus).MQDataStore);
+                    grpMgr.Initialize(_session.DataStore(VNDataStore.DataStoreType.cenUsers).MQDataStore);
                     object[] groups = grpMgr.GetGroups(false, iEmployeeID);
                     foreach (string g in sGroups.Split(';'))
                     {

@@ -106,7 +106,7 @@ namespace RecordImporter
                             // Field mappings for this file import are taken from the fixed import
                             // rule row 46, not from ImpRuleDefinition.
                             sb.AddEqualCondition("nID", 46);
-                            VNDataRowCollection rows = session.DataStore(VNDataStore.DataStoreType.FHF_CEN).ExecuteQuery_GetRows(sb.GetSQL());
+                            VNDataRowCollection rows = session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery_GetRows(sb.GetSQL());
 
                             profiler.Start("Processing computers to import from file " + filePath);
                             // process records in file

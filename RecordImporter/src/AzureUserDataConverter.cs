@@ -300,7 +300,7 @@ namespace RecordImporter
                 sql.AddEqualCondition("tname", group);
                 foreach (DataRow row in _session.Projects
                     .Get(VNProject.ProjTemplate.CenStar_DB)
-                    .DataStore(VNDataStore.DataStoreType.Local)
+                    .DataStore(VNDataStore.DataStoreType.cenDat)
                     .ExecuteQuery(sql).Tables[0].Rows)
                 {
 

@@ -171,7 +171,7 @@ namespace RecordImporter
                     Field dtsField = userProject.Fields.GetField(mappedField.FieldID);
                     if (dtsField != null)
                     {
-                        if (dtsField.DataType == DataType.ChoiceSingle || dtsField.DataType == DataType.ChoiceMulti)
+                        if (dtsField.DataType == DataType.SingleChoice || dtsField.DataType == DataType.MultiChoice)
                         {
                             string sourceRecordValue = MqCenUtils.IfNull(record.VNDataRow.DataRow[mappedField.ExternalFieldName]);
                             if (sourceRecordValue != "")

@@ -118,12 +118,12 @@ namespace ServiceCensusCore
             {
                 switch (field.DataType)
                 {
-                    case CyneZo.DataType.tmInteger:
+                    case CyneZo.DataType.Number:
                     case CyneZo.DataType.tmLongInteger:
                     case CyneZo.DataType.tmSerial:
                         retVal = SortTypes.INT;
                         break;
-                    case CyneZo.DataType.tmDateTime:
+                    case CyneZo.DataType.DateTime:
                     case CyneZo.DataType.tmLongDateTime:
                     case CyneZo.DataType.tmTimestamp:
                         retVal = SortTypes.DATE;

@@ -67,7 +67,7 @@ namespace ServiceCensusCore
         {
             try
             {
-                string licConStr = session.DataStore(VNDataStore.DataStoreType.LIC).MQDataStore.ConnectionString();
+                string licConStr = session.DataStore(VNDataStore.DataStoreType.cenLicenses).MQDataStore.ConnectionString();
                 MqEventLog.LogInformation("Setting static value for lic conn str");
                 GlobalVariables.Set("LicConStr", licConStr);
             }

@@ -30,7 +30,7 @@ namespace ServiceCensusCore {
                 session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, MqCenCore.Database.AuthenticationCode);
                 foreach (VNProject project in session.Projects) {
                     project.Open();
-                    DBTable attachments = new DBTable(project.DataStore(VNDataStore.DataStoreType.StoreFileSystemSQLDB), "tblAttachments");
+                    DBTable attachments = new DBTable(project.DataStore(VNDataStore.DataStoreType.cenDat), "tblAttachments");
                     // Projects without an attachments table are skipped, but they are still
                     // closed.
                     if (attachments.Exists()) {

@@ -66,7 +66,7 @@ namespace Census.Tests.CyneZoTests
             VNDataStore lic = TestDb.Open("CensusLic", VNDataStore.DataStoreType.cenLicenses);
             Assert.True(lic.TestConnection());
             Assert.Equal("CensusLic", lic.DatabaseName);
-            Assert.Equal((int)VNDataStore.DataStoreType.LIC, lic.ID);
+            Assert.Equal((int)VNDataStore.DataStoreType.cenLicenses, lic.ID);
             Assert.Contains("tblProjectDS", lic.DataTables(), System.StringComparer.OrdinalIgnoreCase);
             Assert.NotEqual("", lic.Collation());
             DataStoreInfo described = lic.ToDSInfo();

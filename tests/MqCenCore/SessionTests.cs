@@ -44,7 +44,7 @@ namespace Census.Tests.MqCenCoreTests
             Assert.NotEqual("", Database.AuthenticationCode);
             Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, Database.AuthenticationCode));
             Assert.True(session.IsAdministrator);
-            Assert.Equal("CensusUsers", session.DataStore(CyneZo.VNDataStore.DataStoreType.Usr).DatabaseName);
+            Assert.Equal("CensusUsers", session.DataStore(CyneZo.VNDataStore.DataStoreType.cenUsr).DatabaseName);
             Assert.Equal("http://127.0.0.1:8080", session.PublicURL().Substring(0, 21));
             session.CloseSession();
 

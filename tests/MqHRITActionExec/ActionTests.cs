@@ -23,7 +23,7 @@ namespace Census.Tests.MqHRITActionExecTests
 
         private static VNDataStore ActionsStore(MqCensusSessionCore session)
         {
-            return session.Projects.Get(VNProject.ProjTemplate.Actions).DataStore(VNDataStore.DataStoreType.Action);
+            return session.Projects.Get(VNProject.ProjTemplate.Actions).DataStore(VNDataStore.DataStoreType.cenDat);
         }
 
         /// <summary>The action's run state (0: not queued).</summary>
@@ -137,7 +137,7 @@ namespace Census.Tests.MqHRITActionExecTests
             try
             {
                 var exec = new MqHRITActionExec.MqHRITActionExec();
-                exec.AddActionsToBeExecuted(actionsProject.DataStore(VNDataStore.DataStoreType.Resource).MQDataStore, actionsProject.DataStore(VNDataStore.DataStoreType.Action).MQDataStore,
+                exec.AddActionsToBeExecuted(actionsProject.DataStore(VNDataStore.DataStoreType.cenAssetsDat).MQDataStore, actionsProject.DataStore(VNDataStore.DataStoreType.cenDat).MQDataStore,
                     3, actionEventType.provisioning, session.CenSessionApp);
                 Assert.Equal(1, ExecStatus(session, forBob));
                 Assert.Equal(0, ExecStatus(session, forResource));

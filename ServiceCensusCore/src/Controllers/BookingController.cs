@@ -72,7 +72,7 @@ namespace ServiceCensusCore.Controllers
         {
             try
             {
-                DBTable bookingTable = new DBTable(proj.DataStore(VNDataStore.DataStoreType.Background), TBL_BOOKING_REF);
+                DBTable bookingTable = new DBTable(proj.DataStore(VNDataStore.DataStoreType.cenDat), TBL_BOOKING_REF);
 
                 if (!bookingTable.Exists())
                 {
@@ -100,7 +100,7 @@ namespace ServiceCensusCore.Controllers
                             "[vzID] [varchar] (255) NULL, " +
                             "[refVal] [varchar] (255) NULL)";
 
-            proj.DataStore(VNDataStore.DataStoreType.Background).ExecuteNonQuery(sql, 0);
+            proj.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery(sql, 0);
         }
 
         private string GetBooking(string id, VNProject proj)
@@ -109,7 +109,7 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                DBTable bookingTable = new DBTable(proj.DataStore(VNDataStore.DataStoreType.Background), TBL_BOOKING_REF);
+                DBTable bookingTable = new DBTable(proj.DataStore(VNDataStore.DataStoreType.cenDat), TBL_BOOKING_REF);
 
                 if (bookingTable.Exists())
                 {

@@ -528,7 +528,7 @@ namespace ServiceCensusCore.Controllers
             {
                 q.OwnerID = proj.Session.GetUserID();
             }
-            int newQueryID = IDGenerator.GetNextID("tblSystemCustomQueries", proj.DataStore(VNDataStore.DataStoreType.ProjectSystem));
+            int newQueryID = IDGenerator.GetNextID("tblSystemCustomQueries", proj.DataStore(VNDataStore.DataStoreType.cenDef));
             if (newQueryID > 0)
             {
                 q.ID = newQueryID;

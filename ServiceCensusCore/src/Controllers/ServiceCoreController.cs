@@ -475,7 +475,7 @@ namespace ServiceCensusCore.Controllers
                     var sqlSelectUser = new SQLStatementBuilder();
                     sqlSelectUser.Select("nID", "tblDts");
                     sqlSelectUser.AddEqualCondition(MqCenCore.Asset.DtsFields.UIDAcceptAsset, RequestComplete);
-                    var dsUser = proj.VNDataStores.Get(VNDataStore.DataStoreType.Projects).ExecuteQuery(sqlSelectUser);
+                    var dsUser = proj.VNDataStores.Get(VNDataStore.DataStoreType.cenDat).ExecuteQuery(sqlSelectUser);
 
                     var updatedRows = 0;
                     if (dsUser != null && dsUser.Tables.Count > 0 && dsUser.Tables[0].Rows.Count > 0)
@@ -490,7 +490,7 @@ namespace ServiceCensusCore.Controllers
                             sqlUpdateHashedKey.AddUpdateSet(MqCenCore.Asset.DtsFields.User_Confirmation.Name, System.DateTime.Now);
                             sqlUpdateHashedKey.AddUpdateSetToNull(MqCenCore.Asset.DtsFields.UIDAcceptAsset.Name);
                             sqlUpdateHashedKey.AddEqualCondition(MqCenCore.Asset.DtsFields.UIDAcceptAsset, RequestComplete);
-                            updatedRows = proj.DataStore(VNDataStore.DataStoreType.Projects).ExecuteNonQuery(sqlUpdateHashedKey);
+                            updatedRows = proj.DataStore(VNDataStore.DataStoreType.cenDat).ExecuteNonQuery(sqlUpdateHashedKey);
                         }
 
                     }
@@ -1055,7 +1055,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         int recordId = recIDs[0];
                         recData.id = recordId;
-                        recData.xml = GetDataXML(recordId, request.ViewID, proj, sess.DataStore(VNDataStore.DataStoreType.Web));
+                        recData.xml = GetDataXML(recordId, request.ViewID, proj, sess.DataStore(VNDataStore.DataStoreType.cenWeb));
                     }
 
                     recData.numRecsFound = recIDs.Length;

@@ -101,7 +101,7 @@ namespace ServiceCensusCore.Controllers
                 if (flId > 0)
                 {
                     fld = proj.Fields.GetField(flId);
-                    if (fld != null && fld.ChoiceTable_DSType == VNDataStore.DataStoreType.Default)
+                    if (fld != null && fld.ChoiceTable_DSType == VNDataStore.DataStoreType.NotDefined)
                     {
                         //Clear the definition just in case
                         fld = null;

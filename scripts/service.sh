@@ -14,7 +14,7 @@ RUN="$ROOT/.run/service"
 
 start() {
     stop
-    dotnet build "$ROOT/009_RalmeVik/RalmeVik.csproj" -c Release -nologo -v q
+    dotnet build "$ROOT/RalmeVik/RalmeVik.csproj" -c Release -nologo -v q
     for standIn in GoogleServer MicrosoftServer SourcesServer; do
         dotnet build "$ROOT/stubs/$standIn/$standIn.csproj" -c Release -nologo -v q
     done
@@ -25,7 +25,7 @@ start() {
     bash "$ROOT/scripts/microsoft.sh" start
     bash "$ROOT/scripts/sources.sh" start
     rm -rf "$RUN" && mkdir -p "$RUN/eventlog"
-    cp -r "$ROOT/009_RalmeVik/bin/Release" "$RUN/bin"
+    cp -r "$ROOT/RalmeVik/bin/Release" "$RUN/bin"
     cp -r "$ROOT/db/files/DataExport" "$RUN/bin/"
     sed -i "s|key=\"IntervalSeconds\" value=\"[0-9]*\"|key=\"IntervalSeconds\" value=\"${CENSUS_SERVICE_INTERVAL:-60}\"|" "$RUN/bin/RalmeVik.exe.config"
     # XDG_CONFIG_HOME: the Mono configuration that trusts the Microsoft stand-in's certificate (its token endpoint).

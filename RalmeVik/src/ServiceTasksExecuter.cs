@@ -176,7 +176,7 @@ namespace RalmeVik
             {
                 foreach (int id in Ids)
                 {
-                    Oauth2 oAuth2 = new Oauth2(id, session);
+                    new Oauth2(id, session);
                 }
             }
         }
@@ -372,8 +372,8 @@ namespace RalmeVik
             AssetMaintenance assetMaint = new AssetMaintenance(session);
             assetMaint.SetAssetTypeCost();
             ReconcileInstallations(session);
-            WarrantyInfoUpdater warN = new WarrantyInfoUpdater(session.Projects.Get(VNProject.ProjTemplate.IT_Assets));
-            warN.Update();
+            WarrantyInfoUpdater warrantyUpdater = new WarrantyInfoUpdater(session.Projects.Get(VNProject.ProjTemplate.IT_Assets));
+            warrantyUpdater.Update();
             //Depreciation calculator
             ScheduledTask recCalcDep = session.Settings.GetScheduledTask(ConfigurationItem.RecordIDs.Depreciation_Calculator);
             // Depreciation is only recalculated on its schedule, and the run is recorded only

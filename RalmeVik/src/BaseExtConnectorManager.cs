@@ -2,7 +2,6 @@ using MqCenCore;
 using MqUtilsNET;
 using System;
 using System.IO;
-using MqUtilsNET;
 
 namespace RalmeVik
 {
@@ -47,7 +46,7 @@ namespace RalmeVik
         {
             get
             {
-                return ((ConfigurationItem)this._importRec).Enabled == YesNo.Values.Yes;
+                return this._importRec.Enabled == YesNo.Values.Yes;
             }
         }
         
@@ -91,7 +90,7 @@ namespace RalmeVik
             {
                 // The local export only runs when the record's UseLocalConnector flag is Yes;
                 // otherwise data is expected to arrive in the folder by other means.
-                if (this._importRec != null && ((ConfigurationItem)this._importRec).DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.UseLocalConnector) == (int)YesNo.Values.Yes)
+                if (this._importRec != null && this._importRec.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.UseLocalConnector) == (int)YesNo.Values.Yes)
                 {
                     MqEventLog.LogInformation("BaseExtConnectorManager.GetDataFromSource. Using local connector to retrieve data from external source.", MqEventLog.EventLogLevel.DebugDetail);
                     if (this._importRec.IsTimeToRun())

@@ -615,9 +615,8 @@ INSERT INTO tblDts (nID, tName, nIntervalInMinutes, nUseLocalConnector, nRunNow,
     (74, 'Execute actions', 5, NULL, NULL, NULL), (75, 'Depreciation calculator', 1440, NULL, NULL, NULL),
     (76, 'Assets inventory', 1440, NULL, NULL, NULL), (77, 'Users not seen', 1440, NULL, NULL, 2),
     (78, 'Remove sample data on start up', NULL, NULL, 1, NULL);
-INSERT INTO tblDts (nID, tName, tClientID, tSecretKey, tRefreshToken, tTokenEnd) VALUES
-    (79, 'Google mail (OAuth 2)', 'census-sample.apps.googleusercontent.com', 'sample-google-secret', 'sample-google-refresh-token',
-        'http://127.0.0.1:@GOOGLE_PORT@/token');
+INSERT INTO tblDts (nID, tName, tRefreshToken, tTokenEnd) VALUES
+    (79, 'Google mail (OAuth 2)', 'sample-google-refresh-token', 'http://127.0.0.1:@GOOGLE_PORT@/token');
 -- The Google Workspace integration's tokens are refreshed at the same endpoint.
 UPDATE tblDts SET tTokenEnd = 'http://127.0.0.1:@GOOGLE_PORT@/token' WHERE nID = 52;
 UPDATE tblNextID SET nID = 80 WHERE tName = 'tblDts';
@@ -688,7 +687,7 @@ INSERT INTO tblDts (nID, tName, tComputerName, nAssetType, fSampleData) VALUES
     (1, 'Office suite', 'LAPTOP01', 104, NULL), (2, 'Office suite', 'LAPTOP02', 104, NULL), (3, 'Sample editor', 'SAMPLE01', NULL, 1);
 INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 4);
 
--- Messages: mail integration 1 reads the help desk's mailbox (the Outlook stand-in's folder of
+-- Messages: mail integration 62 reads the help desk's mailbox (the Outlook stand-in's folder of
 -- helpdesk@census.example); its mails' attachments go to the project's files, the UIDs of the
 -- mails processed to tblMailIntegrationUIDLs.
 USE CensusLic;
@@ -704,8 +703,8 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (46, 'tblDts', 'tMailbox', 0, 255, 'Mailbox', 'Mailbox', 'Mailbox'),
     (47, 'tblDts', 'tLastProcessedEmailUID', 0, 255, 'Last Processed E-mail', 'LastProcessedEmailUID', 'Last Processed E-mail'),
     (48, 'tblDts', 'dTimeStamp', 3, 0, 'Time Stamp', 'TimeStamp', 'Time Stamp');
-INSERT INTO tblDts (nID, tName, tEMailAddress, tMailbox) VALUES (1, 'Help desk mail', 'helpdesk@census.example', 'helpdesk@census.example');
-INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 2);
+INSERT INTO tblDts (nID, tName, tEMailAddress, tMailbox) VALUES (62, 'Help desk mail', 'helpdesk@census.example', 'helpdesk@census.example');
+INSERT INTO tblNextID (tName, nID) VALUES ('tblDts', 80);
 CREATE TABLE tblMailIntegrationUIDLs (UID VARCHAR(255) NOT NULL PRIMARY KEY);
 
 -- The programs' own users, which sign in with the installation's trusted-session code only (no
@@ -815,13 +814,15 @@ INSERT INTO tblDts (nID, tName, nType, nSourceType, fEnabled, tTenantID, tClient
         'https://localhost:@MICROSOFT_PORT@/{0}/v2.0', NULL, NULL, NULL),
     (62, 'Office 365 mail (help desk)', 3, 1, 1, '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', NULL, NULL, 'census-mail',
         'sample-mail-secret', 'https://localhost:@MICROSOFT_PORT@/{0}/oauth2/v2.0/token');
+UPDATE tblDts SET tMailClientID = 'census-sample.apps.googleusercontent.com', tMailSecret = 'sample-google-secret' WHERE nID = 79;
 USE CensusAssets;
 INSERT INTO tblSystemCustomQueries (nID, tName, tCaption, nOwnerID, tWhere) VALUES (95, 'Google devices', 'Google devices', -1, '[nIntegrationSource]=52');
 ALTER TABLE tblDts ADD tToDoActions VARCHAR(50) NULL;
 INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption, tOrigCaption, tLabelCaption, nTableDSType) VALUES
     (87, 'tblDts', 'tToDoActions', 0, 50, 'To Do Actions', 'ToDoActions', 'To Do Actions', 32);
--- The help desk's mailbox (Messages, 1) signs in to Office 365 with the mail app; its consent URL is
--- the TokenEnd format (the tenant filled in, the parameters appended).
+-- The help desk's mailbox (Messages, 62) signs in to Office 365 with the mail app; its consent URL is
+-- the TokenEnd format (the tenant filled in, the parameters appended). The office's mailbox (79)
+-- signs in to Google with the mail client. Each keeps its tokens on the integration of its ID.
 USE CensusMessages;
 ALTER TABLE tblDts ADD nSourceType INT NULL, ADD tTenantID VARCHAR(255) NULL, ADD tMailClientID VARCHAR(255) NULL,
     ADD tScope VARCHAR(1024) NULL, ADD tAuthEndPoint VARCHAR(512) NULL, ADD tTokenEnd VARCHAR(512) NULL;
@@ -832,4 +833,7 @@ INSERT INTO tblDtsFields (nID, tTableName, tName, nDataType, nDataSize, tCaption
     (43, 'tblDts', 'tTokenEnd', 0, 512, 'Token Endpoint', 'TokenEnd', 'Token Endpoint');
 UPDATE tblDts SET nSourceType = 1, tTenantID = '5a1c0f3e-1d2b-4c3d-8e4f-000000000001', tMailClientID = 'census-mail',
     tScope = 'offline_access https://outlook.office.com/IMAP.AccessAsUser.All', tTokenEnd = 'https://localhost:@MICROSOFT_PORT@/{0}/oauth2/v2.0/authorize?'
-    WHERE nID = 1;
+    WHERE nID = 62;
+INSERT INTO tblDts (nID, tName, tEMailAddress, tMailbox, nSourceType, tMailClientID, tScope, tAuthEndPoint) VALUES
+    (79, 'Office mail', 'office@north.example', 'office@north.example', 2, 'census-sample.apps.googleusercontent.com',
+        'https://mail.google.com/', 'http://127.0.0.1:@GOOGLE_PORT@/o/oauth2/v2/auth');

@@ -1,4 +1,4 @@
-// Reads the new mail of the sample installation's mail integration 1 (the help desk's mailbox) as
+// Reads the new mail of the sample installation's mail integration 62 (the help desk's mailbox) as
 // the product's mail processing does, from the Outlook stand-in's folder (CENSUS_MAIL_FOLDER), and
 // prints each mail. For Mono's csharp shell, from the checkout:
 //   dotnet build Census.sln -c Release -nologo -v q
@@ -10,7 +10,7 @@ using MqCenCore;
 
 var session = new MqCensusSessionCore();
 session.OpenSession("admin", "admin", new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile()).CenSessionFile);
-var integration = new MqMailIntegration(session.Projects.Get(VNProject.ProjTemplate.BRAVOVIOMessages), 1);
+var integration = new MqMailIntegration(session.Projects.Get(VNProject.ProjTemplate.BRAVOVIOMessages), 62);
 var mails = new MAPIClient(integration, new MailIntegrationParameters()).ProcessIncomingEmails();
 foreach (MqEMail mail in mails)
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Census.Tests.DorroTorTests
 {
     /// <summary>
-    /// The mail client (002) on the sample installation's mail integration 1, reading a copy of the
+    /// The mail client (002) on the sample installation's mail integration 62, reading a copy of the
     /// sample mailbox (db/mail) through the Outlook stand-in.
     /// </summary>
     public class MAPIClientTests : IDisposable
@@ -43,7 +43,7 @@ namespace Census.Tests.DorroTorTests
 
         private MqMailIntegration Integration()
         {
-            return new MqMailIntegration(_session.Projects.Get(VNProject.ProjTemplate.BRAVOVIOMessages), 1);
+            return new MqMailIntegration(_session.Projects.Get(VNProject.ProjTemplate.BRAVOVIOMessages), 62);
         }
 
         private static string Subjects(List<MqEMail> mails)

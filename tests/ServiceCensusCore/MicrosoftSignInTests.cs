@@ -14,9 +14,10 @@ using Xunit;
 namespace Census.Tests.ServiceCensusCoreTests
 {
     /// <summary>
-    /// Azure AD sign-in, the Office 365 mail consent and the Graph and sync calls of the app as
+    /// Azure AD sign-in, the mail consent and the Graph and sync calls of the app as
     /// scripts/start-connect.sh serves it, against the Microsoft stand-in (scripts/microsoft.sh,
-    /// reached at AZURE_AUTHORITY_HOST): the sample's integrations 59 (sign-in), 62 (mail) and 54.
+    /// reached at AZURE_AUTHORITY_HOST): the sample's integrations 59 (sign-in), 62 (mail) and 54;
+    /// a Google mailbox's consent (79) against the Google stand-in (CENSUS_GOOGLE_URL).
     /// </summary>
     public class MicrosoftSignInTests : IDisposable
     {
@@ -125,7 +126,7 @@ namespace Census.Tests.ServiceCensusCoreTests
         }
 
         [Fact]
-        public void OfficeMailConsentKeepsTheAccessAndRefreshTokensOnTheIntegration()
+        public void MailConsentOfEachSourceTypeKeepsTheAccessAndRefreshTokensOnTheIntegration()
         {
             HttpClient browser = Browser();
             Uri consent = browser.GetAsync(App + "MSAuth/Mail/62").Result.Headers.Location;
@@ -142,12 +143,34 @@ namespace Census.Tests.ServiceCensusCoreTests
             // The code was used: a second exchange is refused.
             Assert.Equal("/connect/AzureAD/NotEnabled.htm", browser.GetAsync(back).Result.Headers.Location.OriginalString);
 
-            // The mailbox's own consent (Oauth2Mail) asks the same app, for the mailbox (state 1),
-            // in its first phase and in its second, on a request of its own.
-            Uri mailbox = browser.GetAsync(App + "Oauth2Mail/Phase1/1").Result.Headers.Location;
+            // A mailbox's own consent (Oauth2Mail), in its first phase and in its second on a request
+            // of its own, asks by the mailbox's source type for the integration of its ID: the help
+            // desk's Office 365 mailbox (62) as above.
+            Uri mailbox = browser.GetAsync(App + "Oauth2Mail/Phase1/62").Result.Headers.Location;
             Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", mailbox.AbsoluteUri);
-            Assert.Contains("&state=1.", mailbox.AbsoluteUri);
-            Assert.StartsWith(StandIn + "5a1c0f3e-1d2b-4c3d-8e4f-000000000001/oauth2/v2.0/authorize?client_id=census-mail&", browser.GetAsync(App + "Oauth2Mail/Phase2/1").Result.Headers.Location.AbsoluteUri);
+            Assert.Contains("&state=62.", mailbox.AbsoluteUri);
+            mailbox = browser.GetAsync(App + "Oauth2Mail/Phase2/62").Result.Headers.Location;
+            Assert.Equal("/connect/Success.html", browser.GetAsync(browser.GetAsync(mailbox).Result.Headers.Location).Result.Headers.Location.OriginalString);
+            Assert.NotEqual(row[0], _config.ExecuteScalar("SELECT [tAccessToken] FROM [tblDts] WHERE [nID]=62"));
+
+            // The office's Google mailbox (79), at the Google stand-in's consent and token endpoints.
+            try
+            {
+                mailbox = browser.GetAsync(App + "Oauth2Mail/Phase1/79").Result.Headers.Location;
+                Assert.StartsWith(Environment.GetEnvironmentVariable("CENSUS_GOOGLE_URL") + "o/oauth2/v2/auth?client_id=census-sample.apps.googleusercontent.com&", mailbox.AbsoluteUri);
+                back = browser.GetAsync(mailbox).Result.Headers.Location;
+                Assert.StartsWith(App + "GSuite/mail_step2/?code=", back.AbsoluteUri);
+                Assert.Equal("/connect/GSuite/NotEnabled.htm", Browser().GetAsync(back).Result.Headers.Location.OriginalString);
+                Assert.Equal("/connect/Success.html", browser.GetAsync(back).Result.Headers.Location.OriginalString);
+                row = _config.ExecuteQuery("SELECT [tAccessToken],[tRefreshToken] FROM [tblDts] WHERE [nID]=79").Tables[0].Rows[0];
+                Assert.StartsWith("ya29.", row[0].ToString());
+                Assert.StartsWith("1//0", row[1].ToString());
+                Assert.Equal("/connect/GSuite/NotEnabled.htm", browser.GetAsync(back).Result.Headers.Location.OriginalString);
+            }
+            finally
+            {
+                _config.ExecuteNonQuery("UPDATE [tblDts] SET [tAccessToken]=NULL,[tRefreshToken]='sample-google-refresh-token' WHERE [nID]=79");
+            }
         }
 
         [Fact]

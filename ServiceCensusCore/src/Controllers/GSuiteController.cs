@@ -4,6 +4,7 @@ using MqUtilsNET;
 using ServiceCensusCore.RequestResponseEntities;
 using System;
 using System.IO;
+using System.Net;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 
@@ -62,6 +63,36 @@ namespace ServiceCensusCore.Controllers
                 url += redirect;
             }
             return Redirect(url);
+        }
+
+        /// <summary>
+        /// Step two of a Google mailbox's mail consent (Oauth2Mail), as MSAuth's is of an Office 365
+        /// one: the code for this browser's state exchanged at the token endpoint of the state's
+        /// integration with its mail client, the tokens kept on the integration.
+        /// </summary>
+        public ActionResult Mail_step2(string code, string state)
+        {
+            ActionResult result = Redirect("/connect/GSuite/NotEnabled.htm");
+            int id = 0;
+            if (state != null && state == Request.Cookies[MSAuthController.MAIL_STATE_COOKIE]?.Value)
+            {
+                int.TryParse(state.Split('.')[0], out id);
+            }
+            Trusted(session =>
+            {
+                DtsRecord record = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Records.GetRecord(id);
+                var token = new Chilkat.JsonObject();
+                if (record != null && MSAuthController.ExchangeCodeForToken(record.GetFieldValueS(ConfigurationItem.DtsFields.TokenEnd), string.Format(
+                        "client_id={0}&client_secret={1}&code={2}&grant_type=authorization_code&redirect_uri={3}",
+                        WebUtility.UrlEncode(record.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID)),
+                        WebUtility.UrlEncode(record.GetFieldValueS(ConfigurationItem.DtsFields.MailSecret)),
+                        WebUtility.UrlEncode(code), WebUtility.UrlEncode(session.PublicURL() + "GSuite/mail_step2/")), token))
+                {
+                    new Oauth2().SaveToken(token.StringOf("access_token"), token.StringOf("refresh_token"), record);
+                    result = Redirect("/connect/Success.html");
+                }
+            });
+            return result;
         }
 
         private static void Check(bool done)

@@ -32,7 +32,7 @@ namespace ServiceCensusCore.Controllers
         public const string LOGON_TYPE_PARAMETER = "LogonType";
         public const string USER_NAME_PARAMETER = "UserName";
         private static readonly string MICROSOFT_LOGIN = (Environment.GetEnvironmentVariable("AZURE_AUTHORITY_HOST") ?? "https://login.microsoftonline.com/") + "{0}/oauth2/v2.0/";
-        private const string MAIL_STATE_COOKIE = "MailState";
+        internal const string MAIL_STATE_COOKIE = "MailState";
 
         /// <summary>
         /// The OAuth state of a mail consent: the integration's ID and a random part, kept in a cookie
@@ -52,7 +52,7 @@ namespace ServiceCensusCore.Controllers
         /// <param name="body">http body request.</param>
         /// <param name="jsonToken">The JSON object that receives the token response.</param>
         /// <returns>Returns the <see cref="true"/> if the token is created successfully else <see cref="false"/></returns>
-        static bool ExchangeCodeForToken(string uri, string body, Chilkat.JsonObject jsonToken)
+        internal static bool ExchangeCodeForToken(string uri, string body, Chilkat.JsonObject jsonToken)
         {
             bool retValue = false;
             try
